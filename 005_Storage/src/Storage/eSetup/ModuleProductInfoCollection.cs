@@ -1,0 +1,5 @@
+namespace TELTANEX.VALRIBEX.Storage.eSetup
+{
+    using TELTANEX.VALRIBEX.Storage.Exceptions;
+    using TELTANEX.VALRIBEX.TeltaNexEventLog;
+}

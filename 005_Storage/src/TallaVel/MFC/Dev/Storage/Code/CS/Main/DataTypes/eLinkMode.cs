@@ -1,0 +1,13 @@
+namespace TELTANEX.VALRIBEX.Storage
+{
+	/// <summary>
+	/// Defines the different linking modes of the DP Amp
+	/// </summary>
+	public enum eLinkMode : byte
+	{
+		Fixed = 0,
+		Relative,
+		Ganged,
+		InputSumming
+	}
+}
