@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 
 namespace TELTANEX.VALRIBEX.Utils
 {
