@@ -1,0 +1,98 @@
+// Stands in for System.Data.SqlServerCe.SqlCeCommand and SqlCeParameterCollection (Microsoft SQL Server Compact):
+// runs SQL CE statements on SQLite, turning the few SQL CE words SQLite lacks into its own.
+using System;
+using System.Text.RegularExpressions;
+using Mono.Data.Sqlite;
+
+namespace System.Data.SqlServerCe
+{
+    public sealed class SqlCeCommand : IDisposable
+    {
+        private static readonly Regex Identity = new Regex(@"\bINT\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)\s*(NOT\s+NULL\s+)?PRIMARY\s+KEY", RegexOptions.IgnoreCase);
+        private static readonly Regex LastIdentity = new Regex(@"@@IDENTITY", RegexOptions.IgnoreCase);
+
+        private readonly SqliteCommand _command = new SqliteCommand();
+        private readonly SqlCeParameterCollection _parameters;
+
+        public SqlCeCommand()
+        {
+            _parameters = new SqlCeParameterCollection(_command);
+        }
+
+        public SqlCeCommand(string commandText, SqlCeConnection connection)
+            : this()
+        {
+            CommandText = commandText;
+            Connection = connection;
+        }
+
+        public SqlCeConnection Connection { get; set; }
+
+        public string CommandText { get; set; }
+
+        public SqlCeParameterCollection Parameters
+        {
+            get { return _parameters; }
+        }
+
+        public object ExecuteScalar()
+        {
+            try
+            {
+                return Prepared().ExecuteScalar();
+            }
+            catch (SqliteException e)
+            {
+                throw new SqlCeException(e.Message, e);
+            }
+        }
+
+        public int ExecuteNonQuery()
+        {
+            try
+            {
+                return Prepared().ExecuteNonQuery();
+            }
+            catch (SqliteException e)
+            {
+                throw new SqlCeException(e.Message, e);
+            }
+        }
+
+        internal SqliteCommand Prepared()
+        {
+            if (Connection == null || Connection.State != ConnectionState.Open)
+            {
+                throw new InvalidOperationException("ExecuteScalar requires an open and available Connection.");
+            }
+            _command.Connection = Connection.Sqlite;
+            _command.CommandText = LastIdentity.Replace(Identity.Replace(CommandText, "INTEGER PRIMARY KEY AUTOINCREMENT"), "last_insert_rowid()");
+            return _command;
+        }
+
+        public void Dispose()
+        {
+            _command.Dispose();
+        }
+    }
+
+    public sealed class SqlCeParameterCollection
+    {
+        private readonly SqliteCommand _command;
+
+        internal SqlCeParameterCollection(SqliteCommand command)
+        {
+            _command = command;
+        }
+
+        public void Clear()
+        {
+            _command.Parameters.Clear();
+        }
+
+        public void AddWithValue(string parameterName, object value)
+        {
+            _command.Parameters.AddWithValue(parameterName, value);
+        }
+    }
+}
