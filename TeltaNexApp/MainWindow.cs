@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Forms;
+using TELTANEX.VALRIBEX.TeltaNexEventLog;
 using TELTANEX.VALRIBEX.Utils;
 
 namespace TELTANEX.VALRIBEX.TeltaNexApp
@@ -8,7 +9,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
     /// The program's main window: it creates the library's classes, sets them going,
     /// and its menu calls their entry points.
     /// </summary>
-    public class MainWindow : Form
+    public class MainWindow : Form, IApplicationFeedback
     {
         private readonly MenuStrip _menu = new MenuStrip();
         private readonly StatusStrip _statusBar = new StatusStrip();
@@ -24,11 +25,49 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             file.DropDownItems.Add(new ToolStripMenuItem("E&xit", null, delegate { Close(); }));
             _menu.Items.Add(file);
 
+            ToolStripMenuItem view = new ToolStripMenuItem("&View");
+            view.DropDownItems.Add(new ToolStripMenuItem("&Event Log", null, delegate { ShowEventLog(); }));
+            _menu.Items.Add(view);
+
             _status.Text = "Ready";
             _statusBar.Items.Add(_status);
             Controls.Add(_statusBar);
             Controls.Add(_menu);
             MainMenuStrip = _menu;
+        }
+
+        /// <summary>
+        /// Opens the event log viewer, fed from the log's database.
+        /// </summary>
+        private void ShowEventLog()
+        {
+            TeltaNexEventLogViewer viewer = TeltaNexEventLogViewer.Instance;
+            if (!viewer.IsinitializeCalled)
+            {
+                viewer.Initialize();
+                viewer.LogPresenter = new EventLogPresenter(viewer.LogViewCtrl);
+            }
+            viewer.Show();
+            viewer.Activate();
+        }
+
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            base.OnFormClosed(e);
+            RenriRa.Stop();
+        }
+
+        public void DisplayCatastrophic(string text, string caption)
+        {
+            MessageBox.Show(text, caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+
+        /// <summary>
+        /// The name of the device at a node address; none while the program holds no devices.
+        /// </summary>
+        public string GetDeviceName(ushort node)
+        {
+            return string.Empty;
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
 using System.Windows.Forms;
+using TELTANEX.VALRIBEX.TeltaNexEventLog;
+using TELTANEX.VALRIBEX.Utils;
 
 namespace TELTANEX.VALRIBEX.TeltaNexApp
 {
@@ -10,7 +12,10 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new MainWindow());
+            MainWindow window = new MainWindow();
+            // the event log keeps its SQL Server Compact file in Application.CommonAppDataPath
+            RenriRa.Start(TeltaNexStrings.APP_NAME, Application.ProductVersion, window);
+            Application.Run(window);
         }
     }
 }

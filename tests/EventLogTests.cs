@@ -1,28 +1,27 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
+using Infragistics.Win.UltraWinGrid;
 using NUnit.Framework;
+using TELTANEX.VALRIBEX.SQLSrvrInstall;
 using TELTANEX.VALRIBEX.TeltaNexApp;
 using TELTANEX.VALRIBEX.TeltaNexEventLog;
 
 namespace TELTANEX.VALRIBEX.Tests
 {
-    [TestFixture, NonParallelizable]
-    public class EventLogTests
+    /// <summary>
+    /// A fresh SQL Server Compact log file (in a temporary folder) for each test.
+    /// </summary>
+    public abstract class EventLogFixture
     {
-        private string _dir;
+        protected string _dir;
 
-        private class Feedback : IApplicationFeedback
-        {
-            public string Shown;
-            public void DisplayCatastrophic(string text, string caption) { Shown = caption + ": " + text; }
-            public string GetDeviceName(ushort node) { return "Device " + node; }
-        }
-
-        [SetUp]
-        public void SetUp()
+        protected void NewLogFile()
         {
             _dir = Path.Combine(Path.GetTempPath(), "eventlog-" + Guid.NewGuid().ToString("N"));
             EventLog.FileBaseDBPath = Path.Combine(_dir, "EventLogModel.sdf");
@@ -33,45 +32,216 @@ namespace TELTANEX.VALRIBEX.Tests
             }
         }
 
-        [TearDown]
-        public void TearDown()
+        protected void StartLog(ILogPrefs prefs)
+        {
+            NewLogFile();
+            RenriRa.Preferences = prefs;
+            Assert.IsTrue(RenriRa.Start("System Architect", "1.0", new Feedback()));
+            RenriRa.SystemArchitectAddress = 7;
+        }
+
+        protected void StopLog()
         {
             RenriRa.Stop();
+            RenriRa.Preferences = new LogPrefs();
             Directory.Delete(_dir, true);
         }
 
-        private static LogEntry WaitForLastEntry(string name)
+        /// <summary>
+        /// The log's entries (archive markers left out), newest first.
+        /// </summary>
+        protected static DataRowCollection Entries(string file)
         {
-            for (int i = 0; i < 100; i++)
+            DataSet ds = null;
+            new EventLogReader().SqlCompactGetDataSource(file, ref ds);
+            return ds.Tables["EventLog"].Rows;
+        }
+
+        protected static bool WaitFor(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
             {
-                LogEntry last = RenriRa.GetLastEntry();
-                if (last != null && last.EventName == name)
-                {
-                    return last;
-                }
-                Thread.Sleep(100);
+                Application.DoEvents();
+                Thread.Sleep(50);
             }
-            return null;
+            return condition();
+        }
+
+        protected class Feedback : IApplicationFeedback
+        {
+            public string Shown;
+            public void DisplayCatastrophic(string text, string caption) { Shown = caption; }
+            public string GetDeviceName(ushort node) { return "Device " + node; }
+        }
+    }
+
+    [TestFixture, NonParallelizable]
+    public class EventLogTests : EventLogFixture
+    {
+        [TearDown]
+        public void TearDown()
+        {
+            StopLog();
         }
 
         [Test]
         public void LoggedEntriesLandInTheDatabase()
         {
-            Assert.IsTrue(RenriRa.Start("System Architect", "1.0", new Feedback()));
+            StartLog(new LogPrefs());
             Assert.IsTrue(File.Exists(EventLog.FileBaseDBPath));
-            RenriRa.SystemArchitectAddress = 7;
             DateTime when = new DateTime(2024, 5, 6, 7, 8, 9);
             RenriRa.Log(3, logType.Warning, logCategory.Device, logPriority.Medium, when, "Overheat", "Channel 2");
 
-            LogEntry last = WaitForLastEntry("Overheat");
-            Assert.IsNotNull(last);
+            Assert.IsTrue(WaitFor(() => RenriRa.GetLastEntry() != null && RenriRa.GetLastEntry().EventName == "Overheat"));
+            LogEntry last = RenriRa.GetLastEntry();
             Assert.AreEqual(3, last.Node);
             Assert.AreEqual(logType.Warning, last.Type);
             Assert.AreEqual(logCategory.Device, last.Category);
             Assert.AreEqual(logPriority.Medium, last.Priority);
             Assert.AreEqual(when, last.DateTime);
             Assert.AreEqual("Channel 2", last.EventDetail);
+            // "Log started" came first, stored with the program's own address
+            DataRow started = Entries(null)[1];
+            Assert.AreEqual("Event Log", started["Name"]);
+            Assert.AreEqual(7, Convert.ToInt32(started["Address"]));
             Assert.AreEqual(2UL, RenriRa.GetRecordCount());
+        }
+
+        [Test]
+        public void DisabledLogKeepsNothing()
+        {
+            StartLog(new LogPrefs { Disable = true });
+            RenriRa.Log(0, logType.Error, logCategory.Application, logPriority.High, DateTime.Now, "Lost", "");
+            Thread.Sleep(1500);
+            Assert.AreEqual(0, Entries(null).Count);
+        }
+
+        [Test]
+        public void TraceHonoursTheDiagnosticsLevel()
+        {
+            StartLog(new LogPrefs { DiagnosticsLevel = 3 });
+            RenriRa.Trace(3, "kept at 3");
+            RenriRa.Trace(4, "dropped at 4");
+            RenriRa.Trace(1, "Net", "named at 1");
+            RenriRa.Preferences = new LogPrefs { DiagnosticsLevel = 12 };   // above 10: level 2, with the stack
+            RenriRa.Trace(2, "kept at 2 with stack");
+            RenriRa.Trace(3, "dropped at 3");
+            RenriRa.Preferences = new LogPrefs();                            // 0: no tracing
+            RenriRa.Trace(1, "dropped when off");
+
+            Assert.IsTrue(WaitFor(() => Entries(null).Count >= 4));
+            Thread.Sleep(1200);
+            List<string> details = Entries(null).Cast<DataRow>().Select(r => (string)r["Details"]).ToList();
+            Assert.AreEqual(4, details.Count);   // 3 traces and "Log started"
+            Assert.IsTrue(details[0].Contains("(kept at 2 with stack)") && details[0].Contains("RenriRa.Trace"));
+            Assert.IsTrue(details[1].Contains("(named at 1)"));
+            Assert.IsTrue(details[2].Contains("(kept at 3)") && !details[2].Contains("RenriRa.Trace"));
+            Assert.AreEqual("Net", Entries(null)[1]["Name"]);
+            StringAssert.Contains("Diagnostics Level(3)", details[3]);
+        }
+
+        [Test]
+        public void CatastrophicTellsTheMainWindow()
+        {
+            Feedback feedback = new Feedback();
+            NewLogFile();
+            RenriRa.Start("System Architect", "1.0", feedback);
+            RenriRa.Catastrophic(new InvalidOperationException("boom"));
+            Assert.IsTrue(RenriRa.CatastrophicOccured);
+            Assert.AreEqual("Catastrophic Error", feedback.Shown);
+            RenriRa.CatastrophicOccured = false;
+        }
+
+        [Test]
+        public void CycledLogArchivesAtItsLimitAndGoesOn()
+        {
+            NewLogFile();
+            Queue<LogEntry> queue = new Queue<LogEntry>();
+            EventLogWriter writer = new EventLogWriter(queue);
+            writer.Preferences = new LogPrefs { GrowthType = eLogGrowthType.Cycled };
+            writer.SystemArchAddress = 7;
+            bool? rolledOver = null;
+            ArchivedLogFile archived = r => rolledOver = r;
+            EventLogWriter.archivedLogFile += archived;
+            for (int i = 1; i <= 10000; i++)
+            {
+                queue.Enqueue(new LogEntry(1, logType.Info, logCategory.Device, logPriority.Low, DateTime.Now, "Entry " + i, ""));
+            }
+            Thread thread = new Thread(writer.RenriRaEntryWriterThreadProc);
+            thread.Start();
+            try
+            {
+                Assert.IsTrue(WaitFor(() => queue.Count == 0));
+                lock (queue)
+                {
+                    queue.Enqueue(new LogEntry(1, logType.Info, logCategory.Device, logPriority.Low, DateTime.Now, "After", ""));
+                }
+                Assert.IsTrue(WaitFor(() => rolledOver.HasValue && EventLogReader.GetRecordCount() == 1));
+            }
+            finally
+            {
+                writer.Stop();
+                thread.Join();
+                EventLogWriter.archivedLogFile -= archived;
+            }
+            Assert.IsTrue(rolledOver.Value);
+            List<string> archives = EventLog.GetArchiveFiles(_dir);
+            Assert.AreEqual(1, archives.Count);
+            DataRowCollection full = Entries(archives[0]);
+            Assert.AreEqual(10000, full.Count);
+            Assert.AreEqual("Entry 10000", full[0]["Name"]);
+            Assert.AreEqual("After", Entries(null)[0]["Name"]);
+        }
+
+        [Test]
+        public void ContinuousLogDoesNotRollOver()
+        {
+            NewLogFile();
+            EventLogWriter writer = new EventLogWriter(new Queue<LogEntry>());
+            writer.Preferences = new LogPrefs { GrowthType = eLogGrowthType.Continuous };
+            Assert.IsFalse(writer.SetDBInstance(true));
+            Assert.AreEqual(0, EventLog.GetArchiveFiles(_dir).Count);
+            writer.Preferences = new LogPrefs();
+            Assert.IsTrue(writer.SetDBInstance(true));
+            Assert.AreEqual(1, EventLog.GetArchiveFiles(_dir).Count);
+            Assert.IsTrue(File.Exists(EventLog.FileBaseDBPath));
+        }
+
+        [Test]
+        public void PurgeKeepsTheNewestArchives()
+        {
+            NewLogFile();
+            EventLogWriter writer = new EventLogWriter(new Queue<LogEntry>());
+            foreach (string stamp in new[] { "20240101000000000", "20240102000000000", "20240103000000000" })
+            {
+                File.WriteAllText(Path.Combine(_dir, "EventLogModel_" + stamp + ".sdf"), "");
+            }
+            writer.PurgeCompactDatabase(2, _dir);
+            CollectionAssert.AreEqual(new[] { "EventLogModel_20240102000000000.sdf", "EventLogModel_20240103000000000.sdf" },
+                EventLog.GetArchiveFiles(_dir).Select(Path.GetFileName).ToArray());
+            Assert.IsTrue(File.Exists(EventLog.FileBaseDBPath));
+        }
+    }
+
+    [TestFixture]
+    public class TextLogAndInstallerTests
+    {
+        [Test]
+        public void LoggerAppendsErrorsToItsTextLog()
+        {
+            string marker = Guid.NewGuid().ToString("N");
+            Logger.append("error " + marker, Logger.ERROR);
+            Logger.append("info " + marker, Logger.INFO);   // above the default level ERROR
+            string text = File.ReadAllText(Logger.filePath);
+            StringAssert.Contains("error " + marker, text);
+            StringAssert.DoesNotContain("info " + marker, text);
+        }
+
+        [Test]
+        public void SqlExpressInstallWithoutSetupProgramReportsFileNotFound()
+        {
+            Assert.IsFalse(SQLInstaller.IsSqlServerInstalled());
+            Assert.AreEqual((int)InstallErrors.ExeProcessFileNotFoundError, SQLInstaller.InstallSQLServer());
         }
     }
 }

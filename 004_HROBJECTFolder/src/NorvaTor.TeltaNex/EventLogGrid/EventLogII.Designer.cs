@@ -61,7 +61,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
             Infragistics.Win.Appearance appearance50 = new Infragistics.Win.Appearance();
             Infragistics.Win.Appearance appearance51 = new Infragistics.Win.Appearance();
             Infragistics.Win.Appearance appearance24 = new Infragistics.Win.Appearance();
-            this.eventLogGrid = new TELTANEX.VALRIBEX.VALRIBEXUltraGrid();
+            this.eventLogGrid = new TELTANEX.VALRIBEX.TeltaNexEventLog.VALRIBEXUltraGrid();
             Infragistics.Win.UltraWinDataSource.UltraDataColumn ultraDataColumn1 = new Infragistics.Win.UltraWinDataSource.UltraDataColumn("Sequence");
             Infragistics.Win.UltraWinDataSource.UltraDataColumn ultraDataColumn2 = new Infragistics.Win.UltraWinDataSource.UltraDataColumn("DateTime");
             Infragistics.Win.UltraWinDataSource.UltraDataColumn ultraDataColumn3 = new Infragistics.Win.UltraWinDataSource.UltraDataColumn("Address");
