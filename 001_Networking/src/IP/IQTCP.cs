@@ -8,8 +8,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Linq;
 using TELTANEX.VALRIBEX.TeltaNexEventLog;
-using TELTANEX.VALRIBEX.EventLogHelper;
-using HiQnetAppProtocol;
+using static TELTANEX.VALRIBEX.Networking.HiQnetAppProtocol;
 
 namespace TELTANEX.VALRIBEX.Networking
 {

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Management;
-using TELTANEX.VALRIBEX.Logger;
-using TELTANEX.VALRIBEX.HIDClient;
 
 namespace TELTANEX.VALRIBEX.Networking
 {
@@ -11,32 +9,32 @@ namespace TELTANEX.VALRIBEX.Networking
     {
         #region Event Handlers
 
-        public delegate void ReceiveGetVdListInfoHandler(uint index, int count);
-        public delegate void ReceiveSetSvListHandler(uint index, List<UInt16> svLists);
-        public delegate void ReceiveGetSvListHandler(uint index, int count);
-        public delegate void ReceiveGetSvListInfoHandler(uint index, int count);
-        public delegate void ReceiveGetObjectListHandler(uint index, int count);
-        public delegate void ReceiveGetObjectListInfoHandler(uint index, int count);
-        public delegate void ReceiveSetObjectListHandler(uint index, List<UInt16> objLists);
-        public delegate void ReceiveGetVdIoListHandler(uint index, int count);
-        public delegate void ReceiveGetVdIoListInfoHandler(uint index, int count);
-        public delegate void ReceiveSetVdIoListHandler(uint index, List<UInt16> svLists);
-        public delegate void ReceiveGetObjIOListHandler(uint index, int count);
-        public delegate void ReceiveGetObjIOListInfoHandler(uint index, int count);
-        public delegate void ReceiveSetObjIOListHandler(uint index, List<UInt16> objLists);
-        public delegate void ReceiveStoreVenueHandler(uint index);
-        public delegate void ReceiveRecallVenueHandler(uint index, UInt16 itemID);
-        public delegate void ReceiveGetVenueTableHandler(uint index, byte viewType);
-        public delegate void ReceiveGetVenueTableInfoHandler(uint index, byte viewType, int stSize);
-        public delegate void ReceiveUnsubscribeEventLogHandler(uint index);
-        public delegate void ReceiveRequestEventLogHandler(uint index, byte requestType, int LogListLength);
-        public delegate void ReceiveRequestEventLogInfoHandler(uint index, byte requestType, DateTime sTime, DateTime fTime);
+        public delegate void ReceiveGetVdListInfoHandler(string WorkgroupPath, VD_DATA[] Vds, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveSetSvListHandler(SV_LIST_DATA[] SVs, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveGetSvListHandler(IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveGetSvListInfoHandler(SV_LIST_DATA[] SVs, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveGetObjectListHandler(IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveGetObjectListInfoHandler(OBJ_DATA[] Objs, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveSetObjectListHandler(OBJ_DATA[] Objs, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveGetVdIoListHandler(IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveGetVdIoListInfoHandler(ushort SourceNode, ROUTING_DATA_LIST_LIST[] VdList, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveSetVdIoListHandler(ushort SourceNode, ROUTING_DATA_LIST_LIST[] VdList, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveGetObjIOListHandler(IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveGetObjIOListInfoHandler(ushort SourceNode, ROUTING_DATA_LIST_LIST[] ObjList, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveSetObjIOListHandler(ushort SourceNode, ROUTING_DATA_LIST_LIST[] ObjList, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveStoreVenueHandler(byte StoreAction, ushort StoreNumber, string WorkgroupPath, byte Scope, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveRecallVenueHandler(byte RecallAction, ushort RecallNumber, string WorkgroupPath, byte Scope, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveGetVenueTableHandler(IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveGetVenueTableInfoHandler(VenueMapping[] Mappings, bool LocalRecallDataTypeIsString, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveUnsubscribeEventLogHandler(uint InterestMask, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveRequestEventLogHandler(IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveRequestEventLogInfoHandler(EventLogData[] Entries, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
         public delegate void HandleCustomMessageHandler(uint index, Dictionary<string, object> payload);
-        public delegate void ReceiveStartFlashSessionHandler(uint index, byte bEraseBlocks, int dataLength);
-        public delegate void ReceiveEndFlashSessionHandler(uint index, UInt32 crcChecksum);
-        public delegate void ReceiveEndFlashSessionInfoHandler(uint index, byte bEraseBlocks, int dataLength, UInt32 crcChecksum);
-        public delegate void ReceiveFlashEraseHandler(uint index, UInt32 baseAddress, UInt32 pageAdress);
-        public delegate void ReceiveFlashWriteHandler(uint index, UInt32 baseAddress, UInt32 pageAddress, byte[] fileData);
+        public delegate void ReceiveStartFlashSessionHandler(ushort Sw, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveEndFlashSessionHandler(ushort Crc, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveEndFlashSessionInfoHandler(IQNetHeader Header, UInt16 Status);
+        public delegate void ReceiveFlashEraseHandler(UInt32 Address, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveFlashWriteHandler(UInt32 Address, byte[] Data, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
 
 
         #endregion // Event Handlers

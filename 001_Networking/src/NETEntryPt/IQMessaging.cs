@@ -29,7 +29,7 @@ namespace TELTANEX.VALRIBEX.Networking {
 
         #region Discovery -- Received Messages
 
-        public delegate void ReceiveDiscoHandler(IQDeviceInfo DeviceInfo, IQNetAddress Src);
+        public delegate void ReceiveDiscoHandler(ushort Node, byte Cost, GUID_BLOCK_TYPE Guid, uint MaxMessageSize, byte NetworkID, IQNetAddress Dest, IQNetAddress Src, ushort Flags, INetInfo NetInfo);
 
         public event ReceiveDiscoHandler ReceiveDisco;
 
@@ -51,20 +51,20 @@ namespace TELTANEX.VALRIBEX.Networking {
 
         #region Network -- Received Messages
 
-        public delegate void ReceiveGetNetworkInfoHandler(IQMessagePacket.IQMessagePacket_Info_Entry[] Entries);
+        public delegate void ReceiveGetNetworkInfoHandler(GUID_BLOCK_TYPE Guid, System.Collections.ArrayList NetworkInfoData, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
         public event ReceiveGetNetworkInfoHandler ReceiveGetNetworkInfo;
 
-        public delegate void ReceiveGetNetworkInfoRequestHandler();
+        public delegate void ReceiveGetNetworkInfoRequestHandler(GUID_BLOCK_TYPE Guid, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
         public event ReceiveGetNetworkInfoRequestHandler ReceiveGetNetworkInfoRequest;
 
         #endregion
 
         #region Router & Network -- Received Messages
 
-        public delegate void ReceiveGoodbyeHandler();
+        public delegate void ReceiveGoodbyeHandler(IQNetAddress Dest, IQNetAddress Src, ushort Flags);
         public event ReceiveGoodbyeHandler ReceiveGoodbye;
 
-        public delegate void ReceiveHelloHandler();
+        public delegate void ReceiveHelloHandler(IQNetAddress Dest, IQNetAddress Src, ushort Flags, ushort SessionNo, ushort FlagMask);
 
         public event ReceiveHelloHandler ReceiveHelloQuery;
 
@@ -76,10 +76,10 @@ namespace TELTANEX.VALRIBEX.Networking {
         public delegate void ReceiveResetHandler();
         public event ReceiveResetHandler ReceiveReset;
 
-        public delegate void ReceiveLocateHandler(string Message);
+        public delegate void ReceiveLocateHandler(ushort Time, GUID_BLOCK_TYPE Guid, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
         public event ReceiveLocateHandler ReceiveLocate;
 
-        public delegate void ReceiveBridgingHandler(bool Enable);
+        public delegate void ReceiveBridgingHandler(ushort Time, GUID_BLOCK_TYPE Guid, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
         public event ReceiveBridgingHandler ReceiveBridging;
 
         
@@ -109,23 +109,23 @@ namespace TELTANEX.VALRIBEX.Networking {
 
 
 
-        public delegate void ReceiveMultiSvSetPercentHandler(MultiSvSetPercent_Entry[] Entries, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveMultiSvSetPercentHandler(SV_DATA_PERCENT[] SVs, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
         public event ReceiveMultiSvSetPercentHandler ReceiveMultiSvSetPercent;
 
 
-        public delegate void ReceiveMultiSvGetHandler(SV_HEADER[] Headers, IQNetAddress Dest, IQNetAddress Src);
+        public delegate void ReceiveMultiSvGetHandler(ushort[] SVs, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
         public event ReceiveMultiSvGetHandler ReceiveMultiSvGet;
 
 
-        public delegate void ReceiveMultiSvGetInfoHandler(SV_DATA_VAL[] SVs, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveMultiSvGetInfoHandler(SV_DATA_VAL[] SVs, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
         public event ReceiveMultiSvGetInfoHandler ReceiveMultiSvGetInfo;
 
 
-        public delegate void ReceiveMultiSvGetPercentHandler(SV_HEADER[] Headers, IQNetAddress Src, IQNetAddress Dest);
+        public delegate void ReceiveMultiSvGetPercentHandler(ushort[] SVs, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
         public event ReceiveMultiSvGetPercentHandler ReceiveMultiSvGetPercent;
 
 
-        public delegate void ReceiveMultiSvGetPercentInfoHandler(SV_VALUE_PERCENT_LIST[] SVs, IQNetAddress Src, ushort Flags);
+        public delegate void ReceiveMultiSvGetPercentInfoHandler(SV_DATA_PERCENT[] SVs, IQNetAddress Dest, IQNetAddress Src, ushort Flags);
         public event ReceiveMultiSvGetPercentInfoHandler ReceiveMultiSvGetPercentInfo;
         #endregion
 

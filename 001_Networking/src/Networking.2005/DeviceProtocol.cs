@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using TELTANEX.VALRIBEX.TeltaNexEventLog;
-using TELTANEX.VALRIBEX.TeltaNexEventLog.LogObjects;
-using TELTANEX.VALRIBEX.Exceptions;
 
-using TELTANEX.VALRIBEX.Utility;
 
 namespace TELTANEX.VALRIBEX.Networking
 {

@@ -1,7 +1,6 @@
 namespace TELTANEX.VALRIBEX.Networking
 {
     using System.Collections;
-    using TELTANEX.VALRIBEX.IQNet;
 
     /// <summary>
     /// Summary description for ConnectionItem.

@@ -23,7 +23,7 @@ namespace TELTANEX.VALRIBEX.Networking
 		public delegate void ReceiveCableDiagInfoHandler(IQFRAME inFrame);
 		public event ReceiveCableDiagInfoHandler ReceiveCableDiagInfo;
 
-		public delegate void ReceiveACKHandler(IQFRAME inFrame);
+		public delegate void ReceiveACKHandler(IQNetHeader Header);
 		public event ReceiveACKHandler ReceiveACK;
         #endregion
 
@@ -357,7 +357,7 @@ namespace TELTANEX.VALRIBEX.Networking
 
 		public bool SendSetProxy(IQNetAddress Dest, IQNetAddress Src, ushort Flags)
 		{
-			IQFRAME frame = this.CreateFrame(METHODS.IQMSG_SETPROXY, Dest, Src, Flags);
+			IQFRAME frame = this.CreateFrame(METHODS.IQMSG_SET_PROXY, Dest, Src, Flags);
 			M_IQDATA_DISCO disco = new M_IQDATA_DISCO();
 			disco.Node = Src.node;
 			return SendFrame(frame, disco);

@@ -1,9 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Collections.Generic;
-using TELTANEX.VALRIBEX.Networking.TCP;
-using TELTANEX.VALRIBEX.Networking.UDP;
-using TELTANEX.VALRIBEX.Networking.Serial;
 using System.Text;
 
 namespace TELTANEX.VALRIBEX.Networking

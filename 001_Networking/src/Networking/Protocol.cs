@@ -1,9 +1,6 @@
 using System;
 using System.Collections;
 using System.Threading;
-using TELTANEX.VALRIBEX.Networking.TCP;
-using TELTANEX.VALRIBEX.Networking.UDP;
-using TELTANEX.VALRIBEX.Networking.Serial;
 
 namespace TELTANEX.VALRIBEX.Networking
 {

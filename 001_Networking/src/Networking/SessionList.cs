@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using TELTANEX.VALRIBEX.TeltaNexEventLog;
-using TELTANEX.VALRIBEX.IQNet;
 
 namespace TELTANEX.VALRIBEX.Networking
 {

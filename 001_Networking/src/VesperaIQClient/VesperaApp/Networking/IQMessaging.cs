@@ -1,7 +1,6 @@
 using System;
 
 using TELTANEX.VALRIBEX.TeltaNexEventLog;
-using TELTANEX.VALRIBEX.Log;
 using TELTANEX.VALRIBEX.Utils;
 
 namespace TELTANEX.VALRIBEX.Networking
@@ -41,7 +40,7 @@ namespace TELTANEX.VALRIBEX.Networking
             //
             //Make an IQData frame
             //
-            IQFRAME newFrame = CreateFrame(METHODS.IQINFO_ENDFLASHSESSION, Dest, Src, Flags);
+            IQFRAME newFrame = CreateFrame(METHODS.IQMSG_ENDFLASHSESSION, Dest, Src, (ushort)(Flags | FLAGS.IQMSGFLAG_INFORMATION));
             M_IQINFO_ENDFLASHSESSION endSessionInfo = new M_IQINFO_ENDFLASHSESSION();
             endSessionInfo.status = Status;
             return SendFrame(newFrame, endSessionInfo);
@@ -66,7 +65,7 @@ namespace TELTANEX.VALRIBEX.Networking
             //
             //Make an IQData frame
             //
-            IQFRAME newFrame = CreateFrame(METHODS.IQDATA_FLASHERASE, Dest, Src, Flags);
+            IQFRAME newFrame = CreateFrame(METHODS.IQMSG_FLASHERASE, Dest, Src, Flags);
             M_IQDATA_FLASHERASE flashErase = new M_IQDATA_FLASHERASE();
             flashErase.address = Address;
             return SendFrame(newFrame, flashErase);
@@ -88,7 +87,7 @@ namespace TELTANEX.VALRIBEX.Networking
             //
             //Make an IQData frame
             //
-            IQFRAME newFrame = CreateFrame(METHODS.IQDATA_FLASHWRITE, Dest, Src, Flags);
+            IQFRAME newFrame = CreateFrame(METHODS.IQMSG_FLASHWRITE, Dest, Src, Flags);
             M_IQDATA_FLASHWRITE flashWrite = new M_IQDATA_FLASHWRITE();
             flashWrite.address = Address;
             flashWrite.blockData = Data;
@@ -109,7 +108,7 @@ namespace TELTANEX.VALRIBEX.Networking
             //
             //Make an IQData frame
             //
-            IQFRAME newFrame = CreateFrame(METHODS.IQDATA_CABLEDIAG, Dest, Src, (ushort)0);
+            IQFRAME newFrame = CreateFrame(METHODS.IQMSG_CABLEDIAG, Dest, Src, (ushort)0);
             M_IQDATA_CABLEDIAG cableDiag = new M_IQDATA_CABLEDIAG();
             cableDiag.Guid = Guid;
             cableDiag.numPorts = (byte)port.Length;
