@@ -75,7 +75,7 @@ namespace TELTANEX.VALRIBEX.Tests
         }
     }
 
-    [TestFixture, NonParallelizable]
+    [TestFixture, Apartment(ApartmentState.STA), NonParallelizable]
     public class EventLogTests : EventLogFixture
     {
         [TearDown]
@@ -105,6 +105,40 @@ namespace TELTANEX.VALRIBEX.Tests
             Assert.AreEqual("Event Log", started["Name"]);
             Assert.AreEqual(7, Convert.ToInt32(started["Address"]));
             Assert.AreEqual(2UL, RenriRa.GetRecordCount());
+        }
+
+        [Test]
+        public void LogPrefsAreReadFromPreferencesXml()
+        {
+            string path = Path.Combine(Application.CommonAppDataPath, "Preferences.xml");
+            File.WriteAllText(path, "<Preferences><NetworkPrefs/><LogPrefs><DiagnosticsLevel>5</DiagnosticsLevel>"
+                + "<GrowthType>Continuous</GrowthType><EmailSubject>Alert</EmailSubject></LogPrefs></Preferences>");
+            try
+            {
+                StartLog(new LogPrefs());
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+            Assert.AreEqual(5, RenriRa.Preferences.DiagnosticsLevel);
+            Assert.AreEqual(eLogGrowthType.Continuous, RenriRa.Preferences.GrowthType);
+            Assert.AreEqual("Alert", RenriRa.Preferences.EmailSubject);
+        }
+
+        [Test]
+        public void ExitStopsTheLog()
+        {
+            StartLog(new LogPrefs());
+            Assert.IsTrue(WaitFor(() => Entries(null).Count == 1));
+            using (MainWindow window = new MainWindow())
+            {
+                window.Show();
+                ((ToolStripMenuItem)window.MainMenuStrip.Items[0]).DropDownItems[0].PerformClick();
+            }
+            RenriRa.Log(0, logType.Info, logCategory.Application, logPriority.Low, DateTime.Now, "After exit", "");
+            Thread.Sleep(1500);
+            Assert.AreEqual(1, Entries(null).Count);
         }
 
         [Test]
@@ -220,6 +254,123 @@ namespace TELTANEX.VALRIBEX.Tests
             CollectionAssert.AreEqual(new[] { "EventLogModel_20240102000000000.sdf", "EventLogModel_20240103000000000.sdf" },
                 EventLog.GetArchiveFiles(_dir).Select(Path.GetFileName).ToArray());
             Assert.IsTrue(File.Exists(EventLog.FileBaseDBPath));
+        }
+    }
+
+    [TestFixture, Apartment(ApartmentState.STA), NonParallelizable]
+    public class EventLogViewerTests : EventLogFixture
+    {
+        private MainWindow _window;
+        private TeltaNexEventLogViewer _viewer;
+        private UltraGrid _grid;
+
+        [OneTimeSetUp]
+        public void OpenViewerFromTheMainWindow()
+        {
+            StartLog(new LogPrefs());
+            _window = new MainWindow();
+            _window.Show();
+            ((ToolStripMenuItem)_window.MainMenuStrip.Items[1]).DropDownItems[0].PerformClick();
+            _viewer = TeltaNexEventLogViewer.Instance;
+            _grid = ((Control)_viewer.LogViewCtrl).Controls.OfType<UltraGrid>().Single();
+        }
+
+        [OneTimeTearDown]
+        public void Close()
+        {
+            _viewer.LogPresenter.LogView = null;
+            _viewer.Hide();
+            _window.Close();
+            StopLog();
+        }
+
+        private string[] Column(string name)
+        {
+            return Enumerable.Range(0, _grid.DisplayLayout.Rows.Count).Select(i => _grid.DisplayLayout.Rows[i].Cells[name].Text).ToArray();
+        }
+
+        /// <summary>
+        /// Runs action, which opens a modal form of type T; reads the open form with read, then closes it.
+        /// </summary>
+        private static TResult FromDialog<T, TResult>(Action action, Func<T, TResult> read) where T : Form
+        {
+            TResult result = default(TResult);
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += delegate
+            {
+                T form = Application.OpenForms.OfType<T>().FirstOrDefault();
+                if (form != null && form.Visible)
+                {
+                    timer.Stop();
+                    result = read(form);
+                    form.Close();
+                }
+            };
+            timer.Start();
+            action();
+            return result;
+        }
+
+        private void Invoke(string method, EventArgs e)
+        {
+            typeof(DataGridView).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(_grid, new object[] { e });
+        }
+
+        [Test, Order(1)]
+        public void ViewerListsNewestFirstSortsByPriorityAndShowsDetails()
+        {
+            Assert.IsTrue(_viewer.Visible);
+            Assert.AreEqual("Event Log Viewer", _viewer.Text);
+            RenriRa.Log(2, logType.Info, logCategory.Device, logPriority.Low, DateTime.Now, "Low one", "l");
+            RenriRa.Log(3, logType.Error, logCategory.Protocol, logPriority.High, DateTime.Now, "High one", "h");
+            RenriRa.Log(4, logType.Warning, logCategory.Application, logPriority.Medium, DateTime.Now, "Medium one", "m");
+
+            Assert.IsTrue(WaitFor(() => _grid.DisplayLayout.Rows.Count == 4));
+            CollectionAssert.AreEqual(new[] { "Sequence", "DateTime", "Address", "Type", "Category", "Priority", "Name", "Details" },
+                _grid.Columns.Cast<DataGridViewColumn>().OrderBy(c => c.DisplayIndex).Select(c => c.Name).ToArray());
+            CollectionAssert.AreEqual(new[] { "Medium one", "High one", "Low one", "Event Log" }, Column("Name"));
+            CollectionAssert.AreEqual(new[] { "4", "3", "2", "1" }, Column("Sequence"));
+            CollectionAssert.AreEqual(new[] { "4", "3", "2", "7" }, Column("Address"));
+            CollectionAssert.AreEqual(new[] { "Warning", "Error", "Info", "Info" }, Column("Type"));
+            Assert.AreEqual("4 Entries", _grid.Text);
+            Assert.IsTrue(_grid.DisplayLayout.Rows[1].Selected, "the error is highlighted");
+
+            int priority = _grid.Columns["Priority"].Index;
+            Invoke("OnColumnHeaderMouseClick", new DataGridViewCellMouseEventArgs(priority, -1, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
+            CollectionAssert.AreEqual(new[] { "Low", "Low", "Medium", "High" }, Column("Priority"));
+            Invoke("OnColumnHeaderMouseClick", new DataGridViewCellMouseEventArgs(priority, -1, 0, 0, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)));
+            CollectionAssert.AreEqual(new[] { "High", "Medium", "Low", "Low" }, Column("Priority"));
+
+            string detail = FromDialog<EventLogDetail, string>(
+                () => Invoke("OnCellDoubleClick", new DataGridViewCellEventArgs(0, 0)),
+                form => form.Controls.OfType<TextBox>().Single().Text);
+            StringAssert.Contains("Priority: High", detail);
+            StringAssert.Contains("Name: High one", detail);
+            StringAssert.Contains("Details: h", detail);
+        }
+
+        [Test, Order(2)]
+        public void ClearLogEmptiesTheViewAndViewArchiveShowsWhatWasCleared()
+        {
+            RenriRa.Log(5, logType.Info, logCategory.Device, logPriority.Low, DateTime.Now, "Before clear", "");
+            Assert.IsTrue(WaitFor(() => Column("Name").Contains("Before clear")));
+
+            Control view = (Control)_viewer.LogViewCtrl;
+            Func<string, ToolStripMenuItem> item = name => (ToolStripMenuItem)view.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(view);
+            Assert.AreEqual("Clear Log", item("clearLogToolStripMenuItem").Text);
+            item("clearLogToolStripMenuItem").PerformClick();
+            Assert.AreEqual(0, _grid.DisplayLayout.Rows.Count);
+
+            RenriRa.Log(6, logType.Info, logCategory.Device, logPriority.Low, DateTime.Now, "After clear", "");
+            Assert.IsTrue(WaitFor(() => _grid.DisplayLayout.Rows.Count == 1));
+            CollectionAssert.AreEqual(new[] { "After clear" }, Column("Name"));
+
+            Assert.AreEqual("View Archive", item("viewArchiveToolStripMenuItem").Text);
+            string[] archived = FromDialog<EventLogArchiveFormII, string[]>(
+                () => item("viewArchiveToolStripMenuItem").PerformClick(),
+                form => ((DataTable)form.Controls.OfType<DataGridView>().Single().DataSource).Rows.Cast<DataRow>().Select(r => (string)r["Name"]).ToArray());
+            Assert.AreEqual("After clear", archived[0]);
+            CollectionAssert.Contains(archived, "Before clear");
         }
     }
 

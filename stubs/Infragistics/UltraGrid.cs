@@ -144,7 +144,15 @@ namespace Infragistics.Win.UltraWinGrid
             }
             if (_layout.AutoFitStyle == AutoFitStyle.ExtendLastColumn && Columns.Count > 0)
             {
-                Columns.GetLastColumn(DataGridViewElementStates.None, DataGridViewElementStates.None).AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
+                DataGridViewColumn last = Columns[0];
+                foreach (DataGridViewColumn column in Columns)
+                {
+                    if (column.DisplayIndex > last.DisplayIndex)
+                    {
+                        last = column;
+                    }
+                }
+                last.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
             }
             Appearance active = _layout.Override.ActiveRowAppearance;
             if (active != null)
