@@ -24,9 +24,6 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
         {
             _pollTimer.Interval = POLL_INTERVAL;
             _pollTimer.Tick += delegate { Poll(); };
-            EventLogReader.HighPriorityEvent += OnNewEvent;
-            EventLogReader.MediumPriorityEvent += OnNewEvent;
-            EventLogReader.LowPriorityEvent += OnNewEvent;
             LogView = view;
         }
 
@@ -39,8 +36,14 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
             set
             {
                 _logView = value;
+                EventLogReader.HighPriorityEvent -= OnNewEvent;
+                EventLogReader.MediumPriorityEvent -= OnNewEvent;
+                EventLogReader.LowPriorityEvent -= OnNewEvent;
                 if (_logView != null)
                 {
+                    EventLogReader.HighPriorityEvent += OnNewEvent;
+                    EventLogReader.MediumPriorityEvent += OnNewEvent;
+                    EventLogReader.LowPriorityEvent += OnNewEvent;
                     _logView.LogPresenter = this;
                     Poll();
                     _pollTimer.Start();
@@ -48,9 +51,6 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
                 else
                 {
                     _pollTimer.Stop();
-                    EventLogReader.HighPriorityEvent -= OnNewEvent;
-                    EventLogReader.MediumPriorityEvent -= OnNewEvent;
-                    EventLogReader.LowPriorityEvent -= OnNewEvent;
                 }
             }
         }
