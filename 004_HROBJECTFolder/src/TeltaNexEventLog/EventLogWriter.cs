@@ -11,8 +11,6 @@ using System.CodeDom.Compiler;
 using Microsoft.CSharp;
 using Microsoft.VisualBasic;
 using TELTANEX.VALRIBEX.SQLSrvrInstall;
-using TELTANEX.VALRIBEX.CCIRLib;
-using TELTANEX.VALRIBEX.SimGlobals;
 using TELTANEX.VALRIBEX;
 using TELTANEX.VALRIBEX.Utils;
 
