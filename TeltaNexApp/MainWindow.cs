@@ -57,6 +57,11 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             RenriRa.Stop();
         }
 
+        public void SetStatus(string text)
+        {
+            _status.Text = text;
+        }
+
         public void DisplayCatastrophic(string text, string caption)
         {
             MessageBox.Show(text, caption, MessageBoxButtons.OK, MessageBoxIcon.Error);

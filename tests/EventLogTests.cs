@@ -72,6 +72,7 @@ namespace TELTANEX.VALRIBEX.Tests
             public string Shown;
             public void DisplayCatastrophic(string text, string caption) { Shown = caption; }
             public string GetDeviceName(ushort node) { return "Device " + node; }
+            public void SetStatus(string text) { }
         }
     }
 

@@ -1,0 +1,9 @@
+namespace TELTANEX.VALRIBEX.Storage
+{
+    /// <summary>
+    /// The queryable characteristics for hosting a form (ISimpleFormHost, IBrowserNavigator).
+    /// </summary>
+    public class FormState
+    {
+    }
+}
