@@ -7,14 +7,7 @@ using System.Xml;
 using System.Xml.Linq;
 using TELTANEX.VALRIBEX.TeltaNexApp;
 using TELTANEX.VALRIBEX.TeltaNexEventLog;
-using TELTANEX.VALRIBEX.TeltaNexFramework.DeviceCollections;
-using TELTANEX.VALRIBEX.TeltaNexFramework.DevicePanels;
-using TELTANEX.VALRIBEX.TeltaNexFramework.TeltaNexDevices;
-using TELTANEX.VALRIBEX.TeltaNexFramework.TeltaNexNetwork.Configuration;
 using TELTANEX.VALRIBEX.Storage.AVB;
-using TELTANEX.VALRIBEX.Storage.MediaPlayer;
-using TELTANEX.VALRIBEX.Storage.Scheduler;
-using TELTANEX.VALRIBEX.Storage.UserInterface;
 using TELTANEX.VALRIBEX.Utils;
 using System.Reflection;
 

@@ -2,7 +2,6 @@ using System;
 using System.Data.SqlServerCe;
 using System.Data.OleDb;
 using TELTANEX.VALRIBEX.TeltaNexApp;
-using TELTANEX.VALRIBEX.Log;
 using TELTANEX.VALRIBEX.Utils;
 using TELTANEX.VALRIBEX.AccessControl;
 

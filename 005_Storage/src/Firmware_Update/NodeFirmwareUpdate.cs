@@ -3,8 +3,7 @@ using System.Threading;
 using System.Collections;
 using System.IO;
 using TELTANEX.VALRIBEX.Networking;
-using TELTANEX.VALRIBEX.Networking.Router;
-using TELTANEX.VALRIBEX.Storage.Utilities;
+using static TELTANEX.VALRIBEX.Networking.Router;
 using TELTANEX.VALRIBEX.TeltaNexEventLog;
 using nsoftware.IPWorks;
 

@@ -1,13 +1,9 @@
 namespace TELTANEX.VALRIBEX.Storage
 {
     using TELTANEX.VALRIBEX.Utils;
-    using TELTANEX.VALRIBEX.Storage.Attributes;
-    using TELTANEX.VALRIBEX.Storage.EventArguments;
     using TELTANEX.VALRIBEX.Storage.Interfaces;
     using TELTANEX.VALRIBEX.Storage.Exceptions;
-    using TELTANEX.VALRIBEX.Storage.HiQDepAttributes;
     using TELTANEX.VALRIBEX.TeltaNexApp;
-    using TELTANEX.VALRIBEX.TeltaNexLib;
     using TELTANEX.VALRIBEX.TeltaNexEventLog;
     using TELTANEX.VALRIBEX.Storage.AVB;
 

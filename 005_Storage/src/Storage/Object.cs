@@ -8,6 +8,7 @@ using System.Drawing;
 
 using TELTANEX.VALRIBEX.Networking;
 using TELTANEX.VALRIBEX.Utils;
+using TELTANEX.VALRIBEX.TeltaNexApp;
 using TELTANEX.VALRIBEX.TeltaNexEventLog;
 using TELTANEX.VALRIBEX.AccessControl;
 

@@ -2,24 +2,14 @@ using System;
 using System.Xml.Linq;
 using System.Collections.Generic;
 using System.Diagnostics;
-using Infragistics.Win.UltraWinToolbars;
 
 using TELTANEX.VALRIBEX.Storage.Interfaces;
-using TELTANEX.VALRIBEX.Storage.Attributes;
-using TELTANEX.VALRIBEX.Storage.EventArguments;
 
-using TELTANEX.VALRIBEX.TeltaNexLib;
 using TELTANEX.VALRIBEX.TeltaNexApp;
 using TELTANEX.VALRIBEX.Utils;
-using TELTANEX.VALRIBEX.FirmwareUpdate;
-using TELTANEX.VALRIBEX.Storage.HiQDepAttributes;
-using Status = TELTANEX.VALRIBEX.Storage.Attributes.NoOpStatus;
-using EventLog = TELTANEX.VALRIBEX.TeltaNexLib.EventLog;
-using TELTANEX.VALRIBEX.AccessControl.Attributes;
 using System.Linq;
 using TELTANEX.VALRIBEX.TeltaNexEventLog;
 using TELTANEX.VALRIBEX.Storage.AVB;
-using TELTANEX.VALRIBEX.Storage.EventArguments.AvbClockSignals;
 
 namespace TELTANEX.VALRIBEX.Storage
 {

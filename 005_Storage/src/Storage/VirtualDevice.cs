@@ -657,7 +657,7 @@ namespace TELTANEX.VALRIBEX.Storage
 
         public class NameOrderClass : IComparer
         {
-            int IComparer.Compare(Object x, Object y)
+            int IComparer.Compare(object x, object y) // System.Object: IComparer's signature
             {
                 return string.Compare(((VirtualDevice)x).Name, ((VirtualDevice)y).Name);
             }

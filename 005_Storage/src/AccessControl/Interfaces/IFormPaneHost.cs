@@ -36,7 +36,7 @@ namespace TELTANEX.VALRIBEX.Storage
         FormProxy GetForm(FormId formId);
         FormProxy FindForm(FormId formId);
         void ReplacePanel(FormProxy newProxy);
-        void HostForm(IFormPane formPane, FormStates formState);
+        void HostForm(IFormPane formPane, FormState formState);
         void CloseForm(FormId formToClose, bool closeChildren, bool closeDesigner);
 
         void CloseNodeForms(ushort nodeId);

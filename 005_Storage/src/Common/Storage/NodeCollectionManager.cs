@@ -13,10 +13,9 @@ using System.Xml;
 using System.Reflection;
 //
 using TELTANEX.VALRIBEX.AccessControl;
-using TELTANEX.VALRIBEX.Collections;
 using TELTANEX.VALRIBEX.TeltaNexEventLog;
 using TELTANEX.VALRIBEX.Networking;
-using TELTANEX.VALRIBEX.Networking.Router;
+using static TELTANEX.VALRIBEX.Networking.Router;
 using TELTANEX.VALRIBEX.Storage.AVB;
 using TELTANEX.VALRIBEX.Storage.Exceptions;
 using TELTANEX.VALRIBEX.Storage.Interfaces;
@@ -24,7 +23,6 @@ using TELTANEX.VALRIBEX.Utils;
 using TELTANEX.VALRIBEX.FirmwareUpdate;
 //
 using TELTANEX.VALRIBEX.TeltaNexApp;
-using Infragistics.Win.UltraWinDock;
 
 namespace TELTANEX.VALRIBEX.Storage
 {
@@ -1861,7 +1859,7 @@ namespace TELTANEX.VALRIBEX.Storage
             return (node);
         }
         // this message is to be used when creating new products
-        public IVenueDevice CreateProduct(Assembly assm, Type type, UInt16 id, Stream stream, string path)
+        public IVenueDevice CreateProduct(Assembly assm, Type type, UInt16 id, System.IO.Stream stream, string path) // System.IO.Stream: the body reads Position and makes an XmlTextReader
         {
             stream.Position = 0;
 			XmlTextReader r = new XmlTextReader(stream);

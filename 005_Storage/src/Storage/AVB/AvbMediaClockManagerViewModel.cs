@@ -1,6 +1,5 @@
 namespace TELTANEX.VALRIBEX.Storage.AVB
 {
-    using TELTANEX.VALRIBEX.Storage.AVB.CSSubController_MediaClockGrandMaster;
     using System;
     using System.ComponentModel;
     using System.Linq;

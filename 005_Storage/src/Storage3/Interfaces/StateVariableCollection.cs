@@ -17,7 +17,7 @@ namespace TELTANEX.VALRIBEX.Storage
 
 		public class NameOrderClass : IComparer 
 		{    
-			int IComparer.Compare(Object x, Object y) 
+			int IComparer.Compare(object x, object y) // System.Object: IComparer's signature
 			{			   
 				return String.Compare(((StateVariable)x).Name, ((StateVariable)y).Name);
 			}
@@ -25,7 +25,7 @@ namespace TELTANEX.VALRIBEX.Storage
 
 		public class IdOrderClass : IComparer 
 		{    
-			int IComparer.Compare(Object x, Object y) 
+			int IComparer.Compare(object x, object y) // System.Object: IComparer's signature
 			{			   
 				int xId = (int)((StateVariable)x).ID;
 				int yId = (int)((StateVariable)y).ID;

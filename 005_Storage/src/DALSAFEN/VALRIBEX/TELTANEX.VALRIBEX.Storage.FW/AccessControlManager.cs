@@ -6,14 +6,11 @@ using System.Collections.Generic;
 using System.Runtime.Serialization.Formatters.Binary;
 
 
-using TELTANEX.VALRIBEX.DataExchange;
 using TELTANEX.VALRIBEX.Networking;
 using TELTANEX.VALRIBEX.Utils;
 using TELTANEX.VALRIBEX.Utils.ImportExport;
 using TELTANEX.VALRIBEX.Storage.Interfaces;// for ILockFrontPanel;
 using TELTANEX.VALRIBEX.AccessControl;
-using TELTANEX.VALRIBEX.Storage.Networking.Ethernet;
-using TELTANEX.VALRIBEX.TeltaNexCommunication;
 using Infragistics.Win.UltraWinGrid;
 using System.Security.Cryptography;
 using System.Threading;

@@ -6,11 +6,8 @@ using System.Xml;
 using TELTANEX.VALRIBEX.AccessControl;
 using TELTANEX.VALRIBEX.TeltaNexEventLog;
 using TELTANEX.VALRIBEX.Networking;
-using TELTANEX.VALRIBEX.SimDump;
 using TELTANEX.VALRIBEX.Storage;
-using TELTANEX.VALRIBEX.UI;
 using TELTANEX.VALRIBEX.Utils;
-using TeltaNexApp.TeltaNexApp;
 
 
 namespace TELTANEX.VALRIBEX.Storage

@@ -8,7 +8,6 @@ using TELTANEX.VALRIBEX.TeltaNexApp;
 using TELTANEX.VALRIBEX.Networking;
 using TELTANEX.VALRIBEX.Storage.Interfaces;
 using TELTANEX.VALRIBEX.Utils;
-using VALRIBEX.Redux.Utils;
 
 namespace TELTANEX.VALRIBEX.Storage
 {

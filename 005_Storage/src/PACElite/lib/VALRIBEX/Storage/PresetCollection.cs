@@ -7,7 +7,6 @@ using System.Xml.Linq;
 
 namespace TELTANEX.VALRIBEX.Storage
 {
-    public delegate void PanelPresetChangedHandler(FormId panelId, int presetNumber);
 
     public class PresetCollection : IEnumerable<PanelPreset>
     {

@@ -3,11 +3,6 @@ using System.Collections.Generic;
 
 namespace TELTANEX.VALRIBEX.Storage
 {
-    /// <summary>
-    /// Delegate for circuit changes
-    /// </summary>
-    public delegate void CircuitStateChangedDelegate();
-
     public interface ICircuit : IDisposable
     {
         List<IBandpass> Bandpasses { get; }

@@ -1,7 +1,6 @@
 using System;
 using TELTANEX.VALRIBEX.Utils;
 using TELTANEX.VALRIBEX.TeltaNexApp;
-using TELTANEX.VALRIBEX.Storage.Data;
 
 namespace TELTANEX.VALRIBEX.Storage
 {

@@ -1,5 +1,4 @@
 using TELTANEX.VALRIBEX.TeltaNexApp;
-using TELTANEX.VALRIBEX.Storage.Data;
 
 namespace TELTANEX.VALRIBEX.Storage.Interfaces
 {

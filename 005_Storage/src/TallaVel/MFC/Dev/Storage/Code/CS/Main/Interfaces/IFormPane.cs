@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Windows.Forms;
+using TELTANEX.VALRIBEX.TeltaNexApp;
 
 namespace TELTANEX.VALRIBEX.Storage.Interfaces
 {
