@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Threading;
 using NUnit.Framework;
 using TELTANEX.VALRIBEX.Networking;
 
@@ -91,5 +93,175 @@ namespace TELTANEX.VALRIBEX.Tests
             Array.Copy(b, start, r, 0, length);
             return r;
         }
+
+#if ROUTER_BUILDS
+        // The job of issue B: two applications on one Router. Router.cs and the IQMessaging halves compile only
+        // once the transports they name exist (IQTCP's TCPPhy, UDPStream, TCPStream, TcpClientOpened,
+        // StaticRouteCollection; IQ232, IQTrace, HQLClient and CHIDClient of issue L): then these tests join the build.
+
+        /// <summary>
+        /// What one application's messaging raised, by event name, in order.
+        /// </summary>
+        private class Inbox
+        {
+            private readonly Dictionary<string, Queue<object[]>> _events = new Dictionary<string, Queue<object[]>>();
+
+            public void Put(string name, params object[] args)
+            {
+                lock (_events)
+                {
+                    if (!_events.ContainsKey(name))
+                        _events[name] = new Queue<object[]>();
+                    _events[name].Enqueue(args);
+                    Monitor.PulseAll(_events);
+                }
+            }
+
+            public object[] Take(string name)
+            {
+                DateTime end = DateTime.Now.AddSeconds(10);
+                lock (_events)
+                {
+                    while (!_events.ContainsKey(name) || _events[name].Count == 0)
+                    {
+                        if (DateTime.Now > end || !Monitor.Wait(_events, end - DateTime.Now))
+                            Assert.Fail("no " + name + " arrived");
+                    }
+                    return _events[name].Dequeue();
+                }
+            }
+        }
+
+        private static Inbox Listen(IQMessaging m)
+        {
+            Inbox inbox = new Inbox();
+            m.ReceiveDisco += (node, cost, guid, max, netId, dest, src, flags, netInfo) => inbox.Put("Disco", node, max, src);
+            m.ReceiveDiscoInfo += (node, cost, guid, max, netId, dest, src, flags, netInfo) => inbox.Put("DiscoInfo", node, src);
+            m.ReceiveHelloQuery += (dest, src, flags, sessionNo, flagMask) => inbox.Put("Hello", src, sessionNo);
+            m.ReceiveGoodbye += (dest, src, flags) => inbox.Put("Goodbye", src);
+            m.ReceiveGetAttributes += (aids, dest, src, flags) => inbox.Put("GetAttributes", aids, src);
+            m.ReceiveGetAttributesInfo += (attribs, dest, src, flags) => inbox.Put("GetAttributesInfo", attribs);
+            m.ReceiveMultiSvSet += (svs, dest, src, flags) => inbox.Put("MultiSvSet", svs, dest);
+            m.ReceiveMultiSvGet += (ids, dest, src, flags) => inbox.Put("MultiSvGet", ids);
+            m.ReceiveMultiSvGetInfo += (svs, dest, src, flags) => inbox.Put("MultiSvGetInfo", svs);
+            m.ReceiveHelloError += (dest, src, flags, sessionNo, flagMask) => inbox.Put("HelloError", src);
+            m.ReceiveEndCreateVD += (dest, src, flags, vd) => inbox.Put("EndCreateVD", vd);
+            m.ReceiveACK += header => inbox.Put("ACK", header);
+            return inbox;
+        }
+
+        /// <summary>
+        /// Two applications on one router: a at node 0x0101, b at 0x0202; state variable sets reach b's
+        /// handlers at b's meter rate.
+        /// </summary>
+        private static void OnOneRouter(int meterRate, Action<IQMessaging, Inbox, IQMessaging, Inbox> exchange)
+        {
+            Router router = new Router(null);
+            IQMessaging a = new IQMessaging(null, router.OpenGUIConnection(0x0101, Guid.NewGuid().ToByteArray()), null);
+            IQMessaging b = new IQMessaging(null, router.OpenGUIConnection(0x0202, Guid.NewGuid().ToByteArray()), null);
+            Inbox inA = Listen(a), inB = Listen(b);
+            a.Start(50, 0, 0);
+            b.Start(meterRate, 0, 0);
+            try
+            {
+                exchange(a, inA, b, inB);
+            }
+            finally
+            {
+                a.Stop();
+                b.Stop();
+                router.CloseAllConnections();
+            }
+        }
+
+        private static readonly IQNetAddress toA = new IQNetAddress(0x0101), toB = new IQNetAddress(0x0202);
+
+        [Test]
+        public void TwoApplicationsOnOneRouterExchangeTheirMessages()
+        {
+            OnOneRouter(50, (a, inA, b, inB) =>
+            {
+
+                Assert.IsTrue(a.SendDisco(new IQNetAddress(0xFFFF), 10000));
+                object[] disco = inB.Take("Disco");
+                Assert.AreEqual(0x0101, disco[0]);
+                Assert.AreEqual(toA, disco[2]);
+                b.SendDiscoInfo(toA, 10000);
+                Assert.AreEqual(0x0202, inA.Take("DiscoInfo")[0]);
+
+                a.SendHello(toB, 5);
+                object[] hello = inB.Take("Hello");
+                Assert.AreEqual(toA, hello[0]);
+                Assert.AreEqual(5, hello[1]);
+
+                a.SendGetAttributes(new ushort[] { 1, 3 }, toB);
+                Assert.AreEqual(new ushort[] { 1, 3 }, inB.Take("GetAttributes")[0]);
+                b.SendGetAttributesInfo(new ATTRIB_DATA[] {
+                    new ATTRIB_DATA(eNmAttributes.Name, eSvValueTypes.String, "Amp B"),
+                    new ATTRIB_DATA(eNmAttributes.SerialNumber, eSvValueTypes.Block, new byte[] { 1, 2, 3 }) }, toA);
+                ATTRIB_DATA[] attribs = (ATTRIB_DATA[])inA.Take("GetAttributesInfo")[0];
+                Assert.AreEqual("Amp B", attribs[0].Val);
+                Assert.AreEqual(new byte[] { 1, 2, 3 }, attribs[1].Val);
+
+                a.SendMultiSvSet(new SV_DATA_VAL[] { new SV_DATA_VAL(7, eSvValueTypes.Float, 0.25f) }, new IQNetAddress(0x0202, 0x01000005));
+                object[] set = inB.Take("MultiSvSet");
+                Assert.AreEqual(0.25f, ((SV_DATA_VAL[])set[0])[0].Val);
+                Assert.AreEqual(1, ((IQNetAddress)set[1]).vd);
+
+                a.SendMultiSvGet(new ushort[] { 7 }, toB);
+                Assert.AreEqual(new ushort[] { 7 }, inB.Take("MultiSvGet")[0]);
+                b.SendMultiSvGetInfo(new SV_DATA_VAL[] { new SV_DATA_VAL(7, eSvValueTypes.ULong, 42u) }, toA);
+                Assert.AreEqual(42u, ((SV_DATA_VAL[])inA.Take("MultiSvGetInfo")[0])[0].Val);
+
+                // longer than the application node's maximum payload: split by the router, put together again
+                SV_DATA_VAL[] many = new SV_DATA_VAL[14000];
+                for (ushort i = 0; i < many.Length; i++)
+                    many[i] = new SV_DATA_VAL(i, eSvValueTypes.UWord, (ushort)(i * 3));
+                a.SendMultiSvSet(many, toB);
+                SV_DATA_VAL[] got = (SV_DATA_VAL[])inB.Take("MultiSvSet")[0];
+                Assert.AreEqual(many.Length, got.Length);
+                Assert.AreEqual((ushort)(13999 * 3), got[13999].Val);
+
+                b.SendGoodbye(toA);
+                Assert.AreEqual(toB, inA.Take("Goodbye")[0]);
+            });
+        }
+
+        [Test]
+        public void AcknowledgementsAndErrorsAnswerTheirMessage()
+        {
+            OnOneRouter(50, (a, inA, b, inB) =>
+            {
+                // asked for an acknowledgement, b answers with one naming the message
+                a.SendEndCreateVD(toB, a.MyAddress, FLAGS.IQMSGFLAG_REQACK, 3);
+                Assert.AreEqual(3, inB.Take("EndCreateVD")[0]);
+                IQNetHeader ack = (IQNetHeader)inA.Take("ACK")[0];
+                Assert.AreEqual((ushort)METHODS.IQMSG_ENDCREATEVD, ack.Method);
+                Assert.AreEqual(toB, ack.Src);
+
+                // an error answer to a hello is the hello's error event
+                IQFRAME answer = IQMessaging.CreateFrame((ushort)METHODS.IQMSG_HELLO, toA, toB, 0);
+                Assert.IsTrue(b.SendErrorMessageHeaderOK(answer, 9, "busy", false));
+                Assert.AreEqual(toB, inA.Take("HelloError")[0]);
+            });
+        }
+
+        [Test]
+        public void StateVariableSetsArePassedOnAtTheMeterRateLatestFirst()
+        {
+            OnOneRouter(1500, (a, inA, b, inB) =>
+            {
+                Thread.Sleep(200);
+                a.SendMultiSvSet(new SV_DATA_VAL[] { new SV_DATA_VAL(1, eSvValueTypes.UByte, (byte)10) }, toB);
+                a.SendMultiSvSet(new SV_DATA_VAL[] { new SV_DATA_VAL(1, eSvValueTypes.UByte, (byte)20) }, toB);
+                DateTime sent = DateTime.Now;
+                Assert.AreEqual((byte)20, ((SV_DATA_VAL[])inB.Take("MultiSvSet")[0])[0].Val);
+                Assert.Greater((DateTime.Now - sent).TotalMilliseconds, 700);
+                a.SendMultiSvSet(new SV_DATA_VAL[] { new SV_DATA_VAL(1, eSvValueTypes.UByte, (byte)30) }, toB);
+                Assert.AreEqual((byte)30, ((SV_DATA_VAL[])inB.Take("MultiSvSet")[0])[0].Val);
+            });
+        }
+
+#endif
     }
 }

@@ -2016,9 +2016,9 @@ namespace TELTANEX.VALRIBEX.Networking
 				foreach (object item in ExtentSet)
 				{
 					IQTCP tcp = (IQTCP)item;
-					foreach (IQNetNode node in _nodeList.NodesByID((ushort)0))
+					foreach (IQNetNode child in _nodeList.NodesByID((ushort)0))
 					{
-						childIpList.Add(node.DestIPAddr);
+						childIpList.Add(child.DestIPAddr);
 					}
 				}
 			}

@@ -235,6 +235,13 @@ namespace TELTANEX.VALRIBEX.Networking
             }
             if ((Flags & FLAGS.IQMSGFLAG_REQACK) != 0)
                 SendAck(frame);
+            if (IsERROR(Flags) && header.Method != (ushort)METHODS.IQMSG_HELLO)
+            {
+                // an answer that reports a failure: nothing to decode, nothing declared to raise
+                RenriRa.Log(Src.node, logType.Warning, logCategory.Protocol, logPriority.Medium, DateTime.Now,
+                    MessageName(header.Method), string.Format("Error {0} from {1}: {2}", header.ErrorCode, Src, header.ErrorString));
+                return;
+            }
 
             switch ((METHODS)header.Method)
             {

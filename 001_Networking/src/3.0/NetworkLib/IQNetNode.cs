@@ -952,7 +952,7 @@ namespace TELTANEX.VALRIBEX.Networking
 							{
 								pid = recvFrame.Header.Src.node;
 							}
-							IQNetNodeCollection nodes = _children.NodesByID(pid);
+							IQNetNode[] nodes = _children.NodesByID(pid);
 							foreach (IQNetNode vn in nodes)
 							{
 								vn.SeenGoodbye = true;
@@ -967,7 +967,7 @@ namespace TELTANEX.VALRIBEX.Networking
 						// physcial device
 						if( recvFrame.Header.Src.node != this.NodeAddr)
 						{
-							IQNetNodeCollection nodes = _children.NodesByID(recvFrame.Header.Src.node);
+							IQNetNode[] nodes = _children.NodesByID(recvFrame.Header.Src.node);
 							foreach (IQNetNode vn in nodes)
 							{
 								vn.LastReceived = DateTime.Now;

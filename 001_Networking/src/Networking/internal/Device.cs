@@ -28,6 +28,7 @@ namespace TELTANEX.VALRIBEX.Networking
     {
         IQMSG_DISCO = 0x0000,
         IQMSG_DISCOFAILSAFE = 0x0000,
+        IQMSG_DISCOVERRESP = 0x0000,
 
         IQMSG_GETNETWORKINFO = 0x0002,
         IQMSG_SET_PROXY = 0x0003,
@@ -85,6 +86,10 @@ namespace TELTANEX.VALRIBEX.Networking
         IQMSG_FLASHERASE = 0x012F,
         IQMSG_FLASHWRITE = 0x0130,
         IQMSG_CABLEDIAG = 0x0131,
+
+        // acknowledgements of the end of a virtual device's creation and description carry the message's own id
+        IQMETHOD_END_CREATE_VD_ACK = IQMSG_ENDCREATEVD,
+        IQMETHOD_END_DESCRIBE_VD_ACK = IQMSG_DESCRIBEVD,
     }
 
     /// <summary>
