@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Threading;
 using NUnit.Framework;
 using TELTANEX.VALRIBEX.Networking;
@@ -138,7 +140,7 @@ namespace TELTANEX.VALRIBEX.Tests
             m.ReceiveDisco += (node, cost, guid, max, netId, dest, src, flags, netInfo) => inbox.Put("Disco", node, max, src);
             m.ReceiveDiscoInfo += (node, cost, guid, max, netId, dest, src, flags, netInfo) => inbox.Put("DiscoInfo", node, src);
             m.ReceiveHelloQuery += (dest, src, flags, sessionNo, flagMask) => inbox.Put("Hello", src, sessionNo);
-            m.ReceiveGoodbye += (dest, src, flags) => inbox.Put("Goodbye", src);
+            m.ReceiveGoodbye += (dest, src, flags) => inbox.Put("Goodbye", src, Thread.CurrentThread);
             m.ReceiveGetAttributes += (aids, dest, src, flags) => inbox.Put("GetAttributes", aids, src);
             m.ReceiveGetAttributesInfo += (attribs, dest, src, flags) => inbox.Put("GetAttributesInfo", attribs);
             m.ReceiveMultiSvSet += (svs, dest, src, flags) => inbox.Put("MultiSvSet", svs, dest);
@@ -154,11 +156,11 @@ namespace TELTANEX.VALRIBEX.Tests
         /// Two applications on one router: a at node 0x0101, b at 0x0202; state variable sets reach b's
         /// handlers at b's meter rate.
         /// </summary>
-        private static void OnOneRouter(int meterRate, Action<IQMessaging, Inbox, IQMessaging, Inbox> exchange)
+        private static void OnOneRouter(int meterRate, Action<IQMessaging, Inbox, IQMessaging, Inbox> exchange, ISynchronizeInvoke syncB = null)
         {
             Router router = new Router(null);
             IQMessaging a = new IQMessaging(null, router.OpenGUIConnection(0x0101, Guid.NewGuid().ToByteArray()), null);
-            IQMessaging b = new IQMessaging(null, router.OpenGUIConnection(0x0202, Guid.NewGuid().ToByteArray()), null);
+            IQMessaging b = new IQMessaging(syncB, router.OpenGUIConnection(0x0202, Guid.NewGuid().ToByteArray()), null);
             Inbox inA = Listen(a), inB = Listen(b);
             a.Start(50, 0, 0);
             b.Start(meterRate, 0, 0);
@@ -244,6 +246,38 @@ namespace TELTANEX.VALRIBEX.Tests
                 Assert.IsTrue(b.SendErrorMessageHeaderOK(answer, 9, "busy", false));
                 Assert.AreEqual(toB, inA.Take("HelloError")[0]);
             });
+        }
+
+        /// <summary>
+        /// A synchronizer that runs what it is given on a thread of its own, as a window runs it on its own.
+        /// </summary>
+        private class OwnThread : ISynchronizeInvoke
+        {
+            private readonly BlockingCollection<Action> _work = new BlockingCollection<Action>();
+            public readonly Thread Thread;
+
+            public OwnThread()
+            {
+                Thread = new Thread(() => { foreach (Action work in _work.GetConsumingEnumerable()) work(); });
+                Thread.IsBackground = true;
+                Thread.Start();
+            }
+
+            public bool InvokeRequired { get { return Thread.CurrentThread != Thread; } }
+            public IAsyncResult BeginInvoke(Delegate method, object[] args) { _work.Add(() => method.DynamicInvoke(args)); return null; }
+            public object EndInvoke(IAsyncResult result) { return null; }
+            public object Invoke(Delegate method, object[] args) { throw new NotSupportedException(); }
+        }
+
+        [Test]
+        public void EventsAreRaisedOnTheSynchronizersThread()
+        {
+            OwnThread window = new OwnThread();
+            OnOneRouter(50, (a, inA, b, inB) =>
+            {
+                a.SendGoodbye(toB);
+                Assert.AreSame(window.Thread, inB.Take("Goodbye")[1]);
+            }, window);
         }
 
         [Test]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using TELTANEX.VALRIBEX.TeltaNexEventLog;
 
 namespace TELTANEX.VALRIBEX.Networking
@@ -163,7 +164,7 @@ namespace TELTANEX.VALRIBEX.Networking
         /// <summary>
         /// Takes one frame routed to this node, if one waits, and raises the event declared for its message.
         /// Multi-part frames are put together first. The coalesced state variable sets are passed on at the
-        /// meter subscription rate.
+        /// meter subscription rate. Events are raised on the synchronizer's thread when one was given.
         /// </summary>
         /// <returns>false when no frame waited</returns>
         private bool DispatchInbound()
@@ -172,7 +173,7 @@ namespace TELTANEX.VALRIBEX.Networking
             if (meters != null && DateTime.Now >= _lastMeterProcessing.AddMilliseconds(_meterSubscriptionRate))
             {
                 _lastMeterProcessing = DateTime.Now;
-                meters.ProcessSVsIntoStorage();
+                Deliver(delegate { meters.ProcessSVsIntoStorage(); });
             }
 
             IQFRAME frame = _GUIConnection.ReceiveFrame() as IQFRAME;
@@ -187,9 +188,33 @@ namespace TELTANEX.VALRIBEX.Networking
             }
             else
             {
-                DispatchFrame(frame);
+                Deliver(delegate { DispatchFrame(frame); });
             }
             return true;
+        }
+
+        private void Deliver(Action raise)
+        {
+            ISynchronizeInvoke sync = _Synchronizer;
+            if (sync != null && sync.InvokeRequired)
+                sync.BeginInvoke(new Action<Action>(RaiseLogged), new object[] { raise });
+            else
+                raise();
+        }
+
+        /// <summary>
+        /// Raises events on the synchronizer's thread, logging what fails there as the dispatch thread does.
+        /// </summary>
+        private void RaiseLogged(Action raise)
+        {
+            try
+            {
+                raise();
+            }
+            catch (Exception ex)
+            {
+                RenriRa.Log(MyNode, logType.Error, logCategory.Exception, logPriority.Medium, DateTime.Now, "Invalid Message", ex.ToString());
+            }
         }
 
         /// <summary>
@@ -200,7 +225,7 @@ namespace TELTANEX.VALRIBEX.Networking
             if ((frame.Header.Flags & FLAGS.IQMSGFLAG_ACK) != 0 && frame.Header.Dest.node != MyNode)
                 _GUIConnection.SendFrame(frame);
             else
-                DispatchFrame(frame);
+                Deliver(delegate { DispatchFrame(frame); });
             return true;
         }
 
