@@ -89,6 +89,47 @@ namespace TELTANEX.VALRIBEX.Tests
             Assert.AreEqual(1, disco.ToByteArray()[27]);
         }
 
+        private static T RoundTrip<T>(T payload) where T : M_IQMESSAGE, new()
+        {
+            payload.Twiddle();
+            T read = new T();
+            read.FromByteArray(payload.ToByteArray());
+            read.Twiddle();
+            return read;
+        }
+
+        [Test]
+        public void NetworkInfoAndVenueTablesAreReadAsTheirKindSays()
+        {
+            M_IQDATA_SETADDRESS set = new M_IQDATA_SETADDRESS();
+            set.NetworkID = (byte)NETWORK_ID.ETHERNET_AVB;
+            set.NetInfo = new AVBNetworkInfo(new byte[] { 1, 2, 3, 4, 5, 6 }, true, System.Net.IPAddress.Parse("127.0.0.2"),
+                System.Net.IPAddress.Parse("255.0.0.0"), System.Net.IPAddress.Loopback, 0);
+            INetInfo info = RoundTrip(set).NetInfo;
+            Assert.IsInstanceOf<AVBNetworkInfo>(info);
+            Assert.AreEqual("127.0.0.2", ((TCPIPNetworkInfo)info).IPAddr.ToString());
+            Assert.IsTrue(((TCPIPNetworkInfo)info).UseDHCP);
+
+            M_IQINFO_GETNETWORKINFO ni = new M_IQINFO_GETNETWORKINFO();
+            ni.networkInfoInterfaces.Add(new NetworkInfoInterfaceData((uint)NetType.Tcpip, (byte)NETWORK_ID.TCPIP, new TCPIPNetworkInfo()));
+            ni.networkInfoInterfaces.Add(new NetworkInfoInterfaceData(0, (byte)NETWORK_ID.RS232, null));
+            ni = RoundTrip(ni);
+            Assert.IsInstanceOf<TCPIPNetworkInfo>(((NetworkInfoInterfaceData)ni.networkInfoInterfaces[0]).NetInfo);
+            Assert.IsNull(((NetworkInfoInterfaceData)ni.networkInfoInterfaces[1]).NetInfo);
+
+            foreach (bool asString in new[] { true, false })
+            {
+                M_IQDATA_SETVENUETABLE table = new M_IQDATA_SETVENUETABLE();
+                table.AsString = asString;
+                table.Mappings = new[] { new VenueMapping(4, new[] { asString ? new VenueAction("Scene 2", 1, 3) : new VenueAction(12, 1, 3) }, asString) };
+                VenueAction act = RoundTrip(table).Mappings[0]._actions[0];
+                Assert.AreEqual(asString, act._lrIsString);
+                Assert.AreEqual(asString ? "Scene 2" : null, act._localRecallString);
+                Assert.AreEqual(asString ? 0 : 12, act._localRecallUWord);
+                Assert.AreEqual(3, act._action);
+            }
+        }
+
         private static byte[] Slice(byte[] b, int start, int length)
         {
             byte[] r = new byte[length];
