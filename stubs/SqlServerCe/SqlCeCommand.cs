@@ -1,4 +1,4 @@
-// Stands in for System.Data.SqlServerCe.SqlCeCommand and SqlCeParameterCollection (Microsoft SQL Server Compact):
+// Stands in for System.Data.SqlServerCe.SqlCeCommand, SqlCeParameterCollection and SqlCeParameter (Microsoft SQL Server Compact):
 // runs SQL CE statements on SQLite, turning the few SQL CE words SQLite lacks into its own.
 using System;
 using System.Text.RegularExpressions;
@@ -9,6 +9,8 @@ namespace System.Data.SqlServerCe
     public sealed class SqlCeCommand : IDisposable
     {
         private static readonly Regex Identity = new Regex(@"\bINT\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)\s*(NOT\s+NULL\s+)?PRIMARY\s+KEY", RegexOptions.IgnoreCase);
+        // An identity column keyed by the table's own PRIMARY KEY(column) clause becomes SQLite's rowid.
+        private static readonly Regex IdentityColumn = new Regex(@"\bINT\s+IDENTITY\b(\s*\(\s*\d+\s*,\s*\d+\s*\))?", RegexOptions.IgnoreCase);
         private static readonly Regex LastIdentity = new Regex(@"@@IDENTITY", RegexOptions.IgnoreCase);
 
         private readonly SqliteCommand _command = new SqliteCommand();
@@ -66,7 +68,8 @@ namespace System.Data.SqlServerCe
                 throw new InvalidOperationException("ExecuteScalar requires an open and available Connection.");
             }
             _command.Connection = Connection.Sqlite;
-            _command.CommandText = LastIdentity.Replace(Identity.Replace(CommandText, "INTEGER PRIMARY KEY AUTOINCREMENT"), "last_insert_rowid()");
+            string text = IdentityColumn.Replace(Identity.Replace(CommandText, "INTEGER PRIMARY KEY AUTOINCREMENT"), "INTEGER");
+            _command.CommandText = LastIdentity.Replace(text, "last_insert_rowid()");
             return _command;
         }
 
@@ -93,6 +96,35 @@ namespace System.Data.SqlServerCe
         public void AddWithValue(string parameterName, object value)
         {
             _command.Parameters.AddWithValue(parameterName, value);
+        }
+
+        public SqlCeParameter Add(SqlCeParameter value)
+        {
+            _command.Parameters.Add(value.Sqlite);
+            return value;
+        }
+    }
+
+    public sealed class SqlCeParameter
+    {
+        internal readonly SqliteParameter Sqlite = new SqliteParameter();
+
+        public string ParameterName
+        {
+            get { return Sqlite.ParameterName; }
+            set { Sqlite.ParameterName = value; }
+        }
+
+        public string SourceColumn
+        {
+            get { return Sqlite.SourceColumn; }
+            set { Sqlite.SourceColumn = value; }
+        }
+
+        public DataRowVersion SourceVersion
+        {
+            get { return Sqlite.SourceVersion; }
+            set { Sqlite.SourceVersion = value; }
         }
     }
 }

@@ -3,21 +3,21 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using System.IO;
 using Mono.Data.Sqlite;
 
 namespace System.Data.SqlServerCe
 {
     public sealed class SqlCeConnection : IDisposable
     {
-        private readonly SqliteConnection _connection;
+        private readonly SqliteConnection _connection = new SqliteConnection();
 
         public SqlCeConnection(string connectionString)
         {
             ConnectionString = connectionString;
-            _connection = new SqliteConnection(ToSqlite(connectionString, true));
         }
 
-        public string ConnectionString { get; private set; }
+        public string ConnectionString { get; set; }
 
         public ConnectionState State
         {
@@ -33,12 +33,23 @@ namespace System.Data.SqlServerCe
         {
             try
             {
+                _connection.ConnectionString = ToSqlite(ConnectionString, true);
                 _connection.Open();
             }
             catch (SqliteException e)
             {
-                throw new SqlCeException(string.Format("The database file cannot be found. Check the path to the database. [ Data Source = {0} ]", DataSource(ConnectionString)), e);
+                string file = DataSource(ConnectionString);
+                if (!Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(file))))
+                {
+                    throw new SqlCeException(string.Format("The path is not valid. Check the directory for the database. [ Path = {0} ]", file), 25009, e);
+                }
+                throw new SqlCeException(string.Format("The database file cannot be found. Check the path to the database. [ Data Source = {0} ]", file), 25046, e);
             }
+        }
+
+        public SqlCeCommand CreateCommand()
+        {
+            return new SqlCeCommand(null, this);
         }
 
         public void Close()
@@ -60,7 +71,24 @@ namespace System.Data.SqlServerCe
             {
                 throw new ArgumentException("The connection string has no Data Source.");
             }
-            return (string)source;
+            return ExpandDataDirectory((string)source);
+        }
+
+        // |DataDirectory| is the application domain's "DataDirectory" or else its base folder; the path may use Windows' separator.
+        private static string ExpandDataDirectory(string file)
+        {
+            const string DataDirectory = "|DataDirectory|";
+            file = file.Replace('\\', Path.DirectorySeparatorChar);
+            if (file.StartsWith(DataDirectory, StringComparison.OrdinalIgnoreCase))
+            {
+                string root = AppDomain.CurrentDomain.GetData("DataDirectory") as string;
+                if (string.IsNullOrEmpty(root))
+                {
+                    root = AppDomain.CurrentDomain.BaseDirectory;
+                }
+                file = Path.Combine(root, file.Substring(DataDirectory.Length).TrimStart(Path.DirectorySeparatorChar));
+            }
+            return file;
         }
 
         // SQL Server Compact flushes its file in the background, so SQLite need not wait for the disk on each commit.

@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class ACTableAdapter : SADatabaseTableAdapter
+    {
+        public ACTableAdapter()
+            : base("AC")
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class BandpassesTableAdapter : SADatabaseTableAdapter
+    {
+        public BandpassesTableAdapter()
+            : base("Bandpasses")
+        {
+        }
+    }
+}

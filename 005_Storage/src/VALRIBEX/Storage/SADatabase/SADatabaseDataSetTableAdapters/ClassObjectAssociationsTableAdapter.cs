@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class ClassObjectAssociationsTableAdapter : SADatabaseTableAdapter
+    {
+        public ClassObjectAssociationsTableAdapter()
+            : base("ClassObjectAssociations")
+        {
+        }
+    }
+}

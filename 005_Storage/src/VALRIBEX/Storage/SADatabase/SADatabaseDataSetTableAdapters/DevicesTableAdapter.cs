@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class DevicesTableAdapter : SADatabaseTableAdapter
+    {
+        public DevicesTableAdapter()
+            : base("Devices")
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class FiltersTableAdapter : SADatabaseTableAdapter
+    {
+        public FiltersTableAdapter()
+            : base("Filters")
+        {
+        }
+    }
+}

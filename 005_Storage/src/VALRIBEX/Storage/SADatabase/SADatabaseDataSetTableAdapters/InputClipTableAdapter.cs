@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class InputClipTableAdapter : SADatabaseTableAdapter
+    {
+        public InputClipTableAdapter()
+            : base("InputClip")
+        {
+        }
+    }
+}

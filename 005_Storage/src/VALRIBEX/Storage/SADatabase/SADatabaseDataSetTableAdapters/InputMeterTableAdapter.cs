@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class InputMeterTableAdapter : SADatabaseTableAdapter
+    {
+        public InputMeterTableAdapter()
+            : base("InputMeter")
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class LimitLedTableAdapter : SADatabaseTableAdapter
+    {
+        public LimitLedTableAdapter()
+            : base("LimitLed")
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class LoadLedTableAdapter : SADatabaseTableAdapter
+    {
+        public LoadLedTableAdapter()
+            : base("LoadLed")
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class LookupTableTableAdapter : SADatabaseTableAdapter
+    {
+        public LookupTableTableAdapter()
+            : base("LookupTable")
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class ModesTableAdapter : SADatabaseTableAdapter
+    {
+        public ModesTableAdapter()
+            : base("Modes")
+        {
+        }
+    }
+}

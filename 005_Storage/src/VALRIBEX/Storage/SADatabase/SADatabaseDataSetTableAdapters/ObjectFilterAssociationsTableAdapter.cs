@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class ObjectFilterAssociationsTableAdapter : SADatabaseTableAdapter
+    {
+        public ObjectFilterAssociationsTableAdapter()
+            : base("ObjectFilterAssociations")
+        {
+        }
+    }
+}

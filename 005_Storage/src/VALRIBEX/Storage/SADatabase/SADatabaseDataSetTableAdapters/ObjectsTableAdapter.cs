@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class ObjectsTableAdapter : SADatabaseTableAdapter
+    {
+        public ObjectsTableAdapter()
+            : base("Objects")
+        {
+        }
+    }
+}

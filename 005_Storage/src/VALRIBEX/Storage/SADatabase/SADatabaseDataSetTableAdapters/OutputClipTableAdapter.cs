@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class OutputClipTableAdapter : SADatabaseTableAdapter
+    {
+        public OutputClipTableAdapter()
+            : base("OutputClip")
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class OutputLevelTableAdapter : SADatabaseTableAdapter
+    {
+        public OutputLevelTableAdapter()
+            : base("OutputLevel")
+        {
+        }
+    }
+}

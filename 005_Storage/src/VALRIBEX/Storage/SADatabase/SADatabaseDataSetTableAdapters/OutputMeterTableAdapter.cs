@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class OutputMeterTableAdapter : SADatabaseTableAdapter
+    {
+        public OutputMeterTableAdapter()
+            : base("OutputMeter")
+        {
+        }
+    }
+}

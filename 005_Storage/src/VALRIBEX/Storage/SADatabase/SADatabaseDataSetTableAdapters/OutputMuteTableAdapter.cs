@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class OutputMuteTableAdapter : SADatabaseTableAdapter
+    {
+        public OutputMuteTableAdapter()
+            : base("OutputMute")
+        {
+        }
+    }
+}

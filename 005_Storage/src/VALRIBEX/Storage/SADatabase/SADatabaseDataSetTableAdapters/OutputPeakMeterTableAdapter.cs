@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class OutputPeakMeterTableAdapter : SADatabaseTableAdapter
+    {
+        public OutputPeakMeterTableAdapter()
+            : base("OutputPeakMeter")
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class PositionsTableAdapter : SADatabaseTableAdapter
+    {
+        public PositionsTableAdapter()
+            : base("Positions")
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class RackConfigTableAdapter : SADatabaseTableAdapter
+    {
+        public RackConfigTableAdapter()
+            : base("RackConfig")
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class RacksTableAdapter : SADatabaseTableAdapter
+    {
+        public RacksTableAdapter()
+            : base("Racks")
+        {
+        }
+    }
+}

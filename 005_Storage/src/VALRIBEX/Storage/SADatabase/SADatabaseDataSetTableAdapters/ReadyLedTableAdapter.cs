@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class ReadyLedTableAdapter : SADatabaseTableAdapter
+    {
+        public ReadyLedTableAdapter()
+            : base("ReadyLed")
+        {
+        }
+    }
+}

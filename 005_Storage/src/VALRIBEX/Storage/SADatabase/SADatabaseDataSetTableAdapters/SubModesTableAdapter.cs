@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class SubModesTableAdapter : SADatabaseTableAdapter
+    {
+        public SubModesTableAdapter()
+            : base("SubModes")
+        {
+        }
+    }
+}

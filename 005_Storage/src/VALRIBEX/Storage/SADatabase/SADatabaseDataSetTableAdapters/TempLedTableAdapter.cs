@@ -1,0 +1,10 @@
+namespace Storage.Database.SADatabaseDataSetTableAdapters
+{
+    public class TempLedTableAdapter : SADatabaseTableAdapter
+    {
+        public TempLedTableAdapter()
+            : base("TempLed")
+        {
+        }
+    }
+}

@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using System.Linq;
+using NUnit.Framework;
+using Storage.Database;
+using Storage.Database.SADatabaseDataSetTableAdapters;
+
+namespace TELTANEX.VALRIBEX.Tests
+{
+    public class SADatabaseTests
+    {
+        [TearDown]
+        public void ForgetDatabase()
+        {
+            SADatabase.DestroyInstance();
+            AppDomain.CurrentDomain.SetData("DataDirectory", null);
+        }
+
+        /// <summary>
+        /// The shipped |DataDirectory|\Database\SADatabase.sdf fills the tables; a row an adapter's Update adds, changes
+        /// or deletes is so in the file when a new adapter fills a new DataSet (as ArrayLookupTable's updates do).
+        /// </summary>
+        [Test]
+        public void ShippedDatabaseFillsAndUpdateWritesRows()
+        {
+            SADatabase db = SADatabase.Instance;
+            CollectionAssert.IsEmpty(db.DataSet.Bandpasses);
+            db.DataSet.Bandpasses.AddBandpassesRow("LF_MF_HF", 3);
+            db.BandpassesAdapter.Update(db.DataSet.Bandpasses);
+
+            SADatabaseDataSet read = new SADatabaseDataSet();
+            BandpassesTableAdapter adapter = new BandpassesTableAdapter();
+            adapter.Fill(read.Bandpasses);
+            Assert.AreEqual(3, read.Bandpasses.Single(bandpass => bandpass.Label == "LF_MF_HF").RackId);
+
+            read.Bandpasses.Single().Label = "LF_HF";
+            adapter.Update(read.Bandpasses);
+            db.BandpassesAdapter.Fill(db.DataSet.Bandpasses);
+            Assert.AreEqual("LF_HF", db.DataSet.Bandpasses.Single().Label);
+
+            db.DataSet.Bandpasses.Single().Delete();
+            db.BandpassesAdapter.Update(db.DataSet.Bandpasses);
+            adapter.Fill(read.Bandpasses);
+            CollectionAssert.IsEmpty(read.Bandpasses);
+        }
+
+        /// <summary>
+        /// With no database where the setting points (NativeError 25009: no such folder) the code makes %TEMP%\SADatabase1.sdf
+        /// with its own schema and works on that.
+        /// </summary>
+        [Test]
+        public void MissingDatabaseFallsBackToNewOneInTemp()
+        {
+            AppDomain.CurrentDomain.SetData("DataDirectory", Path.Combine(Path.GetTempPath(), "no-sa-" + Guid.NewGuid().ToString("N")));
+            string temp = Path.Combine(Path.GetTempPath(), "SADatabase1.sdf");
+            try
+            {
+                SADatabase db = SADatabase.Instance;
+                Assert.IsTrue(File.Exists(temp));
+                db.DataSet.Devices.AddDevicesRow("VTX V25");
+                db.DevicesAdapter.Update(db.DataSet.Devices);
+                db.DevicesAdapter.Fill(db.DataSet.Devices);
+                Assert.AreEqual(1, db.DataSet.Devices.Single(device => device.Name == "VTX V25").DeviceId);
+            }
+            finally
+            {
+                File.Delete(temp);
+            }
+        }
+    }
+}
