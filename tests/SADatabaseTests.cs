@@ -25,21 +25,26 @@ namespace TELTANEX.VALRIBEX.Tests
         {
             SADatabase db = SADatabase.Instance;
             CollectionAssert.IsEmpty(db.DataSet.Bandpasses);
-            db.DataSet.Bandpasses.AddBandpassesRow("LF_MF_HF", 3);
-            db.BandpassesAdapter.Update(db.DataSet.Bandpasses);
-
             SADatabaseDataSet read = new SADatabaseDataSet();
             BandpassesTableAdapter adapter = new BandpassesTableAdapter();
-            adapter.Fill(read.Bandpasses);
-            Assert.AreEqual(3, read.Bandpasses.Single(bandpass => bandpass.Label == "LF_MF_HF").RackId);
+            try
+            {
+                db.DataSet.Bandpasses.AddBandpassesRow("LF_MF_HF", 3);
+                db.BandpassesAdapter.Update(db.DataSet.Bandpasses);
+                adapter.Fill(read.Bandpasses);
+                Assert.AreEqual(3, read.Bandpasses.Single(bandpass => bandpass.Label == "LF_MF_HF").RackId);
 
-            read.Bandpasses.Single().Label = "LF_HF";
-            adapter.Update(read.Bandpasses);
-            db.BandpassesAdapter.Fill(db.DataSet.Bandpasses);
-            Assert.AreEqual("LF_HF", db.DataSet.Bandpasses.Single().Label);
-
-            db.DataSet.Bandpasses.Single().Delete();
-            db.BandpassesAdapter.Update(db.DataSet.Bandpasses);
+                read.Bandpasses.Single().Label = "LF_HF";
+                adapter.Update(read.Bandpasses);
+                db.BandpassesAdapter.Fill(db.DataSet.Bandpasses);
+                Assert.AreEqual("LF_HF", db.DataSet.Bandpasses.Single().Label);
+            }
+            finally
+            {
+                db.BandpassesAdapter.Fill(db.DataSet.Bandpasses);
+                db.DataSet.Bandpasses.ToList().ForEach(bandpass => bandpass.Delete());
+                db.BandpassesAdapter.Update(db.DataSet.Bandpasses);
+            }
             adapter.Fill(read.Bandpasses);
             CollectionAssert.IsEmpty(read.Bandpasses);
         }
