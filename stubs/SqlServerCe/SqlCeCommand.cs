@@ -98,6 +98,14 @@ namespace System.Data.SqlServerCe
             _command.Parameters.AddWithValue(parameterName, value);
         }
 
+        public SqlCeParameter Add(string parameterName, object value)
+        {
+            SqlCeParameter p = new SqlCeParameter();
+            p.ParameterName = parameterName;
+            p.Sqlite.Value = value;
+            return Add(p);
+        }
+
         public SqlCeParameter Add(SqlCeParameter value)
         {
             _command.Parameters.Add(value.Sqlite);

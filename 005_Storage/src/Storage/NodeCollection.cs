@@ -869,7 +869,7 @@ namespace TELTANEX.VALRIBEX.Storage
         {
             get
             {
-                return _list.TrueForAll(new Predicate<IVenueItem>(delegate(IVenueItem item)
+                return _list.TrueForAll(new System.Predicate<IVenueItem>(delegate(IVenueItem item) // System.Predicate: List.TrueForAll's
                                                                  {
                                                                      return ((ICanBeExported) item).CanBeExported;
                                                                  }));

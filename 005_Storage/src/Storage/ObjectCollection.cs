@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 
 namespace TELTANEX.VALRIBEX.Storage
@@ -6,7 +7,7 @@ namespace TELTANEX.VALRIBEX.Storage
     /// <summary>
     /// The child Objects of an Object (or of a VirtualDevice), found by their address.
     /// </summary>
-    public class ObjectCollection : IDisposable
+    public class ObjectCollection : IEnumerable<Object>, IDisposable
     {
         private readonly Object _owner;
         private readonly List<Object> _collection = new List<Object>();
@@ -53,6 +54,16 @@ namespace TELTANEX.VALRIBEX.Storage
                 sorted.Sort(delegate(Object a, Object b) { return a.Address.CompareTo(b.Address); });
                 return sorted;
             }
+        }
+
+        public IEnumerator<Object> GetEnumerator()
+        {
+            return _collection.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
 
         public void Dispose()

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 
 using TELTANEX.VALRIBEX.Storage.Interfaces;
+using TELTANEX.VALRIBEX.Storage.Exceptions;
 
 using TELTANEX.VALRIBEX.TeltaNexApp;
 using TELTANEX.VALRIBEX.Utils;

@@ -20,7 +20,7 @@ namespace TELTANEX.VALRIBEX.Storage
         private object _min;
         private object _max;
         private object _defaultValue;
-        private ushort _flags;
+        private SVFLAGS _flags;
         private byte _accessRights;
         private eSvControlLaw _controlLaw;
         private Object _parent;
@@ -68,7 +68,7 @@ namespace TELTANEX.VALRIBEX.Storage
 
         public object DefaultValue { get { return _defaultValue; } }
 
-        public ushort Flags { get { return _flags; } }
+        public SVFLAGS Flags { get { return _flags; } }
 
         public byte AccessRights
         {
@@ -85,6 +85,77 @@ namespace TELTANEX.VALRIBEX.Storage
         }
 
         public bool IsDisposed { get { return _isDisposed; } }
+
+        /// <summary>
+        /// The unit the value is in, and the format its text is written with (null: the value's own text).
+        /// </summary>
+        public eSvUnits UnitType { get; set; }
+
+        public string UnitStringFormat { get; set; }
+
+        /// <summary>
+        /// Whether the object's HTML view leaves this state variable out.
+        /// </summary>
+        public bool ExplorerExclude { get; set; }
+
+        /// <summary>
+        /// Whether the program may read the value: always, unless the device marks it developer-only.
+        /// </summary>
+        public bool IsReadable
+        {
+            get { return (_flags & SVFLAGS.DeveloperOnly) == 0; }
+        }
+
+        /// <summary>
+        /// Whether the current user's access rights let the value be read / written on this device.
+        /// </summary>
+        public bool AccessControlIsReadable
+        {
+            get { return _parent == null || _parent.AccessControlIsReadable(_accessRights); }
+        }
+
+        public bool AccessControlIsWriteable
+        {
+            get { return _parent == null || _parent.AccessControlIsWritable(_accessRights); }
+        }
+
+        /// <summary>
+        /// The value as text in the given format, followed by the unit's name when asked.
+        /// </summary>
+        public string GetUnitString(eSvUnits unit, string format, bool withUnits)
+        {
+            string text;
+            if (!string.IsNullOrEmpty(format) && _value is IFormattable)
+                text = ((IFormattable)_value).ToString(format, CultureInfo.CurrentCulture);
+            else
+                text = StringValue;
+            if (withUnits && unit != eSvUnits.none)
+                text += " " + unit.ToString();
+            return text;
+        }
+
+        /// <summary>
+        /// Keeps the value in the state-variable database (SVDataBaseData) instead of in memory: the value is written there now.
+        /// </summary>
+        public void PushToDataBase()
+        {
+            if (_dataBase == null)
+            {
+                _dataBase = new SVDataBaseData();
+                _dataBase.ID = _id;
+                _dataBase.ClassID = _classID;
+                _dataBase.Name = _name;
+                _dataBase.DataType = _dataType;
+                _dataBase.Min = _min;
+                _dataBase.Max = _max;
+                _dataBase.DefaultValue = _defaultValue;
+                _dataBase.AccessRights = _accessRights;
+                _dataBase.ControlLaw = _controlLaw;
+            }
+            _dataBase.Value = _value;
+        }
+
+        private SVDataBaseData _dataBase;
 
         /// <summary>
         /// The value as a percentage of the range (HiQnet percent: 0 .. 65536 * 100 spans Min .. Max).
@@ -210,7 +281,13 @@ namespace TELTANEX.VALRIBEX.Storage
             FireChangeNotification(sender, eSvChangeType.Max);
         }
 
-        public void SetFlags(object sender, ushort flags)
+        public void SetDefaultValue(object sender, object defaultValue)
+        {
+            _defaultValue = ToDataType(defaultValue);
+            FireChangeNotification(sender, eSvChangeType.DefaultValue);
+        }
+
+        public void SetFlags(object sender, SVFLAGS flags)
         {
             _flags = flags;
             FireChangeNotification(sender, eSvChangeType.Flags);
@@ -257,6 +334,8 @@ namespace TELTANEX.VALRIBEX.Storage
         public void Dispose()
         {
             _isDisposed = true;
+            if (_dataBase != null)
+                _dataBase.Dispose();
             SvChanged = null;
             _netDelegate = null;
         }

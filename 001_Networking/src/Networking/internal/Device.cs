@@ -185,7 +185,24 @@ namespace TELTANEX.VALRIBEX.Networking
         ULong64 = 0x0B,	/* U64 */
         BigBlock = 0x0C,	/* int, ptr*/
         Custom = 0xFE,
-        Undefined = 0xFF
+        Undefined = 0xFF,
+
+        // The names 005_Storage writes for the same types (by size and meaning).
+        INT8 = Byte, SByte = Byte,
+        UINT8 = UByte, Unsigned8 = UByte,
+        INT16 = Word,
+        UINT16 = UWord, Unsigned16 = UWord, eUInt16 = UWord,
+        INT32 = Long, Int = Long,
+        UINT32 = ULong, Unsigned32 = ULong, UInt = ULong, Uint = ULong, M_UINT32 = ULong,
+        FLOAT32 = Float,
+        FLOAT64 = Dfloat,
+        STRING = String, eString = String, M_BYTE_STR = String,
+        INT64 = Long64,
+        UINT64 = ULong64,
+        VAR_LENGTH = Block, Binary = Block, M_UINT8_ARRAY = Block, ArrayChar = Block, ArrayInt = Block, ArrayShort = Block,
+        VALRIBEX_OCTSTR_TYPE = Block, PVHP_STRING = Block,
+        PARAMETERS = BigBlock, VALRIBEX_OCTSTR_TYPE_HUGE = BigBlock, PVHP_LARGE_STRING = BigBlock,
+        UNKNOWN_ = Undefined
     }
 
     /// <summary>

@@ -950,12 +950,12 @@ namespace TELTANEX.VALRIBEX.Storage
             {
                 assignedParent = GetRoom(assignedParent, venueData);
             }
-			if(venueData.ContainerId != 0 || venueData.ContainerType == DeviceContainerType.NONE && parent is Rack && ((Rack)parent).ContainerType == DeviceContainerType.VRack)
+			if(venueData.ContainerId != 0 || venueData.ContainerType == DeviceContainerType.None && parent is Rack && ((Rack)parent).ContainerType == DeviceContainerType.VRack)
 			{
 				if (node.ContainerType == DeviceContainerType.Rack)
 				{
 					List<UInt16> vrackDeviceAddresses = new List<UInt16>();
-					if (venueData.ContainerType == DeviceContainerType.VRack || venueData.ContainerType == DeviceContainerType.NONE && parent is Rack && ((Rack)parent).ContainerType == DeviceContainerType.VRack)
+					if (venueData.ContainerType == DeviceContainerType.VRack || venueData.ContainerType == DeviceContainerType.None && parent is Rack && ((Rack)parent).ContainerType == DeviceContainerType.VRack)
 					{
 						foreach (Node vrackNode in parent.AllNodes)
                         {

@@ -15,6 +15,10 @@ namespace TELTANEX.VALRIBEX.Storage {
         private SyncReasonType _syncReason;
         private FileLoadReasonSubtype _fileLoadReason;
 
+        public SyncItem(UInt16 id, SyncRequestType syncRequest, SyncReasonType syncReason)
+            : this(id, syncRequest, syncReason, FileLoadReasonSubtype.None) {
+        }
+
         public SyncItem(UInt16 id, SyncRequestType syncRequest, SyncReasonType syncReason, FileLoadReasonSubtype fileLoadReason) {
             ID = id;
             SyncRequest = syncRequest;
@@ -402,7 +406,7 @@ namespace TELTANEX.VALRIBEX.Storage {
         }
 
         private System.Timers.Timer AllTimer;
-        private void AllTimerFunc(Object Sender, System.Timers.ElapsedEventArgs e) {
+        private void AllTimerFunc(object Sender, /* System.Object, as ElapsedEventHandler has it */ System.Timers.ElapsedEventArgs e) {
             KillAllTimer();
             FileLoadOperationOccurred();
         }
@@ -426,7 +430,7 @@ namespace TELTANEX.VALRIBEX.Storage {
         }
 
         private System.Timers.Timer SyncTimer;
-        private void SyncTimerFunc(Object Sender, System.Timers.ElapsedEventArgs e) {
+        private void SyncTimerFunc(object Sender, /* System.Object, as ElapsedEventHandler has it */ System.Timers.ElapsedEventArgs e) {
             if (_inSync || _Suspended) {
                 return;
             }

@@ -10,7 +10,7 @@ namespace TELTANEX.VALRIBEX.Storage
 		public double Factor;
 		public eSvUnits Type;
 		private Assembly ConversionAssembly;
-		private Object ConversionInstance;
+		private object ConversionInstance; // System.Object: the compiled Eval instance
 		private MethodInfo ConversionMethod;
 
 		public ToUnit(eSvUnits type, double toFactor)

@@ -41,6 +41,14 @@ namespace TELTANEX.VALRIBEX.Storage
             PTPNotLocked = 1 << 17
         }
 
+        /// <summary>
+        /// Node-level change notifications raised through the NodeManager (after eObjectChangeType's values).
+        /// </summary>
+        public enum NodeModFlags : ulong
+        {
+            kModLocked = 8
+        }
+
 
 
         #endregion File Updating Data Handling
@@ -708,7 +716,7 @@ namespace TELTANEX.VALRIBEX.Storage
 
         // Each class inheriting from node could then inherit from node and implement its own
         // version of execute to add commands to it's execute lists
-        public virtual bool Execute(string cmd, params Object[] args)
+        public virtual bool Execute(string cmd, params object[] args) // System.Object: the arguments are casts to writers, numbers and strings
         {
             bool status = true;
             switch (cmd.ToLower())
@@ -831,7 +839,7 @@ namespace TELTANEX.VALRIBEX.Storage
             return false;
         }
 
-        public void SendCommandAll(string cmd, params Object[] args)
+        public void SendCommandAll(string cmd, params object[] args) // System.Object: passed on to Execute
         {
             CommandBus.Instance.SendCommand(Address, this._ClassName, cmd, args);
         }

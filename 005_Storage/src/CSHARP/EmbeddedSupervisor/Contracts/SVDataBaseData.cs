@@ -62,7 +62,7 @@ namespace TELTANEX.VALRIBEX.Storage
             set { _dataType = value; }
         }
 
-        public Object DefaultValue
+        public object DefaultValue // System.Object, as ISVData has it
         {
             get
             {
@@ -129,7 +129,7 @@ namespace TELTANEX.VALRIBEX.Storage
             set { PutInDB("IsSerializeable", value); }
         }
 
-        public Object Max
+        public object Max // System.Object, as ISVData has it
         {
             get
             {
@@ -148,7 +148,7 @@ namespace TELTANEX.VALRIBEX.Storage
             set { PutInDB("Max", ToByteArray(value)); }
         }
 
-        public Object Min
+        public object Min // System.Object, as ISVData has it
         {
             get
             {
@@ -181,7 +181,7 @@ namespace TELTANEX.VALRIBEX.Storage
             set { PutInDB("Name", value); }
         }
 
-        public Object Value
+        public object Value // System.Object, as ISVData has it
         {
             get
             {
@@ -261,7 +261,7 @@ namespace TELTANEX.VALRIBEX.Storage
             }
         }
 
-        private Byte[] ToByteArray(Object value)
+        private Byte[] ToByteArray(object value) // System.Object
         {
             return SVTypeConverter.Cast(eSvValueTypes.ArrayChar, value) as Byte[];
         }
@@ -360,10 +360,10 @@ namespace TELTANEX.VALRIBEX.Storage
             {}
         }
 
-        private static Object GetRecordCount()
+        private static object GetRecordCount() // System.Object
         {
             SqlCeCommand command = new SqlCeCommand("Select COUNT(*) from StateVariable", _connection);
-            Object value = null;
+            object value = null; // System.Object
             try
             {
                 value = command.ExecuteScalar();
@@ -373,7 +373,7 @@ namespace TELTANEX.VALRIBEX.Storage
             return value;
         }
 
-        private void PutInDB(String field, Object value)
+        private void PutInDB(String field, object value) // System.Object
         {
             try
             {
@@ -391,7 +391,7 @@ namespace TELTANEX.VALRIBEX.Storage
             {}
         }
 
-        public static UInt64 GetUInt64Value(Object value)
+        public static UInt64 GetUInt64Value(object value) // System.Object
         {
             if (value == null)
             {
@@ -411,9 +411,9 @@ namespace TELTANEX.VALRIBEX.Storage
             }
         }
 
-        private Object GetFromDB(String field)
+        private object GetFromDB(String field) // System.Object
         {
-            Object value = null;
+            object value = null; // System.Object
             try
             {
                 SqlCeCommand command = new SqlCeCommand(String.Format(_selectString, field), _connection);
@@ -444,7 +444,7 @@ namespace TELTANEX.VALRIBEX.Storage
                 catch
                 {}
 
-                Object o = GetRecordCount();
+                object o = GetRecordCount(); // System.Object
                 UInt64 us = 0;
                 try
                 {

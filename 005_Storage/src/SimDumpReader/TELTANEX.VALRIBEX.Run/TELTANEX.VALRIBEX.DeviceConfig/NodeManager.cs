@@ -289,6 +289,17 @@ namespace TELTANEX.VALRIBEX.Storage
         #endregion
         #region Notification
 
+        /// <summary>
+        /// The notifications Node raises on its NodeManager: a name change is sent to the device as the object's name.
+        /// </summary>
+        public class SvDescriptors
+        {
+            public readonly ulong SetName = (ulong)eObjectChangeType.Name;
+            public readonly ulong DeviceState = (ulong)eObjectChangeType.CurrentDeviceState;
+        }
+
+        public readonly SvDescriptors SvDesc = new SvDescriptors();
+
         public enum eNodeManagerChangeType: ulong
 		{
 			NodeUserNames		= 400,

@@ -15,7 +15,7 @@ namespace TELTANEX.VALRIBEX.Storage
         {
             get
             {
-                foreach (var name in NodeCollectionManager.Instance.Products.Keys)
+                foreach (string name in NodeCollectionManager.Instance.Products.Keys) // Keys is an ICollection of the product names
                 {
                     if (NodeCollectionManager.Instance.Products[name].ContainerType == DeviceContainerType.Array)
                     {

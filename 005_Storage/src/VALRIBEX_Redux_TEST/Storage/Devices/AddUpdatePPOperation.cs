@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using VALRIBEX.Redux.Utils;
 using TELTANEX.VALRIBEX.TeltaNexEventLog;
 using TELTANEX.VALRIBEX.Storage.Interfaces;
 
@@ -83,7 +82,7 @@ namespace TELTANEX.VALRIBEX.Storage
         /// <param name="operands">
         /// PanelPreset objects to add to this operation.
         /// </param>
-        public void AddOperands(Object operands)
+        public void AddOperands(object operands) // System.Object, as IPPQueueItem has it
         {
             // Must cast to derived object
             List<PanelPreset> operandPresets = (operands as List<PanelPreset>);

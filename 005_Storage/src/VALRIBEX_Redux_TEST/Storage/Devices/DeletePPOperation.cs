@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using VALRIBEX.Redux.Utils;
 using TELTANEX.VALRIBEX.Utils;
 using TELTANEX.VALRIBEX.TeltaNexEventLog;
 using TELTANEX.VALRIBEX.Storage.Interfaces;
@@ -48,7 +47,7 @@ namespace TELTANEX.VALRIBEX.Storage
         /// <summary>
         /// List of PresetDescriptor objects to perfrom operation on.
         /// </summary>
-        public Object Operand
+        public object Operand // System.Object, as IPPQueueItem has it
         {
             get { return _presetsToRemove; }
         }
@@ -59,7 +58,7 @@ namespace TELTANEX.VALRIBEX.Storage
         /// <param name="operands">
         /// PresetDescriptor objects to add to this operation.
         /// </param>
-        public void AddOperands(Object operands)
+        public void AddOperands(object operands) // System.Object, as IPPQueueItem has it
         {
             // Must cast to derived object
             List<PresetDescriptor> operandPresets =

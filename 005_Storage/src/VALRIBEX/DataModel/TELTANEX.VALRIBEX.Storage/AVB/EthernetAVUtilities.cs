@@ -235,7 +235,7 @@ namespace TELTANEX.VALRIBEX.Storage.AVB
         public static List<T> ConvertToGenericList<T>(System.Collections.IList listObjects)
         {
             List<T> result = new List<T>(listObjects.Count);
-            foreach (Object item in listObjects)
+            foreach (object item in listObjects) // System.Object: the items are cast to T
             {
                 result.Add((T)item);
             }

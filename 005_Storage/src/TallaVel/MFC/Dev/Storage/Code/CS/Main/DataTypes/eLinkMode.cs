@@ -8,6 +8,11 @@ namespace TELTANEX.VALRIBEX.Storage
 		Fixed = 0,
 		Relative,
 		Ganged,
-		InputSumming
+		InputSumming,
+
+		/// <summary>
+		/// No link: the placeholder ChannelSV that is not written to a channel's XML.
+		/// </summary>
+		VoidLink
 	}
 }

@@ -28,7 +28,17 @@ namespace TELTANEX.VALRIBEX.Storage
         /// <summary>
         /// Sent over from P2PDevices for Scheduling Purposes.
         /// </summary>
-        CurrentDeviceState = 5
+        CurrentDeviceState = 5,
+
+        /// <summary>
+        /// Listeners are told before an object lets go of its children (Object.Dispose) ...
+        /// </summary>
+        ClientDisconnect = 6,
+
+        /// <summary>
+        /// ... and after; both pass even while the node is busy.
+        /// </summary>
+        ClientConnect = 7
 
     } // end enum eObjectChangeType
 
