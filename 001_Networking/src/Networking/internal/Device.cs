@@ -163,7 +163,17 @@ namespace TELTANEX.VALRIBEX.Networking
         ContainerId = 0x19,
         ContainerPosition = 0x1A,
         ContainerType = 0x1B,
-        ContainerGUID = 0x1C
+        ContainerGUID = 0x1C,
+
+        // The names NodeManager (005) writes for the same attributes.
+        ID = Name, RemoteConfigState = ConfigState, ChannelContrainers = VenueData, ContainerGuid = ContainerGUID,
+        // ... DetectedNode writes,
+        CLASS_NAME = ClassName, NODE_NAME = Name, SERIAL_NO = SerialNumber, SW_VERSION = SoftwareVersion, ADMIN_PWD = AdminPassword,
+        CONFIG_STATE = ConfigState, DEVICE_STATE = DeviceState, VENUE_GROUP = VenueData, CONTAINER_ID = ContainerId,
+        CONTAINER_POSITION = ContainerPosition, CONTAINER_TYPE = ContainerType, CONTAINER_GUID = ContainerGUID,
+        // ... and DiscoveryManager writes.
+        NM_ATTR_CLASSNAME = ClassName, NM_ATTR_NAME = Name, NM_ATTR_SWVERSION = SoftwareVersion, NM_ATTR_ADMINPASSWORD = AdminPassword,
+        NM_ATTR_CONFIGSTATE = ConfigState, NM_ATTR_DEVICESTATUS = DeviceState
     }
 
     /// <summary>
