@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Windows.Forms;
+using TELTANEX.VALRIBEX.Storage;
 using TELTANEX.VALRIBEX.TeltaNexEventLog;
 using TELTANEX.VALRIBEX.Utils;
 
@@ -9,15 +11,20 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
     /// The program's main window: it creates the library's classes, sets them going,
     /// and its menu calls their entry points.
     /// </summary>
-    public class MainWindow : Form, IApplicationFeedback
+    public class MainWindow : Form, IApplicationFeedback, ISimpleApplication
     {
         private readonly MenuStrip _menu = new MenuStrip();
         private readonly StatusStrip _statusBar = new StatusStrip();
         private readonly ToolStripStatusLabel _status = new ToolStripStatusLabel();
+        private readonly Preferences _prefs;
+        private bool _isDirty;
 
         public MainWindow()
         {
             Text = TeltaNexStrings.APP_NAME;
+            _prefs = Preferences.Load(Path.Combine(Application.CommonAppDataPath, "Preferences.xml"));
+            SAHelper.SetupTeltaNexApplication(TeltaNexStrings.APP_NAME, _prefs, null, null, null, this, null);
+            TeltaNexStorage.App = this;
             Width = 1024;
             Height = 700;
 
@@ -55,6 +62,32 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
         {
             base.OnFormClosed(e);
             RenriRa.Stop();
+        }
+
+        /// <summary>
+        /// The program's preferences, read from Preferences.xml in Application.CommonAppDataPath.
+        /// </summary>
+        public Preferences Prefs
+        {
+            get { return _prefs; }
+        }
+
+        /// <summary>
+        /// Whether the venue has changes not yet saved; the title shows it with a star.
+        /// </summary>
+        public bool IsDirty
+        {
+            get { return _isDirty; }
+            set
+            {
+                _isDirty = value;
+                Text = TeltaNexStrings.APP_NAME + (value ? " *" : "");
+            }
+        }
+
+        public IWin32Window WindowHandle
+        {
+            get { return this; }
         }
 
         public void SetStatus(string text)
