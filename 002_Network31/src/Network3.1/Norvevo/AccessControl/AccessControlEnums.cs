@@ -29,7 +29,10 @@ namespace TELTANEX.VALRIBEX.AccessControl
     Array_Panel_Access,
     AVB_Panels_Access,
     Device_Access,
-    Close_Venue_View
+    Close_Venue_View,
+
+    // Storage's name: the venue view's menu that fills the venue with the devices found online.
+    VenueViewContextMenu = Add_Nodes_To_Venue
   };
 
   /// <summary>
@@ -97,7 +100,13 @@ namespace TELTANEX.VALRIBEX.AccessControl
     DownloadDesignFile = 0x0800,
     ///That arn't defined in the Device.H file.
     DisableAllAccess = 0x1000,
-    EnableAllAccess = 0x0FFF
+    EnableAllAccess = 0x0FFF,
+
+    // The device functions Storage names (NodeManager's access-control page, Node, NodeCollectionManager): those the
+    // HiQnet bits above cover, and three the program keeps in the role masks it writes to the device.
+    Edit = EditConfig, RemoteModification = EditConfig, DevRecall = LoadPreset, DeviceRename = EditNodeName,
+    EditVenueRecall = SetVenueTable, FileIO = UploadDesignFile | DownloadDesignFile, Lock = DisableAllAccess,
+    DevView = 0x2000, Online = 0x4000, ChangePassword = 0x8000
   };
 
 

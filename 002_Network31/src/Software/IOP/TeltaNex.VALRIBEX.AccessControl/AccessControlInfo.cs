@@ -58,7 +58,12 @@ namespace TELTANEX.VALRIBEX.AccessControl
 			Role1 = 0x08,
 			Role2 = 0x04,
 			Role3 = 0x02,
-			Role4 = 0x01
+			Role4 = 0x01,
+
+			// The names Storage writes: Admin; the four device roles as RoleA..RoleD and by their slots' use
+			// (Display1, Display2, Editor, Moderator: user names A..D); Unauthorized / Unknown for no role.
+			Admin = RoleAdmin, RoleA = Role1, RoleB = Role2, RoleC = Role3, RoleD = Role4,
+			Display1 = Role1, Display2 = Role2, Editor = Role3, Moderator = Role4, Unauthorized = RoleInvalid, Unknown = RoleInvalid
 		}
 
 		private const string role0Invalid = "Invalid Role";
