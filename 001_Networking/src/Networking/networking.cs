@@ -83,6 +83,8 @@ namespace TELTANEX.VALRIBEX.Networking
         USB = 0x05,
         FIREWIRE = 0x06,
         ETHERNET_AVB = 0x07,
+        // DiscoveryManager's (005) names.
+        NETID_TCP = TCPIP, NETID_ETHERNET_AVB = ETHERNET_AVB,
     }
 
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Pack = 1)]

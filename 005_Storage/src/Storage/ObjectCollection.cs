@@ -56,6 +56,16 @@ namespace TELTANEX.VALRIBEX.Storage
             }
         }
 
+        public IEnumerable<Object> NameOrderedCollection
+        {
+            get
+            {
+                List<Object> sorted = new List<Object>(_collection);
+                sorted.Sort(delegate(Object a, Object b) { return string.Compare(a.Name, b.Name); });
+                return sorted;
+            }
+        }
+
         public IEnumerator<Object> GetEnumerator()
         {
             return _collection.GetEnumerator();

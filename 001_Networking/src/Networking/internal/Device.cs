@@ -167,6 +167,7 @@ namespace TELTANEX.VALRIBEX.Networking
 
         // The names NodeManager (005) writes for the same attributes.
         ID = Name, RemoteConfigState = ConfigState, ChannelContrainers = VenueData, ContainerGuid = ContainerGUID,
+        DiscoveryResponse = 0x1D, // received with the attributes and ignored by NodeManager
         // ... DetectedNode writes,
         CLASS_NAME = ClassName, NODE_NAME = Name, SERIAL_NO = SerialNumber, SW_VERSION = SoftwareVersion, ADMIN_PWD = AdminPassword,
         CONFIG_STATE = ConfigState, DEVICE_STATE = DeviceState, VENUE_GROUP = VenueData, CONTAINER_ID = ContainerId,
