@@ -11,7 +11,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
     /// The program's main window: it creates the library's classes, sets them going,
     /// and its menu calls their entry points.
     /// </summary>
-    public class MainWindow : Form, IApplicationFeedback, ISimpleApplication
+    public partial class MainWindow : Form, IApplicationFeedback, ISimpleApplication
     {
         private readonly MenuStrip _menu = new MenuStrip();
         private readonly StatusStrip _statusBar = new StatusStrip();
@@ -41,7 +41,15 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             Controls.Add(_statusBar);
             Controls.Add(_menu);
             MainMenuStrip = _menu;
+            InitializeVenue();
         }
+
+        /// <summary>
+        /// The device tree and its venue view (MainWindow.Venue.cs).
+        /// </summary>
+        partial void InitializeVenue();
+
+        partial void ShutdownVenue();
 
         /// <summary>
         /// Opens the event log viewer, fed from the log's database.
@@ -61,6 +69,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             base.OnFormClosed(e);
+            ShutdownVenue();
             RenriRa.Stop();
         }
 

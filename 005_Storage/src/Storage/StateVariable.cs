@@ -239,10 +239,12 @@ namespace TELTANEX.VALRIBEX.Storage
         }
 
         /// <summary>
-        /// Tells the program (SvChanged) and the network side (the net delegate) about a change.
+        /// Tells the program (SvChanged) and the network side (the net delegate) about a change made here:
+        /// the venue now differs from its file.
         /// </summary>
         public void FireChangeNotification(object sender, eSvChangeType type)
         {
+            TeltaNexStorage.IsDirty = true;
             FireAppNotification(sender, type);
             if (_netDelegate != null)
                 _netDelegate(sender, this, type);
