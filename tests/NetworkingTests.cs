@@ -139,8 +139,8 @@ namespace TELTANEX.VALRIBEX.Tests
 
 #if ROUTER_BUILDS
         // The job of issue B: two applications on one Router. Router.cs and the IQMessaging halves compile only
-        // once the transports they name exist (IQTCP's TCPPhy, UDPStream, TCPStream, TcpClientOpened,
-        // StaticRouteCollection; IQ232, IQTrace, HQLClient and CHIDClient of issue L): then these tests join the build.
+        // once the transports they name exist (IQTCP's TCPPhy, UDPStream, TCPStream, TcpClientOpened and
+        // StaticRouteCollection of issue C; IQ232 and IQTrace of issue L): then these tests join the build.
 
         /// <summary>
         /// What one application's messaging raised, by event name, in order.
