@@ -19,13 +19,13 @@ namespace TELTANEX.VALRIBEX.HIDClient
 
     public unsafe class CHIDClient : IDisposable
     {
-        public enum CHIDError : uint
+        public enum CHIDError
         {
             CHID_E_SUCCESS = 0,
-            CHID_E_FAIL = 0x80004005,
-            CHID_E_INVALID_VENDOR_IDENTIFICATION = 0x80040001,
-            CHID_E_DEVICE_REMOVED = 0x80040002,
-            CHID_E_GENERAL_FAILURE = 0x80040003
+            CHID_E_FAIL = 1,
+            CHID_E_INVALID_VENDOR_IDENTIFICATION = 2,
+            CHID_E_DEVICE_REMOVED = 3,
+            CHID_E_GENERAL_FAILURE = 4
         }
 
         public enum CloseType : byte
@@ -61,7 +61,7 @@ namespace TELTANEX.VALRIBEX.HIDClient
         public event MsgSendToDeviceSuccessHandler OnMsgSendToDeviceSuccess;
         public event ReplaceMessageHandler OnReplaceMessage;
 
-        const int DeviceRemoved = unchecked((int)CHIDError.CHID_E_DEVICE_REMOVED);
+        const int DeviceRemoved = (int)CHIDError.CHID_E_DEVICE_REMOVED;
 
         // Lists the paths of the attached HID devices that match one of the vendor/product/version entries.
         public void GetDevicePathList(ArrayList pathList, ArrayList vendorProductVersion)
