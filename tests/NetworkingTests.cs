@@ -137,10 +137,7 @@ namespace TELTANEX.VALRIBEX.Tests
             return r;
         }
 
-#if ROUTER_BUILDS
-        // The job of issue B: two applications on one Router. Router.cs and the IQMessaging halves compile only
-        // once the transports they name exist (IQTCP's TCPPhy, UDPStream, TCPStream, TcpClientOpened and
-        // StaticRouteCollection of issue C; IQ232 and IQTrace of issue L): then these tests join the build.
+        // The job of issue B: two applications on one Router.
 
         /// <summary>
         /// What one application's messaging raised, by event name, in order.
@@ -336,7 +333,5 @@ namespace TELTANEX.VALRIBEX.Tests
                 Assert.AreEqual((byte)30, ((SV_DATA_VAL[])inB.Take("MultiSvSet")[0])[0].Val);
             });
         }
-
-#endif
     }
 }

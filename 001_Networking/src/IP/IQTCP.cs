@@ -18,6 +18,7 @@ namespace TELTANEX.VALRIBEX.Networking
 		private static readonly int S_FAIL = 1;
 
 		public const int TIMEOUT = 20000;
+		public const ushort defaultPort = PhyAddress.IQNET_TCP_PORT;
 
 		public delegate void ConnectionInactiveHandler(Protocol proto, ushort NodeId);
 		public event ConnectionInactiveHandler ConnectionInactive;

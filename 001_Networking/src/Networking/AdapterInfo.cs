@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Collections;
 using System.ComponentModel;
 using System.Management;
+using TELTANEX.VALRIBEX.Networking;
 
 /// <remarks>
 /// This class is a somewhat complex wrapper to the GetAdapterInfo and associated calls.

@@ -6,7 +6,6 @@ namespace TELTANEX.VALRIBEX.Networking
     using System.Net.NetworkInformation;
     using System.Runtime.InteropServices;
     using System.Windows.Forms;
-    using TELTANEX.VALRIBEX.TeltaNexUtils;
     using TELTANEX.VALRIBEX.TeltaNexEventLog;
 
     public class AddressNegotiator

@@ -90,6 +90,21 @@ namespace TELTANEX.VALRIBEX.Networking
         // acknowledgements of the end of a virtual device's creation and description carry the message's own id
         IQMETHOD_END_CREATE_VD_ACK = IQMSG_ENDCREATEVD,
         IQMETHOD_END_DESCRIBE_VD_ACK = IQMSG_DESCRIBEVD,
+
+        // the names the USB link (IQUSB20) uses for the same messages
+        IQMETHOD_DISCO = IQMSG_DISCO,
+        IQMETHOD_KEEPALIVE = IQMSG_DISCO,
+        IQMETHOD_REQUESTADDRESS = IQMSG_REQUESTADDRESS,
+        IQMETHOD_SETADDRESS = IQMSG_SETADDRESS,
+        IQMETHOD_DISCONNECT = IQMSG_GOODBYE,
+        IQMETHOD_LOCATE = IQMSG_LOCATE,
+        IQMETHOD_SV_SETV = IQMSG_MULTISVSET,
+        // the USB link's own messages: no HiQnet method id of their own, kept apart from the others
+        IQMETHOD_LOCATE_INSTANCE = 0x8001,
+        IQMETHOD_DELIVERY_CONFIRM_REQUEST = 0x8002,
+        NMSG_BROKER_LOGON_SEND_REQUEST = 0x8003,
+        NMSG_BROKER_LOGON_SEND_CONFIRM = 0x8004,
+        NMSG_NODE_NOTIFY_RESET_CONFIRM = 0x8005,
     }
 
     /// <summary>

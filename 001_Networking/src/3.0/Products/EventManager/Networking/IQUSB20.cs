@@ -216,9 +216,9 @@ namespace TELTANEX.VALRIBEX.Networking {
 
         /*
          * Returns null if it could not find the node and GUID_BLOCK_TYPE if it found the node.*/
-        public override TELTANEX.VALRIBEX.AccessControl.GUID_BLOCK_TYPE GetGuidForNode(ushort nodeAddress) {
+        public override GUID_BLOCK_TYPE GetGuidForNode(ushort nodeAddress) {
             NodeInfo node;
-            TELTANEX.VALRIBEX.AccessControl.GUID_BLOCK_TYPE block;
+            GUID_BLOCK_TYPE block;
 
             lock(m_htNodeByNodeAddr.SyncRoot) {
                 node = (NodeInfo)m_htNodeByNodeAddr[nodeAddress];

@@ -45,7 +45,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
         // The names other parts log with: each a value of its own, so a name reads back as the one logged.
         ERROR = 3, ERROR_INTERNAL, LogError, LT_Critical, TELTANEX_LOGTYPE_ERROR, TYPE_GENERAL_ERROR, kErrorEvent, WARNING,
         Warn, Audit, DEBUG, EVENT, FILE, INFORMATION, TELTANEXAppNotifications, TELTANEX_PROTOCOL, Transient, USB,
-        VALRIBEX_ENGINEERING, eIncomingPacket, eOutgoingPacket, userAction,
+        VALRIBEX_ENGINEERING, eIncomingPacket, eOutgoingPacket, userAction, TELTANEX_VIA_ETHERNET,
 
         ArchiveMaker = 255
     }
