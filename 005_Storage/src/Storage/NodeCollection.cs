@@ -6,7 +6,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Linq;
 using System.Xml.Linq;
-using TELTANEX.Common;
 using TELTANEX.VALRIBEX.TeltaNexApp;
 using TELTANEX.VALRIBEX.TeltaNexEventLog;
 using TELTANEX.VALRIBEX.Networking;
@@ -870,7 +869,7 @@ namespace TELTANEX.VALRIBEX.Storage
         {
             get
             {
-                return _list.TrueForAll(new Predicate<IVenueItem>(delegate(IVenueItem item)
+                return _list.TrueForAll(new System.Predicate<IVenueItem>(delegate(IVenueItem item) // System.Predicate: List.TrueForAll's
                                                                  {
                                                                      return ((ICanBeExported) item).CanBeExported;
                                                                  }));

@@ -6,11 +6,8 @@ using System.Xml;
 using TELTANEX.VALRIBEX.AccessControl;
 using TELTANEX.VALRIBEX.TeltaNexEventLog;
 using TELTANEX.VALRIBEX.Networking;
-using TELTANEX.VALRIBEX.SimDump;
 using TELTANEX.VALRIBEX.Storage;
-using TELTANEX.VALRIBEX.UI;
 using TELTANEX.VALRIBEX.Utils;
-using TeltaNexApp.TeltaNexApp;
 
 
 namespace TELTANEX.VALRIBEX.Storage
@@ -291,6 +288,17 @@ namespace TELTANEX.VALRIBEX.Storage
         }
         #endregion
         #region Notification
+
+        /// <summary>
+        /// The notifications Node raises on its NodeManager: a name change is sent to the device as the object's name.
+        /// </summary>
+        public class SvDescriptors
+        {
+            public readonly ulong SetName = (ulong)eObjectChangeType.Name;
+            public readonly ulong DeviceState = (ulong)eObjectChangeType.CurrentDeviceState;
+        }
+
+        public readonly SvDescriptors SvDesc = new SvDescriptors();
 
         public enum eNodeManagerChangeType: ulong
 		{
