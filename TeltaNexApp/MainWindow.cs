@@ -23,6 +23,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
         {
             Text = TeltaNexStrings.APP_NAME;
             _prefs = Preferences.Load(Path.Combine(Application.CommonAppDataPath, "Preferences.xml"));
+            Networking.Router.NetworkPrefs = _prefs.Network;
             SAHelper.SetupTeltaNexApplication(TeltaNexStrings.APP_NAME, _prefs, null, null, null, this, null);
             TeltaNexStorage.App = this;
             Width = 1024;

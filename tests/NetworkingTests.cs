@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Threading;
 using NUnit.Framework;
 using TELTANEX.VALRIBEX.Networking;
+using TELTANEX.VALRIBEX.TeltaNexApp;
 
 namespace TELTANEX.VALRIBEX.Tests
 {
@@ -142,7 +143,7 @@ namespace TELTANEX.VALRIBEX.Tests
         /// <summary>
         /// What one application's messaging raised, by event name, in order.
         /// </summary>
-        private class Inbox
+        internal class Inbox
         {
             private readonly Dictionary<string, Queue<object[]>> _events = new Dictionary<string, Queue<object[]>>();
 
@@ -157,9 +158,9 @@ namespace TELTANEX.VALRIBEX.Tests
                 }
             }
 
-            public object[] Take(string name)
+            public object[] Take(string name, int seconds = 10)
             {
-                DateTime end = DateTime.Now.AddSeconds(10);
+                DateTime end = DateTime.Now.AddSeconds(seconds);
                 lock (_events)
                 {
                     while (!_events.ContainsKey(name) || _events[name].Count == 0)
@@ -172,7 +173,7 @@ namespace TELTANEX.VALRIBEX.Tests
             }
         }
 
-        private static Inbox Listen(IQMessaging m)
+        internal static Inbox Listen(IQMessaging m)
         {
             Inbox inbox = new Inbox();
             m.ReceiveDisco += (node, cost, guid, max, netId, dest, src, flags, netInfo) => inbox.Put("Disco", node, max, src);
@@ -331,6 +332,156 @@ namespace TELTANEX.VALRIBEX.Tests
                 Assert.Greater((DateTime.Now - sent).TotalMilliseconds, 700);
                 a.SendMultiSvSet(new SV_DATA_VAL[] { new SV_DATA_VAL(1, eSvValueTypes.UByte, (byte)30) }, toB);
                 Assert.AreEqual((byte)30, ((SV_DATA_VAL[])inB.Take("MultiSvSet")[0])[0].Val);
+            });
+        }
+
+        /// <summary>
+        /// One HiQnet node in an application domain of its own (the code keeps its router and transports in
+        /// statics, one set a node): a Router with an application (IQMessaging) and an IQTCP at node address
+        /// `node` on loopback address `ip`, whose broadcasts go to `peer`. What its application and router
+        /// receive is handed out as text.
+        /// </summary>
+        public class LoopbackNode : MarshalByRefObject
+        {
+            private Router _router;
+            private IQMessaging _app;
+            private Inbox _inbox;
+            private byte[] _guid = Guid.NewGuid().ToByteArray();
+
+            public static LoopbackNode Create(string ip, string peer, ushort node)
+            {
+                AppDomain domain = AppDomain.CreateDomain("node " + ip, null, AppDomain.CurrentDomain.SetupInformation);
+                LoopbackNode n = (LoopbackNode)domain.CreateInstanceAndUnwrap(typeof(LoopbackNode).Assembly.FullName, typeof(LoopbackNode).FullName);
+                n.Start(ip, peer, node);
+                return n;
+            }
+
+            private void Start(string ip, string peer, ushort node)
+            {
+                NetworkPreferences prefs = new NetworkPreferences();
+                prefs.BroadcastAddress = peer;
+                prefs.LoopbackAddress = ip;
+                prefs.LoopbackOnly = true;
+                Router.NetworkPrefs = prefs;
+                _router = new Router(null);
+                _app = new IQMessaging(null, _router.OpenGUIConnection(node, _guid), null);
+                _inbox = Listen(_app);
+                _app.ReceiveRequestAddress += (address, dest, src, flags) => _inbox.Put("RequestAddress", address);
+                _router.NetworkConnectionActive += (n, guid) => _inbox.Put("Online", n);
+                _router.NetworkConnectionInactive += (n, guid) => _inbox.Put("Offline", n);
+                _app.Start(50, 0, 0);
+            }
+
+            public void OpenTCP()
+            {
+                Assert.IsNull(_router.OpenTCPConnection(Router.NetworkPrefs.LoopbackAddress, IQTCP.defaultPort, _app.MyNode, false, 5000, _guid));
+            }
+
+            public void OpenProxy(string ip, ushort port)
+            {
+                _router.AttemptTCPProxyConnection(IQTCP.defaultPort, _app.MyNode, ip, port, false, 5000, _guid);
+            }
+
+            public void Disco() { _app.SendDisco(new IQNetAddress(0xFFFF), 10000); }
+            public void Hello(ushort to, ushort session) { _app.SendHello(new IQNetAddress(to), session); }
+            public void Goodbye(ushort to) { _app.SendGoodbye(new IQNetAddress(to)); }
+            public void SvSet(ushort to, uint obj, ushort id, float val) { _app.SendMultiSvSet(new SV_DATA_VAL[] { new SV_DATA_VAL(id, eSvValueTypes.Float, val) }, new IQNetAddress(to, obj)); }
+            public void SvGet(ushort to, ushort id) { _app.SendMultiSvGet(new ushort[] { id }, new IQNetAddress(to)); }
+            public void SvGetInfo(ushort to, ushort id, uint val) { _app.SendMultiSvGetInfo(new SV_DATA_VAL[] { new SV_DATA_VAL(id, eSvValueTypes.ULong, val) }, new IQNetAddress(to)); }
+
+            /// <summary>
+            /// The arguments of the next `name` event, as text; array items as id=value.
+            /// </summary>
+            public string Take(string name, int seconds = 10)
+            {
+                return string.Join(" ", Array.ConvertAll(_inbox.Take(name, seconds), Text));
+            }
+
+            private static string Text(object o)
+            {
+                if (o is ushort[])
+                    return string.Join(",", (ushort[])o);
+                if (o is SV_DATA_VAL[])
+                    return string.Join(",", Array.ConvertAll((SV_DATA_VAL[])o, sv => sv.ID + "=" + sv.Val));
+                return Convert.ToString(o, System.Globalization.CultureInfo.InvariantCulture);
+            }
+
+            public void SilenceKeepAlives()
+            {
+                Router.DisableKeepAlives();
+            }
+
+            public void Close()
+            {
+                _app.Stop();
+                _router.CloseAllConnections();
+            }
+        }
+
+        private static void TwoNodes(Action<LoopbackNode, LoopbackNode> exchange)
+        {
+            LoopbackNode a = LoopbackNode.Create("127.0.0.1", "127.0.0.2", 0x0101);
+            LoopbackNode b = LoopbackNode.Create("127.0.0.2", "127.0.0.1", 0x0202);
+            try
+            {
+                exchange(a, b);
+            }
+            finally
+            {
+                a.Close();
+                b.Close();
+            }
+        }
+
+        /// <summary>
+        /// A's disco query reaches B over UDP; B opens the TCP link and both see each other online;
+        /// hello and state variables go both ways over it.
+        /// </summary>
+        private static void DiscoverAndExchange(LoopbackNode a, LoopbackNode b)
+        {
+            a.OpenTCP();
+            b.OpenTCP();
+            a.Disco();
+            Assert.AreEqual("257", b.Take("Online"));
+            Assert.AreEqual("514", a.Take("Online"));
+            a.Hello(0x0202, 5);
+            Assert.AreEqual("0101.00.000000 5", b.Take("Hello"));
+            b.Hello(0x0101, 6);
+            Assert.AreEqual("0202.00.000000 6", a.Take("Hello"));
+            a.SvSet(0x0202, 0x01000005, 7, 0.25f);
+            Assert.AreEqual("7=0.25 0202.01.000005", b.Take("MultiSvSet"));
+            // the link began with A's transport asking B for no state variable, to start B's keep-alives
+            Assert.AreEqual("", b.Take("MultiSvGet"));
+            a.SvGet(0x0202, 7);
+            Assert.AreEqual("7", b.Take("MultiSvGet"));
+            b.SvGetInfo(0x0101, 7, 42);
+            Assert.AreEqual("7=42", a.Take("MultiSvGetInfo"));
+        }
+
+        [Test]
+        public void TwoNodesOnLoopbackTalkOverTcpUntilOneSaysGoodbye()
+        {
+            TwoNodes((a, b) =>
+            {
+                DiscoverAndExchange(a, b);
+                a.Goodbye(0x0202);
+                Assert.AreEqual("0101.00.000000", b.Take("Goodbye").Split(' ')[0]);
+                Assert.AreEqual("257", b.Take("Offline"));
+                Assert.AreEqual("514", a.Take("Offline"));
+            });
+        }
+
+        [Test]
+        public void ANodeThatFallsSilentGoesOfflineAfterItsTimeOut()
+        {
+            TwoNodes((a, b) =>
+            {
+                DiscoverAndExchange(a, b);
+                b.SilenceKeepAlives();
+                DateTime silent = DateTime.Now;
+                Assert.AreEqual("514", a.Take("Offline", 40));
+                Assert.Greater((DateTime.Now - silent).TotalSeconds, 15);
+                Assert.AreEqual("257", b.Take("Offline"));
             });
         }
     }

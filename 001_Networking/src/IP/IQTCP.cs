@@ -373,7 +373,7 @@ namespace TELTANEX.VALRIBEX.Networking
 			else
 			{
 				Phy = new TCPPhy();
-				PhyAddress broadcastaddr = new PhyAddress("255.255.255.255", (ushort)3804);
+				PhyAddress broadcastaddr = new PhyAddress(Router.NetworkPrefs.BroadcastAddress, (ushort)3804);
 				PhyAddress localAddr = new PhyAddress(LocalIPAddr, serverPort);
 
 				Phy.Start(null);
@@ -1471,7 +1471,7 @@ namespace TELTANEX.VALRIBEX.Networking
 							if (!running)
 								return;
 
-							PhyAddress broadcastaddr = new PhyAddress("255.255.255.255", (ushort)3804);
+							PhyAddress broadcastaddr = new PhyAddress(Router.NetworkPrefs.BroadcastAddress, (ushort)3804);
 							PhyAddress localAddr = new PhyAddress(LocalIPAddr, serverPort);
 							udpStream = Phy.getStream(localAddr, broadcastaddr, 1, connectionTimeout);
 							continue;
@@ -1528,7 +1528,7 @@ namespace TELTANEX.VALRIBEX.Networking
 								}
 								else
 								{
-									PhyAddress broadcastaddr = new PhyAddress("255.255.255.255", (ushort)3804);
+									PhyAddress broadcastaddr = new PhyAddress(Router.NetworkPrefs.BroadcastAddress, (ushort)3804);
 									PhyAddress localAddr = new PhyAddress(LocalIPAddr, serverPort);
 									udpStream = Phy.getStream(localAddr, broadcastaddr, 1, connectionTimeout);
 								}

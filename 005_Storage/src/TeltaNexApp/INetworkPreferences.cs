@@ -22,5 +22,8 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
         bool UseHiQnetListener { get; }
         int ConnectionTimeout { get; }
         List<string> ProxyInfo { get; }
+        string BroadcastAddress { get; }
+        string LoopbackAddress { get; }
+        bool LoopbackOnly { get; }
     }
 }

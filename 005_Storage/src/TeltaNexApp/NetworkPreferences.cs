@@ -22,6 +22,8 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             USB20VersionNumber = new List<string>();
             EthernetInfo = new List<string>();
             ProxyInfo = new List<string>();
+            BroadcastAddress = "255.255.255.255";
+            LoopbackAddress = "127.0.0.1";
         }
 
         public ushort AppIQNetAddrInfo { get; set; }
@@ -38,6 +40,18 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
         public bool UseHiQnetListener { get; set; }
         public int ConnectionTimeout { get; set; }
         public List<string> ProxyInfo { get; set; }
+        /// <summary>
+        /// Where HiQnet broadcasts (discovery, address negotiation) are sent.
+        /// </summary>
+        public string BroadcastAddress { get; set; }
+        /// <summary>
+        /// The address the loopback adapter is listed with among the network adapters.
+        /// </summary>
+        public string LoopbackAddress { get; set; }
+        /// <summary>
+        /// Only the loopback adapter is listed, and address negotiation runs on it (not on the others).
+        /// </summary>
+        public bool LoopbackOnly { get; set; }
 
         IEnumerable<string> INetworkPreferences.ComPortInfo { get { return ComPortInfo; } }
         /// <summary>

@@ -156,8 +156,8 @@ namespace TELTANEX.VALRIBEX.Networking
 
             foreach (NetworkInterface networkInterface in networkInterfaces)
             {
-                if (networkInterface.OperationalStatus == OperationalStatus.Up &&
-                    networkInterface.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                if ((networkInterface.OperationalStatus == OperationalStatus.Up || networkInterface.NetworkInterfaceType == NetworkInterfaceType.Loopback) &&
+                    (networkInterface.NetworkInterfaceType == NetworkInterfaceType.Loopback) == Router.NetworkPrefs.LoopbackOnly)
                 {
                     IPInterfaceProperties ipInterfaceProperties = networkInterface.GetIPProperties();
                     if (ipInterfaceProperties == null)
@@ -171,6 +171,8 @@ namespace TELTANEX.VALRIBEX.Networking
                         IPAddress ipAddress = unicastIpAddressInformation[i].Address;
                         if (ipAddress.AddressFamily == AddressFamily.InterNetwork)
                         {
+                            if (IPAddress.IsLoopback(ipAddress))
+                                ipAddress = IPAddress.Parse(Router.NetworkPrefs.LoopbackAddress);
                             IPEndPoint endPoint = new IPEndPoint(ipAddress, 3804);
                             Socket socket = new MyUdpSocket(endPoint);
                             socket.EnableBroadcast = true;
@@ -558,7 +560,7 @@ namespace TELTANEX.VALRIBEX.Networking
             } 
             else
             {
-                IPEndPoint hostEndPoint = new IPEndPoint(new IPAddress(new byte[] { (byte)255, (byte)255, (byte)255, (byte)255 }), 3804);
+                IPEndPoint hostEndPoint = new IPEndPoint(IPAddress.Parse(Router.NetworkPrefs.BroadcastAddress), 3804);
 
                 int count = 0;
                 try

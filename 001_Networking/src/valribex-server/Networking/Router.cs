@@ -11,6 +11,7 @@ using System.Management;
 using System.IO;
 
 using TELTANEX.VALRIBEX.TeltaNexEventLog;
+using TELTANEX.VALRIBEX.TeltaNexApp;
 
 namespace TELTANEX.VALRIBEX.Networking
 {
@@ -225,6 +226,8 @@ namespace TELTANEX.VALRIBEX.Networking
 		}
 
 		public static Router GlobalNetwork = null;
+		// the network settings the transports read: broadcast target, loopback adapter
+		public static INetworkPreferences NetworkPrefs = new NetworkPreferences();
 		public static ushort NET_TYPE_TCP = 1;
 		public static ushort NET_TYPE_RS485 = 2;
 		public static ushort NET_TYPE_USB = 5;
@@ -1183,7 +1186,8 @@ namespace TELTANEX.VALRIBEX.Networking
 				bool firstLoopback = true;
 				foreach (NetworkInterface ni in niList)
 				{
-					if (ni.OperationalStatus == OperationalStatus.Up)
+					// the loopback adapter is always up (Linux reports its state as unknown)
+					if (ni.OperationalStatus == OperationalStatus.Up || ni.NetworkInterfaceType == NetworkInterfaceType.Loopback)
 					{
 						IPAddress gwAddr = IPAddress.None;
 						IPInterfaceProperties props;
@@ -1211,11 +1215,11 @@ namespace TELTANEX.VALRIBEX.Networking
 									firstLoopback = false;
 									if (hwAddr == null || hwAddr.Length != 6) hwAddr = new byte[6];
 									TCPIPNetworkInfo n = new TCPIPNetworkInfo(hwAddr, false, 
-										IPAddress.Loopback, new IPAddress(0xFF), gwAddr);
+										IPAddress.Parse(NetworkPrefs.LoopbackAddress), new IPAddress(0xFF), gwAddr);
 									retval.Add(new NetworkInfoInterfaceData((uint)NetType.Tcpip, (byte)NET_TYPE_TCP, n));
 								}
 							}
-							else if (hwAddr != null && hwAddr.Length == 6)
+							else if (!NetworkPrefs.LoopbackOnly && hwAddr != null && hwAddr.Length == 6)
 							{
 								IPv4InterfaceProperties ipv4props;
 								try 
