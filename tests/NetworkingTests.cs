@@ -366,7 +366,13 @@ namespace TELTANEX.VALRIBEX.Tests
                 _router = new Router(null);
                 _app = new IQMessaging(null, _router.OpenGUIConnection(node, _guid), null);
                 _inbox = Listen(_app);
-                _app.ReceiveRequestAddress += (address, dest, src, flags) => _inbox.Put("RequestAddress", address);
+                _app.ReceiveRequestAddress += (address, dest, src, flags) =>
+                {
+                    // answered as DiscoveryManager answers it: the address is taken
+                    if (address == _app.MyNode)
+                        _app.SendAddressUsed(new IQNetAddress(0xFFFF), new IQNetAddress(address), 0);
+                    _inbox.Put("RequestAddress", address);
+                };
                 _router.NetworkConnectionActive += (n, guid) => _inbox.Put("Online", n);
                 _router.NetworkConnectionInactive += (n, guid) => _inbox.Put("Offline", n);
                 _app.Start(50, 0, 0);
@@ -404,6 +410,15 @@ namespace TELTANEX.VALRIBEX.Tests
                 if (o is SV_DATA_VAL[])
                     return string.Join(",", Array.ConvertAll((SV_DATA_VAL[])o, sv => sv.ID + "=" + sv.Val));
                 return Convert.ToString(o, System.Globalization.CultureInfo.InvariantCulture);
+            }
+
+            /// <summary>
+            /// Negotiates a node address before going online; the status and the address.
+            /// </summary>
+            public string Negotiate()
+            {
+                AddressNegotiator negotiator = new AddressNegotiator(false);
+                return negotiator.NegotiateNodeAddress() + " " + negotiator.NodeAddress;
             }
 
             public void SilenceKeepAlives()
@@ -483,6 +498,45 @@ namespace TELTANEX.VALRIBEX.Tests
                 Assert.Greater((DateTime.Now - silent).TotalSeconds, 15);
                 Assert.AreEqual("257", b.Take("Offline"));
             });
+        }
+
+        [Test]
+        public void AddressNegotiationGivesUpAnAddressAnotherNodeHoldsAndSettlesOnAFreeOne()
+        {
+            LoopbackNode a = LoopbackNode.Create("127.0.0.1", "127.0.0.2", 0x0101), b = null;
+            try
+            {
+                System.Threading.Tasks.Task<string> negotiation;
+                ushort held;
+                using (System.Net.Sockets.UdpClient wire = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Parse("127.0.0.2"), 3804)))
+                {
+                    negotiation = System.Threading.Tasks.Task.Run(() => a.Negotiate());
+                    System.Net.IPEndPoint from = null;
+                    wire.Client.ReceiveTimeout = 5000;
+                    byte[] bytes = wire.Receive(ref from);
+                    IQNetHeader header = new IQNetHeader(bytes);
+                    Assert.AreEqual((ushort)METHODS.IQMSG_REQUESTADDRESS, header.Method);
+                    M_IQDATA_REQUESTADDRESS request = new M_IQDATA_REQUESTADDRESS();
+                    request.FromByteArray(Slice(bytes, (int)header.HeaderLen, bytes.Length - (int)header.HeaderLen));
+                    request.Twiddle();
+                    held = request.Address;
+                }
+                // B holds the address A asked for first, and says so when A asks again
+                b = LoopbackNode.Create("127.0.0.2", "127.0.0.1", held);
+                b.OpenTCP();
+                Assert.AreEqual(held.ToString(), b.Take("RequestAddress"));
+                Assert.IsTrue(negotiation.Wait(30000));
+                string[] result = negotiation.Result.Split(' ');
+                Assert.AreEqual("Success", result[0]);
+                Assert.AreNotEqual(held.ToString(), result[1]);
+                Assert.AreEqual(result[1], b.Take("RequestAddress"));
+            }
+            finally
+            {
+                a.Close();
+                if (b != null)
+                    b.Close();
+            }
         }
     }
 }
