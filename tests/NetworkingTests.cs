@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using NUnit.Framework;
 using TELTANEX.VALRIBEX.Networking;
@@ -104,8 +106,8 @@ namespace TELTANEX.VALRIBEX.Tests
         {
             M_IQDATA_SETADDRESS set = new M_IQDATA_SETADDRESS();
             set.NetworkID = (byte)NETWORK_ID.ETHERNET_AVB;
-            set.NetInfo = new AVBNetworkInfo(new byte[] { 1, 2, 3, 4, 5, 6 }, true, System.Net.IPAddress.Parse("127.0.0.2"),
-                System.Net.IPAddress.Parse("255.0.0.0"), System.Net.IPAddress.Loopback, 0);
+            set.NetInfo = new AVBNetworkInfo(new byte[] { 1, 2, 3, 4, 5, 6 }, true, IPAddress.Parse("127.0.0.2"),
+                IPAddress.Parse("255.0.0.0"), IPAddress.Loopback, 0);
             INetInfo info = RoundTrip(set).NetInfo;
             Assert.IsInstanceOf<AVBNetworkInfo>(info);
             Assert.AreEqual("127.0.0.2", ((TCPIPNetworkInfo)info).IPAddr.ToString());
@@ -449,14 +451,21 @@ namespace TELTANEX.VALRIBEX.Tests
         }
 
         /// <summary>
-        /// A's disco query reaches B over UDP; B opens the TCP link and both see each other online;
-        /// hello and state variables go both ways over it.
+        /// A's disco query reaches B over UDP; B opens the TCP link, and both see each other online.
         /// </summary>
         private static void DiscoverAndExchange(LoopbackNode a, LoopbackNode b)
         {
             a.OpenTCP();
             b.OpenTCP();
             a.Disco();
+            Exchange(a, b);
+        }
+
+        /// <summary>
+        /// Once linked, both see each other online; hello and state variables go both ways.
+        /// </summary>
+        private static void Exchange(LoopbackNode a, LoopbackNode b)
+        {
             Assert.AreEqual("257", b.Take("Online"));
             Assert.AreEqual("514", a.Take("Online"));
             a.Hello(0x0202, 5);
@@ -508,10 +517,10 @@ namespace TELTANEX.VALRIBEX.Tests
             {
                 System.Threading.Tasks.Task<string> negotiation;
                 ushort held;
-                using (System.Net.Sockets.UdpClient wire = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Parse("127.0.0.2"), 3804)))
+                using (UdpClient wire = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 3804)))
                 {
                     negotiation = System.Threading.Tasks.Task.Run(() => a.Negotiate());
-                    System.Net.IPEndPoint from = null;
+                    IPEndPoint from = null;
                     wire.Client.ReceiveTimeout = 5000;
                     byte[] bytes = wire.Receive(ref from);
                     IQNetHeader header = new IQNetHeader(bytes);
@@ -537,6 +546,60 @@ namespace TELTANEX.VALRIBEX.Tests
                 if (b != null)
                     b.Close();
             }
+        }
+
+        [Test]
+        public void TheProxyLinkCarriesTheSameMessages()
+        {
+            // the proxy at 127.0.0.2:3805 reaches B; the disco A sends for the proxy's own network (M_SENDDATA,
+            // its first message) finds nobody else there
+            TcpListener proxy = new TcpListener(IPAddress.Parse("127.0.0.2"), 3805);
+            proxy.Start();
+            new Thread(() =>
+            {
+                Socket fromA = proxy.AcceptSocket();
+                Socket toB = new Socket(SocketType.Stream, ProtocolType.Tcp);
+                toB.Connect("127.0.0.2", 3804);
+                byte[] head = Receive(fromA, 6);
+                Receive(fromA, ((head[2] << 24) | (head[3] << 16) | (head[4] << 8) | head[5]) - 6);
+                new Thread(() => Pipe(toB, fromA)) { IsBackground = true }.Start();
+                Pipe(fromA, toB);
+            }) { IsBackground = true }.Start();
+            try
+            {
+                TwoNodes((a, b) =>
+                {
+                    b.OpenTCP();
+                    a.OpenProxy("127.0.0.2", 3805);
+                    Exchange(a, b);
+                });
+            }
+            finally
+            {
+                proxy.Stop();
+            }
+        }
+
+        private static byte[] Receive(Socket s, int count)
+        {
+            byte[] b = new byte[count];
+            for (int got = 0; got < count; )
+                got += s.Receive(b, got, count - got, SocketFlags.None);
+            return b;
+        }
+
+        private static void Pipe(Socket from, Socket to)
+        {
+            byte[] buffer = new byte[4096];
+            try
+            {
+                for (int n; (n = from.Receive(buffer)) > 0; )
+                    to.Send(buffer, n, SocketFlags.None);
+            }
+            catch (Exception)
+            {
+            }
+            to.Close();
         }
     }
 }
