@@ -385,6 +385,11 @@ namespace TELTANEX.VALRIBEX.Tests
                 Assert.IsNull(_router.OpenTCPConnection(Router.NetworkPrefs.LoopbackAddress, IQTCP.defaultPort, _app.MyNode, false, 5000, _guid));
             }
 
+            public void ReadStaticRoutes(string path)
+            {
+                StaticRouteCollection.GetInstance().ReadFile(path);
+            }
+
             public void OpenProxy(string ip, ushort port)
             {
                 _router.AttemptTCPProxyConnection(IQTCP.defaultPort, _app.MyNode, ip, port, false, 5000, _guid);
@@ -545,6 +550,29 @@ namespace TELTANEX.VALRIBEX.Tests
                 a.Close();
                 if (b != null)
                     b.Close();
+            }
+        }
+
+        [Test]
+        public void ANodeTheBroadcastDoesNotReachIsFoundThroughItsStaticRoute()
+        {
+            string routes = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllLines(routes, new[] { "127.0.0.2", "not an address" });
+            LoopbackNode a = LoopbackNode.Create("127.0.0.1", "127.0.0.3", 0x0101);
+            LoopbackNode b = LoopbackNode.Create("127.0.0.2", "127.0.0.1", 0x0202);
+            try
+            {
+                a.ReadStaticRoutes(routes);
+                b.OpenTCP();
+                a.OpenTCP();
+                Assert.AreEqual("257", b.Take("Online"));
+                Assert.AreEqual("514", a.Take("Online"));
+            }
+            finally
+            {
+                a.Close();
+                b.Close();
+                System.IO.File.Delete(routes);
             }
         }
 
