@@ -179,6 +179,7 @@ namespace TELTANEX.VALRIBEX.Networking
             IQFRAME frame = _GUIConnection.ReceiveFrame() as IQFRAME;
             if (frame == null)
                 return false;
+            AddReceivedTraceItem(frame);
 
             if ((frame.Header.Flags & FLAGS.IQMSGFLAG_MULTIPART) != 0)
             {
@@ -191,6 +192,28 @@ namespace TELTANEX.VALRIBEX.Networking
                 Deliver(delegate { DispatchFrame(frame); });
             }
             return true;
+        }
+
+        /// <summary>
+        /// Lists a frame that arrived in the trace window, if tracing is on, as AddTraceItem lists one that is sent.
+        /// </summary>
+        private void AddReceivedTraceItem(IQFRAME frame)
+        {
+            IQTrace trace = _TraceForm;
+            if (trace == null)
+                return;
+            IQTrace.IQTraceMessageItem item = new IQTrace.IQTraceMessageItem();
+            item._Dir = IQTrace.IQDirection.RECEIVE;
+            item._sMessageName = MessageName(frame.Header.Method);
+            item._nLength = frame.Header.TotalPacketLength;
+            item._From = frame.Header.Src;
+            item._To = frame.Header.Dest;
+            item._frameHeader = frame.Header;
+            item._sMessageData = "Header:\r\n" + frame.Header.ToString() + "\r\n";
+            item._sFrameData = new IQNetHeader(frame.Header).ToBytes() + "\r\n";
+            if (frame.Payload != null)
+                item._sFrameData += string.Concat(Array.ConvertAll(frame.Payload, b => b.ToString("X2") + " "));
+            trace.AddMessageItem(item);
         }
 
         private void Deliver(Action raise)

@@ -1,0 +1,212 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Windows.Forms;
+using NUnit.Framework;
+using TELTANEX.VALRIBEX.Networking;
+using TELTANEX.VALRIBEX.TeltaNexApp;
+
+namespace TELTANEX.VALRIBEX.Tests
+{
+    /// <summary>
+    /// Issue L: the network trace window, the HiQnet Listener link, the serial and USB links and the adapter list.
+    /// </summary>
+    [TestFixture, Apartment(ApartmentState.STA)]
+    public class LinksTests
+    {
+        /// <summary>
+        /// One HiQnet node in an application domain of its own, on loopback address `ip`, whose broadcasts go to `peer`,
+        /// opening its TCP link through the HiQnet Listener when `useHQL` says so.
+        /// </summary>
+        public class LinkNode : MarshalByRefObject
+        {
+            private Router _router;
+            private IQMessaging _app;
+            private NetworkingTests.Inbox _inbox;
+            private readonly byte[] _guid = Guid.NewGuid().ToByteArray();
+
+            public static LinkNode Create(string ip, string peer, ushort node, bool useHQL)
+            {
+                AppDomain domain = AppDomain.CreateDomain("link " + ip, null, AppDomain.CurrentDomain.SetupInformation);
+                LinkNode n = (LinkNode)domain.CreateInstanceAndUnwrap(typeof(LinkNode).Assembly.FullName, typeof(LinkNode).FullName);
+                n.Start(ip, peer, node, useHQL);
+                return n;
+            }
+
+            private void Start(string ip, string peer, ushort node, bool useHQL)
+            {
+                NetworkPreferences prefs = new NetworkPreferences();
+                prefs.BroadcastAddress = peer;
+                prefs.LoopbackAddress = ip;
+                prefs.LoopbackOnly = true;
+                prefs.UseHiQnetListener = useHQL;
+                Router.NetworkPrefs = prefs;
+                _router = new Router(null);
+                _app = new IQMessaging(null, _router.OpenGUIConnection(node, _guid), null);
+                _inbox = NetworkingTests.Listen(_app);
+                _router.NetworkConnectionActive += (n, guid) => _inbox.Put("Online", n);
+                _app.Start(50, 0, 0);
+                Assert.IsNull(_router.OpenTCPConnection(ip, IQTCP.defaultPort, node, Router.NetworkPrefs.UseHiQnetListener, 5000, _guid));
+            }
+
+            public void Disco() { _app.SendDisco(new IQNetAddress(0xFFFF), 10000); }
+            public void Hello(ushort to, ushort session) { _app.SendHello(new IQNetAddress(to), session); }
+            public string Take(string name) { return string.Join(" ", _inbox.Take(name)); }
+
+            public void Close()
+            {
+                _app.Stop();
+                _router.CloseAllConnections();
+            }
+        }
+
+        [Test]
+        public void TheTraceWindowListsWhatIsSentAndWhatArrivesOnLoopback()
+        {
+            INetworkPreferences before = Router.NetworkPrefs;
+            NetworkPreferences prefs = new NetworkPreferences();
+            prefs.BroadcastAddress = "127.0.0.2";
+            prefs.LoopbackOnly = true;
+            Router.NetworkPrefs = prefs;
+            LinkNode peer = LinkNode.Create("127.0.0.2", "127.0.0.1", 0x0202, false);
+            Router router = new Router(null);
+            byte[] guid = Guid.NewGuid().ToByteArray();
+            IQMessaging app = new IQMessaging(null, router.OpenGUIConnection(0x0101, guid), null);
+            NetworkingTests.Inbox inbox = NetworkingTests.Listen(app);
+            router.NetworkConnectionActive += (n, g) => inbox.Put("Online", n);
+            try
+            {
+                app.StartNetworkTrace(IntPtr.Zero);
+                app.Start(50, 0, 0);
+                Assert.IsNull(router.OpenTCPConnection("127.0.0.1", IQTCP.defaultPort, 0x0101, false, 5000, guid));
+                app.SendDisco(new IQNetAddress(0xFFFF), 10000);
+                Assert.AreEqual("257", peer.Take("Online"));
+                Assert.AreEqual(0x0202, inbox.Take("Online")[0]);
+                app.SendHello(new IQNetAddress(0x0202), 5);
+                peer.Hello(0x0101, 6);
+                inbox.Take("Hello");
+
+                ListView list = null;
+                foreach (Control c in app.TraceForm.Controls)
+                    list = list ?? c as ListView;
+                IQTrace.IQTraceMessageItem sent = null, received = null;
+                for (DateTime end = DateTime.Now.AddSeconds(10); (sent == null || received == null) && DateTime.Now < end; Thread.Sleep(20))
+                {
+                    Application.DoEvents();
+                    foreach (ListViewItem row in list.Items)
+                    {
+                        IQTrace.IQTraceMessageItem item = (IQTrace.IQTraceMessageItem)row.Tag;
+                        if (item._sMessageName != METHODS.IQMSG_HELLO.ToString())
+                            continue;
+                        // the row shows direction, name, length and addresses
+                        Assert.AreEqual(new[] { item._Dir.ToString(), item._sMessageName, item._nLength.ToString(), item._From.ToString(), item._To.ToString() },
+                            new[] { row.SubItems[0].Text, row.SubItems[1].Text, row.SubItems[2].Text, row.SubItems[3].Text, row.SubItems[4].Text });
+                        if (item._Dir == IQTrace.IQDirection.SEND)
+                            sent = item;
+                        else
+                            received = item;
+                    }
+                }
+                Assert.IsNotNull(sent, "the hello sent");
+                Assert.IsNotNull(received, "the hello received");
+                Assert.AreEqual(new IQNetAddress(0x0101), sent._From);
+                Assert.AreEqual(new IQNetAddress(0x0202), sent._To);
+                Assert.AreEqual(new IQNetAddress(0x0202), received._From);
+                Assert.AreEqual(new IQNetAddress(0x0101), received._To);
+                // the header's bytes (version 2, length 25), then the payload's: session number 6, flag mask 0
+                StringAssert.StartsWith("02 19 00 00 00 1D 02 02 ", received._sFrameData);
+                StringAssert.EndsWith("\r\n00 06 00 00 ", received._sFrameData);
+                Assert.AreEqual(received._nLength, (uint)received._sFrameData.Replace("\r\n", "").Length / 3);
+            }
+            finally
+            {
+                app.StopNetworkTrace();
+                app.Stop();
+                router.CloseAllConnections();
+                peer.Close();
+                Router.NetworkPrefs = before;
+            }
+        }
+
+        [Test]
+        public void TwoNodesTalkThroughTheHiQnetListener()
+        {
+            LinkNode a = LinkNode.Create("127.0.0.1", "127.0.0.2", 0x0101, true);
+            LinkNode b = LinkNode.Create("127.0.0.2", "127.0.0.1", 0x0202, true);
+            try
+            {
+                a.Disco();
+                Assert.AreEqual("257", b.Take("Online"));
+                Assert.AreEqual("514", a.Take("Online"));
+                a.Hello(0x0202, 5);
+                Assert.AreEqual("0101.00.000000 5", b.Take("Hello"));
+                b.Hello(0x0101, 6);
+                Assert.AreEqual("0202.00.000000 6", a.Take("Hello"));
+            }
+            finally
+            {
+                a.Close();
+                b.Close();
+            }
+        }
+
+        /// <summary>
+        /// A router with two applications, a (0x0101) and b (0x0202), whose link is opened from the network preferences.
+        /// </summary>
+        private static void WithLink(Action<Router, NetworkPreferences> open)
+        {
+            Router router = new Router(null);
+            IQMessaging a = new IQMessaging(null, router.OpenGUIConnection(0x0101, Guid.NewGuid().ToByteArray()), null);
+            IQMessaging b = new IQMessaging(null, router.OpenGUIConnection(0x0202, Guid.NewGuid().ToByteArray()), null);
+            NetworkingTests.Inbox inB = NetworkingTests.Listen(b);
+            a.Start(50, 0, 0);
+            b.Start(50, 0, 0);
+            try
+            {
+                open(router, new NetworkPreferences());
+                // the program goes on: its applications still reach each other
+                a.SendHello(new IQNetAddress(0x0202), 3);
+                Assert.AreEqual(3, inB.Take("Hello")[1]);
+            }
+            finally
+            {
+                a.Stop();
+                b.Stop();
+                router.CloseAllConnections();
+            }
+        }
+
+        [Test]
+        public void ASerialLinkFailsAtTheWindowsSerialPortCallAndTheRouterGoesOn()
+        {
+            WithLink((router, prefs) =>
+            {
+                prefs.ComPortInfo.Add("COM1:57600");
+                foreach (string com in ((INetworkPreferences)prefs).ComPortInfo)
+                    Assert.Catch<TypeLoadException>(() => router.OpenRS232Connection(com, 57600, prefs.AppIQNetAddrInfo, prefs.AppGuid.ToByteArray()));
+            });
+        }
+
+        [Test]
+        public void AUsbLinkStartsAndFindsNoDevice()
+        {
+            WithLink((router, prefs) =>
+            {
+                prefs.USB20VendorID.Add("1240");
+                prefs.USB20ProductID.Add("63");
+                prefs.USB20VersionNumber.Add("0");
+                router.OpenUSB20Connection(prefs.USB20VendorID, prefs.USB20ProductID, prefs.USB20VersionNumber, prefs.AppIQNetAddrInfo, prefs.AppGuid.ToByteArray());
+                Thread.Sleep(300);
+            });
+        }
+
+        [Test]
+        public void TheAdapterListFailsAtTheWindowsCallsAndItsWatchEndsByItself()
+        {
+            Assert.Catch<TypeLoadException>(() => AdapterInfo.GetAdapters());
+            Assert.AreEqual(0, AdapterInfo.Adapters.Count);
+            AdapterInfo.StartAdapterListChangedThread();
+            Assert.IsTrue(AdapterInfo.AdapterListChangedThread.Join(5000));
+        }
+    }
+}
