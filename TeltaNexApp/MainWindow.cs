@@ -35,6 +35,8 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
 
             ToolStripMenuItem view = new ToolStripMenuItem("&View");
             view.DropDownItems.Add(new ToolStripMenuItem("&Event Log", null, delegate { ShowEventLog(); }));
+            view.DropDownItems.Add(new ToolStripMenuItem("Network &Trace", null, delegate { ShowNetworkTrace(); }));
+            view.DropDownItems.Add(new ToolStripMenuItem("Network &Adapters", null, delegate { ShowAdapters(); }));
             _menu.Items.Add(view);
 
             _status.Text = "Ready";
@@ -57,6 +59,39 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             }
             viewer.Show();
             viewer.Activate();
+        }
+
+        /// <summary>
+        /// Opens the trace window of the program's HiQnet messaging, a window of its own (no parent window).
+        /// </summary>
+        private void ShowNetworkTrace()
+        {
+            if (Networking.IQMessaging.GlobalMessaging == null)
+                SetStatus("The network is not started");
+            else
+                Networking.IQMessaging.GlobalMessaging.StartNetworkTrace(IntPtr.Zero);
+        }
+
+        /// <summary>
+        /// Lists the network adapters (Windows' IP helper); where it can't be called the list stays empty and the status says why.
+        /// </summary>
+        private void ShowAdapters()
+        {
+            try
+            {
+                AdapterInfo.GetAdapters();
+            }
+            catch (Exception ex)
+            {
+                SetStatus("The network adapters can't be listed: " + ex.Message);
+            }
+            Form adapters = new Form();
+            adapters.Text = "Network Adapters";
+            ListBox list = new ListBox();
+            list.Dock = DockStyle.Fill;
+            adapters.Controls.Add(list);
+            Tester.TestListbox(list);
+            adapters.Show(this);
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)

@@ -14,6 +14,8 @@ namespace TELTANEX.VALRIBEX.Tests
     [TestFixture, Apartment(ApartmentState.STA)]
     public class LinksTests
     {
+        // The nodes here use loopback addresses of their own (127.0.0.3 to .6), apart from the other tests' .1 and .2.
+
         /// <summary>
         /// One HiQnet node in an application domain of its own, on loopback address `ip`, whose broadcasts go to `peer`,
         /// opening its TCP link through the HiQnet Listener when `useHQL` says so.
@@ -47,6 +49,11 @@ namespace TELTANEX.VALRIBEX.Tests
                 _router.NetworkConnectionActive += (n, guid) => _inbox.Put("Online", n);
                 _app.Start(50, 0, 0);
                 Assert.IsNull(_router.OpenTCPConnection(ip, IQTCP.defaultPort, node, Router.NetworkPrefs.UseHiQnetListener, 5000, _guid));
+                foreach (ConnectionItem ci in _router._Connections)
+                {
+                    if (ci._Protocol is IQTCP)
+                        Assert.AreEqual(useHQL, ((IQTCP)ci._Protocol).UseHiQnetListener);
+                }
             }
 
             public void Disco() { _app.SendDisco(new IQNetAddress(0xFFFF), 10000); }
@@ -65,10 +72,11 @@ namespace TELTANEX.VALRIBEX.Tests
         {
             INetworkPreferences before = Router.NetworkPrefs;
             NetworkPreferences prefs = new NetworkPreferences();
-            prefs.BroadcastAddress = "127.0.0.2";
+            prefs.BroadcastAddress = "127.0.0.4";
+            prefs.LoopbackAddress = "127.0.0.3";
             prefs.LoopbackOnly = true;
             Router.NetworkPrefs = prefs;
-            LinkNode peer = LinkNode.Create("127.0.0.2", "127.0.0.1", 0x0202, false);
+            LinkNode peer = LinkNode.Create("127.0.0.4", "127.0.0.3", 0x0202, false);
             Router router = new Router(null);
             byte[] guid = Guid.NewGuid().ToByteArray();
             IQMessaging app = new IQMessaging(null, router.OpenGUIConnection(0x0101, guid), null);
@@ -78,7 +86,7 @@ namespace TELTANEX.VALRIBEX.Tests
             {
                 app.StartNetworkTrace(IntPtr.Zero);
                 app.Start(50, 0, 0);
-                Assert.IsNull(router.OpenTCPConnection("127.0.0.1", IQTCP.defaultPort, 0x0101, false, 5000, guid));
+                Assert.IsNull(router.OpenTCPConnection("127.0.0.3", IQTCP.defaultPort, 0x0101, false, 5000, guid));
                 app.SendDisco(new IQNetAddress(0xFFFF), 10000);
                 Assert.AreEqual("257", peer.Take("Online"));
                 Assert.AreEqual(0x0202, inbox.Take("Online")[0]);
@@ -131,8 +139,8 @@ namespace TELTANEX.VALRIBEX.Tests
         [Test]
         public void TwoNodesTalkThroughTheHiQnetListener()
         {
-            LinkNode a = LinkNode.Create("127.0.0.1", "127.0.0.2", 0x0101, true);
-            LinkNode b = LinkNode.Create("127.0.0.2", "127.0.0.1", 0x0202, true);
+            LinkNode a = LinkNode.Create("127.0.0.5", "127.0.0.6", 0x0101, true);
+            LinkNode b = LinkNode.Create("127.0.0.6", "127.0.0.5", 0x0202, true);
             try
             {
                 a.Disco();
@@ -207,6 +215,32 @@ namespace TELTANEX.VALRIBEX.Tests
             Assert.AreEqual(0, AdapterInfo.Adapters.Count);
             AdapterInfo.StartAdapterListChangedThread();
             Assert.IsTrue(AdapterInfo.AdapterListChangedThread.Join(5000));
+        }
+
+        [Test]
+        public void TheMainWindowsMenuOpensTheTraceWindowAndTheAdapterList()
+        {
+            Router router = new Router(null);
+            IQMessaging app = new IQMessaging(null, router.OpenGUIConnection(0x0101, Guid.NewGuid().ToByteArray()), null);
+            try
+            {
+                using (MainWindow window = new MainWindow())
+                {
+                    window.Show();
+                    ToolStripMenuItem view = (ToolStripMenuItem)window.MainMenuStrip.Items[1];
+                    view.DropDownItems[1].PerformClick();
+                    Assert.IsTrue(app.TraceForm.Visible);
+                    // the adapter list fails at the Windows call: the status says so and an empty list shows
+                    view.DropDownItems[2].PerformClick();
+                    StringAssert.StartsWith("The network adapters can't be listed", ((StatusStrip)window.Controls[0]).Items[0].Text);
+                    Assert.AreEqual("Network Adapters", window.OwnedForms[0].Text);
+                }
+            }
+            finally
+            {
+                app.StopNetworkTrace();
+                router.CloseAllConnections();
+            }
         }
     }
 }
