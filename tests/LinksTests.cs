@@ -230,6 +230,11 @@ namespace TELTANEX.VALRIBEX.Tests
                     ToolStripMenuItem view = (ToolStripMenuItem)window.MainMenuStrip.Items[1];
                     view.DropDownItems[1].PerformClick();
                     Assert.IsTrue(app.TraceForm.Visible);
+                    // closed by its user, the trace window opens again from the menu
+                    app.TraceForm.Close();
+                    Assert.IsNull(app.TraceForm);
+                    view.DropDownItems[1].PerformClick();
+                    Assert.IsTrue(app.TraceForm.Visible);
                     // the adapter list fails at the Windows call: the status says so and an empty list shows
                     view.DropDownItems[2].PerformClick();
                     StringAssert.StartsWith("The network adapters can't be listed", ((StatusStrip)window.Controls[0]).Items[0].Text);

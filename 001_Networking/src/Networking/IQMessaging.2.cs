@@ -57,6 +57,7 @@ namespace TELTANEX.VALRIBEX.Networking
 		private void _TraceForm_Closed(object sender, EventArgs e)
 		{
 			_TraceForm = null;
+			_bNetworkTrace = false;
 		}
 		/// <summary>
 		/// you can disable tracing network traffic and close the trace view.
