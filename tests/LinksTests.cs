@@ -27,15 +27,15 @@ namespace TELTANEX.VALRIBEX.Tests
             private NetworkingTests.Inbox _inbox;
             private readonly byte[] _guid = Guid.NewGuid().ToByteArray();
 
-            public static LinkNode Create(string ip, string peer, ushort node, bool useHQL)
+            public static LinkNode Create(string ip, string peer, ushort node, bool useHQL, bool appProtocol = false)
             {
                 AppDomain domain = AppDomain.CreateDomain("link " + ip, null, AppDomain.CurrentDomain.SetupInformation);
                 LinkNode n = (LinkNode)domain.CreateInstanceAndUnwrap(typeof(LinkNode).Assembly.FullName, typeof(LinkNode).FullName);
-                n.Start(ip, peer, node, useHQL);
+                n.Start(ip, peer, node, useHQL, appProtocol);
                 return n;
             }
 
-            private void Start(string ip, string peer, ushort node, bool useHQL)
+            private void Start(string ip, string peer, ushort node, bool useHQL, bool appProtocol)
             {
                 NetworkPreferences prefs = new NetworkPreferences();
                 prefs.BroadcastAddress = peer;
@@ -48,6 +48,15 @@ namespace TELTANEX.VALRIBEX.Tests
                 _inbox = NetworkingTests.Listen(_app);
                 _router.NetworkConnectionActive += (n, guid) => _inbox.Put("Online", n);
                 _app.Start(50, 0, 0);
+                if (appProtocol)
+                {
+                    System.Collections.Hashtable discos = new System.Collections.Hashtable();
+                    discos[node] = IQTCP.MakeDisco(node, new Guid(_guid), 0xFFFF, 0);
+                    IQFRAME[] announced = new IQFRAME[] { (IQFRAME)discos[node] };
+                    Assert.IsTrue(_router.OpenHiQnetAppConnection(discos, System.Net.IPAddress.Parse(ip), Router.NetworkPrefs.UseHiQnetListener,
+                        adapter => announced, false, false));
+                    return;
+                }
                 Assert.IsNull(_router.OpenTCPConnection(ip, IQTCP.defaultPort, node, Router.NetworkPrefs.UseHiQnetListener, 5000, _guid));
                 foreach (ConnectionItem ci in _router._Connections)
                 {
@@ -245,6 +254,24 @@ namespace TELTANEX.VALRIBEX.Tests
             {
                 app.StopNetworkTrace();
                 router.CloseAllConnections();
+            }
+        }
+
+        [Test]
+        public void AnApplicationProtocolAnnouncesItsNodesThroughTheHiQnetListener()
+        {
+            LinkNode a = LinkNode.Create("127.0.0.7", "127.0.0.8", 0x0101, true, true);
+            LinkNode b = LinkNode.Create("127.0.0.8", "127.0.0.7", 0x0202, true);
+            try
+            {
+                // b's disco query makes a announce its node at once
+                b.Disco();
+                Assert.AreEqual("257", b.Take("Online"));
+            }
+            finally
+            {
+                a.Close();
+                b.Close();
             }
         }
     }
