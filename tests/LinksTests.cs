@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Threading;
 using System.Windows.Forms;
 using NUnit.Framework;
@@ -14,11 +13,12 @@ namespace TELTANEX.VALRIBEX.Tests
     [TestFixture, Apartment(ApartmentState.STA)]
     public class LinksTests
     {
-        // The nodes here use loopback addresses of their own (127.0.0.3 to .6), apart from the other tests' .1 and .2.
+        // The nodes here use loopback addresses of their own (127.0.0.3 to .8), apart from the other tests' .1 and .2.
 
         /// <summary>
         /// One HiQnet node in an application domain of its own, on loopback address `ip`, whose broadcasts go to `peer`,
-        /// opening its TCP link through the HiQnet Listener when `useHQL` says so.
+        /// opening its TCP link through the HiQnet Listener when `useHQL` says so, or (`appProtocol`) a HiQnet application
+        /// link (HiQnetAppProtocol) that announces the node.
         /// </summary>
         public class LinkNode : MarshalByRefObject
         {
