@@ -23,6 +23,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
         {
             Text = TeltaNexStrings.APP_NAME;
             _prefs = Preferences.Load(Path.Combine(Application.CommonAppDataPath, "Preferences.xml"));
+            Networking.Router.NetworkPrefs = _prefs.Network;
             SAHelper.SetupTeltaNexApplication(TeltaNexStrings.APP_NAME, _prefs, null, null, null, this, null);
             TeltaNexStorage.App = this;
             Width = 1024;
@@ -34,6 +35,8 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
 
             ToolStripMenuItem view = new ToolStripMenuItem("&View");
             view.DropDownItems.Add(new ToolStripMenuItem("&Event Log", null, delegate { ShowEventLog(); }));
+            view.DropDownItems.Add(new ToolStripMenuItem("Network &Trace", null, delegate { ShowNetworkTrace(); }));
+            view.DropDownItems.Add(new ToolStripMenuItem("Network &Adapters", null, delegate { ShowAdapters(); }));
             _menu.Items.Add(view);
 
             _status.Text = "Ready";
@@ -64,6 +67,39 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             }
             viewer.Show();
             viewer.Activate();
+        }
+
+        /// <summary>
+        /// Opens the trace window of the program's HiQnet messaging, a window of its own (no parent window).
+        /// </summary>
+        private void ShowNetworkTrace()
+        {
+            if (Networking.IQMessaging.GlobalMessaging == null)
+                SetStatus("The network is not started");
+            else
+                Networking.IQMessaging.GlobalMessaging.StartNetworkTrace(IntPtr.Zero);
+        }
+
+        /// <summary>
+        /// Lists the network adapters (Windows' IP helper); where it can't be called the list stays empty and the status says why.
+        /// </summary>
+        private void ShowAdapters()
+        {
+            try
+            {
+                AdapterInfo.GetAdapters();
+            }
+            catch (Exception ex)
+            {
+                SetStatus("The network adapters can't be listed: " + ex.Message);
+            }
+            Form adapters = new Form();
+            adapters.Text = "Network Adapters";
+            ListBox list = new ListBox();
+            list.Dock = DockStyle.Fill;
+            adapters.Controls.Add(list);
+            Tester.TestListbox(list);
+            adapters.Show(this);
         }
 
         protected override void OnFormClosed(FormClosedEventArgs e)

@@ -2,9 +2,12 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using NUnit.Framework;
 using TELTANEX.VALRIBEX.Networking;
+using TELTANEX.VALRIBEX.TeltaNexApp;
 
 namespace TELTANEX.VALRIBEX.Tests
 {
@@ -103,8 +106,8 @@ namespace TELTANEX.VALRIBEX.Tests
         {
             M_IQDATA_SETADDRESS set = new M_IQDATA_SETADDRESS();
             set.NetworkID = (byte)NETWORK_ID.ETHERNET_AVB;
-            set.NetInfo = new AVBNetworkInfo(new byte[] { 1, 2, 3, 4, 5, 6 }, true, System.Net.IPAddress.Parse("127.0.0.2"),
-                System.Net.IPAddress.Parse("255.0.0.0"), System.Net.IPAddress.Loopback, 0);
+            set.NetInfo = new AVBNetworkInfo(new byte[] { 1, 2, 3, 4, 5, 6 }, true, IPAddress.Parse("127.0.0.2"),
+                IPAddress.Parse("255.0.0.0"), IPAddress.Loopback, 0);
             INetInfo info = RoundTrip(set).NetInfo;
             Assert.IsInstanceOf<AVBNetworkInfo>(info);
             Assert.AreEqual("127.0.0.2", ((TCPIPNetworkInfo)info).IPAddr.ToString());
@@ -137,15 +140,12 @@ namespace TELTANEX.VALRIBEX.Tests
             return r;
         }
 
-#if ROUTER_BUILDS
-        // The job of issue B: two applications on one Router. Router.cs and the IQMessaging halves compile only
-        // once the transports they name exist (IQTCP's TCPPhy, UDPStream, TCPStream, TcpClientOpened,
-        // StaticRouteCollection; IQ232, IQTrace, HQLClient and CHIDClient of issue L): then these tests join the build.
+        // The job of issue B: two applications on one Router.
 
         /// <summary>
         /// What one application's messaging raised, by event name, in order.
         /// </summary>
-        private class Inbox
+        internal class Inbox
         {
             private readonly Dictionary<string, Queue<object[]>> _events = new Dictionary<string, Queue<object[]>>();
 
@@ -160,9 +160,9 @@ namespace TELTANEX.VALRIBEX.Tests
                 }
             }
 
-            public object[] Take(string name)
+            public object[] Take(string name, int seconds = 10)
             {
-                DateTime end = DateTime.Now.AddSeconds(10);
+                DateTime end = DateTime.Now.AddSeconds(seconds);
                 lock (_events)
                 {
                     while (!_events.ContainsKey(name) || _events[name].Count == 0)
@@ -175,7 +175,7 @@ namespace TELTANEX.VALRIBEX.Tests
             }
         }
 
-        private static Inbox Listen(IQMessaging m)
+        internal static Inbox Listen(IQMessaging m)
         {
             Inbox inbox = new Inbox();
             m.ReceiveDisco += (node, cost, guid, max, netId, dest, src, flags, netInfo) => inbox.Put("Disco", node, max, src);
@@ -337,6 +337,297 @@ namespace TELTANEX.VALRIBEX.Tests
             });
         }
 
-#endif
+        /// <summary>
+        /// One HiQnet node in an application domain of its own (the code keeps its router and transports in
+        /// statics, one set a node): a Router with an application (IQMessaging) and an IQTCP at node address
+        /// `node` on loopback address `ip`, whose broadcasts go to `peer`. What its application and router
+        /// receive is handed out as text.
+        /// </summary>
+        public class LoopbackNode : MarshalByRefObject
+        {
+            private Router _router;
+            private IQMessaging _app;
+            private Inbox _inbox;
+            private byte[] _guid = Guid.NewGuid().ToByteArray();
+
+            public static LoopbackNode Create(string ip, string peer, ushort node)
+            {
+                AppDomain domain = AppDomain.CreateDomain("node " + ip, null, AppDomain.CurrentDomain.SetupInformation);
+                LoopbackNode n = (LoopbackNode)domain.CreateInstanceAndUnwrap(typeof(LoopbackNode).Assembly.FullName, typeof(LoopbackNode).FullName);
+                n.Start(ip, peer, node);
+                return n;
+            }
+
+            private void Start(string ip, string peer, ushort node)
+            {
+                NetworkPreferences prefs = new NetworkPreferences();
+                prefs.BroadcastAddress = peer;
+                prefs.LoopbackAddress = ip;
+                prefs.LoopbackOnly = true;
+                Router.NetworkPrefs = prefs;
+                _router = new Router(null);
+                _app = new IQMessaging(null, _router.OpenGUIConnection(node, _guid), null);
+                _inbox = Listen(_app);
+                _app.ReceiveRequestAddress += (address, dest, src, flags) =>
+                {
+                    // answered as DiscoveryManager answers it: the address is taken
+                    if (address == _app.MyNode)
+                        _app.SendAddressUsed(new IQNetAddress(0xFFFF), new IQNetAddress(address), 0);
+                    _inbox.Put("RequestAddress", address);
+                };
+                _router.NetworkConnectionActive += (n, guid) => _inbox.Put("Online", n);
+                _router.NetworkConnectionInactive += (n, guid) => _inbox.Put("Offline", n);
+                _app.Start(50, 0, 0);
+            }
+
+            public void OpenTCP()
+            {
+                Assert.IsNull(_router.OpenTCPConnection(Router.NetworkPrefs.LoopbackAddress, IQTCP.defaultPort, _app.MyNode, false, 5000, _guid));
+            }
+
+            public void ReadStaticRoutes(string path)
+            {
+                StaticRouteCollection.GetInstance().ReadFile(path);
+            }
+
+            public void OpenProxy(string ip, ushort port)
+            {
+                _router.AttemptTCPProxyConnection(IQTCP.defaultPort, _app.MyNode, ip, port, false, 5000, _guid);
+            }
+
+            public void Disco() { _app.SendDisco(new IQNetAddress(0xFFFF), 10000); }
+            public void Hello(ushort to, ushort session) { _app.SendHello(new IQNetAddress(to), session); }
+            public void Goodbye(ushort to) { _app.SendGoodbye(new IQNetAddress(to)); }
+            public void SvSet(ushort to, uint obj, ushort id, float val) { _app.SendMultiSvSet(new SV_DATA_VAL[] { new SV_DATA_VAL(id, eSvValueTypes.Float, val) }, new IQNetAddress(to, obj)); }
+            public void SvGet(ushort to, ushort id) { _app.SendMultiSvGet(new ushort[] { id }, new IQNetAddress(to)); }
+            public void SvGetInfo(ushort to, ushort id, uint val) { _app.SendMultiSvGetInfo(new SV_DATA_VAL[] { new SV_DATA_VAL(id, eSvValueTypes.ULong, val) }, new IQNetAddress(to)); }
+
+            /// <summary>
+            /// The arguments of the next `name` event, as text; array items as id=value.
+            /// </summary>
+            public string Take(string name, int seconds = 10)
+            {
+                return string.Join(" ", Array.ConvertAll(_inbox.Take(name, seconds), Text));
+            }
+
+            private static string Text(object o)
+            {
+                if (o is ushort[])
+                    return string.Join(",", (ushort[])o);
+                if (o is SV_DATA_VAL[])
+                    return string.Join(",", Array.ConvertAll((SV_DATA_VAL[])o, sv => sv.ID + "=" + sv.Val));
+                return Convert.ToString(o, System.Globalization.CultureInfo.InvariantCulture);
+            }
+
+            /// <summary>
+            /// Negotiates a node address before going online; the status and the address.
+            /// </summary>
+            public string Negotiate()
+            {
+                AddressNegotiator negotiator = new AddressNegotiator(false);
+                return negotiator.NegotiateNodeAddress() + " " + negotiator.NodeAddress;
+            }
+
+            public void SilenceKeepAlives()
+            {
+                Router.DisableKeepAlives();
+            }
+
+            public void Close()
+            {
+                _app.Stop();
+                _router.CloseAllConnections();
+            }
+        }
+
+        private static void TwoNodes(Action<LoopbackNode, LoopbackNode> exchange)
+        {
+            LoopbackNode a = LoopbackNode.Create("127.0.0.1", "127.0.0.2", 0x0101);
+            LoopbackNode b = LoopbackNode.Create("127.0.0.2", "127.0.0.1", 0x0202);
+            try
+            {
+                exchange(a, b);
+            }
+            finally
+            {
+                a.Close();
+                b.Close();
+            }
+        }
+
+        /// <summary>
+        /// A's disco query reaches B over UDP; B opens the TCP link, and both see each other online.
+        /// </summary>
+        private static void DiscoverAndExchange(LoopbackNode a, LoopbackNode b)
+        {
+            a.OpenTCP();
+            b.OpenTCP();
+            a.Disco();
+            Exchange(a, b);
+        }
+
+        /// <summary>
+        /// Once linked, both see each other online; hello and state variables go both ways.
+        /// </summary>
+        private static void Exchange(LoopbackNode a, LoopbackNode b)
+        {
+            Assert.AreEqual("257", b.Take("Online"));
+            Assert.AreEqual("514", a.Take("Online"));
+            a.Hello(0x0202, 5);
+            Assert.AreEqual("0101.00.000000 5", b.Take("Hello"));
+            b.Hello(0x0101, 6);
+            Assert.AreEqual("0202.00.000000 6", a.Take("Hello"));
+            a.SvSet(0x0202, 0x01000005, 7, 0.25f);
+            Assert.AreEqual("7=0.25 0202.01.000005", b.Take("MultiSvSet"));
+            // the link began with A's transport asking B for no state variable, to start B's keep-alives
+            Assert.AreEqual("", b.Take("MultiSvGet"));
+            a.SvGet(0x0202, 7);
+            Assert.AreEqual("7", b.Take("MultiSvGet"));
+            b.SvGetInfo(0x0101, 7, 42);
+            Assert.AreEqual("7=42", a.Take("MultiSvGetInfo"));
+        }
+
+        [Test]
+        public void TwoNodesOnLoopbackTalkOverTcpUntilOneSaysGoodbye()
+        {
+            TwoNodes((a, b) =>
+            {
+                DiscoverAndExchange(a, b);
+                a.Goodbye(0x0202);
+                Assert.AreEqual("0101.00.000000", b.Take("Goodbye").Split(' ')[0]);
+                Assert.AreEqual("257", b.Take("Offline"));
+                Assert.AreEqual("514", a.Take("Offline"));
+            });
+        }
+
+        [Test]
+        public void ANodeThatFallsSilentGoesOfflineAfterItsTimeOut()
+        {
+            TwoNodes((a, b) =>
+            {
+                DiscoverAndExchange(a, b);
+                b.SilenceKeepAlives();
+                DateTime silent = DateTime.Now;
+                Assert.AreEqual("514", a.Take("Offline", 40));
+                Assert.Greater((DateTime.Now - silent).TotalSeconds, 15);
+                Assert.AreEqual("257", b.Take("Offline"));
+            });
+        }
+
+        [Test]
+        public void AddressNegotiationGivesUpAnAddressAnotherNodeHoldsAndSettlesOnAFreeOne()
+        {
+            LoopbackNode a = LoopbackNode.Create("127.0.0.1", "127.0.0.2", 0x0101), b = null;
+            try
+            {
+                System.Threading.Tasks.Task<string> negotiation;
+                ushort held;
+                using (UdpClient wire = new UdpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 3804)))
+                {
+                    negotiation = System.Threading.Tasks.Task.Run(() => a.Negotiate());
+                    IPEndPoint from = null;
+                    wire.Client.ReceiveTimeout = 5000;
+                    byte[] bytes = wire.Receive(ref from);
+                    IQNetHeader header = new IQNetHeader(bytes);
+                    Assert.AreEqual((ushort)METHODS.IQMSG_REQUESTADDRESS, header.Method);
+                    M_IQDATA_REQUESTADDRESS request = new M_IQDATA_REQUESTADDRESS();
+                    request.FromByteArray(Slice(bytes, (int)header.HeaderLen, bytes.Length - (int)header.HeaderLen));
+                    request.Twiddle();
+                    held = request.Address;
+                }
+                // B holds the address A asked for first, and says so when A asks again
+                b = LoopbackNode.Create("127.0.0.2", "127.0.0.1", held);
+                b.OpenTCP();
+                Assert.AreEqual(held.ToString(), b.Take("RequestAddress"));
+                Assert.IsTrue(negotiation.Wait(30000));
+                string[] result = negotiation.Result.Split(' ');
+                Assert.AreEqual("Success", result[0]);
+                Assert.AreNotEqual(held.ToString(), result[1]);
+                Assert.AreEqual(result[1], b.Take("RequestAddress"));
+            }
+            finally
+            {
+                a.Close();
+                if (b != null)
+                    b.Close();
+            }
+        }
+
+        [Test]
+        public void ANodeTheBroadcastDoesNotReachIsFoundThroughItsStaticRoute()
+        {
+            string routes = System.IO.Path.GetTempFileName();
+            System.IO.File.WriteAllLines(routes, new[] { "127.0.0.2", "not an address" });
+            LoopbackNode a = LoopbackNode.Create("127.0.0.1", "127.0.0.3", 0x0101);
+            LoopbackNode b = LoopbackNode.Create("127.0.0.2", "127.0.0.1", 0x0202);
+            try
+            {
+                a.ReadStaticRoutes(routes);
+                b.OpenTCP();
+                a.OpenTCP();
+                Assert.AreEqual("257", b.Take("Online"));
+                Assert.AreEqual("514", a.Take("Online"));
+            }
+            finally
+            {
+                a.Close();
+                b.Close();
+                System.IO.File.Delete(routes);
+            }
+        }
+
+        [Test]
+        public void TheProxyLinkCarriesTheSameMessages()
+        {
+            // the proxy at 127.0.0.2:3805 reaches B; the disco A sends for the proxy's own network (M_SENDDATA,
+            // its first message) finds nobody else there
+            TcpListener proxy = new TcpListener(IPAddress.Parse("127.0.0.2"), 3805);
+            proxy.Start();
+            new Thread(() =>
+            {
+                Socket fromA = proxy.AcceptSocket();
+                Socket toB = new Socket(SocketType.Stream, ProtocolType.Tcp);
+                toB.Connect("127.0.0.2", 3804);
+                byte[] head = Receive(fromA, 6);
+                Receive(fromA, ((head[2] << 24) | (head[3] << 16) | (head[4] << 8) | head[5]) - 6);
+                new Thread(() => Pipe(toB, fromA)) { IsBackground = true }.Start();
+                Pipe(fromA, toB);
+            }) { IsBackground = true }.Start();
+            try
+            {
+                TwoNodes((a, b) =>
+                {
+                    b.OpenTCP();
+                    a.OpenProxy("127.0.0.2", 3805);
+                    Exchange(a, b);
+                });
+            }
+            finally
+            {
+                proxy.Stop();
+            }
+        }
+
+        private static byte[] Receive(Socket s, int count)
+        {
+            byte[] b = new byte[count];
+            for (int got = 0; got < count; )
+                got += s.Receive(b, got, count - got, SocketFlags.None);
+            return b;
+        }
+
+        private static void Pipe(Socket from, Socket to)
+        {
+            byte[] buffer = new byte[4096];
+            try
+            {
+                for (int n; (n = from.Receive(buffer)) > 0; )
+                    to.Send(buffer, n, SocketFlags.None);
+            }
+            catch (Exception)
+            {
+            }
+            to.Close();
+        }
     }
 }

@@ -1,7 +1,9 @@
 // Stand-in for the HIDClient library (CHIDClient), the USB-HID client IQUSB20 talks to HiQnet devices through.
-// This machine has no HID device: the device list is empty, and opening or writing to a device path fails as a removed device.
+// This machine has no HID device: the client announces its (empty) device list once when it starts, and opening or
+// writing a device path fails as a removed device.
 using System;
 using System.Collections;
+using System.Threading;
 
 namespace TELTANEX.VALRIBEX.HIDClient
 {
@@ -19,13 +21,13 @@ namespace TELTANEX.VALRIBEX.HIDClient
 
     public unsafe class CHIDClient : IDisposable
     {
-        public enum CHIDError : uint
+        public enum CHIDError
         {
             CHID_E_SUCCESS = 0,
-            CHID_E_FAIL = 0x80004005,
-            CHID_E_INVALID_VENDOR_IDENTIFICATION = 0x80040001,
-            CHID_E_DEVICE_REMOVED = 0x80040002,
-            CHID_E_GENERAL_FAILURE = 0x80040003
+            CHID_E_FAIL = 1,
+            CHID_E_INVALID_VENDOR_IDENTIFICATION = 2,
+            CHID_E_DEVICE_REMOVED = 3,
+            CHID_E_GENERAL_FAILURE = 4
         }
 
         public enum CloseType : byte
@@ -61,7 +63,14 @@ namespace TELTANEX.VALRIBEX.HIDClient
         public event MsgSendToDeviceSuccessHandler OnMsgSendToDeviceSuccess;
         public event ReplaceMessageHandler OnReplaceMessage;
 
-        const int DeviceRemoved = unchecked((int)CHIDError.CHID_E_DEVICE_REMOVED);
+        const int DeviceRemoved = (int)CHIDError.CHID_E_DEVICE_REMOVED;
+        readonly Timer _announce;
+
+        public CHIDClient()
+        {
+            // the devices present when the client starts are announced as a change of the device list
+            _announce = new Timer(delegate { DeviceListChangedHandler h = OnDeviceListChanged; if (h != null) h(); }, null, 100, Timeout.Infinite);
+        }
 
         // Lists the paths of the attached HID devices that match one of the vendor/product/version entries.
         public void GetDevicePathList(ArrayList pathList, ArrayList vendorProductVersion)
@@ -88,6 +97,7 @@ namespace TELTANEX.VALRIBEX.HIDClient
 
         public void Dispose()
         {
+            _announce.Dispose();
         }
     }
 }

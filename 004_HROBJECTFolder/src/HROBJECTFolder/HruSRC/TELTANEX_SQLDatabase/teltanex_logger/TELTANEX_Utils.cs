@@ -30,13 +30,10 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
         Medium = 1,
         Low = 2,
 
-        // The names other parts log with, each at the priority it means.
-        HIGH = High, HighPriority = High, HighestPriority = High, IMMEDIATE = High, IMPORTANT = High, MAJOR = High,
-        PRIORITY_HIGH = High, P_High = High, Significant = High, TELTANEX_LOGPRI_CRITICAL = High, eError = High,
-        kHigh = High, logPriorityHigh = High,
-        MEDIUM = Medium, MedPriority = Medium, Mid = Medium, NORMAL = Medium, Normal = Medium, Notification = Medium,
-        WARNING = Medium, eWarning = Medium, kMedium = Medium, logPriorityMed = Medium, priMed = Medium,
-        DEBUGING = Low, LOW = Low, low = Low, Trivial = Low
+        // The names other parts log with: each a value of its own, so a name reads back as the one logged.
+        HIGH = 3, HighPriority, HighestPriority, IMMEDIATE, IMPORTANT, MAJOR, PRIORITY_HIGH, P_High, Significant,
+        TELTANEX_LOGPRI_CRITICAL, eError, kHigh, logPriorityHigh, MEDIUM, MedPriority, Mid, NORMAL, Normal,
+        Notification, WARNING, eWarning, kMedium, logPriorityMed, priMed, DEBUGING, LOW, low, Trivial
     }
 
     public enum logType
@@ -45,13 +42,10 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
         Warning = 1,
         Info = 2,
 
-        // The names other parts log with, each as the type it means.
-        ERROR = Error, ERROR_INTERNAL = Error, LogError = Error, LT_Critical = Error, TELTANEX_LOGTYPE_ERROR = Error,
-        TYPE_GENERAL_ERROR = Error, kErrorEvent = Error,
-        WARNING = Warning, Warn = Warning,
-        Audit = Info, DEBUG = Info, EVENT = Info, FILE = Info, INFORMATION = Info, TELTANEXAppNotifications = Info,
-        TELTANEX_PROTOCOL = Info, Transient = Info, USB = Info, VALRIBEX_ENGINEERING = Info, eIncomingPacket = Info,
-        eOutgoingPacket = Info, userAction = Info,
+        // The names other parts log with: each a value of its own, so a name reads back as the one logged.
+        ERROR = 3, ERROR_INTERNAL, LogError, LT_Critical, TELTANEX_LOGTYPE_ERROR, TYPE_GENERAL_ERROR, kErrorEvent, WARNING,
+        Warn, Audit, DEBUG, EVENT, FILE, INFORMATION, TELTANEXAppNotifications, TELTANEX_PROTOCOL, Transient, USB,
+        VALRIBEX_ENGINEERING, eIncomingPacket, eOutgoingPacket, userAction, TELTANEX_VIA_ETHERNET,
 
         ArchiveMaker = 255
     }
@@ -62,17 +56,12 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
         Protocol = 1,
         Application = 2,
 
-        // The names other parts log with, each in the category it means.
-        TELTANEX_SYSTEM_ERROR = Device,
-        All = Protocol, CAT_FAILED_FUNCTION_CALL = Protocol, CAT_GENERIC_COMMUNICATIONS = Protocol, COMM = Protocol,
-        CONNECTIVITY = Protocol, Configuration = Protocol, Connect = Protocol, DISCOVERY = Protocol, Exception = Protocol,
-        GENERAL = Protocol, MESSAGE_HANDLING = Protocol, NETWORKING = Protocol, NETWORK_EVENT = Protocol, NONE = Protocol,
-        Networking = Protocol, VM = Protocol, Warning = Protocol, eMessages = Protocol, eResponses = Protocol,
-        kErrorReceived = Protocol, logCatAll = Protocol, logCatMed = Protocol,
-        APP = Application, APPLICATION = Application, AccessControl = Application, C_Application = Application,
-        DEBUG = Application, Debug = Application, DebugUse = Application, Default = Application, Operation = Application,
-        SIMPLE = Application, STORAGE_DIALOG = Application, Storage = Application, TELTANEX_NORMAL = Application,
-        Training = Application, devDebug = Application, warning = Application
+        // The names other parts log with: each a value of its own, so a name reads back as the one logged.
+        TELTANEX_SYSTEM_ERROR = 3, All, CAT_FAILED_FUNCTION_CALL, CAT_GENERIC_COMMUNICATIONS, COMM, CONNECTIVITY,
+        Configuration, Connect, DISCOVERY, Exception, GENERAL, MESSAGE_HANDLING, NETWORKING, NETWORK_EVENT, NONE,
+        Networking, VM, Warning, eMessages, eResponses, kErrorReceived, logCatAll, logCatMed, APP, APPLICATION,
+        AccessControl, C_Application, DEBUG, Debug, DebugUse, Default, Operation, SIMPLE, STORAGE_DIALOG, Storage,
+        TELTANEX_NORMAL, Training, devDebug, warning
     }
 
     /// <summary>
