@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.IO;
@@ -346,12 +347,15 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
                 else if (node != null)
                 {
                     nodes.WriteStartElement("NODE");
+                    nodes.WriteAttributeString("Path", nc.Path);
                     node.ToXml(nodes);
                     nodes.WriteEndElement();
                 }
                 else if (passive != null)
                 {
-                    passives.Add(passive.ToXml());
+                    XElement p = passive.ToXml();
+                    p.SetAttributeValue("Path", nc.Path);
+                    passives.Add(p);
                 }
             }
         }
@@ -385,12 +389,13 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
                 foreach (XElement group in venue.Element("Groups").Elements("Group"))
                     NodeCollection.FromXml(group, group.Attribute("Name").Value, 1, 1.0);
 
+                // each device goes back into the group (room, rack, array) the export found it in
+                Dictionary<ushort, string> paths = new Dictionary<ushort, string>();
+                foreach (XElement n in venue.Element("Nodes").Elements("NODE"))
+                    paths[Convert.ToUInt16(n.Element("Node").Attribute("Address").Value)] = n.Attribute("Path").Value;
                 string file = fileName;
                 foreach (Node node in NodeCollectionManager.LoadVenueFileNodes(ref file, null, null))
-                {
-                    string path = node.LoadSimGroupPath.Substring(0, node.LoadSimGroupPath.Length - node.Name.Length);
-                    ncm.AddNode(node, path, false, SyncReasonType.FileLoadReason, FileLoadReasonSubtype.VenueFileLoadReason);
-                }
+                    ncm.AddNode(node, paths[node.Address], false, SyncReasonType.FileLoadReason, FileLoadReasonSubtype.VenueFileLoadReason);
 
                 foreach (XElement p in venue.Element("PassiveDevices").Elements("passiveDevice"))
                 {
@@ -399,8 +404,8 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
                         using (XmlTextReader r = new XmlTextReader(new StringReader(p.ToString())))
                         {
                             r.Read();
-                            IVenueDevice d = NodeCollectionManager.CreateProduct(p.Attribute("Name").Value, p.Attribute("ClassName").Value, 0, false, r, false, p.Attribute("GroupPath").Value);
-                            ncm.AddNode(d, p.Attribute("GroupPath").Value, false, SyncReasonType.FileLoadReason, FileLoadReasonSubtype.VenueFileLoadReason);
+                            IVenueDevice d = NodeCollectionManager.CreateProduct(p.Attribute("Name").Value, p.Attribute("ClassName").Value, 0, false, r, false, p.Attribute("Path").Value);
+                            ncm.AddNode(d, p.Attribute("Path").Value, false, SyncReasonType.FileLoadReason, FileLoadReasonSubtype.VenueFileLoadReason);
                         }
                     }
                     catch (StorageNodeException e)

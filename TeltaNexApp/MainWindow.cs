@@ -135,6 +135,13 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             get { return this; }
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                ShutdownVenue();
+            base.Dispose(disposing);
+        }
+
         public void SetStatus(string text)
         {
             _status.Text = text;

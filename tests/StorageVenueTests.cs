@@ -72,6 +72,19 @@ namespace TELTANEX.VALRIBEX.Tests
             return amp.VirtualDevices[1].Objects[1].StateVariables[0];
         }
 
+        /// <summary>
+        /// Lets the main window's message loop run the sync queue (it clears a new device's busy state).
+        /// </summary>
+        private static void WhileBusy(Node node)
+        {
+            DateTime end = DateTime.Now.AddSeconds(5);
+            while (node.Busy && DateTime.Now < end)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+        }
+
         private Node MakeVenue()
         {
             _ncm.AddRoom(@"\Stage", System.Drawing.Point.Empty);
@@ -79,6 +92,7 @@ namespace TELTANEX.VALRIBEX.Tests
             _ncm.AddArray(@"\Stage", System.Drawing.Point.Empty, "Left");
             Node amp = (Node)_window.AddDevice("StubAmp", @"\Stage\Rack 1");
             _window.AddDevice("StubSpeaker", @"\Stage");
+            WhileBusy(amp);
             return amp;
         }
 
@@ -142,6 +156,8 @@ namespace TELTANEX.VALRIBEX.Tests
             Gain(amp).SetValue(this, 50);
             Assert.IsTrue(_window.OpenDeviceFile(amp.Address, file));
             Assert.AreEqual((short)-60, Gain(amp).Value);
+            WhileBusy(amp);
+            Assert.IsFalse(amp.Busy);
         }
 
         [Test]
@@ -152,6 +168,7 @@ namespace TELTANEX.VALRIBEX.Tests
             amp.VirtualDevices[1].Objects[2].StateVariables[2].SetValue(this, "Sub");
             _window.RefreshVenueView();
             List<string> before = ViewPaths();
+            ushort address = amp.Address;
             string file = Path.Combine(_dir, "show.venue");
 
             _window.ExportVenueFile(file);
@@ -159,7 +176,7 @@ namespace TELTANEX.VALRIBEX.Tests
             _window.ImportVenueFile(file);
 
             CollectionAssert.AreEquivalent(before, ViewPaths());
-            Node again = _ncm.GetNodeByAddress(amp.Address);
+            Node again = _ncm.GetNodeByAddress(address);
             Assert.AreEqual((short)-35, Gain(again).Value);
             Assert.AreEqual("Sub", again.VirtualDevices[1].Objects[2].StateVariables[2].Value);
             Assert.IsFalse(_window.IsDirty);
@@ -168,7 +185,7 @@ namespace TELTANEX.VALRIBEX.Tests
         [Test]
         public void VenueNamingAnUnknownProductLoadsTheRest()
         {
-            Node amp = MakeVenue();
+            ushort address = MakeVenue().Address;
             string file = Path.Combine(_dir, "show.venue");
             _window.ExportVenueFile(file);
             XElement venue = XElement.Load(file);
@@ -183,7 +200,7 @@ namespace TELTANEX.VALRIBEX.Tests
             _window.ImportVenueFile(file);
 
             Assert.IsNull(_ncm.GetNodeByAddress(77));
-            Assert.IsNotNull(_ncm.GetNodeByAddress(amp.Address));
+            Assert.IsNotNull(_ncm.GetNodeByAddress(address));
             Assert.IsNotNull(_ncm.FindNodeCollectionByPath(@"\Stage\Rack 1\"));
         }
     }

@@ -189,7 +189,13 @@ namespace TELTANEX.VALRIBEX.Networking
         CONTAINER_POSITION = ContainerPosition, CONTAINER_TYPE = ContainerType, CONTAINER_GUID = ContainerGUID,
         // ... and DiscoveryManager writes.
         NM_ATTR_CLASSNAME = ClassName, NM_ATTR_NAME = Name, NM_ATTR_SWVERSION = SoftwareVersion, NM_ATTR_ADMINPASSWORD = AdminPassword,
-        NM_ATTR_CONFIGSTATE = ConfigState, NM_ATTR_DEVICESTATUS = DeviceState
+        NM_ATTR_CONFIGSTATE = ConfigState, NM_ATTR_DEVICESTATUS = DeviceState, NM_ATTR_ADDRESS = AddressMode,
+        NM_ATTR_APPGUID = SerialNumber, // a node's GUID block
+        // The venue data of venue-data-V3 devices, after the attributes above.
+        NM_ATTR_VENUEDATA_LOCATION = 0x1E, NM_ATTR_VENUEDATA_VENUE = 0x1F, NM_ATTR_VENUEDATA_DEVICE_CATEGORY = 0x20,
+        NM_ATTR_VENUEDATA_DESCRIPTION = 0x21, NM_ATTR_VENUEDATA_RECALLZONE = 0x22, NM_ATTR_VENUEDATA_VERSION = 0x23,
+        NM_ATTR_VENUEDATA_PERSISTENTDATASTORAGE = 0x24, NM_ATTR_VENUEDATA_MAXPERSISTENDATASTORAGE = 0x25,
+        NM_ATTR_VENUEDATA_SEQUENTIALDATASTORAGE = 0x26
     }
 
     /// <summary>
