@@ -32,7 +32,11 @@ namespace TELTANEX.VALRIBEX.AccessControl
     Close_Venue_View,
 
     // Storage's name: the venue view's menu that fills the venue with the devices found online.
-    VenueViewContextMenu = Add_Nodes_To_Venue
+    VenueViewContextMenu = Add_Nodes_To_Venue,
+
+    // AccessControlManager asks it before adding or deleting users; SAUser.CanUserDoGuiFunction answers false past
+    // GuiFunctionNames, so only a user whose function list is longer (none yet) may.
+    IsAdmin = Close_Venue_View + 1
   };
 
   /// <summary>
@@ -62,7 +66,10 @@ namespace TELTANEX.VALRIBEX.AccessControl
     RemoveMode,
     SingleUserMode,
     FiveUserMode,
-    MultiUserMode
+    MultiUserMode,
+
+    // AccessControlManager's names: no access control, and the venue-password mode (one user).
+    none = None, venue = SingleUserMode
   };
 
   /// <summary>
