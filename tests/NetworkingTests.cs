@@ -346,7 +346,7 @@ namespace TELTANEX.VALRIBEX.Tests
         public class LoopbackNode : MarshalByRefObject
         {
             private Router _router;
-            private IQMessaging _app;
+            private IQMessaging _app, _holder;
             private Inbox _inbox;
             private byte[] _guid = Guid.NewGuid().ToByteArray();
 
@@ -368,16 +368,24 @@ namespace TELTANEX.VALRIBEX.Tests
                 _router = new Router(null);
                 _app = new IQMessaging(null, _router.OpenGUIConnection(node, _guid), null);
                 _inbox = Listen(_app);
-                _app.ReceiveRequestAddress += (address, dest, src, flags) =>
-                {
-                    // answered as DiscoveryManager answers it: the address is taken
-                    if (address == _app.MyNode)
-                        _app.SendAddressUsed(new IQNetAddress(0xFFFF), new IQNetAddress(address), 0);
-                    _inbox.Put("RequestAddress", address);
-                };
                 _router.NetworkConnectionActive += (n, guid) => _inbox.Put("Online", n);
                 _router.NetworkConnectionInactive += (n, guid) => _inbox.Put("Offline", n);
                 _app.Start(50, 0, 0);
+            }
+
+            /// <summary>
+            /// A second application, at `node`, that answers a request for its address as DiscoveryManager does.
+            /// </summary>
+            public void Hold(ushort node)
+            {
+                _holder = new IQMessaging(null, _router.OpenGUIConnection(node, Guid.NewGuid().ToByteArray()), null);
+                _holder.ReceiveRequestAddress += (address, dest, src, flags) =>
+                {
+                    if (address == _holder.MyNode)
+                        _holder.SendAddressUsed(new IQNetAddress(0xFFFF), new IQNetAddress(address), 0);
+                    _inbox.Put("RequestAddress", address);
+                };
+                _holder.Start(50, 0, 0);
             }
 
             public void OpenTCP()
@@ -436,6 +444,8 @@ namespace TELTANEX.VALRIBEX.Tests
             public void Close()
             {
                 _app.Stop();
+                if (_holder != null)
+                    _holder.Stop();
                 _router.CloseAllConnections();
             }
         }
@@ -517,7 +527,8 @@ namespace TELTANEX.VALRIBEX.Tests
         [Test]
         public void AddressNegotiationGivesUpAnAddressAnotherNodeHoldsAndSettlesOnAFreeOne()
         {
-            LoopbackNode a = LoopbackNode.Create("127.0.0.1", "127.0.0.2", 0x0101), b = null;
+            LoopbackNode a = LoopbackNode.Create("127.0.0.1", "127.0.0.2", 0x0101);
+            LoopbackNode b = LoopbackNode.Create("127.0.0.2", "127.0.0.1", 0x0202);
             try
             {
                 System.Threading.Tasks.Task<string> negotiation;
@@ -536,7 +547,7 @@ namespace TELTANEX.VALRIBEX.Tests
                     held = request.Address;
                 }
                 // B holds the address A asked for first, and says so when A asks again
-                b = LoopbackNode.Create("127.0.0.2", "127.0.0.1", held);
+                b.Hold(held);
                 b.OpenTCP();
                 Assert.AreEqual(held.ToString(), b.Take("RequestAddress"));
                 Assert.IsTrue(negotiation.Wait(30000));
@@ -548,8 +559,7 @@ namespace TELTANEX.VALRIBEX.Tests
             finally
             {
                 a.Close();
-                if (b != null)
-                    b.Close();
+                b.Close();
             }
         }
 
@@ -582,6 +592,7 @@ namespace TELTANEX.VALRIBEX.Tests
             // the proxy at 127.0.0.2:3805 reaches B; the disco A sends for the proxy's own network (M_SENDDATA,
             // its first message) finds nobody else there
             TcpListener proxy = new TcpListener(IPAddress.Parse("127.0.0.2"), 3805);
+            proxy.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             proxy.Start();
             new Thread(() =>
             {

@@ -2421,6 +2421,8 @@ namespace TELTANEX.VALRIBEX.Networking
 			try
 			{
 				TcpListener tcpS = new TcpListener(LocalIPAddr, serverPort);
+				// the port is free to listen on while its last connections wait out TIME_WAIT (as on Windows)
+				tcpS.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 				tcpS.Start();
 
 				while (running == true)
