@@ -1,7 +1,9 @@
 // Stand-in for the HIDClient library (CHIDClient), the USB-HID client IQUSB20 talks to HiQnet devices through.
-// This machine has no HID device: the device list is empty, and opening or writing to a device path fails as a removed device.
+// This machine has no HID device: the client announces its (empty) device list once when it starts, and opening or
+// writing a device path fails as a removed device.
 using System;
 using System.Collections;
+using System.Threading;
 
 namespace TELTANEX.VALRIBEX.HIDClient
 {
@@ -62,6 +64,13 @@ namespace TELTANEX.VALRIBEX.HIDClient
         public event ReplaceMessageHandler OnReplaceMessage;
 
         const int DeviceRemoved = (int)CHIDError.CHID_E_DEVICE_REMOVED;
+        readonly Timer _announce;
+
+        public CHIDClient()
+        {
+            // the devices present when the client starts are announced as a change of the device list
+            _announce = new Timer(delegate { DeviceListChangedHandler h = OnDeviceListChanged; if (h != null) h(); }, null, 100, Timeout.Infinite);
+        }
 
         // Lists the paths of the attached HID devices that match one of the vendor/product/version entries.
         public void GetDevicePathList(ArrayList pathList, ArrayList vendorProductVersion)
@@ -88,6 +97,7 @@ namespace TELTANEX.VALRIBEX.HIDClient
 
         public void Dispose()
         {
+            _announce.Dispose();
         }
     }
 }
