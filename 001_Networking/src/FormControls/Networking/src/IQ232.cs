@@ -26,6 +26,8 @@ namespace TELTANEX.VALRIBEX.Networking
 
 		private const int READ_TIMEOUT_MS = 100;
 		private const int NODE_TIMEOUT_MS = 25000;
+		// largest message this node announces in its disco
+		private const uint MAX_MESSAGE_SIZE = 1024;
 
 		private int _connectionNum;
 		private ushort _myNodeAddress;
@@ -202,7 +204,7 @@ namespace TELTANEX.VALRIBEX.Networking
 			disco.Node = _myNodeAddress;
 			disco.Cost = 1;
 			disco.KeepAlivePeriod = REQUESTED_KEEP_ALIVE_RATE;
-			disco.MaxMessageSize = _maxMessageSize;
+			disco.MaxMessageSize = MAX_MESSAGE_SIZE;
 			Buffer.BlockCopy(_appGuid, 0, disco.Guid.Guid, 0, 16);
 			disco.NetworkID = (byte)NETWORK_ID.RS232;
 			disco.Twiddle();
