@@ -6,19 +6,12 @@ namespace TELTANEX.VALRIBEX.Storage
     using System.Drawing;
     using System.Windows.Forms;
     using System.ServiceProcess;
-    using Infragistics.Win.UltraWinEditors;
     using Infragistics.Win.Misc;
-    using Infragistics.Win.UltraWinStatusBar;
-    using Infragistics.Win.UltraWinToolbars;
     using Infragistics.Win.UltraWinGrid;
     using Infragistics.Win;
     using TELTANEX.VALRIBEX.Utils;
-    using TELTANEX.VALRIBEX.Database.DatabaseServices;
-    using TELTANEX.VALRIBEX.Database.DBEntities;
     using TELTANEX.VALRIBEX.AccessControl;
     using TELTANEX.VALRIBEX.TeltaNexEventLog;
-    using IxveVel.Enspire.UPA;
-    using TELTANEX.VALRIBEX.Database.Services;
     using TELTANEX.VALRIBEX.TeltaNexApp;
 
     /// <summary>

@@ -44,7 +44,7 @@ namespace TELTANEX.VALRIBEX.Storage {
                 }
                 else if (_userChoices.SendToNetwork == true) 
                 {
-                    result = _userChoices.IncludePresets == true ? SyncDeviceResult.SendAll : SyncDeviceResult.SendAllExceptPresets;
+                    result = _userChoices.IncludePresets == true ? SyncDeviceResult.SendAllWithPresets : SyncDeviceResult.SendAllExceptPresets;
                 }  
                 else if (_userChoices.WorkOffline == true) 
                 {

@@ -43,7 +43,16 @@ namespace TELTANEX.VALRIBEX.Storage
         /// <summary>
         /// Receive all device
         /// </summary>
-        ReceiveAll
+        ReceiveAll,
+
+        // The discovered-device and file-load dialogs' names for the same results
+        ReceiveSettings = ReceiveOne,
+        ReceiveAllSettings = ReceiveAll,
+        SendSettings = SendOneWithPresets,
+        SendAllSettings = SendAllWithPresets,
+        SendExcludingPresets = SendOne,
+        SendAllExcludingPresets = SendAll,
+        SendAllExceptPresets = SendAll
     }
 
     /// <summary>
