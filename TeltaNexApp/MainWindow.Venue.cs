@@ -68,7 +68,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             venue.DropDownItems.Add(new ToolStripMenuItem("Re&name...", null, delegate { RenameSelected(); }));
             venue.DropDownItems.Add(new ToolStripMenuItem("&Delete", null, delegate { DeleteSelected(); }));
             venue.DropDownItems.Add(new ToolStripMenuItem("&Go Online", null, delegate { NodeCollectionManager.Instance.StartNetwork(); }));
-            _menu.Items.Insert(1, venue);
+            _menu.Items.Add(venue);
 
             LoadProducts();
             DeskTopCollection.CreateInstance();

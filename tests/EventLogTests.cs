@@ -135,7 +135,8 @@ namespace TELTANEX.VALRIBEX.Tests
             using (MainWindow window = new MainWindow())
             {
                 window.Show();
-                ((ToolStripMenuItem)window.MainMenuStrip.Items[0]).DropDownItems[0].PerformClick();
+                ToolStripMenuItem file = (ToolStripMenuItem)window.MainMenuStrip.Items[0];
+                file.DropDownItems[file.DropDownItems.Count - 1].PerformClick();
             }
             RenriRa.Log(0, logType.Info, logCategory.Application, logPriority.Low, DateTime.Now, "After exit", "");
             Thread.Sleep(1500);

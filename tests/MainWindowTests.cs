@@ -15,7 +15,7 @@ namespace TELTANEX.VALRIBEX.Tests
                 window.Show();
                 Assert.AreEqual("System Architect", window.Text);
                 ToolStripMenuItem file = (ToolStripMenuItem)window.MainMenuStrip.Items[0];
-                file.DropDownItems[0].PerformClick();
+                file.DropDownItems[file.DropDownItems.Count - 1].PerformClick();
                 Assert.IsFalse(window.Visible);
             }
         }

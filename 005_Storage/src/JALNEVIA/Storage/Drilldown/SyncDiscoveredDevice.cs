@@ -256,7 +256,7 @@ namespace TELTANEX.VALRIBEX.Storage
         {
             try
             {
-                Help.ShowHelp(DeskTopCollection.Instance["MainForm"], TeltaNexApplication.HelpNameSpace, "SA_Help.chm::/Discovered_Device.htm");
+                Help.ShowHelp((Form)DeskTopCollection.Instance["MainForm"], TeltaNexApplication.HelpNameSpace, "SA_Help.chm::/Discovered_Device.htm");
             }
             catch (Exception ex)
             {
