@@ -130,11 +130,11 @@ namespace TELTANEX.VALRIBEX.Tests
         [Test]
         public void ExitStopsTheLog()
         {
-            StartLog(new LogPrefs());
-            Assert.IsTrue(WaitFor(() => Entries(null).Count == 1));
             using (MainWindow window = new MainWindow())
             {
                 window.Show();
+                StartLog(new LogPrefs());
+                Assert.IsTrue(WaitFor(() => Entries(null).Count == 1));
                 ToolStripMenuItem file = (ToolStripMenuItem)window.MainMenuStrip.Items[0];
                 file.DropDownItems[file.DropDownItems.Count - 1].PerformClick();
             }
@@ -269,9 +269,9 @@ namespace TELTANEX.VALRIBEX.Tests
         [OneTimeSetUp]
         public void OpenViewerFromTheMainWindow()
         {
-            StartLog(new LogPrefs());
             _window = new MainWindow();
             _window.Show();
+            StartLog(new LogPrefs());
             ((ToolStripMenuItem)_window.MainMenuStrip.Items[1]).DropDownItems[0].PerformClick();
             _viewer = TeltaNexEventLogViewer.Instance;
             _grid = ((Control)_viewer.LogViewCtrl).Controls.OfType<UltraGrid>().Single();

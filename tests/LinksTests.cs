@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using NUnit.Framework;
@@ -229,13 +230,13 @@ namespace TELTANEX.VALRIBEX.Tests
         [Test]
         public void TheMainWindowsMenuOpensTheTraceWindowAndTheAdapterList()
         {
-            Router router = new Router(null);
-            IQMessaging app = new IQMessaging(null, router.OpenGUIConnection(0x0101, Guid.NewGuid().ToByteArray()), null);
-            try
+            using (MainWindow window = new MainWindow())
             {
-                using (MainWindow window = new MainWindow())
+                window.Show();
+                Router router = new Router(null);
+                IQMessaging app = new IQMessaging(null, router.OpenGUIConnection(0x0101, Guid.NewGuid().ToByteArray()), null);
+                try
                 {
-                    window.Show();
                     ToolStripMenuItem view = (ToolStripMenuItem)window.MainMenuStrip.Items[1];
                     view.DropDownItems[1].PerformClick();
                     Assert.IsTrue(app.TraceForm.Visible);
@@ -246,14 +247,14 @@ namespace TELTANEX.VALRIBEX.Tests
                     Assert.IsTrue(app.TraceForm.Visible);
                     // the adapter list fails at the Windows call: the status says so and an empty list shows
                     view.DropDownItems[2].PerformClick();
-                    StringAssert.StartsWith("The network adapters can't be listed", ((StatusStrip)window.Controls[0]).Items[0].Text);
+                    StringAssert.StartsWith("The network adapters can't be listed", window.MainMenuStrip.Parent.Controls.OfType<StatusStrip>().Single().Items[0].Text);
                     Assert.AreEqual("Network Adapters", window.OwnedForms[0].Text);
                 }
-            }
-            finally
-            {
-                app.StopNetworkTrace();
-                router.CloseAllConnections();
+                finally
+                {
+                    app.StopNetworkTrace();
+                    router.CloseAllConnections();
+                }
             }
         }
 
