@@ -215,7 +215,7 @@ namespace TELTANEX.VALRIBEX.Storage
 
 			try
 			{
-				filename = Path.Combine(RegistryAccess.GetInstallDirectory(), "devices\\" + filename);
+				filename = Path.Combine(Path.Combine(RegistryAccess.GetInstallDirectory(), "devices"), filename);
 				if (!File.Exists(filename))
 				{
 					RenriRa.Log(0, logType.Warning, logCategory.Default, logPriority.High, DateTime.Now,
@@ -454,7 +454,7 @@ namespace TELTANEX.VALRIBEX.Storage
           XElement element = deviceImages.Element(imageTag);
           if (element != null)
             {
-            string filename = Path.Combine(startupPath, string.Format( @"devices\{0}", element.Value));
+            string filename = Path.Combine(Path.Combine(startupPath, "devices"), element.Value);
             if (imageTag == "toolboxImage")
               {
               ToolboxImage = filename;
