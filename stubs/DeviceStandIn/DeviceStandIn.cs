@@ -18,7 +18,7 @@ using TELTANEX.VALRIBEX.TeltaNexApp;
 
 namespace Stub.DeviceStandIn
 {
-    public class DeviceStandIn
+    public partial class DeviceStandIn
     {
         // The product, as the plug-in's Node subclass declares it (stubs/StubDevice/StubAmp.cs: class name and id,
         // virtual device 1 with an input and an output channel, each with gain, mute and label).
@@ -190,9 +190,15 @@ namespace Stub.DeviceStandIn
             _messaging.ReceiveGetVenueTable += ReceiveGetVenueTable;
             _messaging.HandleCustomMessage += HandleCustomMessage;
             _messaging.ReceiveLocate += ReceiveLocate;
+            StartFlash();
             _messaging.Start(50);
             return _router.OpenTCPConnection(ip, IQTCP.defaultPort, _node, false, 5000, _guid);
         }
+
+        /// <summary>
+        /// The flash messages of a firmware update (DeviceStandIn.Flash.cs).
+        /// </summary>
+        partial void StartFlash();
 
         public void Stop()
         {

@@ -8,7 +8,7 @@ using TELTANEX.VALRIBEX.Storage;
 namespace Stub.Products
 {
     [ProductDefinitionNode(StubAmp.CLASS_ID, StubAmp.CLASS_NAME, StubAmp.GROUP, StubAmp.PRODUCT, "", "", "", "")]
-    public class StubAmp : Node
+    public partial class StubAmp : Node
     {
         public const ushort CLASS_ID = 0x5301;
         public const string CLASS_NAME = "StubAmp";
