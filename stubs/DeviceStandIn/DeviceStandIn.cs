@@ -191,6 +191,7 @@ namespace Stub.DeviceStandIn
             _messaging.HandleCustomMessage += HandleCustomMessage;
             _messaging.ReceiveLocate += ReceiveLocate;
             StartFlash();
+            StartAddress();
             _messaging.Start(50);
             return _router.OpenTCPConnection(ip, IQTCP.defaultPort, _node, false, 5000, _guid);
         }
@@ -199,6 +200,11 @@ namespace Stub.DeviceStandIn
         /// The flash messages of a firmware update (DeviceStandIn.Flash.cs).
         /// </summary>
         partial void StartFlash();
+
+        /// <summary>
+        /// Readdressing: the node address set by the program (DeviceStandIn.Address.cs).
+        /// </summary>
+        partial void StartAddress();
 
         public void Stop()
         {
