@@ -328,6 +328,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
                 w.WriteEndElement();
             }
             XElement venue = new XElement("Venue", new XAttribute("Version", 1), groups, XElement.Parse(nodes.ToString()), passives);
+            ExportAccessControl(venue);
             venue.Save(fileName);
             IsDirty = false;
         }
@@ -418,6 +419,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             {
                 ncm.LoadingXML = false;
             }
+            ImportAccessControl(venue);
             IsDirty = false;
             RefreshVenueView();
         }
@@ -505,10 +507,6 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
         public DialogResult ClickToolsOptionsForm(object sender, EventArgs e, OptionsForms formToShow)
         {
             return DialogResult.Cancel;
-        }
-
-        public void ConfigureAccessControl(bool fromRightClick)
-        {
         }
 
         public void HostForm(FormProxy formProxy)

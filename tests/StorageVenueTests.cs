@@ -75,7 +75,7 @@ namespace TELTANEX.VALRIBEX.Tests
         /// <summary>
         /// Lets the main window's message loop run the sync queue (it clears a new device's busy state).
         /// </summary>
-        private static void WhileBusy(Node node)
+        internal static void WhileBusy(Node node)
         {
             DateTime end = DateTime.Now.AddSeconds(5);
             while (node.Busy && DateTime.Now < end)

@@ -34,8 +34,8 @@ namespace TELTANEX.VALRIBEX.AccessControl
     // Storage's name: the venue view's menu that fills the venue with the devices found online.
     VenueViewContextMenu = Add_Nodes_To_Venue,
 
-    // AccessControlManager asks it before adding or deleting users; SAUser.CanUserDoGuiFunction answers false past
-    // GuiFunctionNames, so only a user whose function list is longer (none yet) may.
+    // AccessControlManager asks it before adding or deleting users: the function "Add/Remove Users" that
+    // AccessControlInfo.GuiFunctionNames lists after Close Venue View, held per user like the others.
     IsAdmin = Close_Venue_View + 1
   };
 

@@ -33,7 +33,8 @@ namespace TELTANEX.VALRIBEX.AccessControl
 																"Array Panel Access",
 																"AVB Panels Access",
 																"Device Access",
-																"Close Venue View"
+																"Close Venue View",
+																"Add/Remove Users"
 		};
 		private static Hashtable GuiFunctionIndexes = null;
 

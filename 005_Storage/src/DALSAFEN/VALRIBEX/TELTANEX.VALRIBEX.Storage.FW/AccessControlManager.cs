@@ -107,6 +107,7 @@ namespace TELTANEX.VALRIBEX.Storage
 
             if (CheckPoint.AuthenticateVenueUser(userToLogin, password))
             {
+                CurrentSession.CurrentUser = userToLogin;
                 SetAccess(userToLogin);
                 return true;
             }
@@ -1115,6 +1116,7 @@ namespace TELTANEX.VALRIBEX.Storage
                     acMode = acConfigMode.venue;
                 Activiate(accessData.venuePasswordHash0);//create the session with venue mode
             }
+            CurrentSession.CurrentMode = acMode;
             foreach (AccessControlUserInfo user in accessData.users)
             {
                 SAUser acmUser = CurrentSession.AddUser(user);
