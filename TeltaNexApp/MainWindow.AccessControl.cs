@@ -75,10 +75,15 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
         /// <summary>
         /// Turns access control on with the administrator's password and the users (one a role) given their role on
         /// every device with that role's permissions: AccessControlManager's template of five users, made into a session
-        /// and configured with it. An empty password turns access control off.
+        /// and configured with it. An empty password turns access control off. Only a user who may add and remove users may.
         /// </summary>
         public void ConfigureAccessControl(string adminPassword, UserRoleTuple[] users, eNmPermissions[] permissions)
         {
+            if (!CheckPoint.IsAllowedGuiFunction(GuiFunctionIndexes.IsAdmin))
+            {
+                SetStatus("Only the administrator configures access control");
+                return;
+            }
             if (adminPassword.Length == 0)
             {
                 AccessControlManager.DeactivateCreateNewSession();

@@ -62,9 +62,11 @@ namespace TELTANEX.VALRIBEX.Tests
             Assert.IsTrue(_window.LogIn("op", "pw"));
             Assert.AreEqual("op", session.CurrentUser.UserName);
 
-            // adding users is the administrator's (GuiFunctionIndexes.IsAdmin)
+            // adding users and configuring are the administrator's (GuiFunctionIndexes.IsAdmin)
             AccessControlManager.AddUser("x", "y");
             Assert.IsNull(session.FindUserByName("x"));
+            _window.ConfigureAccessControl("", null, null);
+            Assert.IsTrue(CheckPoint.IsAccessControlEnabled());
             _window.LogOut();
             Assert.AreEqual(SAUser.GUEST_USER_NAME, session.CurrentUser.UserName);
             Assert.IsTrue(_window.LogIn("Admin", "boss"));
