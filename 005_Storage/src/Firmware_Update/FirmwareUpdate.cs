@@ -30,52 +30,64 @@ namespace TELTANEX.VALRIBEX.FirmwareUpdate
             }
             foreach (string descriptor in Directory.GetFiles(folder, "*.bundle"))
             {
-                XElement root = XElement.Load(descriptor);
-                if (string.Compare((string)root.Attribute("ClassName"), className, true) != 0)
+                BundleInfo bundle = ReadBundle(descriptor, className);
+                if (bundle != null)
                 {
-                    continue;
+                    bundles.Add(bundle);
                 }
-                BundleInfo bundle = new BundleInfo();
-                bundle.version = (string)root.Attribute("Version");
-                bundle.useTFTP = (bool?)root.Attribute("UseTFTP") ?? false;
-                bundle.useHiQnet = (bool?)root.Attribute("UseHiQnet") ?? false;
-                bundle.useReqAck = (bool?)root.Attribute("UseReqAck") ?? false;
-                bundle.throttleReqAckNum = (int?)root.Attribute("ThrottleReqAckNum") ?? 1;
-                foreach (XElement e in root.Elements("FlashCommand"))
-                {
-                    FlashCommand fc = new FlashCommand();
-                    fc.sequence = (int)e.Attribute("Sequence");
-                    fc.command = (FlashCommand.FlashCommands)Enum.Parse(typeof(FlashCommand.FlashCommands), (string)e.Attribute("Command"), true);
-                    fc.data = (string)e.Attribute("Data") ?? "";
-                    bundle.hiQnetCommands[fc.sequence.ToString()] = fc;
-                }
-                foreach (XElement e in root.Elements("SendFile"))
-                {
-                    bundle.filesToSend.Add(e.Value.Trim());
-                }
-                string filesFolder = Path.Combine(folder, Path.GetFileNameWithoutExtension(descriptor) + "$");
-                if (Directory.Exists(filesFolder))
-                {
-                    foreach (string fName in Directory.GetFiles(filesFolder))
-                    {
-                        bundle.fileNames.Add(fName);
-                    }
-                }
-                foreach (FlashCommand fc in bundle.hiQnetCommands.Values)
-                {
-                    if (fc.command != FlashCommand.FlashCommands.FirmwareFile)
-                        continue;
-                    foreach (string fName in bundle.fileNames)
-                    {
-                        if (string.Compare(Path.GetFileName(fName), fc.data, true) == 0)
-                        {
-                            bundle.parsedFiles[fName] = ParseFlashFile(fName);
-                        }
-                    }
-                }
-                bundles.Add(bundle);
             }
             return bundles;
+        }
+
+        /// <summary>
+        /// Reads a bundle descriptor and the files in its NAME$ folder; null when the bundle is for another device class.
+        /// </summary>
+        public static BundleInfo ReadBundle(string descriptor, string className)
+        {
+            XElement root = XElement.Load(descriptor);
+            if (string.Compare((string)root.Attribute("ClassName"), className, true) != 0)
+            {
+                return null;
+            }
+            BundleInfo bundle = new BundleInfo();
+            bundle.version = (string)root.Attribute("Version");
+            bundle.useTFTP = (bool?)root.Attribute("UseTFTP") ?? false;
+            bundle.useHiQnet = (bool?)root.Attribute("UseHiQnet") ?? false;
+            bundle.useReqAck = (bool?)root.Attribute("UseReqAck") ?? false;
+            bundle.throttleReqAckNum = (int?)root.Attribute("ThrottleReqAckNum") ?? 1;
+            foreach (XElement e in root.Elements("FlashCommand"))
+            {
+                FlashCommand fc = new FlashCommand();
+                fc.sequence = (int)e.Attribute("Sequence");
+                fc.command = (FlashCommand.FlashCommands)Enum.Parse(typeof(FlashCommand.FlashCommands), (string)e.Attribute("Command"), true);
+                fc.data = (string)e.Attribute("Data") ?? "";
+                bundle.hiQnetCommands[fc.sequence.ToString()] = fc;
+            }
+            foreach (XElement e in root.Elements("SendFile"))
+            {
+                bundle.filesToSend.Add(e.Value.Trim());
+            }
+            string filesFolder = Path.Combine(Path.GetDirectoryName(descriptor), Path.GetFileNameWithoutExtension(descriptor) + "$");
+            if (Directory.Exists(filesFolder))
+            {
+                foreach (string fName in Directory.GetFiles(filesFolder))
+                {
+                    bundle.fileNames.Add(fName);
+                }
+            }
+            foreach (FlashCommand fc in bundle.hiQnetCommands.Values)
+            {
+                if (fc.command != FlashCommand.FlashCommands.FirmwareFile)
+                    continue;
+                foreach (string fName in bundle.fileNames)
+                {
+                    if (string.Compare(Path.GetFileName(fName), fc.data, true) == 0)
+                    {
+                        bundle.parsedFiles[fName] = ParseFlashFile(fName);
+                    }
+                }
+            }
+            return bundle;
         }
 
         /// <summary>

@@ -313,6 +313,10 @@ namespace TELTANEX.VALRIBEX.Storage
                                                 statusUpdate(nfu.NodeAddress, nfu.CurrentProgressPercent);
                                                 break;
                                         }
+                                        if (nfu.HiQnetState == FWState.IOReady)
+                                        {
+                                            _notificationEvent.Set();
+                                        }
                                         continue;
                                     }
                                     FlashCommand fc = null;
