@@ -23,9 +23,14 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             _firmwareProgress.Visible = false;
             _statusBar.Items.Add(_firmwareProgress);
 
-            ToolStripMenuItem venue = (ToolStripMenuItem)_menu.Items[_menu.Items.Count - 1];
-            venue.DropDownItems.Add(new ToolStripMenuItem("Update &Firmware...", null, delegate { LaunchFirmwareUpdate(); }));
-            venue.DropDownItems.Add(new ToolStripMenuItem("&Cancel Firmware Update", null, delegate { CancelFirmwareUpdate(); }));
+            foreach (ToolStripMenuItem menu in _menu.Items)
+            {
+                if (menu.Text == "V&enue")
+                {
+                    menu.DropDownItems.Add(new ToolStripMenuItem("Update &Firmware...", null, delegate { LaunchFirmwareUpdate(); }));
+                    menu.DropDownItems.Add(new ToolStripMenuItem("&Cancel Firmware Update", null, delegate { CancelFirmwareUpdate(); }));
+                }
+            }
         }
 
         public ToolStripProgressBar FirmwareProgress
