@@ -31,6 +31,8 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
                     menu.DropDownItems.Add(new ToolStripMenuItem("&Cancel Firmware Update", null, delegate { CancelFirmwareUpdate(); }));
                 }
             }
+            // the update's threads would keep the program running
+            FormClosed += delegate { CancelFirmwareUpdate(); };
         }
 
         public ToolStripProgressBar FirmwareProgress
