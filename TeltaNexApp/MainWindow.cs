@@ -46,6 +46,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             MainMenuStrip = _menu;
             InitializeVenue();
             InitializeAccessControl();
+            InitializeFirmware();
         }
 
         /// <summary>
