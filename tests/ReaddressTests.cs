@@ -64,7 +64,7 @@ namespace TELTANEX.VALRIBEX.Tests
             _answer.Interval = 50;
             _answer.Tick += delegate
             {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f != _window).ToList())
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
                 {
                     List<Button> buttons = f.Controls.OfType<Button>().ToList();
                     if (f is ReaddressDevicesForm || f is ReaddressIPForm)
