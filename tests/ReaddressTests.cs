@@ -53,8 +53,14 @@ namespace TELTANEX.VALRIBEX.Tests
             return done();
         }
 
+        private ToolStripItem VenueMenu(string text)
+        {
+            ToolStripMenuItem venue = (ToolStripMenuItem)_window.MainMenuStrip.Items[_window.MainMenuStrip.Items.Count - 1];
+            return venue.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == text);
+        }
+
         /// <summary>
-        /// Readdresses the devices at `addresses` as the user would: `fill` types into the readdress dialog, which is
+        /// Readdresses the devices at `addresses` (null: the Venue menu's, for the selection) as the user would: `fill` types into the readdress dialog, which is
         /// then OK'd; a message box is answered with its first button (Yes, OK) and noted as its caption and buttons.
         /// </summary>
         private DeviceAddresser Readdress(List<ushort> addresses, bool ip, Action<Form> fill)
@@ -78,7 +84,11 @@ namespace TELTANEX.VALRIBEX.Tests
                 }
             };
             _answer.Start();
-            DeviceAddresser addresser = _window.ReaddressDevices(addresses, ip);
+            DeviceAddresser addresser = null;
+            if (addresses == null)
+                VenueMenu(ip ? "Readdress &IP..." : "Readdress &HiQnet...").PerformClick();
+            else
+                addresser = _window.ReaddressDevices(addresses, ip);
             _answer.Dispose();
             _answer = null;
             return addresser;
@@ -108,8 +118,7 @@ namespace TELTANEX.VALRIBEX.Tests
                 device.BeginOutputReadLine();
                 try
                 {
-                    ToolStripMenuItem venue = (ToolStripMenuItem)_window.MainMenuStrip.Items[_window.MainMenuStrip.Items.Count - 1];
-                    venue.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "&Go Online").PerformClick();
+                    VenueMenu("&Go Online").PerformClick();
                     DiscoveryManager dm = NodeCollectionManager.Instance.DiscoveryManager;
                     Assert.IsTrue(Until(() => dm.GetOnlineNode(2) != null));
                     byte[] serial = dm.GetOnlineNode(2).Guid.Guid;
@@ -144,14 +153,15 @@ namespace TELTANEX.VALRIBEX.Tests
             Node a = (Node)_window.AddDevice("StubAmp", @"\Stage");
             Node b = (Node)_window.AddDevice("StubAmp", @"\Stage");
             ushort address = a.Address;
+            Assert.IsTrue(_window.NavigateToVenue(a.Path));
 
-            Readdress(new List<ushort> { address }, false, Type(b.Address.ToString()));
+            Readdress(null, false, Type(b.Address.ToString()));
             Assert.AreEqual(new[] { "Readdress Devices: HiQnet: OK" }, _dialogs);     // conflict: none is readdressed
-            Readdress(new List<ushort> { address }, false, f => { });
+            Readdress(null, false, f => { });
             Assert.IsEmpty(_dialogs);                                                   // nothing changed in the dialog
             Assert.AreEqual(address, a.Address);
 
-            Readdress(new List<ushort> { address }, false, Type("300"));
+            Readdress(null, false, Type("300"));
             Assert.AreEqual(new[] { "Readdress Devices: HiQnet: Yes,No" }, _dialogs);
             Assert.AreEqual(300, a.Address);
             Assert.AreSame(a, NodeCollectionManager.Instance.GetNodeByAddress(300));
