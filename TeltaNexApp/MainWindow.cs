@@ -47,6 +47,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             InitializeVenue();
             InitializeAccessControl();
             InitializeFirmware();
+            InitializeReaddress();
         }
 
         /// <summary>
