@@ -3,7 +3,6 @@
 // network info, as a device takes the address DiscoveryManager.ReaddressDevice sends: the node leaves the network
 // and comes back there with its state, and the program finds it again by its disco.
 using System.Collections;
-using System.Reflection;
 using System.Threading;
 using TELTANEX.VALRIBEX.Networking;
 
@@ -32,7 +31,7 @@ namespace Stub.DeviceStandIn
         {
             Stop();
             // _node is readonly in DeviceStandIn.cs: the one field a new address changes
-            typeof(DeviceStandIn).GetField("_node", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, newAddress);
+            _node = newAddress;
             System.Exception failed = Start(ip, peer);
             Log(failed == null ? "node {0} on {1}" : "node {0} on {1} failed: " + failed.Message, newAddress, ip);
         }

@@ -71,7 +71,7 @@ namespace Stub.DeviceStandIn
             }
         }
 
-        private readonly ushort _node;
+        private ushort _node;
         private readonly byte[] _guid = Guid.NewGuid().ToByteArray();
         private readonly Random _random = new Random();
         private Router _router;
