@@ -81,6 +81,18 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             RefreshVenueView();
         }
 
+        // Line arrays and ground stacks (MainWindow.Arrays.cs): where a device goes in its container, its position in the
+        // venue view and the venue file, and the containers' circuit connections after a venue is read.
+        partial void PlaceInContainer(IVenueDevice device, string groupPath, ref bool add);
+
+        static partial void ShowPosition(TreeNode treeNode, NodeCollection group, IVenueItem item);
+
+        static partial void WritePosition(NodeCollection group, PassiveDevice device, XElement element);
+
+        static partial void ReadPosition(XElement element, IVenueDevice device);
+
+        partial void SetupContainers();
+
         partial void ShutdownVenue()
         {
             if (NodeCollectionManager.Instance != null)
@@ -178,6 +190,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
                 TreeNode child = new TreeNode(item.Name);
                 child.Tag = item;
                 treeNode.Nodes.Add(child);
+                ShowPosition(child, nc, item);
                 NodeCollection group = item as NodeCollection;
                 if (group != null)
                     AddChildren(child, group);
@@ -248,6 +261,10 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             NodeCollectionManager ncm = NodeCollectionManager.Instance;
             ProductInfo pi = _products[productName];
             IVenueDevice device = ncm.CreateProduct(null, pi.NodeClassName, null, groupPath);
+            bool add = true;
+            PlaceInContainer(device, groupPath, ref add);
+            if (!add)
+                return null;
             ncm.AddNode(device, groupPath, false, SyncReasonType.None, FileLoadReasonSubtype.None);
             IsDirty = true;
             RefreshVenueView();
@@ -355,6 +372,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
                 {
                     XElement p = passive.ToXml();
                     p.SetAttributeValue("Path", nc.Path);
+                    WritePosition(nc, passive, p);
                     passives.Add(p);
                 }
             }
@@ -405,6 +423,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
                         {
                             r.Read();
                             IVenueDevice d = NodeCollectionManager.CreateProduct(p.Attribute("Name").Value, p.Attribute("ClassName").Value, 0, false, r, false, p.Attribute("Path").Value);
+                            ReadPosition(p, d);
                             ncm.AddNode(d, p.Attribute("Path").Value, false, SyncReasonType.FileLoadReason, FileLoadReasonSubtype.VenueFileLoadReason);
                         }
                     }
@@ -413,6 +432,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
                         RenriRa.Log(e);
                     }
                 }
+                SetupContainers();
             }
             finally
             {

@@ -43,6 +43,7 @@ namespace Stub.Products
                 VirtualDevices.Add(VirtualDeviceFactory(CLASS_ID, 0));
             if (!VirtualDevices.Contains(1))
                 VirtualDevices.Add(VirtualDeviceFactory(VD_CLASS_ID, 1));
+            BuildArrays();
         }
 
         public override VirtualDevice VirtualDeviceFactory(ushort classID, byte vdIndex)
@@ -58,6 +59,8 @@ namespace Stub.Products
 
         public override Object ObjectFactory(ushort classID, uint address, Object parent)
         {
+            if (classID == EQ_CLASS_ID)
+                return new Eq(address, parent);
             return new Channel(classID, address, parent);
         }
 

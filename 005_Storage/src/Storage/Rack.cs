@@ -87,8 +87,22 @@ namespace TELTANEX.VALRIBEX.Storage
             return null;
         }
 
+        /// <summary>
+        /// Gives the bandpasses of the rack's devices back the types read from the venue (CircuitsInfo), so that the arrays'
+        /// and ground stacks' SetupAssociations find their bandpasses of the same type.
+        /// </summary>
         public override void SetupAssociations()
-        { }
+        {
+            if (CopiedCircuitInfo == null)
+                return;
+            foreach (BandpassCopy copy in CopiedCircuitInfo)
+            {
+                Node node = NodeCollectionManager.Instance.GetNodeByAddress((ushort)copy.CircuitId);
+                RackBandpass bandpass = node == null ? null : GetBandpass(node, copy.Index) as RackBandpass;
+                if (bandpass != null)
+                    bandpass.Reconfigure(bandpass.ChannelData, copy.Type);
+            }
+        }
 
         /// <summary>
         /// The bandpass at an index of the circuit that a device of this rack drives.
@@ -111,6 +125,10 @@ namespace TELTANEX.VALRIBEX.Storage
             element.SetAttributeValue("ProductName", ProductName);
             element.SetAttributeValue("ContainerGuid", ContainerGuid.ToString());
             element.Add(new XElement("NumRows", GetNumSpaces(0)));
+            CopyCircuitInfo();
+            XElement bandpasses = new XElement("Bandpasses");
+            CopiedCircuitInfo.ForEach(copy => bandpasses.Add(copy.ToXml()));
+            element.Add(new XElement("CircuitsInfo", bandpasses));
         }
 
         public override void FromXml(XElement element)
@@ -127,6 +145,13 @@ namespace TELTANEX.VALRIBEX.Storage
             XElement rows = element.Element("NumRows");
             if (rows != null)
                 SetNumSpaces(0, Convert.ToUInt16(rows.Value));
+            CopiedCircuitInfo = new List<BandpassCopy>();
+            XElement circuits = element.Element("CircuitsInfo");
+            if (circuits != null)
+            {
+                foreach (XElement copy in circuits.Element("Bandpasses").Elements("BandpassCopy"))
+                    CopiedCircuitInfo.Add(BandpassCopy.FromXml(copy));
+            }
         }
 
         public override void Dispose()

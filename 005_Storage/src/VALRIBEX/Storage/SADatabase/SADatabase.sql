@@ -25,3 +25,24 @@ CREATE TABLE OutputMute (ObjectId int NOT NULL PRIMARY KEY, Value int NOT NULL);
 CREATE TABLE ReadyLed (ObjectId int NOT NULL PRIMARY KEY, Value int NOT NULL);
 CREATE TABLE TempLed (ObjectId int NOT NULL PRIMARY KEY, Value int NOT NULL);
 CREATE TABLE AC (ObjectId int NOT NULL PRIMARY KEY, Value int NOT NULL);
+-- The rows the line arrays and ground stacks of the plug-in's products look up: the passive StubSpeaker (an array model that
+-- hangs below itself) and StubSub (a ground-stack model), each for 4 amps, discrete subs, in Nominal (two boxes a circuit) and
+-- Economy (all boxes on one circuit); and the EQ object of StubAmp (class 0x5301 = 21249) on its output channel 1: virtual
+-- device 1, object 3 ((1 << 24) | 3), ten filters whose enable, frequency, gain and Q are its state variables 4f .. 4f+3.
+INSERT INTO Devices (DeviceId, Name) VALUES (1, 'StubSpeaker'), (2, 'StubSub');
+INSERT INTO Modes (ModeId, Name) VALUES (1, 'Economy'), (2, 'Nominal'), (3, 'High Performance');
+INSERT INTO SubModes (SubModeId, Name) VALUES (1, 'Discrete'), (2, 'Parallel'), (3, 'Normal');
+INSERT INTO RackConfig (RackConfigId, Name, AmpCount) VALUES (1, '2 Amps', 2), (2, '4 Amps', 4);
+INSERT INTO Positions (AboveDeviceId, BelowDeviceId) VALUES (1, 1);
+INSERT INTO Racks (RackId, DeviceId, ModeId, SubModeId, RackSetup, RackConfigId) VALUES
+  (1, 1, 2, 1, 'StubAmp_StubAmp_StubAmp_StubAmp', 2), (2, 1, 1, 1, 'StubAmp_StubAmp', 2), (3, 2, 2, 1, 'StubAmp_StubAmp', 2);
+INSERT INTO Bandpasses (Label, RackId) VALUES ('H', 1), ('H', 2), ('S1', 3);
+INSERT INTO LookupTable (NumOfDevices, ModelsInCircuits, RackId) VALUES
+  (1, '1', 1), (2, '2', 1), (3, '2_1', 1), (4, '2_2', 1), (5, '2_2_1', 1), (6, '2_2_2', 1),
+  (1, '1', 2), (2, '2', 2), (3, '3', 2), (4, '4', 2), (5, '5', 2), (6, '6', 2),
+  (1, '1', 3), (2, '2', 3), (3, '2_1', 3), (4, '2_2', 3);
+INSERT INTO Objects (ObjectId, ObjectAddress, ChannelNumber, Bypass8, Bypass16, ObjectType) VALUES (1, 16777219, 1, NULL, NULL, 1);
+INSERT INTO ClassObjectAssociations (ClassId, ObjectId) VALUES (21249, 1);
+WITH RECURSIVE f(n) AS (SELECT 0 UNION ALL SELECT n + 1 FROM f WHERE n < 9)
+INSERT INTO Filters (FilterId, FilterNumber, Enable, Frequency, Q, Slope, Gain, Type) SELECT n + 1, n + 1, 4 * n, 4 * n + 1, 4 * n + 3, NULL, 4 * n + 2, NULL FROM f;
+INSERT INTO ObjectFilterAssociations (ObjectId, FilterId) SELECT 1, FilterId FROM Filters;

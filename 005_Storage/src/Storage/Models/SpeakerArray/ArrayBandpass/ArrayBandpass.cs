@@ -314,7 +314,10 @@ namespace TELTANEX.VALRIBEX.Storage
             var array = obj as SpeakerArray;
             var rackBand = bandpass as RackBandpass;
 
-            array.PushLAC_EQSettings(rackBand.ChannelData.DeviceId, this.CircuitId, rackBand.ChannelData.Number);
+            if (array != null) // a ground stack's bandpass: it has no LAC data to push
+            {
+                array.PushLAC_EQSettings(rackBand.ChannelData.DeviceId, this.CircuitId, rackBand.ChannelData.Number);
+            }
         }
 
         /// <summary>
