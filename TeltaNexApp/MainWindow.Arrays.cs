@@ -9,9 +9,9 @@ using TELTANEX.VALRIBEX.Utils;
 namespace TELTANEX.VALRIBEX.TeltaNexApp
 {
     /// <summary>
-    /// The main window's line arrays and ground stacks: the Venue menu adds a ground stack beside "Add Array", reorders a
-    /// container's devices by address, moves a device up and connects the circuits of an array or stack to the amplifiers
-    /// of the venue's racks; the venue view shows each device's position (and circuit) in its container.
+    /// The main window's line arrays and ground stacks: the Venue menu adds a ground stack beside "Add Array", moves a box of
+    /// an array up and connects the circuits of an array or stack to the amplifiers of the venue's racks; the venue view
+    /// shows each device's position (and circuit) in its container.
     /// </summary>
     public partial class MainWindow
     {
@@ -21,9 +21,8 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             ToolStripItem addArray = venue.DropDownItems.Cast<ToolStripItem>().First(item => item.Text == "Add A&rray");
             int index = venue.DropDownItems.IndexOf(addArray);
             venue.DropDownItems.Insert(index + 1, new ToolStripMenuItem("Add &Ground Stack", null, delegate { AddGroundStack(); }));
-            venue.DropDownItems.Insert(index + 2, new ToolStripMenuItem("Reorder by Addr&ess", null, delegate { ReorderSelected(); }));
-            venue.DropDownItems.Insert(index + 3, new ToolStripMenuItem("Move &Up", null, delegate { MoveSelectedUp(); }));
-            venue.DropDownItems.Insert(index + 4, new ToolStripMenuItem("&Connect Circuits", null, delegate { ConnectCircuits(SelectedGroup() as ContainerCollection); }));
+            venue.DropDownItems.Insert(index + 2, new ToolStripMenuItem("Move &Up", null, delegate { MoveSelectedUp(); }));
+            venue.DropDownItems.Insert(index + 3, new ToolStripMenuItem("&Connect Circuits", null, delegate { ConnectCircuits(SelectedGroup() as ContainerCollection); }));
         }
 
         /// <summary>
@@ -73,17 +72,6 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
                 if (!add)
                     SetStatus(stack.Name + " is full");
                 device.LocationHint = cell;
-            }
-        }
-
-        private void ReorderSelected()
-        {
-            ContainerCollection container = SelectedGroup() as ContainerCollection;
-            if (container != null)
-            {
-                container.ReorderByAddress(true);
-                IsDirty = true;
-                RefreshVenueView();
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Data.SqlServerCe;
 using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -238,6 +239,40 @@ namespace TELTANEX.VALRIBEX.Tests
             CollectionAssert.AreEqual(new[] { 1, 1, 1 }, Circuits(array, 3));
             array.CircuitMode = CircuitModes.HighPerformance;
             CollectionAssert.AreEqual(new[] { 0, 0, 0 }, Circuits(array, 3));
+        }
+
+        /// <summary>
+        /// With the database where the setting points of an older schema (the shipped file before its AC table), the lookup
+        /// works on a new empty database in the temp folder (as with none there: SADatabaseTests): the boxes hang in the
+        /// array, with no circuits.
+        /// </summary>
+        [Test]
+        public void OldDatabaseGivesAnEmptyOneInTemp()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "SpeakerArrayTests-" + Guid.NewGuid().ToString("N"));
+            string temp = Path.Combine(Path.GetTempPath(), "SADatabase1.sdf");
+            string file = Path.Combine(dir, "Database", "SADatabase.sdf");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.Copy(Path.Combine(TestContext.CurrentContext.TestDirectory, "Database", "SADatabase.sdf"), file);
+            using (SqlCeConnection connection = new SqlCeConnection("Data Source=" + file))
+            {
+                connection.Open();
+                new SqlCeCommand("DROP TABLE AC", connection).ExecuteNonQuery();
+            }
+            AppDomain.CurrentDomain.SetData("DataDirectory", dir);
+            try
+            {
+                SpeakerArray array = Click<SpeakerArray>("Add A&rray");
+                Add("StubSpeaker", array, 2);
+                Assert.IsTrue(File.Exists(temp));
+                CollectionAssert.AreEqual(new[] { 0, 0 }, Circuits(array, 2));
+            }
+            finally
+            {
+                SADatabase.DestroyInstance();
+                File.Delete(temp);
+                Directory.Delete(dir, true);
+            }
         }
     }
 }
