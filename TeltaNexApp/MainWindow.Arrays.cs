@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using TELTANEX.VALRIBEX.Storage;
-using TELTANEX.VALRIBEX.Utils;
 
 namespace TELTANEX.VALRIBEX.TeltaNexApp
 {

@@ -27,14 +27,14 @@ CREATE TABLE TempLed (ObjectId int NOT NULL PRIMARY KEY, Value int NOT NULL);
 CREATE TABLE AC (ObjectId int NOT NULL PRIMARY KEY, Value int NOT NULL);
 -- The rows the line arrays and ground stacks of the plug-in's products look up: the passive StubSpeaker (an array model)
 -- and StubSub (a ground-stack model), each for 4 amps, discrete subs, in Nominal (two boxes a circuit) and
--- Economy (all boxes on one circuit); and the EQ object of StubAmp (class 0x5301 = 21249) on its output channel 1: virtual
+-- Economy (all boxes on one circuit; no rows for High Performance); and the EQ object of StubAmp (class 0x5301 = 21249) on its output channel 1: virtual
 -- device 1, object 3 ((1 << 24) | 3), ten filters whose enable, frequency, gain and Q are its state variables 4f .. 4f+3.
 INSERT INTO Devices (DeviceId, Name) VALUES (1, 'StubSpeaker'), (2, 'StubSub');
-INSERT INTO Modes (ModeId, Name) VALUES (1, 'Economy'), (2, 'Nominal'), (3, 'High Performance');
-INSERT INTO SubModes (SubModeId, Name) VALUES (1, 'Discrete'), (2, 'Parallel'), (3, 'Normal');
-INSERT INTO RackConfig (RackConfigId, Name, AmpCount) VALUES (1, '2 Amps', 2), (2, '4 Amps', 4);
+INSERT INTO Modes (ModeId, Name) VALUES (1, 'Economy'), (2, 'Nominal');
+INSERT INTO SubModes (SubModeId, Name) VALUES (1, 'Discrete');
+INSERT INTO RackConfig (RackConfigId, Name, AmpCount) VALUES (1, '4 Amps', 4);
 INSERT INTO Racks (RackId, DeviceId, ModeId, SubModeId, RackSetup, RackConfigId) VALUES
-  (1, 1, 2, 1, 'StubAmp_StubAmp_StubAmp_StubAmp', 2), (2, 1, 1, 1, 'StubAmp_StubAmp', 2), (3, 2, 2, 1, 'StubAmp_StubAmp', 2);
+  (1, 1, 2, 1, 'StubAmp_StubAmp_StubAmp_StubAmp', 1), (2, 1, 1, 1, 'StubAmp_StubAmp', 1), (3, 2, 2, 1, 'StubAmp_StubAmp', 1);
 INSERT INTO Bandpasses (Label, RackId) VALUES ('H', 1), ('H', 2), ('S1', 3);
 INSERT INTO LookupTable (NumOfDevices, ModelsInCircuits, RackId) VALUES
   (1, '1', 1), (2, '2', 1), (3, '2_1', 1), (4, '2_2', 1), (5, '2_2_1', 1), (6, '2_2_2', 1),
