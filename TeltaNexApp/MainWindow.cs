@@ -48,6 +48,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             InitializeAccessControl();
             InitializeFirmware();
             InitializeReaddress();
+            InitializeArrays();
         }
 
         /// <summary>
