@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using NUnit.Framework;
 using TELTANEX.VALRIBEX.Networking;
+using TELTANEX.VALRIBEX.Storage;
 using TELTANEX.VALRIBEX.TeltaNexApp;
 
 namespace TELTANEX.VALRIBEX.Tests
@@ -274,6 +277,119 @@ namespace TELTANEX.VALRIBEX.Tests
                 a.Close();
                 b.Close();
             }
+        }
+
+        /// <summary>
+        /// A main window started on a Preferences.xml whose network preferences list the loopback adapter as 127.0.0.9
+        /// and name it (broadcasts to 127.0.0.10) and hold `network`, taken online by Venue > Go Online; the messages it shows
+        /// meanwhile are closed and their captions kept in `shown`. Returns the links the program's router opened.
+        /// </summary>
+        private static List<Protocol> GoOnline(MainWindow[] window, Log log, string network, List<string> shown)
+        {
+            string path = Path.Combine(Application.CommonAppDataPath, "Preferences.xml");
+            File.WriteAllText(path, "<Preferences><NetworkPreferences><BroadcastAddress>127.0.0.10</BroadcastAddress>"
+                + "<LoopbackAddress>127.0.0.9</LoopbackAddress><EthernetInfo><string>127.0.0.9</string></EthernetInfo>" + network + "</NetworkPreferences></Preferences>");
+            window[0] = new MainWindow();
+            File.Delete(path);
+            log.Start();
+            window[0].Show();
+            System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                {
+                    shown.Add(f.Text);
+                    f.Close();
+                }
+            };
+            timer.Start();
+            ToolStripMenuItem venue = window[0].MainMenuStrip.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "V&enue");
+            venue.DropDownItems.OfType<ToolStripItem>().Single(i => i.Text == "&Go Online").PerformClick();
+            timer.Dispose();
+            // the program goes on online, whatever link failed
+            Assert.IsTrue(NodeCollectionManager.Instance.IsNetworkActive());
+            return NodeCollectionManager.Instance.DiscoveryManager.Network._Connections.OfType<ConnectionItem>().Select(c => c._Protocol).ToList();
+        }
+
+        /// <summary>
+        /// The event log, started after the main window as the program starts it.
+        /// </summary>
+        private class Log : EventLogFixture
+        {
+            public void Start() { StartLog(new TeltaNexEventLog.LogPrefs()); }
+            public void Stop() { if (_dir != null) StopLog(); }
+        }
+
+        private static void WithWindow(Action<MainWindow[], Log> run)
+        {
+            INetworkPreferences before = Router.NetworkPrefs;
+            MainWindow[] window = new MainWindow[1];
+            Log log = new Log();
+            try
+            {
+                run(window, log);
+            }
+            finally
+            {
+                if (window[0] != null)
+                {
+                    window[0].Close();
+                    window[0].Dispose();
+                }
+                log.Stop();
+                Router.NetworkPrefs = before;
+            }
+        }
+
+        [TestCase(false), TestCase(true)]
+        public void GoOnlineOpensTheTcpLinkOnThePreferencesAdapterDirectOrThroughTheHiQnetListener(bool useHQL)
+        {
+            LinkNode peer = LinkNode.Create("127.0.0.10", "127.0.0.9", 0x0202, false);
+            WithWindow((window, log) =>
+            {
+                try
+                {
+                    IQTCP tcp = GoOnline(window, log, "<UseHiQnetListener>" + (useHQL ? "true" : "false") + "</UseHiQnetListener>", new List<string>())
+                        .OfType<IQTCP>().Single();
+                    Assert.AreEqual("127.0.0.9", tcp.adapterIPAddress);
+                    Assert.AreEqual(useHQL, tcp.UseHiQnetListener);
+                    // a node on the other side finds the program (0xFF00) there
+                    peer.Disco();
+                    Assert.AreEqual("65280", peer.Take("Online"));
+                }
+                finally
+                {
+                    peer.Close();
+                }
+            });
+        }
+
+        [Test]
+        public void GoOnlineOpensTheSerialPortsOfThePreferencesAndReportsTheFailure()
+        {
+            WithWindow((window, log) =>
+            {
+                List<string> shown = new List<string>();
+                List<Protocol> links = GoOnline(window, log, "<ComPortInfo><string>COM1</string></ComPortInfo>", shown);
+                CollectionAssert.AreEqual(new[] { "COM Port In Use By Another Program" }, shown);
+                Assert.AreEqual(1, links.OfType<IQTCP>().Count());
+            });
+        }
+
+        [Test]
+        public void GoOnlineOpensTheUsbLinkForThePreferencesDevices()
+        {
+            WithWindow((window, log) =>
+            {
+                List<string> shown = new List<string>();
+                Protocol usb = GoOnline(window, log, "<USB20VendorID><string>1240</string></USB20VendorID><USB20ProductID><string>63</string></USB20ProductID>"
+                    + "<USB20VersionNumber><string>0</string></USB20VersionNumber>", shown).Single(p => p.GetType().Name == "IQUSB20");
+                HIDClient.CHIDClient.CVendorProductVersion vp = (HIDClient.CHIDClient.CVendorProductVersion)((System.Collections.ArrayList)usb.GetType()
+                    .GetField("m_aVendorProductVersion", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(usb))[0];
+                Assert.AreEqual(new[] { "1240", "63", "" }, new[] { vp.strVendorID, vp.strProductID, vp.strVersionNumber });
+                // no device here: nothing to report
+                CollectionAssert.IsEmpty(shown);
+            });
         }
     }
 }
