@@ -1,5 +1,4 @@
 using System;
-using TELTANEX.VALRIBEX.TeltaNexUtils;
 using TELTANEX.VALRIBEX.TeltaNexApp;
 using TELTANEX.VALRIBEX.Networking;
 
@@ -14,11 +13,11 @@ namespace TELTANEX.VALRIBEX.Storage
         private string _Name = String.Empty;
         private ushort _ClassID;
         private ushort _id;
-        private Object _Min;
-        private Object _Max;
+        private object _Min; // System.Object, as ISVData has it
+        private object _Max; // System.Object
         private eSvControlLaw _ControlLaw;
         private object _defaultValue;
-        private Object _Value;
+        private object _Value; // System.Object
         private Byte _AccessRights;
         private bool _isSensor;
         private bool _isModified;
@@ -100,7 +99,7 @@ namespace TELTANEX.VALRIBEX.Storage
         /// <summary>
         /// The value as loaded from uploaded datalog
         /// </summary>
-        public Object Value
+        public object Value // System.Object, as ISVData has it
         {
             get { return _Value; }
             set { _Value = value; }
@@ -108,7 +107,7 @@ namespace TELTANEX.VALRIBEX.Storage
         /// <summary>
         /// The value as loaded from configuration files
         /// </summary>
-        public Object DefaultValue
+        public object DefaultValue // System.Object, as ISVData has it
         {
             get { return _defaultValue; }
             set { _defaultValue = value; }
@@ -117,7 +116,7 @@ namespace TELTANEX.VALRIBEX.Storage
         /// <summary>
         /// The allowed Min value as defined in configuration file
         /// </summary>
-        public Object Min
+        public object Min // System.Object, as ISVData has it
         {
             get { return _Min; }
             set { _Min = value; }
@@ -125,7 +124,7 @@ namespace TELTANEX.VALRIBEX.Storage
         /// <summary>
         /// The allowed Max value as defined in configuration file
         /// </summary>
-        public Object Max
+        public object Max // System.Object, as ISVData has it
         {
             get { return _Max; }
             set { _Max = value; }
@@ -220,7 +219,7 @@ namespace TELTANEX.VALRIBEX.Storage
         /// </summary>
         /// <param name="value">the object being copied.</param>
         /// <returns>the copied object</returns>
-        private object MakeCopy(Object value)
+        private object MakeCopy(object value) // System.Object
         {
             //Makes a copy of any objects like Datasets etc that can change so when Disposing
             //the original the value will still be present on this cloned object
