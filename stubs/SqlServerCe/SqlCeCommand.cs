@@ -11,6 +11,8 @@ namespace System.Data.SqlServerCe
         private static readonly Regex Identity = new Regex(@"\bINT\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)\s*(NOT\s+NULL\s+)?PRIMARY\s+KEY", RegexOptions.IgnoreCase);
         // An identity column keyed by the table's own PRIMARY KEY(column) clause becomes SQLite's rowid.
         private static readonly Regex IdentityColumn = new Regex(@"\bINT\s+IDENTITY\b(\s*\(\s*\d+\s*,\s*\d+\s*\))?", RegexOptions.IgnoreCase);
+        // The identity column of a table with no primary key ([bigint] IDENTITY(1,1) NOT NULL) becomes SQLite's rowid too.
+        private static readonly Regex UnkeyedIdentity = new Regex(@"\[?\b(BIG)?INT\]?\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)(\s*NOT\s+NULL)?", RegexOptions.IgnoreCase);
         private static readonly Regex LastIdentity = new Regex(@"@@IDENTITY", RegexOptions.IgnoreCase);
 
         private readonly SqliteCommand _command = new SqliteCommand();
@@ -68,7 +70,12 @@ namespace System.Data.SqlServerCe
                 throw new InvalidOperationException("ExecuteScalar requires an open and available Connection.");
             }
             _command.Connection = Connection.Sqlite;
-            string text = IdentityColumn.Replace(Identity.Replace(CommandText, "INTEGER PRIMARY KEY AUTOINCREMENT"), "INTEGER");
+            string text = CommandText;
+            if (text.IndexOf("PRIMARY KEY", StringComparison.OrdinalIgnoreCase) < 0)
+            {
+                text = UnkeyedIdentity.Replace(text, "INTEGER PRIMARY KEY AUTOINCREMENT");
+            }
+            text = IdentityColumn.Replace(Identity.Replace(text, "INTEGER PRIMARY KEY AUTOINCREMENT"), "INTEGER");
             _command.CommandText = LastIdentity.Replace(text, "last_insert_rowid()");
             return _command;
         }

@@ -67,7 +67,8 @@ namespace System.Data.SqlServerCe
             DbConnectionStringBuilder builder = new DbConnectionStringBuilder();
             builder.ConnectionString = connectionString;
             object source;
-            if (!builder.TryGetValue("Data Source", out source) || string.IsNullOrEmpty(source as string))
+            // SQL Server Compact reads "DataSource" as "Data Source"
+            if (!builder.TryGetValue("Data Source", out source) && !builder.TryGetValue("DataSource", out source) || string.IsNullOrEmpty(source as string))
             {
                 throw new ArgumentException("The connection string has no Data Source.");
             }

@@ -23,5 +23,18 @@ namespace Storage.Properties {
                 return ((string)(this["ArrayLookupTableConnectionString"]));
             }
         }
+        
+        // the state-variable database's file (SVDataBaseData)
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("c:\\storage.sdf")]
+        public string SVDataBaseFile {
+            get {
+                return ((string)(this["SVDataBaseFile"]));
+            }
+            set {
+                this["SVDataBaseFile"] = value;
+            }
+        }
     }
 }

@@ -8,7 +8,7 @@ namespace TELTANEX.VALRIBEX.Storage
 {
     public class SVDataBaseData : ISVData, IDisposable
     {
-        private static readonly String _filePath = @"c:\storage.sdf";
+        private static readonly String _filePath = global::Storage.Properties.Settings.Default.SVDataBaseFile; // the setting's default: @"c:\storage.sdf"
 
         private static readonly String _sqlCompactConnStr =
                     @"DataSource={0};Mode=Read Write;";
