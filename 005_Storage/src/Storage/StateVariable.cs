@@ -302,14 +302,19 @@ namespace TELTANEX.VALRIBEX.Storage
         }
 
         /// <summary>
-        /// Writes the value as the &lt;VALUE&gt; child of the STATE_VARIABLE element the Object has started.
+        /// Writes the state variable as a &lt;StateVariable Name ID ClassID&gt; element (the form SV_XmlConverter reads)
+        /// holding its &lt;VALUE&gt;, inside the STATE_VARIABLE element the Object has started.
         /// </summary>
         public void ToXml(XmlTextWriter w)
         {
+            w.WriteStartElement("StateVariable");
             w.WriteAttributeString("Name", _name);
+            w.WriteAttributeString("ID", _id.ToString());
+            w.WriteAttributeString("ClassID", _classID.ToString());
             w.WriteStartElement("VALUE");
             byte[] bytes = _value as byte[];
             w.WriteString(bytes != null ? Convert.ToBase64String(bytes) : StringValue);
+            w.WriteEndElement();
             w.WriteEndElement();
         }
 
