@@ -281,14 +281,14 @@ namespace TELTANEX.VALRIBEX.Tests
 
         /// <summary>
         /// A main window started on a Preferences.xml whose network preferences list the loopback adapter as 127.0.0.9
-        /// and name it (broadcasts to 127.0.0.10) and hold `network`, taken online by Venue > Go Online; the messages it shows
+        /// (broadcasts to 127.0.0.10) and hold `network`, taken online by Venue > Go Online; the messages it shows
         /// meanwhile are closed and their captions kept in `shown`. Returns the links the program's router opened.
         /// </summary>
         private static List<Protocol> GoOnline(MainWindow[] window, Log log, string network, List<string> shown)
         {
             string path = Path.Combine(Application.CommonAppDataPath, "Preferences.xml");
             File.WriteAllText(path, "<Preferences><NetworkPreferences><BroadcastAddress>127.0.0.10</BroadcastAddress>"
-                + "<LoopbackAddress>127.0.0.9</LoopbackAddress><EthernetInfo><string>127.0.0.9</string></EthernetInfo>" + network + "</NetworkPreferences></Preferences>");
+                + "<LoopbackAddress>127.0.0.9</LoopbackAddress>" + network + "</NetworkPreferences></Preferences>");
             window[0] = new MainWindow();
             File.Delete(path);
             log.Start();
@@ -349,7 +349,7 @@ namespace TELTANEX.VALRIBEX.Tests
             {
                 try
                 {
-                    IQTCP tcp = GoOnline(window, log, "<UseHiQnetListener>" + (useHQL ? "true" : "false") + "</UseHiQnetListener>", new List<string>())
+                    IQTCP tcp = GoOnline(window, log, "<EthernetInfo><string>127.0.0.9</string></EthernetInfo><UseHiQnetListener>" + (useHQL ? "true" : "false") + "</UseHiQnetListener>", new List<string>())
                         .OfType<IQTCP>().Single();
                     Assert.AreEqual("127.0.0.9", tcp.adapterIPAddress);
                     Assert.AreEqual(useHQL, tcp.UseHiQnetListener);
@@ -372,7 +372,8 @@ namespace TELTANEX.VALRIBEX.Tests
                 List<string> shown = new List<string>();
                 List<Protocol> links = GoOnline(window, log, "<ComPortInfo><string>COM1</string></ComPortInfo>", shown);
                 CollectionAssert.AreEqual(new[] { "COM Port In Use By Another Program" }, shown);
-                Assert.AreEqual(1, links.OfType<IQTCP>().Count());
+                // the TCP link still opens, on the loopback adapter as no adapter is named
+                Assert.AreEqual("127.0.0.9", links.OfType<IQTCP>().Single().adapterIPAddress);
             });
         }
 

@@ -55,11 +55,11 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
 
         IEnumerable<string> INetworkPreferences.ComPortInfo { get { return ComPortInfo; } }
         /// <summary>
-        /// The adapters to open; none listed means the loopback adapter.
+        /// The adapters to open; none listed means the loopback adapter (at the address it is listed with).
         /// </summary>
         IEnumerable<string> INetworkPreferences.EthernetInfo
         {
-            get { return EthernetInfo.Count > 0 ? EthernetInfo : new List<string>(new string[] { "127.0.0.1" }); }
+            get { return EthernetInfo.Count > 0 ? EthernetInfo : new List<string>(new string[] { LoopbackAddress }); }
         }
     }
 }
