@@ -25,15 +25,12 @@ namespace Storage.Properties {
         }
         
         // the state-variable database's file (SVDataBaseData)
-        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("c:\\storage.sdf")]
         public string SVDataBaseFile {
             get {
                 return ((string)(this["SVDataBaseFile"]));
-            }
-            set {
-                this["SVDataBaseFile"] = value;
             }
         }
     }
