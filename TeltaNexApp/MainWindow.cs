@@ -49,6 +49,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             InitializeFirmware();
             InitializeReaddress();
             InitializeArrays();
+            InitializeRest();
         }
 
         /// <summary>
