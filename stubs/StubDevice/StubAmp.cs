@@ -43,12 +43,15 @@ namespace Stub.Products
                 VirtualDevices.Add(VirtualDeviceFactory(CLASS_ID, 0));
             if (!VirtualDevices.Contains(1))
                 VirtualDevices.Add(VirtualDeviceFactory(VD_CLASS_ID, 1));
+            BuildAvb();
         }
 
         public override VirtualDevice VirtualDeviceFactory(ushort classID, byte vdIndex)
         {
             if (vdIndex == 0)
                 return new NodeManager(CLASS_ID, this);
+            if (vdIndex == AVB_VD_INDEX)
+                return AvbVirtualDeviceFactory();
             VirtualDevice vd = new VirtualDevice(VD_CLASS_ID, vdIndex, this);
             vd.Name = "Amplifier";
             vd.Objects.Add(ObjectFactory(INPUT_CLASS_ID, 1, vd));
@@ -58,6 +61,8 @@ namespace Stub.Products
 
         public override Object ObjectFactory(ushort classID, uint address, Object parent)
         {
+            if (parent.VirtualDevice.Index == AVB_VD_INDEX)
+                return new AvbObject(classID, address, parent);
             return new Channel(classID, address, parent);
         }
 

@@ -46,6 +46,14 @@ namespace TELTANEX.VALRIBEX.Storage
             get { return _collection.Find(delegate(Object o) { return o.Address == address; }); }
         }
 
+        /// <summary>
+        /// The Objects of a HiQnet class (e.g. a device's PTP manager, class 234).
+        /// </summary>
+        public List<Object> FindObjectByClassId(ushort classID)
+        {
+            return _collection.FindAll(delegate(Object o) { return o.ClassID == classID; });
+        }
+
         public IEnumerable<Object> AddressOrderedCollection
         {
             get

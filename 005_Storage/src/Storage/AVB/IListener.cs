@@ -9,6 +9,6 @@ namespace TELTANEX.VALRIBEX.Storage.AVB
     public interface IListener : IStream, IState, INotifier, IValidator, IVenueElement
     {
         bool LinkDown { get; set; }
-        StreamOutput StreamOutput { get; }
+        IStreamOutput StreamOutput { get; }
     }
 }

@@ -1,6 +1,5 @@
 namespace TELTANEX.VALRIBEX.Storage.AVB
 {
-    using TELTANEX.VALRIBEX.TeltaNexLib.HiQNet;
     
     public interface IValidator
     {
