@@ -43,13 +43,21 @@ namespace TELTANEX.VALRIBEX.Tests
         private Node AddAmp()
         {
             Node amp = (Node)_window.AddDevice("StubAmp", @"\Stage");
+            WhileBusy();
+            return amp;
+        }
+
+        /// <summary>
+        /// Lets the main window's message loop run the sync queue (it clears new devices' busy state).
+        /// </summary>
+        private static void WhileBusy()
+        {
             DateTime end = DateTime.Now.AddSeconds(5);
-            while (amp.Busy && DateTime.Now < end)
+            while (NodeCollectionManager.Instance.RootNodeCollection.AllNodesList.Any(n => n.Busy) && DateTime.Now < end)
             {
                 Application.DoEvents();
                 System.Threading.Thread.Sleep(20);
             }
-            return amp;
         }
 
         private static IEthernetAVB Avb(Node n) { return n.EthernetAVB; }
@@ -87,6 +95,29 @@ namespace TELTANEX.VALRIBEX.Tests
             listener.StreamSv.SetValue(this, new byte[0]);
             Assert.IsFalse(listener.IsConfigured);
             Assert.IsFalse(Avb(_b).ConfiguredListenerStreams.Any());
+        }
+
+        [Test]
+        public void StreamsAndRoutesComeBackWithTheVenueFileAndTheDeviceFile()
+        {
+            Assert.IsTrue(Connect(_a, 0, _b, 1));
+            List<string> before = _window.AvbStreamLines();
+            ushort a = _a.Address, b = _b.Address;
+            string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "AvbTests.venue");
+            string device = System.IO.Path.ChangeExtension(file, ".device");
+            _window.ExportVenueFile(file);
+            NodeCollectionManager.Instance.ClearRootNodeCollection();
+            _window.ImportVenueFile(file);
+            WhileBusy();
+            CollectionAssert.AreEqual(before, _window.AvbStreamLines());
+
+            Node listener = NodeCollectionManager.Instance.GetNodeByAddress(b);
+            Assert.IsTrue(_window.SaveDeviceFile(b, device));
+            _window.TearDownAvbStream(Avb(NodeCollectionManager.Instance.GetNodeByAddress(a)).ConfiguredTalkerStreams.Single());
+            Assert.IsTrue(_window.OpenDeviceFile(b, device));
+            WhileBusy();
+            Assert.AreEqual(a, Avb(listener).ConfiguredListenerStreams.Single().TalkerNodeId);
+            Assert.AreEqual(0, Input(listener, 1).RoutedSlotValue);
         }
 
         [Test]

@@ -34,8 +34,17 @@ namespace Stub.Products
 
         private void BuildAvb()
         {
+            MakeAvb();
+            // A device file read into the device makes its virtual devices anew: the AVB side is made again over them.
+            NodeDeviceLoadedEvent += delegate { MakeAvb(); return true; };
+        }
+
+        private void MakeAvb()
+        {
             if (!VirtualDevices.Contains(AVB_VD_INDEX))
                 VirtualDevices.Add(VirtualDeviceFactory(AVB_VD_CLASS_ID, AVB_VD_INDEX));
+            if (_avb != null)
+                _avb.Dispose();
             _avb = new AvbViewModel(this);
         }
 
@@ -207,6 +216,14 @@ namespace Stub.Products
             protected override ushort CreateUniqueIdForStreamId(IAvbTalkerStream stream)
             {
                 return (ushort)(_talkers.IndexOf(stream) + 1);
+            }
+
+            public override void Dispose()
+            {
+                base.Dispose();
+                _talkers.ForEach(s => s.Dispose());
+                _listeners.ForEach(s => s.Dispose());
+                _mediaClock.Dispose();
             }
         }
 
