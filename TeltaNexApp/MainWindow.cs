@@ -50,6 +50,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             InitializeReaddress();
             InitializeArrays();
             InitializeRest();
+            InitializeAvb();
         }
 
         /// <summary>

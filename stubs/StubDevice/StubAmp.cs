@@ -44,12 +44,15 @@ namespace Stub.Products
             if (!VirtualDevices.Contains(1))
                 VirtualDevices.Add(VirtualDeviceFactory(VD_CLASS_ID, 1));
             BuildArrays();
+            BuildAvb();
         }
 
         public override VirtualDevice VirtualDeviceFactory(ushort classID, byte vdIndex)
         {
             if (vdIndex == 0)
                 return new NodeManager(CLASS_ID, this);
+            if (vdIndex == AVB_VD_INDEX)
+                return AvbVirtualDeviceFactory();
             VirtualDevice vd = new VirtualDevice(VD_CLASS_ID, vdIndex, this);
             vd.Name = "Amplifier";
             vd.Objects.Add(ObjectFactory(INPUT_CLASS_ID, 1, vd));
@@ -61,6 +64,8 @@ namespace Stub.Products
         {
             if (classID == EQ_CLASS_ID)
                 return new Eq(address, parent);
+            if (parent.VirtualDevice.Index == AVB_VD_INDEX)
+                return new AvbObject(classID, address, parent);
             return new Channel(classID, address, parent);
         }
 
