@@ -5,8 +5,9 @@ using TELTANEX.VALRIBEX.Storage;
 namespace TELTANEX.VALRIBEX.TeltaNexApp
 {
     /// <summary>
-    /// The main window's Venue > Copy Settings / Paste Settings: the selected device's state variables go to the
-    /// clipboard as venue XML (SV_XmlConverter.ConvertToXml) and come back onto the venue's devices (DecodeXml).
+    /// The main window's Venue > Copy Settings / Paste Settings: the state variables of the selected device's audio
+    /// virtual device (1) go to the clipboard as venue XML (SV_XmlConverter.ConvertToXml, whose merge grows steeply
+    /// with their number) and come back onto the venue's devices (DecodeXml).
     /// </summary>
     public partial class MainWindow
     {
@@ -23,8 +24,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             if (node == null)
                 return;
             List<StateVariable> svs = new List<StateVariable>();
-            foreach (VirtualDevice vd in node.VirtualDevices)
-                AddStateVariables(vd, svs);
+            AddStateVariables(node.VirtualDevices[1], svs);
             if (svs.Count > 0)
                 Clipboard.SetText(SV_XmlConverter.ConvertToXml(svs));
         }

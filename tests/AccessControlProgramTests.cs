@@ -25,6 +25,9 @@ namespace TELTANEX.VALRIBEX.Tests
             NodeCollectionManager.Instance.AddRoom(@"\Stage", System.Drawing.Point.Empty);
             _amp = (Node)_window.AddDevice("StubAmp", @"\Stage");
             StorageVenueTests.WhileBusy(_amp);
+            // the manager gives the user its access to the device once the device is no longer busy, on the thread that ended it
+            for (int i = 0; i < 250 && AccessControlManager.CurrentSession.CurrentUser.GetAuthenticatedRoleIndex(_amp.Address) == Role.RoleInvalid; i++)
+                System.Threading.Thread.Sleep(20);
             _file = Path.GetTempFileName();
         }
 
