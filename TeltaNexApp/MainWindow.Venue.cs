@@ -177,6 +177,8 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
                     continue;
                 TreeNode child = new TreeNode(item.Name);
                 child.Tag = item;
+                if (item is IAddressableDevice && !((IAddressableDevice)item).Online)
+                    child.ForeColor = SystemColors.GrayText;
                 treeNode.Nodes.Add(child);
                 NodeCollection group = item as NodeCollection;
                 if (group != null)

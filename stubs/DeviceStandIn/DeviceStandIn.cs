@@ -179,6 +179,7 @@ namespace Stub.DeviceStandIn
             _messaging.ReceiveGetAttributes += ReceiveGetAttributes;
             _messaging.ReceiveSetAttributes += ReceiveSetAttributes;
             _messaging.ReceiveGetVdList += (path, dest, src, flags) => _messaging.SendGetVDListInfo(path, new[] { new VD_DATA(0, CLASS_ID), new VD_DATA(1, VD_CLASS_ID) }, src);
+            _messaging.ReceiveDescribeVD += ReceiveDescribeVD;
             _messaging.ReceiveMultiSvSet += ReceiveMultiSvSet;
             _messaging.ReceiveMultiSvGet += ReceiveMultiSvGet;
             _messaging.ReceiveMultiSvSubscribe += ReceiveMultiSvSubscribe;
@@ -296,6 +297,24 @@ namespace Stub.DeviceStandIn
         #endregion
 
         #region State variables
+
+        /// <summary>
+        /// A virtual device described to the node that asks: the state variables of each of its objects (the
+        /// messaging has acknowledged the request already).
+        /// </summary>
+        private void ReceiveDescribeVD(IQNetAddress dest, IQNetAddress src, ushort flags)
+        {
+            Dictionary<uint, SV_DATA_VAL[]> objects = new Dictionary<uint, SV_DATA_VAL[]>();
+            lock (this)
+            {
+                foreach (KeyValuePair<uint, Dictionary<ushort, SV_DATA_VAL>> o in _objects)
+                    if (o.Key >> 24 == dest.vd)
+                        objects[o.Key] = new List<SV_DATA_VAL>(o.Value.Values).ToArray();
+            }
+            foreach (KeyValuePair<uint, SV_DATA_VAL[]> o in objects)
+                _messaging.SendMultiSvSet(o.Value, src, ObjectAddress(o.Key));
+            Log("describe {0} to {1}", dest, src);
+        }
 
         private void ReceiveMultiSvSet(SV_DATA_VAL[] svs, IQNetAddress dest, IQNetAddress src, ushort flags)
         {

@@ -2377,6 +2377,7 @@ namespace TELTANEX.VALRIBEX.Storage
                     }
 
                     this.SendSubscribeEventLog(RenriRa.MaxMessageLength, (uint)eLogLevel.All);
+                    this.SendSvSubscribeAll((byte)eSubscriptionType.SUBSCRIBE_ALL, (ushort)eMeterSubscriptionRate.SUBSCRIPTION_RATE_MAX);
                 }
 
                 if (this.NodeOnlineStatusChanged != null)
@@ -2843,6 +2844,7 @@ namespace TELTANEX.VALRIBEX.Storage
             {
                 SendGetVirtualDevice(vds[i].ClassID, vds[i].Index);
             }
+            Busy = false;   // the list SendGetVirtualDevices asked for is here
         }
 
         private void NetworkReceive_ReceiveRequestEventLogInfo(EventLogData[] entries, IQNetAddress Dest, IQNetAddress Src, ushort Flags)

@@ -1,0 +1,209 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using NUnit.Framework;
+using TELTANEX.VALRIBEX.Storage;
+using TELTANEX.VALRIBEX.TeltaNexApp;
+
+namespace TELTANEX.VALRIBEX.Tests
+{
+    /// <summary>
+    /// The online jobs from the main window (program on 127.0.0.1) with the device stand-in running as a process
+    /// on 127.0.0.2, node 2.
+    /// </summary>
+    [TestFixture, Apartment(System.Threading.ApartmentState.STA), NonParallelizable]
+    public class OnlineTests
+    {
+        private MainWindow _window;
+        private NodeCollectionManager _ncm;
+        private Process _device;
+        private readonly System.Collections.Generic.List<string> _said = new System.Collections.Generic.List<string>();
+
+        [SetUp]
+        public void SetUp()
+        {
+            _window = new MainWindow();
+            _ncm = NodeCollectionManager.Instance;
+            TeltaNexEventLog.RenriRa.Start("System Architect", "1.0", _window);
+            NetworkPreferences net = _window.Prefs.Network;
+            net.BroadcastAddress = "127.0.0.2";
+            net.LoopbackOnly = true;
+            net.VenueView_AutoPopulateOnDisco = true;
+            _window.Show();
+        }
+
+        [TearDown]
+        public void TearDown()
+        {
+            StopDevice();
+            if (TestContext.CurrentContext.Result.Outcome.Status == NUnit.Framework.Interfaces.TestStatus.Failed)
+                TestContext.Progress.WriteLine(string.Join("\n", _said));
+            _window.Close();
+            _window.Dispose();
+        }
+
+        private void StartDevice(params string[] input)
+        {
+            string exe = Path.Combine(TestContext.CurrentContext.TestDirectory, "../../../../stubs/DeviceStandIn/bin/Debug/net48/DeviceStandIn.exe");
+            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" --ip 127.0.0.2 --node 2 --peer 127.0.0.1");
+            psi.UseShellExecute = false;
+            psi.RedirectStandardInput = true;
+            psi.RedirectStandardOutput = true;
+            _device = Process.Start(psi);
+            _device.OutputDataReceived += (s, e) => { lock (_said) _said.Add(e.Data); };
+            _device.BeginOutputReadLine();
+            foreach (string line in input)
+                _device.StandardInput.WriteLine(line);
+        }
+
+        /// <summary>
+        /// Whether the stand-in has said a line holding `text`.
+        /// </summary>
+        private bool Said(string text)
+        {
+            lock (_said)
+                return _said.Any(l => l != null && l.Contains(text));
+        }
+
+        private void StopDevice()
+        {
+            if (_device == null)
+                return;
+            if (!_device.HasExited)
+                _device.Kill();
+            _device.WaitForExit();
+            _device = null;
+        }
+
+        /// <summary>
+        /// Runs the main window's message loop until `done` holds (or the time is up); whether it holds.
+        /// </summary>
+        private static bool Until(Func<bool> done, int seconds = 20)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!done() && DateTime.Now < end)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+            return done();
+        }
+
+        /// <summary>
+        /// Starts the stand-in and clicks Venue > Go Online; the device at node 2 once it is online and not busy.
+        /// </summary>
+        private Node GoOnline(params string[] input)
+        {
+            StartDevice(input);
+            ToolStripMenuItem venue = (ToolStripMenuItem)_window.MainMenuStrip.Items[_window.MainMenuStrip.Items.Count - 1];
+            venue.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "&Go Online").PerformClick();
+            Assert.IsTrue(Until(() => _ncm.GetNodeByAddress(2) != null && _ncm.GetNodeByAddress(2).Online && !_ncm.GetNodeByAddress(2).Busy));
+            return _ncm.GetNodeByAddress(2);
+        }
+
+        /// <summary>
+        /// A StubAmp at node 2 in the venue, offline, with its gain at `gain`.
+        /// </summary>
+        private Node InVenue(short gain)
+        {
+            Node amp = (Node)NodeCollectionManager.CreateProduct("Amp", "StubAmp", 2, false, null, true, @"\");
+            _ncm.AddNode(amp, @"\", false, SyncReasonType.None, FileLoadReasonSubtype.None);
+            Assert.IsTrue(Until(() => !amp.Busy));
+            Gain(amp).SetValue(this, gain);
+            return amp;
+        }
+
+        private static StateVariable Gain(Node amp)
+        {
+            return amp.VirtualDevices[1].Objects[1].StateVariables[0];
+        }
+
+        private TreeNode ViewNode(Node amp)
+        {
+            return Find(_window.VenueView.Nodes, amp);
+        }
+
+        private static TreeNode Find(TreeNodeCollection nodes, object tag)
+        {
+            foreach (TreeNode n in nodes)
+                if (n.Tag == tag || Find(n.Nodes, tag) != null)
+                    return n.Tag == tag ? n : Find(n.Nodes, tag);
+            return null;
+        }
+
+        [Test]
+        public void DeviceIsDiscoveredAddedToTheVenueAndShowsOnline()
+        {
+            Node amp = GoOnline();
+            Assert.AreEqual("StubAmp", amp.ClassName);
+            Assert.IsTrue(Until(() => ViewNode(amp) != null && ViewNode(amp).ForeColor != System.Drawing.SystemColors.GrayText));
+        }
+
+        [Test]
+        public void StateVariablesGoToTheDeviceAndComeBackFromIt()
+        {
+            Node amp = GoOnline();
+            Gain(amp).SetValue(this, -120);
+            Assert.IsTrue(Until(() => Said("set 0002.01.000001 0=-120 from FF00")));
+            _device.StandardInput.WriteLine("set 1 1 0 -50");
+            Assert.IsTrue(Until(() => (short)Gain(amp).Value == -50));
+        }
+
+        [Test]
+        public void SyncSendsTheVenueToTheDeviceAsThePreferenceSays()
+        {
+            _window.Prefs.Sync.DiscoveredDevice.AlwaysAsk = false;
+            _window.Prefs.Sync.DiscoveredDevice.SendSettings = true;
+            Node amp = InVenue(-60);
+            Assert.AreSame(amp, GoOnline("set 1 1 0 -70"));
+            Assert.IsTrue(Until(() => Said("0=-60 from FF00")));
+            Assert.AreEqual((short)-60, Gain(amp).Value);
+        }
+
+        [Test]
+        public void SyncReceivesFromTheDeviceAsTheDialogChooses()
+        {
+            Node amp = InVenue(-60);
+            Timer click = new Timer();
+            click.Interval = 100;
+            click.Tick += delegate
+            {
+                Form dialog = Application.OpenForms.OfType<SyncDiscoveredDevice>().FirstOrDefault();
+                if (dialog != null)
+                    ((Button)typeof(SyncDiscoveredDevice).GetField("_receiveFromDevice", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).PerformClick();
+            };
+            click.Start();
+            try
+            {
+                Assert.AreSame(amp, GoOnline("set 1 1 0 -70"));
+                Assert.IsTrue(Until(() => (short)Gain(amp).Value == -70));
+            }
+            finally
+            {
+                click.Dispose();
+            }
+        }
+
+        [Test]
+        public void DeviceThatStopsAnsweringGoesOfflineAndComesBack()
+        {
+            _window.Prefs.Sync.DiscoveredDevice.AlwaysAsk = false;
+            _window.Prefs.Sync.DiscoveredDevice.ReceiveSettings = true;
+            Node amp = GoOnline();
+            StopDevice();
+            Assert.IsTrue(Until(() => !amp.Online, 40));
+            Assert.IsTrue(Until(() => ViewNode(amp).ForeColor == System.Drawing.SystemColors.GrayText));
+            Assert.AreSame(amp, GoOnlineAgain());
+        }
+
+        private Node GoOnlineAgain()
+        {
+            StartDevice();
+            Assert.IsTrue(Until(() => _ncm.GetNodeByAddress(2).Online && !_ncm.GetNodeByAddress(2).Busy, 40));
+            return _ncm.GetNodeByAddress(2);
+        }
+    }
+}
