@@ -20,11 +20,14 @@ namespace TELTANEX.VALRIBEX.Tests
         private MainWindow _window;
         private NodeCollectionManager _ncm;
         private Process _device;
+        private int _answered;
         private readonly System.Collections.Generic.List<string> _said = new System.Collections.Generic.List<string>();
 
         [SetUp]
         public void SetUp()
         {
+            _said.Clear();
+            _answered = 0;
             _window = new MainWindow();
             _ncm = NodeCollectionManager.Instance;
             TeltaNexEventLog.RenriRa.Start("System Architect", "1.0", _window);
@@ -167,24 +170,45 @@ namespace TELTANEX.VALRIBEX.Tests
         public void SyncReceivesFromTheDeviceAsTheDialogChooses()
         {
             Node amp = InVenue(-60);
-            Timer click = new Timer();
-            click.Interval = 100;
-            click.Tick += delegate
-            {
-                Form dialog = Application.OpenForms.OfType<SyncDiscoveredDevice>().FirstOrDefault();
-                if (dialog != null)
-                    ((Button)typeof(SyncDiscoveredDevice).GetField("_receiveFromDevice", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).PerformClick();
-            };
-            click.Start();
-            try
+            using (Answer<SyncDiscoveredDevice>("_receiveFromDevice"))
             {
                 Assert.AreSame(amp, GoOnline("set 1 1 0 -70"));
                 Assert.IsTrue(Until(() => (short)Gain(amp).Value == -70));
             }
-            finally
+            Assert.AreEqual(1, _answered);
+        }
+
+        [Test]
+        public void WorkingOfflineInTheFileLoadDialogTakesTheProgramOffline()
+        {
+            Node amp = GoOnline();
+            string file = Path.Combine(Path.GetTempPath(), "OnlineTests.device");
+            Assert.IsTrue(_window.SaveDeviceFile(2, file));
+            using (Answer<SyncFileLoad>("_workOffline"))
             {
-                click.Dispose();
+                Assert.IsTrue(_window.OpenDeviceFile(2, file));
+                Assert.IsTrue(Until(() => !_ncm.IsNetworkActive() && !amp.Online));
             }
+            Assert.AreEqual(1, _answered);
+            Assert.IsTrue(Until(() => Said("goodbye from FF00")));
+            File.Delete(file);
+        }
+
+        /// <summary>
+        /// Clicks `button` of a dialog of type T as soon as one is open (the sync dialogs are modal).
+        /// </summary>
+        private Timer Answer<T>(string button) where T : Form
+        {
+            Timer click = new Timer();
+            click.Interval = 100;
+            click.Tick += delegate
+            {
+                Form dialog = Application.OpenForms.OfType<T>().FirstOrDefault();
+                if (dialog != null && ++_answered > 0)
+                    ((Button)typeof(T).GetField(button, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).PerformClick();
+            };
+            click.Start();
+            return click;
         }
 
         [Test]
@@ -193,17 +217,16 @@ namespace TELTANEX.VALRIBEX.Tests
             _window.Prefs.Sync.DiscoveredDevice.AlwaysAsk = false;
             _window.Prefs.Sync.DiscoveredDevice.ReceiveSettings = true;
             Node amp = GoOnline();
-            StopDevice();
-            Assert.IsTrue(Until(() => !amp.Online, 40));
+            Signal("STOP");
+            Assert.IsTrue(Until(() => !amp.Online, 60));
             Assert.IsTrue(Until(() => ViewNode(amp).ForeColor == System.Drawing.SystemColors.GrayText));
-            Assert.AreSame(amp, GoOnlineAgain());
+            Signal("CONT");
+            Assert.IsTrue(Until(() => amp.Online && !amp.Busy, 60));
         }
 
-        private Node GoOnlineAgain()
+        private void Signal(string name)
         {
-            StartDevice();
-            Assert.IsTrue(Until(() => _ncm.GetNodeByAddress(2).Online && !_ncm.GetNodeByAddress(2).Busy, 40));
-            return _ncm.GetNodeByAddress(2);
+            Process.Start("kill", "-" + name + " " + _device.Id).WaitForExit();
         }
     }
 }
