@@ -101,10 +101,15 @@ namespace TELTANEX.VALRIBEX.Tests
         private Node GoOnline(params string[] input)
         {
             StartDevice(input);
-            ToolStripMenuItem venue = (ToolStripMenuItem)_window.MainMenuStrip.Items[_window.MainMenuStrip.Items.Count - 1];
-            venue.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "&Go Online").PerformClick();
+            ClickGoOnline();
             Assert.IsTrue(Until(() => _ncm.GetNodeByAddress(2) != null && _ncm.GetNodeByAddress(2).Online && !_ncm.GetNodeByAddress(2).Busy));
             return _ncm.GetNodeByAddress(2);
+        }
+
+        private void ClickGoOnline()
+        {
+            ToolStripMenuItem venue = (ToolStripMenuItem)_window.MainMenuStrip.Items[_window.MainMenuStrip.Items.Count - 1];
+            venue.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "&Go Online").PerformClick();
         }
 
         /// <summary>
