@@ -1,8 +1,8 @@
 // Stands in for a HiQnet device on the network (hosts that can't be had here): one node on a loopback address
 // (127.0.0.2, port 3804, by default) that reports the product of the device plug-in stand-in (stubs/StubDevice,
 // StubAmp) and answers what the program sends it, through the library's own Router, IQMessaging and IQTCP:
-// disco, hello, goodbye, get/set attributes, state-variable get and set, subscribe and unsubscribe (subscribed
-// changes are sent back), store, recall, venue table get/set, locate. It keeps its state in memory.
+// disco, hello, goodbye, get/set attributes, virtual-device list and description (its state variables), state-variable
+// get and set, subscribe and unsubscribe (subscribed changes are sent back), store, recall, venue table get/set, locate. It keeps its state in memory.
 //
 //   mono stubs/DeviceStandIn/bin/Debug/net48/DeviceStandIn.exe [--ip 127.0.0.2] [--node 2] [--peer 127.0.0.1]
 //
