@@ -166,7 +166,9 @@ namespace TELTANEX.VALRIBEX.Tests
             _window.Prefs.Sync.DiscoveredDevice.AlwaysAsk = false;
             _window.Prefs.Sync.DiscoveredDevice.SendSettings = true;
             Node amp = InVenue(-60);
+            Assert.AreEqual(System.Drawing.SystemColors.GrayText, ViewNode(amp).ForeColor);
             Assert.AreSame(amp, GoOnline("set 1 1 0 -70"));
+            Assert.IsTrue(Until(() => ViewNode(amp).ForeColor != System.Drawing.SystemColors.GrayText));
             Assert.IsTrue(Until(() => Said("0=-60 from FF00")));
             Assert.AreEqual((short)-60, Gain(amp).Value);
         }
