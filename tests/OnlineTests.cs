@@ -137,8 +137,11 @@ namespace TELTANEX.VALRIBEX.Tests
         private static TreeNode Find(TreeNodeCollection nodes, object tag)
         {
             foreach (TreeNode n in nodes)
-                if (n.Tag == tag || Find(n.Nodes, tag) != null)
-                    return n.Tag == tag ? n : Find(n.Nodes, tag);
+            {
+                TreeNode found = n.Tag == tag ? n : Find(n.Nodes, tag);
+                if (found != null)
+                    return found;
+            }
             return null;
         }
 
@@ -211,8 +214,10 @@ namespace TELTANEX.VALRIBEX.Tests
             click.Tick += delegate
             {
                 Form dialog = Application.OpenForms.OfType<T>().FirstOrDefault();
-                if (dialog != null && ++_answered > 0)
-                    ((Button)typeof(T).GetField(button, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).PerformClick();
+                if (dialog == null)
+                    return;
+                _answered++;
+                ((Button)typeof(T).GetField(button, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).PerformClick();
             };
             click.Start();
             return click;
