@@ -51,6 +51,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             InitializeArrays();
             InitializeRest();
             InitializeAvb();
+            InitializeOnline();
         }
 
         /// <summary>
