@@ -328,6 +328,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
                 w.WriteEndElement();
             }
             XElement venue = new XElement("Venue", new XAttribute("Version", 1), groups, XElement.Parse(nodes.ToString()), passives);
+            WriteVenuePresets(venue);
             venue.Save(fileName);
             IsDirty = false;
         }
@@ -418,6 +419,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             {
                 ncm.LoadingXML = false;
             }
+            ReadVenuePresets(venue);
             IsDirty = false;
             RefreshVenueView();
         }

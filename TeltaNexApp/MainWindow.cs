@@ -45,6 +45,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             Controls.Add(_menu);
             MainMenuStrip = _menu;
             InitializeVenue();
+            InitializePresets();
         }
 
         /// <summary>

@@ -630,7 +630,7 @@ namespace TELTANEX.VALRIBEX.Storage
 
                         XElement xmlItem = new XElement("PanelPresetItem",
                                                         new XAttribute("AddressNode", item.Address.node.ToString()),
-                                                        new XAttribute("AddressObject", item.Address.obj.ToString()),
+                                                        new XAttribute("AddressObject", ((uint)item.Address.vd << 24 | item.Address.obj).ToString()), // read back as IQNetAddress(node, obj): the vd in the top byte
                                                         new XAttribute("NodeClassID", item.NodeClassID.ToString()),
                                                         new XAttribute("SVClassID", item.SVClassID.ToString()),
                                                         new XAttribute("SVID", item.SVID.ToString()),

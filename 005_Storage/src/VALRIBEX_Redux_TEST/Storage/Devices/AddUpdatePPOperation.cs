@@ -15,6 +15,7 @@ namespace TELTANEX.VALRIBEX.Storage
         #region Members
         //////////////////////////////////////////////////////////////////////////
         private List<PanelPreset> _presets;
+        private int _absorbed; // operands of preceding operations go before this operation's own
         #endregion
 
         #region Constructors
@@ -91,7 +92,7 @@ namespace TELTANEX.VALRIBEX.Storage
                 // Copy and add new panel presets to verified list.
                 foreach (PanelPreset newPreset in operandPresets)
                 {
-                    _presets.Add(newPreset);
+                    _presets.Insert(_absorbed++, newPreset);
                 }
             }
         }
