@@ -46,6 +46,11 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             MainMenuStrip = _menu;
             InitializeVenue();
             InitializePresets();
+            InitializeAccessControl();
+            InitializeFirmware();
+            InitializeReaddress();
+            InitializeArrays();
+            InitializeRest();
         }
 
         /// <summary>
