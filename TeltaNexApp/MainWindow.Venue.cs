@@ -347,6 +347,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
                 w.WriteEndElement();
             }
             XElement venue = new XElement("Venue", new XAttribute("Version", 1), groups, XElement.Parse(nodes.ToString()), passives);
+            WriteVenuePresets(venue);
             ExportAccessControl(venue);
             venue.Save(fileName);
             IsDirty = false;
@@ -441,6 +442,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             {
                 ncm.LoadingXML = false;
             }
+            ReadVenuePresets(venue);
             ImportAccessControl(venue);
             IsDirty = false;
             RefreshVenueView();
