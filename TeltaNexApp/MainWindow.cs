@@ -19,7 +19,15 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
         private readonly Preferences _prefs;
         private bool _isDirty;
 
-        public MainWindow()
+        public MainWindow() : this(false)
+        {
+        }
+
+        /// <summary>
+        /// The program's window starts the event log (RenriRa.Start) before the device tree, which logs from its start on
+        /// (going online at the start sets the log's network address).
+        /// </summary>
+        public MainWindow(bool startLog)
         {
             Text = TeltaNexStrings.APP_NAME;
             _prefs = Preferences.Load(Path.Combine(Application.CommonAppDataPath, "Preferences.xml"));
@@ -44,6 +52,9 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             Controls.Add(_statusBar);
             Controls.Add(_menu);
             MainMenuStrip = _menu;
+            // the event log keeps its SQL Server Compact file in Application.CommonAppDataPath
+            if (startLog)
+                RenriRa.Start(TeltaNexStrings.APP_NAME, Application.ProductVersion, this);
             InitializeVenue();
             InitializePresets();
             InitializeAccessControl();

@@ -146,6 +146,28 @@ namespace TELTANEX.VALRIBEX.Tests
         }
 
         [Test]
+        public void TheProgramsWindowGoesOnlineAtItsStartAsThePreferencesSay()
+        {
+            _window.Close();
+            _window.Dispose();
+            string path = Path.Combine(Application.CommonAppDataPath, "Preferences.xml");
+            File.WriteAllText(path, "<Preferences><NetworkPreferences><GoOnlineCheckedInfo>true</GoOnlineCheckedInfo><BroadcastAddress>127.0.0.2</BroadcastAddress>"
+                + "<LoopbackOnly>true</LoopbackOnly><VenueView_AutoPopulateOnDisco>true</VenueView_AutoPopulateOnDisco></NetworkPreferences></Preferences>");
+            StartDevice();
+            try
+            {
+                _window = new MainWindow(true);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+            _ncm = NodeCollectionManager.Instance;
+            _window.Show();
+            Assert.IsTrue(Until(() => _ncm.GetNodeByAddress(2) != null && _ncm.GetNodeByAddress(2).Online));
+        }
+
+        [Test]
         public void DeviceIsDiscoveredAddedToTheVenueAndShowsOnline()
         {
             Node amp = GoOnline();
