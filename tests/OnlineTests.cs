@@ -186,6 +186,20 @@ namespace TELTANEX.VALRIBEX.Tests
         }
 
         [Test]
+        public void APanelPresetRecalledOnlineReachesTheDevice()
+        {
+            Node amp = GoOnline("set 1 1 0 -120");
+            Assert.IsTrue(Until(() => (short)Gain(amp).Value == -120));
+            PanelPreset preset = _window.StorePanelPreset(amp, "Vocal");
+            Gain(amp).SetValue(this, 30);
+            Assert.IsTrue(Until(() => Said("0=30 from FF00")));
+            lock (_said)
+                _said.Clear();
+            Presets.PanelPreset.RecallPanelPresetByName(preset.PanelId, preset.Number);
+            Assert.IsTrue(Until(() => Said("0=-120 from FF00")));
+        }
+
+        [Test]
         public void SyncSendsTheVenueToTheDeviceAsThePreferenceSays()
         {
             _window.Prefs.Sync.DiscoveredDevice.AlwaysAsk = false;
