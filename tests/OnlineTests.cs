@@ -84,7 +84,7 @@ namespace TELTANEX.VALRIBEX.Tests
         /// <summary>
         /// Runs the main window's message loop until `done` holds (or the time is up); whether it holds.
         /// </summary>
-        private static bool Until(Func<bool> done, int seconds = 20)
+        internal static bool Until(Func<bool> done, int seconds = 20)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
             while (!done() && DateTime.Now < end)
@@ -134,7 +134,7 @@ namespace TELTANEX.VALRIBEX.Tests
             return Find(_window.VenueView.Nodes, amp);
         }
 
-        private static TreeNode Find(TreeNodeCollection nodes, object tag)
+        internal static TreeNode Find(TreeNodeCollection nodes, object tag)
         {
             foreach (TreeNode n in nodes)
             {

@@ -42,17 +42,6 @@ namespace TELTANEX.VALRIBEX.Tests
             _window.Dispose();
         }
 
-        private static bool Until(Func<bool> done, int seconds = 20)
-        {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (!done() && DateTime.Now < end)
-            {
-                Application.DoEvents();
-                System.Threading.Thread.Sleep(20);
-            }
-            return done();
-        }
-
         private ToolStripItem VenueMenu(string text)
         {
             ToolStripMenuItem venue = (ToolStripMenuItem)_window.MainMenuStrip.Items[_window.MainMenuStrip.Items.Count - 1];
@@ -120,22 +109,22 @@ namespace TELTANEX.VALRIBEX.Tests
                 {
                     VenueMenu("&Go Online").PerformClick();
                     DiscoveryManager dm = NodeCollectionManager.Instance.DiscoveryManager;
-                    Assert.IsTrue(Until(() => dm.GetOnlineNode(2) != null));
+                    Assert.IsTrue(OnlineTests.Until(() => dm.GetOnlineNode(2) != null));
                     byte[] serial = dm.GetOnlineNode(2).Guid.Guid;
 
                     // a new HiQnet address: the device leaves node 2 and is found at node 7, the same device
                     bool finished = false;
                     Readdress(new List<ushort> { 2 }, false, Type("7")).ReaddressFinished += delegate { finished = true; };
                     Assert.AreEqual(new[] { "Readdress Devices: HiQnet: Yes,No" }, _dialogs);
-                    Assert.IsTrue(Until(() => finished));
+                    Assert.IsTrue(OnlineTests.Until(() => finished));
                     Assert.AreEqual(serial, dm.GetOnlineNode(7).Guid.Guid);
-                    Assert.IsTrue(Until(() => dm.GetOnlineNode(2) == null));
+                    Assert.IsTrue(OnlineTests.Until(() => dm.GetOnlineNode(2) == null));
 
                     // a new IP address: found at 127.0.0.3
                     finished = false;
                     Readdress(new List<ushort> { 7 }, true, Type("127.0.0.3")).ReaddressFinished += delegate { finished = true; };
                     Assert.AreEqual(new[] { "Readdress Devices: IP: Yes,No" }, _dialogs);
-                    Assert.IsTrue(Until(() => finished));
+                    Assert.IsTrue(OnlineTests.Until(() => finished));
                     Assert.AreEqual(IPAddress.Parse("127.0.0.3"), dm.GetIPAddress(7));
                 }
                 finally

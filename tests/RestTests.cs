@@ -41,17 +41,6 @@ namespace TELTANEX.VALRIBEX.Tests
             return null;
         }
 
-        private static TreeNode Find(TreeNodeCollection nodes, object tag)
-        {
-            foreach (TreeNode n in nodes)
-            {
-                TreeNode found = n.Tag == tag ? n : Find(n.Nodes, tag);
-                if (found != null)
-                    return found;
-            }
-            return null;
-        }
-
         [Test]
         public void ACommandForAllReachesTheOtherDevicesOfTheSameKind()
         {
@@ -70,7 +59,7 @@ namespace TELTANEX.VALRIBEX.Tests
             {
                 ToolStripMenuItem venue = (ToolStripMenuItem)window.MainMenuStrip.Items[window.MainMenuStrip.Items.Count - 1];
                 window.RefreshVenueView();
-                window.VenueView.SelectedNode = Find(window.VenueView.Nodes, a);
+                window.VenueView.SelectedNode = OnlineTests.Find(window.VenueView.Nodes, a);
                 a.VirtualDevices[1].Objects[1].StateVariables[0].SetValue(this, -60);
                 a.VirtualDevices[1].Objects[2].StateVariables[2].SetValue(this, "Main");
                 Item(venue, "&Copy Settings").PerformClick();
