@@ -52,13 +52,11 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
                 SetStatus("Select a device to update its firmware");
                 return;
             }
-            using (OpenFileDialog dlg = new OpenFileDialog())
-            {
-                dlg.Filter = "Firmware Bundle|*.bundle";
-                dlg.InitialDirectory = Path.Combine(Application.StartupPath, "Firmware");
-                if (dlg.ShowDialog(this) == DialogResult.OK)
-                    StartFirmwareUpdate(node.Address, node.ClassName, dlg.FileName);
-            }
+            OpenFileDialog dlg = new OpenFileDialog();
+            dlg.InitialDirectory = Path.Combine(Application.StartupPath, "Firmware");
+            string bundle = AskFile(dlg, "", "Firmware Bundle|*.bundle");
+            if (bundle != null)
+                StartFirmwareUpdate(node.Address, node.ClassName, bundle);
         }
 
         /// <summary>

@@ -322,12 +322,21 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
         /// </summary>
         public void ExportVenueFile()
         {
-            using (SaveFileDialog dlg = new SaveFileDialog())
+            string file = AskFile(new SaveFileDialog(), ".venue", "Venue File|*.venue");
+            if (file != null)
+                ExportVenueFile(file);
+        }
+
+        /// <summary>
+        /// The file the user picks in a file dialog (disposed here), or null when the dialog is cancelled.
+        /// </summary>
+        private string AskFile(FileDialog dlg, string defaultExt, string filter)
+        {
+            using (dlg)
             {
-                dlg.DefaultExt = ".venue";
-                dlg.Filter = "Venue File|*.venue";
-                if (dlg.ShowDialog(this) == DialogResult.OK)
-                    ExportVenueFile(dlg.FileName);
+                dlg.DefaultExt = defaultExt;
+                dlg.Filter = filter;
+                return dlg.ShowDialog(this) == DialogResult.OK ? dlg.FileName : null;
             }
         }
 
@@ -387,13 +396,9 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
         /// </summary>
         public void ImportVenueFile()
         {
-            using (OpenFileDialog dlg = new OpenFileDialog())
-            {
-                dlg.DefaultExt = ".venue";
-                dlg.Filter = "Venue File|*.venue";
-                if (dlg.ShowDialog(this) == DialogResult.OK)
-                    ImportVenueFile(dlg.FileName);
-            }
+            string file = AskFile(new OpenFileDialog(), ".venue", "Venue File|*.venue");
+            if (file != null)
+                ImportVenueFile(file);
         }
 
         /// <summary>
@@ -459,12 +464,9 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
 
         public void SaveDeviceFile(ushort address)
         {
-            using (SaveFileDialog dlg = new SaveFileDialog())
-            {
-                dlg.DefaultExt = ".device";
-                if (dlg.ShowDialog(this) == DialogResult.OK)
-                    SaveDeviceFile(address, dlg.FileName);
-            }
+            string file = AskFile(new SaveFileDialog(), ".device", "");
+            if (file != null)
+                SaveDeviceFile(address, file);
         }
 
         public bool SaveDeviceFile(ushort address, string fileName)
@@ -475,12 +477,9 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
 
         public void OpenDeviceFile(ushort address)
         {
-            using (OpenFileDialog dlg = new OpenFileDialog())
-            {
-                dlg.DefaultExt = ".device";
-                if (dlg.ShowDialog(this) == DialogResult.OK)
-                    OpenDeviceFile(address, dlg.FileName);
-            }
+            string file = AskFile(new OpenFileDialog(), ".device", "");
+            if (file != null)
+                OpenDeviceFile(address, file);
         }
 
         public bool OpenDeviceFile(ushort address, string fileName)
