@@ -236,23 +236,12 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
 
         private void AddDevice()
         {
-            using (Form pick = new Form())
-            {
-                ListBox list = new ListBox();
-                list.Dock = DockStyle.Fill;
-                foreach (ProductInfo pi in _products.NameOrderedCollection)
-                    list.Items.Add(pi.ProductName);
-                Button ok = new Button();
-                ok.Text = "Add";
-                ok.Dock = DockStyle.Bottom;
-                ok.DialogResult = DialogResult.OK;
-                pick.Text = "Add Device";
-                pick.Controls.Add(list);
-                pick.Controls.Add(ok);
-                pick.AcceptButton = ok;
-                if (pick.ShowDialog(this) == DialogResult.OK && list.SelectedItem != null)
-                    AddDevice((string)list.SelectedItem, SelectedGroup().Path);
-            }
+            List<string> names = new List<string>();
+            foreach (ProductInfo pi in _products.NameOrderedCollection)
+                names.Add(pi.ProductName);
+            string product = Choose("Add Device", names.ToArray(), null);
+            if (product != null)
+                AddDevice(product, SelectedGroup().Path);
         }
 
         /// <summary>
@@ -278,25 +267,14 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             IVenueItem item = SelectedItem();
             if (item == null)
                 return;
-            using (Form ask = new Form())
+            TextBox box = new TextBox();
+            box.Text = item.Name;
+            box.Dock = DockStyle.Top;
+            string name = AskFor("Rename", box, delegate { return box.Text; });
+            if (name != null)
             {
-                TextBox box = new TextBox();
-                box.Text = item.Name;
-                box.Dock = DockStyle.Top;
-                Button ok = new Button();
-                ok.Text = "Rename";
-                ok.Dock = DockStyle.Bottom;
-                ok.DialogResult = DialogResult.OK;
-                ask.Text = "Rename";
-                ask.Controls.Add(box);
-                ask.Controls.Add(ok);
-                ask.AcceptButton = ok;
-                ask.Height = 100;
-                if (ask.ShowDialog(this) == DialogResult.OK)
-                {
-                    NodeCollectionManager.Instance.ChangeElementName(item, box.Text);
-                    RefreshVenueView();
-                }
+                NodeCollectionManager.Instance.ChangeElementName(item, name);
+                RefreshVenueView();
             }
         }
 

@@ -161,6 +161,46 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             base.Dispose(disposing);
         }
 
+        #region Dialogs
+
+        private string AskText(string title, string text)
+        {
+            TextBox box = new TextBox();
+            box.Text = text;
+            box.Dock = DockStyle.Top;
+            return AskFor(title, box, delegate { return box.Text.Length > 0 ? box.Text : null; });
+        }
+
+        private string Choose(string title, string[] items, string selected)
+        {
+            ListBox list = new ListBox();
+            list.Dock = DockStyle.Fill;
+            list.Items.AddRange(items);
+            list.SelectedItem = selected;
+            return AskFor(title, list, delegate { return list.SelectedItem as string; });
+        }
+
+        /// <summary>
+        /// A dialog of one field and an OK button; the answer read from the field once OK is clicked, else null.
+        /// </summary>
+        private string AskFor(string title, Control field, Func<string> answer)
+        {
+            using (Form ask = new Form())
+            {
+                Button ok = new Button();
+                ok.Text = "OK";
+                ok.Dock = DockStyle.Bottom;
+                ok.DialogResult = DialogResult.OK;
+                ask.Text = title;
+                ask.Controls.Add(field);
+                ask.Controls.Add(ok);
+                ask.AcceptButton = ok;
+                return ask.ShowDialog(this) == DialogResult.OK ? answer() : null;
+            }
+        }
+
+        #endregion
+
         public void SetStatus(string text)
         {
             _status.Text = text;
