@@ -131,6 +131,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
         {
             ComboBox box = new ComboBox();
             box.DropDownStyle = ComboBoxStyle.DropDownList;
+            box.FormattingEnabled = true;   // WinForms raises Format only then
             box.Dock = DockStyle.Top;
             box.Format += delegate(object sender, ListControlConvertEventArgs e)
             {

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using NUnit.Framework;
 using TELTANEX.VALRIBEX.Storage;
+using TELTANEX.VALRIBEX.Storage.Interfaces;
 using TELTANEX.VALRIBEX.TeltaNexApp;
 
 namespace TELTANEX.VALRIBEX.Tests
@@ -245,18 +246,53 @@ namespace TELTANEX.VALRIBEX.Tests
         /// </summary>
         private Timer Answer<T>(string button) where T : Form
         {
+            return Answer(f => f is T, dialog => ((Button)typeof(T).GetField(button, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).PerformClick());
+        }
+
+        /// <summary>
+        /// Answers the first open dialog that `match` takes, as soon as one is open.
+        /// </summary>
+        private Timer Answer(Func<Form, bool> match, Action<Form> answer)
+        {
             Timer click = new Timer();
             click.Interval = 100;
             click.Tick += delegate
             {
-                Form dialog = Application.OpenForms.OfType<T>().FirstOrDefault();
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(match);
                 if (dialog == null)
                     return;
                 _answered++;
-                ((Button)typeof(T).GetField(button, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).PerformClick();
+                answer(dialog);
             };
             click.Start();
             return click;
+        }
+
+        [Test]
+        public void AnAvbStreamGoesFromADeviceThatWentOnlineToAnOfflineOneThroughTheDialog()
+        {
+            Node talker = GoOnline();
+            Node listener = (Node)_window.AddDevice("StubAmp", @"");
+            Assert.IsTrue(Until(() => !listener.Busy));
+            string[] shown = null;
+            using (Answer(f => f.Text == "Connect AVB Stream", delegate(Form dialog)
+            {
+                ComboBox[] boxes = dialog.Controls.OfType<ComboBox>().ToArray();
+                boxes[0].SelectedItem = talker;
+                boxes[1].SelectedIndex = 0;
+                boxes[2].SelectedItem = listener;
+                boxes[3].SelectedIndex = 0;
+                shown = boxes.Select(b => b.GetItemText(b.SelectedItem)).ToArray();
+                dialog.AcceptButton.PerformClick();
+            }))
+            {
+                ToolStripMenuItem venue = (ToolStripMenuItem)_window.MainMenuStrip.Items[_window.MainMenuStrip.Items.Count - 1];
+                venue.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "Connect AVB &Stream...").PerformClick();
+            }
+            CollectionAssert.AreEqual(new[] { "2 " + talker.Name, "Input", listener.Address + " " + listener.Name, "AVB Input 1" }, shown);
+            IAvbTalkerStream stream = talker.EthernetAVB.ConfiguredTalkerStreams.Single();
+            Assert.AreEqual(2, listener.EthernetAVB.ConfiguredListenerStreams.Single().TalkerNodeId);
+            CollectionAssert.Contains(_window.AvbStreamLines(), "  AVB Input 1 <- " + stream.SlotMapSignalNames[0]);
         }
 
         [Test]

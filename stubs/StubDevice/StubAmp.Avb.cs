@@ -39,6 +39,15 @@ namespace Stub.Products
             NodeDeviceLoadedEvent += delegate { MakeAvb(); return true; };
         }
 
+        /// <summary>
+        /// Going online, the device's virtual devices are made anew as it lists them: the AVB side is made again over them.
+        /// </summary>
+        public override void ReceiveGetVdListInfo(string WorkgroupaPath, VD_DATA[] vds)
+        {
+            base.ReceiveGetVdListInfo(WorkgroupaPath, vds);
+            MakeAvb();
+        }
+
         private void MakeAvb()
         {
             if (!VirtualDevices.Contains(AVB_VD_INDEX))
