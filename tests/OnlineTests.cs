@@ -102,6 +102,14 @@ namespace TELTANEX.VALRIBEX.Tests
         private Node GoOnline(params string[] input)
         {
             StartDevice(input);
+            return FoundOnline();
+        }
+
+        /// <summary>
+        /// Clicks Venue > Go Online; the device at node 2 once it is online and not busy.
+        /// </summary>
+        private Node FoundOnline()
+        {
             ClickGoOnline();
             Assert.IsTrue(Until(() => _ncm.GetNodeByAddress(2) != null && _ncm.GetNodeByAddress(2).Online && !_ncm.GetNodeByAddress(2).Busy));
             return _ncm.GetNodeByAddress(2);
@@ -239,6 +247,25 @@ namespace TELTANEX.VALRIBEX.Tests
             Assert.AreEqual(1, _answered);
             Assert.IsTrue(Until(() => Said("goodbye from FF00")));
             File.Delete(file);
+        }
+
+        [Test]
+        public void ADeviceFileSentToTheDeviceNamesOnlyItsNodeManager()
+        {
+            Node amp = GoOnline();
+            _ncm.ChangeElementName(amp, "Stage");
+            Assert.IsTrue(Until(() => Said(@"set attributes 1=\Stage")));
+            string file = Path.Combine(Path.GetTempPath(), "OnlineTests.device");
+            Assert.IsTrue(_window.SaveDeviceFile(2, file));
+            using (Answer<SyncFileLoad>("_sendToNetwork"))
+            {
+                Assert.IsTrue(_window.OpenDeviceFile(2, file));
+                Assert.IsTrue(Until(() => Said("set attributes 1=AVB")));
+            }
+            File.Delete(file);
+            _ncm.StopNetwork();
+            _ncm.ClearRootNodeCollection();
+            Assert.AreEqual("Stage", FoundOnline().Name);
         }
 
         /// <summary>

@@ -270,14 +270,22 @@ namespace Stub.DeviceStandIn
             Log("get attributes {0} from {1}", string.Join(",", ids), src);
         }
 
+        /// <summary>
+        /// The attributes kept are the node manager's (virtual device 0, object 0): those set on another object are not kept.
+        /// </summary>
         private void ReceiveSetAttributes(ATTRIB_DATA[] attributes, IQNetAddress dest, IQNetAddress src, ushort flags)
         {
-            lock (this)
+            bool nodeManager = dest.vd == 0 && dest.obj == 0;
+            if (nodeManager)
             {
-                foreach (ATTRIB_DATA a in attributes)
-                    _attributes[a.ID] = a;
+                lock (this)
+                {
+                    foreach (ATTRIB_DATA a in attributes)
+                        _attributes[a.ID] = a;
+                }
             }
-            Log("set attributes {0} from {1}", string.Join(",", Array.ConvertAll(attributes, a => a.ID + "=" + a.Val)), src);
+            Log("set attributes {0} of {1} from {2}{3}", string.Join(",", Array.ConvertAll(attributes, a => a.ID + "=" + a.Val)), dest, src,
+                nodeManager ? "" : " (not kept)");
         }
 
         private void ReceiveLocate(ushort time, GUID_BLOCK_TYPE guid, IQNetAddress dest, IQNetAddress src, ushort flags)
