@@ -212,11 +212,12 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
         }
 
         /// <summary>
-        /// The name of the device at a node address; none while the program holds no devices.
+        /// The name of the venue's device at a node address; empty when there is none.
         /// </summary>
         public string GetDeviceName(ushort node)
         {
-            return string.Empty;
+            Node device = NodeCollectionManager.Instance.GetNodeByAddress(node);
+            return device != null ? device.Name : string.Empty;
         }
     }
 }

@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Infragistics.Win.UltraWinGrid;
@@ -32,11 +35,11 @@ namespace TELTANEX.VALRIBEX.Tests
             }
         }
 
-        protected void StartLog(ILogPrefs prefs)
+        protected void StartLog(ILogPrefs prefs, IApplicationFeedback feedback = null)
         {
             NewLogFile();
             RenriRa.Preferences = prefs;
-            Assert.IsTrue(RenriRa.Start("System Architect", "1.0", new Feedback()));
+            Assert.IsTrue(RenriRa.Start("System Architect", "1.0", feedback ?? new Feedback()));
             RenriRa.SystemArchitectAddress = 7;
         }
 
@@ -141,6 +144,56 @@ namespace TELTANEX.VALRIBEX.Tests
             RenriRa.Log(0, logType.Info, logCategory.Application, logPriority.Low, DateTime.Now, "After exit", "");
             Thread.Sleep(1500);
             Assert.AreEqual(1, Entries(null).Count);
+        }
+
+        [Test]
+        public void AnEntryFromAVenueDeviceIsMailedWithTheDevicesName()
+        {
+            TcpListener smtp = new TcpListener(IPAddress.Loopback, 0);
+            smtp.Start();
+            string mail = null;
+            Thread server = new Thread(delegate()
+            {
+                // one SMTP session: every command accepted, the message's text kept
+                using (TcpClient client = smtp.AcceptTcpClient())
+                using (StreamReader r = new StreamReader(client.GetStream()))
+                using (StreamWriter w = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
+                {
+                    w.WriteLine("220 localhost");
+                    StringBuilder data = null;
+                    string line;
+                    while ((line = r.ReadLine()) != null && !line.StartsWith("QUIT"))
+                    {
+                        if (data == null && line.StartsWith("DATA"))
+                            data = new StringBuilder();
+                        else if (data != null && line != ".")
+                        {
+                            data.AppendLine(line);
+                            continue;
+                        }
+                        else if (data != null)
+                            mail = data.ToString();
+                        w.WriteLine(line.StartsWith("DATA") ? "354 go on" : "250 OK");
+                    }
+                    w.WriteLine("221 bye");
+                }
+            });
+            server.Start();
+            using (MainWindow window = new MainWindow())
+            {
+                Storage.Node amp = (Storage.Node)window.AddDevice("StubAmp", @"\");
+                StartLog(new LogPrefs
+                {
+                    SendEmail = true, EmailSendTypeWarning = true, EmailSendCategoryDevice = true, EmailSendPriorityHigh = true,
+                    EmailAddress = "ops@example.org", EmailFrom = "sa@example.org", SMTPserver = "127.0.0.1",
+                    UseAdvancedOptions = true, ServerPort = (uint)((IPEndPoint)smtp.LocalEndpoint).Port
+                }, window);
+                RenriRa.Log(amp.Address, logType.Warning, logCategory.Device, logPriority.High, DateTime.Now, "Overheat", "Channel 2");
+                Assert.IsTrue(server.Join(10000));
+                StringAssert.Contains("Device Name:" + amp.Name + Environment.NewLine, mail);
+                StringAssert.Contains("Name:Overheat", mail);
+            }
+            smtp.Stop();
         }
 
         [Test]
