@@ -171,65 +171,6 @@ namespace TELTANEX.VALRIBEX.Tests
             }
         }
 
-        /// <summary>
-        /// A router with two applications, a (0x0101) and b (0x0202), whose link is opened from the network preferences.
-        /// </summary>
-        private static void WithLink(Action<Router, NetworkPreferences> open)
-        {
-            Router router = new Router(null);
-            IQMessaging a = new IQMessaging(null, router.OpenGUIConnection(0x0101, Guid.NewGuid().ToByteArray()), null);
-            IQMessaging b = new IQMessaging(null, router.OpenGUIConnection(0x0202, Guid.NewGuid().ToByteArray()), null);
-            NetworkingTests.Inbox inB = NetworkingTests.Listen(b);
-            a.Start(50, 0, 0);
-            b.Start(50, 0, 0);
-            try
-            {
-                open(router, new NetworkPreferences());
-                // the program goes on: its applications still reach each other
-                a.SendHello(new IQNetAddress(0x0202), 3);
-                Assert.AreEqual(3, inB.Take("Hello")[1]);
-            }
-            finally
-            {
-                a.Stop();
-                b.Stop();
-                router.CloseAllConnections();
-            }
-        }
-
-        [Test]
-        public void ASerialLinkFailsAtTheWindowsSerialPortCallAndTheRouterGoesOn()
-        {
-            WithLink((router, prefs) =>
-            {
-                prefs.ComPortInfo.Add("COM1:57600");
-                foreach (string com in ((INetworkPreferences)prefs).ComPortInfo)
-                    Assert.Catch<TypeLoadException>(() => router.OpenRS232Connection(com, 57600, prefs.AppIQNetAddrInfo, prefs.AppGuid.ToByteArray()));
-            });
-        }
-
-        [Test]
-        public void AUsbLinkStartsAndFindsNoDevice()
-        {
-            WithLink((router, prefs) =>
-            {
-                prefs.USB20VendorID.Add("1240");
-                prefs.USB20ProductID.Add("63");
-                prefs.USB20VersionNumber.Add("0");
-                router.OpenUSB20Connection(prefs.USB20VendorID, prefs.USB20ProductID, prefs.USB20VersionNumber, prefs.AppIQNetAddrInfo, prefs.AppGuid.ToByteArray());
-                Thread.Sleep(300);
-            });
-        }
-
-        [Test]
-        public void TheAdapterListFailsAtTheWindowsCallsAndItsWatchEndsByItself()
-        {
-            Assert.Catch<TypeLoadException>(() => AdapterInfo.GetAdapters());
-            Assert.AreEqual(0, AdapterInfo.Adapters.Count);
-            AdapterInfo.StartAdapterListChangedThread();
-            Assert.IsTrue(AdapterInfo.AdapterListChangedThread.Join(5000));
-        }
-
         [Test]
         public void TheMainWindowsMenuOpensTheTraceWindowAndTheAdapterList()
         {

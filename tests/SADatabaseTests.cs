@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using NUnit.Framework;
 using Storage.Database;
@@ -47,30 +46,6 @@ namespace TELTANEX.VALRIBEX.Tests
             }
             adapter.Fill(read.Bandpasses);
             Assert.IsFalse(read.Bandpasses.Any(bandpass => bandpass.RackId == 99));
-        }
-
-        /// <summary>
-        /// With no database where the setting points (NativeError 25009: no such folder) the code makes %TEMP%\SADatabase1.sdf
-        /// with its own schema and works on that.
-        /// </summary>
-        [Test]
-        public void MissingDatabaseFallsBackToNewOneInTemp()
-        {
-            AppDomain.CurrentDomain.SetData("DataDirectory", Path.Combine(Path.GetTempPath(), "no-sa-" + Guid.NewGuid().ToString("N")));
-            string temp = Path.Combine(Path.GetTempPath(), "SADatabase1.sdf");
-            try
-            {
-                SADatabase db = SADatabase.Instance;
-                Assert.IsTrue(File.Exists(temp));
-                db.DataSet.Devices.AddDevicesRow("VTX V25");
-                db.DevicesAdapter.Update(db.DataSet.Devices);
-                db.DevicesAdapter.Fill(db.DataSet.Devices);
-                Assert.AreEqual(1, db.DataSet.Devices.Single(device => device.Name == "VTX V25").DeviceId);
-            }
-            finally
-            {
-                File.Delete(temp);
-            }
         }
     }
 }

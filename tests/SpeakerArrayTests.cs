@@ -243,8 +243,7 @@ namespace TELTANEX.VALRIBEX.Tests
 
         /// <summary>
         /// With the database where the setting points of an older schema (the shipped file before its AC table), the lookup
-        /// works on a new empty database in the temp folder (as with none there: SADatabaseTests): the boxes hang in the
-        /// array, with no circuits.
+        /// works on a new empty database in the temp folder (as with none there): the boxes hang in the array, with no circuits.
         /// </summary>
         [Test]
         public void OldDatabaseGivesAnEmptyOneInTemp()
