@@ -110,15 +110,15 @@ namespace TELTANEX.VALRIBEX.Tests
         /// </summary>
         private Node FoundOnline()
         {
-            ClickGoOnline();
+            ClickVenue("&Go Online");
             Assert.IsTrue(Until(() => _ncm.GetNodeByAddress(2) != null && _ncm.GetNodeByAddress(2).Online && !_ncm.GetNodeByAddress(2).Busy));
             return _ncm.GetNodeByAddress(2);
         }
 
-        private void ClickGoOnline()
+        private void ClickVenue(string item)
         {
             ToolStripMenuItem venue = (ToolStripMenuItem)_window.MainMenuStrip.Items[_window.MainMenuStrip.Items.Count - 1];
-            venue.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "&Go Online").PerformClick();
+            venue.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick();
         }
 
         /// <summary>
@@ -299,7 +299,8 @@ namespace TELTANEX.VALRIBEX.Tests
         public void AnAvbStreamGoesFromADeviceThatWentOnlineToAnOfflineOneThroughTheDialog()
         {
             Node talker = GoOnline();
-            Node listener = (Node)_window.AddDevice("StubAmp", @"");
+            _ncm.AddRack(@"\", System.Drawing.Point.Empty, "Rack", "");
+            Node listener = (Node)_window.AddDevice("StubAmp", @"\Rack");
             Assert.IsTrue(Until(() => !listener.Busy));
             string[] shown = null;
             using (Answer(f => f.Text == "Connect AVB Stream", delegate(Form dialog)
@@ -312,10 +313,7 @@ namespace TELTANEX.VALRIBEX.Tests
                 shown = boxes.Select(b => b.GetItemText(b.SelectedItem)).ToArray();
                 dialog.AcceptButton.PerformClick();
             }))
-            {
-                ToolStripMenuItem venue = (ToolStripMenuItem)_window.MainMenuStrip.Items[_window.MainMenuStrip.Items.Count - 1];
-                venue.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "Connect AVB &Stream...").PerformClick();
-            }
+                ClickVenue("Connect AVB &Stream...");
             CollectionAssert.AreEqual(new[] { "2 " + talker.Name, "Input", listener.Address + " " + listener.Name, "AVB Input 1" }, shown);
             IAvbTalkerStream stream = talker.EthernetAVB.ConfiguredTalkerStreams.Single();
             Assert.AreEqual(2, listener.EthernetAVB.ConfiguredListenerStreams.Single().TalkerNodeId);
