@@ -2,13 +2,15 @@
 // (127.0.0.2, port 3804, by default) that reports the product of the device plug-in stand-in (stubs/StubDevice,
 // StubAmp) and answers what the program sends it, through the library's own Router, IQMessaging and IQTCP:
 // disco, hello, goodbye, get/set attributes, virtual-device list and description (its state variables), state-variable
-// get and set, subscribe and unsubscribe (subscribed changes are sent back), store, recall, venue table get/set, locate. It keeps its state in memory.
+// get and set, subscribe and unsubscribe (subscribed changes are sent back), store, recall, venue table get/set, locate,
+// event log subscription. It keeps its state in memory.
 //
 //   mono stubs/DeviceStandIn/bin/Debug/net48/DeviceStandIn.exe [--ip 127.0.0.2] [--node 2] [--peer 127.0.0.1]
 //
 // --peer is where its broadcasts go (the program's address). A line on standard input
-// "set <vd> <obj> <sv> <value>" changes a state variable on the device, as its front panel would; "quit" ends it
-// (without standard input it runs until it is stopped).
+// "set <vd> <obj> <sv> <value>" changes a state variable on the device, as its front panel would; "log <priority> <text>"
+// (0 info, 1 warning, 2 error) is an entry in its event log, as a fault of its own would make, sent to each node subscribed
+// to the log; "quit" ends it (without standard input it runs until it is stopped).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -40,6 +42,9 @@ namespace Stub.DeviceStandIn
         private const uint DEVICE_STATE_LOCATE = 1 << 3;
         /// <summary>The recall action that runs a venue recall through the venue table (eNmAction.RunVenue).</summary>
         private const byte RUN_VENUE = 5;
+        /// <summary>The category and event id of the one kind of entry this device logs: a fault of its own.</summary>
+        private const ushort EVENT_CATEGORY_DEVICE = 1;
+        private const ushort EVENT_ID_FAULT = 1;
 
         /// <summary>
         /// A state variable of an object on this device that a node asked to be told about.
@@ -69,6 +74,14 @@ namespace Stub.DeviceStandIn
                 table.Mappings = mappings;
                 return SendFrame(frame, table);
             }
+
+            public bool SendEventLogSubscriptionData(EventLogData[] events, IQNetAddress dest)
+            {
+                IQFRAME frame = CreateFrame(METHODS.IQMSG_EVENTLOGSUBSCRIPTIONDATA, dest, MyAddress, 0);
+                M_IQDATA_EVENTLOGSUBSCRIPTIONDATA data = new M_IQDATA_EVENTLOGSUBSCRIPTIONDATA();
+                data.Events = events;
+                return SendFrame(frame, data);
+            }
         }
 
         private ushort _node;
@@ -84,6 +97,9 @@ namespace Stub.DeviceStandIn
         private readonly Dictionary<ushort, Dictionary<uint, Dictionary<ushort, SV_DATA_VAL>>> _stores = new Dictionary<ushort, Dictionary<uint, Dictionary<ushort, SV_DATA_VAL>>>();
         private VenueMapping[] _venueTable = new VenueMapping[0];
         private bool _venueTableAsString;
+        /// <summary>The nodes subscribed to the event log, and the sequence number of its last entry.</summary>
+        private readonly List<IQNetAddress> _eventLogSubscribers = new List<IQNetAddress>();
+        private uint _eventSequence;
 
         public static int Main(string[] args)
         {
@@ -191,6 +207,7 @@ namespace Stub.DeviceStandIn
             _messaging.ReceiveGetVenueTable += ReceiveGetVenueTable;
             _messaging.HandleCustomMessage += HandleCustomMessage;
             _messaging.ReceiveLocate += ReceiveLocate;
+            _messaging.ReceiveSubscribeEventLog += ReceiveSubscribeEventLog;
             StartFlash();
             StartAddress();
             _messaging.Start(50);
@@ -248,7 +265,10 @@ namespace Stub.DeviceStandIn
         private void ReceiveGoodbye(IQNetAddress dest, IQNetAddress src, ushort flags)
         {
             lock (this)
+            {
                 _subscriptions.RemoveAll(s => s.Subscriber.node == src.node);
+                _eventLogSubscribers.RemoveAll(s => s.node == src.node);
+            }
             _router.Sessions.RemoveSession(src.node);
             Log("goodbye from {0}", src);
         }
@@ -520,19 +540,67 @@ namespace Stub.DeviceStandIn
 
         #endregion
 
+        #region Event log
+
+        /// <summary>
+        /// A node subscribes to the event log: it is kept once, however often it subscribes.
+        /// </summary>
+        private void ReceiveSubscribeEventLog(ushort maxMessageSize, uint interestMask, IQNetAddress dest, IQNetAddress src, ushort flags)
+        {
+            lock (this)
+            {
+                if (!_eventLogSubscribers.Exists(s => s.node == src.node))
+                    _eventLogSubscribers.Add(new IQNetAddress(src));
+            }
+            Log("subscribe event log from {0}", src);
+        }
+
+        /// <summary>
+        /// An entry in the event log, dated now, sent to each subscriber.
+        /// </summary>
+        private string LogEvent(string priority, string text)
+        {
+            EventLogData entry = new EventLogData();
+            if (!byte.TryParse(priority, out entry.Priority))
+                return "the priority is a number: 0 info, 1 warning, 2 error";
+            entry.Category = EVENT_CATEGORY_DEVICE;
+            entry.EventID = EVENT_ID_FAULT;
+            DateTime now = DateTime.Now;
+            entry.Date = now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            entry.Time = now.ToString("HH:mm:ss", CultureInfo.InvariantCulture);
+            entry.Info = text;
+            List<IQNetAddress> subscribers;
+            lock (this)
+            {
+                entry.SequenceNum = ++_eventSequence;
+                subscribers = new List<IQNetAddress>(_eventLogSubscribers);
+            }
+            foreach (IQNetAddress to in subscribers)
+                _messaging.SendEventLogSubscriptionData(new[] { entry }, to);
+            Log("event log {0}, priority {1}: {2} (to {3} subscribers)", entry.SequenceNum, entry.Priority, text, subscribers.Count);
+            return null;
+        }
+
+        #endregion
+
         #region Standard input
 
         /// <summary>
         /// "set &lt;vd&gt; &lt;obj&gt; &lt;sv&gt; &lt;value&gt;": a state variable changed on the device; its subscribers
-        /// hear of it. Returns what is wrong with the line, or null.
+        /// hear of it. "log &lt;priority&gt; &lt;text&gt;": an entry in its event log. Returns what is wrong with the line, or null.
         /// </summary>
         public string Command(string line)
         {
             string[] words = line.Split(new[] { ' ' }, 5, StringSplitOptions.RemoveEmptyEntries);
             if (words.Length == 0)
                 return null;
+            if (words[0] == "log" && words.Length >= 3)
+            {
+                string[] entry = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
+                return LogEvent(entry[1], entry[2]);
+            }
             if (words[0] != "set" || words.Length < 4)
-                return "usage: set <vd> <obj> <sv> <value> | quit";
+                return "usage: set <vd> <obj> <sv> <value> | log <priority> <text> | quit";
             uint obj = (uint.Parse(words[1]) << 24) | uint.Parse(words[2]);
             ushort id = ushort.Parse(words[3]);
             SV_DATA_VAL sv;
