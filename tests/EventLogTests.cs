@@ -53,7 +53,7 @@ namespace TELTANEX.VALRIBEX.Tests
         /// <summary>
         /// The log's entries (archive markers left out), newest first.
         /// </summary>
-        protected static DataRowCollection Entries(string file)
+        internal static DataRowCollection Entries(string file)
         {
             DataSet ds = null;
             new EventLogReader().SqlCompactGetDataSource(file, ref ds);

@@ -327,19 +327,12 @@ namespace TELTANEX.VALRIBEX.Tests
             GoOnline();
             Assert.IsTrue(Until(() => Said("subscribe event log from")));
             _device.StandardInput.WriteLine("log 1 Fan failed");
-            // the program subscribes as the device comes online and as it is added to the venue: one entry goes out
+            // a node that subscribes again is kept once: one entry goes out
             Assert.IsTrue(Until(() => Said("Fan failed (to 1 subscribers)")));
             System.Data.DataRow entry = null;
-            Assert.IsTrue(Until(() => (entry = LogEntries().FirstOrDefault(r => (DateTime)r["DateTime"] >= started
+            Assert.IsTrue(Until(() => (entry = EventLogFixture.Entries(null).Cast<System.Data.DataRow>().FirstOrDefault(r => (DateTime)r["DateTime"] >= started
                 && Convert.ToInt32(r["Address"]) == 2 && ((string)r["Details"]).Contains("Fan failed"))) != null));
             Assert.AreEqual(TeltaNexEventLog.logType.Warning, (TeltaNexEventLog.logType)Convert.ToInt32(entry["Type"]));
-        }
-
-        private static System.Collections.Generic.IEnumerable<System.Data.DataRow> LogEntries()
-        {
-            System.Data.DataSet ds = null;
-            new TeltaNexEventLog.EventLogReader().SqlCompactGetDataSource(null, ref ds);
-            return ds.Tables["EventLog"].Rows.Cast<System.Data.DataRow>();
         }
 
         [Test]
