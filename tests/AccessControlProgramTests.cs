@@ -22,6 +22,7 @@ namespace TELTANEX.VALRIBEX.Tests
         public void SetUp()
         {
             _window = new MainWindow();
+            _window.Show();
             NodeCollectionManager.Instance.AddRoom(@"\Stage", System.Drawing.Point.Empty);
             _amp = (Node)_window.AddDevice("StubAmp", @"\Stage");
             StorageVenueTests.WhileBusy(_amp);

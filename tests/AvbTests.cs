@@ -27,6 +27,7 @@ namespace TELTANEX.VALRIBEX.Tests
         public void SetUp()
         {
             _window = new MainWindow();
+            _window.Show();
             NodeCollectionManager.Instance.AddRoom(@"\Stage", System.Drawing.Point.Empty);
             _a = AddAmp();
             _b = AddAmp();
