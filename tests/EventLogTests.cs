@@ -181,6 +181,7 @@ namespace TELTANEX.VALRIBEX.Tests
             server.Start();
             using (MainWindow window = new MainWindow())
             {
+                window.Show();
                 Storage.Node amp = (Storage.Node)window.AddDevice("StubAmp", @"\");
                 StartLog(new LogPrefs
                 {
