@@ -23,17 +23,11 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
         private void InitializeAccessControl()
         {
             AccessControlManager.CreateInstance();
-            foreach (ToolStripItem item in _menu.Items)
-            {
-                ToolStripMenuItem venue = item as ToolStripMenuItem;
-                if (venue == null || venue.Text != "V&enue")
-                    continue;
-                venue.DropDownItems.Add(new ToolStripSeparator());
-                venue.DropDownItems.Add(new ToolStripMenuItem("Access &Control...", null, delegate { ConfigureAccessControl(false); }));
-                venue.DropDownItems.Add(new ToolStripMenuItem("Log &In...", null, delegate { LogIn(); }));
-                venue.DropDownItems.Add(new ToolStripMenuItem("Log &Out", null, delegate { LogOut(); }));
-                venue.DropDownItems.Add(new ToolStripMenuItem("Log In to De&vice...", null, delegate { LogInToDevice(); }));
-            }
+            _venueMenu.DropDownItems.Add(new ToolStripSeparator());
+            _venueMenu.DropDownItems.Add(new ToolStripMenuItem("Access &Control...", null, delegate { ConfigureAccessControl(false); }));
+            _venueMenu.DropDownItems.Add(new ToolStripMenuItem("Log &In...", null, delegate { LogIn(); }));
+            _venueMenu.DropDownItems.Add(new ToolStripMenuItem("Log &Out", null, delegate { LogOut(); }));
+            _venueMenu.DropDownItems.Add(new ToolStripMenuItem("Log In to De&vice...", null, delegate { LogInToDevice(); }));
         }
 
         /// <summary>

@@ -16,7 +16,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
     {
         private void InitializeArrays()
         {
-            ToolStripMenuItem venue = (ToolStripMenuItem)_menu.Items.Cast<ToolStripItem>().Last(item => item.Text == "V&enue");
+            ToolStripMenuItem venue = _venueMenu;
             ToolStripItem addArray = venue.DropDownItems.Cast<ToolStripItem>().First(item => item.Text == "Add A&rray");
             int index = venue.DropDownItems.IndexOf(addArray);
             venue.DropDownItems.Insert(index + 1, new ToolStripMenuItem("Add &Ground Stack", null, delegate { AddGroundStack(); }));
@@ -42,8 +42,9 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
         /// </summary>
         partial void PlaceInContainer(IVenueDevice device, string groupPath, ref bool add)
         {
-            SpeakerArray array = NodeCollectionManager.Instance.FindNodeCollectionByPath(groupPath) as SpeakerArray;
-            GroundStack stack = NodeCollectionManager.Instance.FindNodeCollectionByPath(groupPath) as GroundStack;
+            NodeCollection group = NodeCollectionManager.Instance.FindNodeCollectionByPath(groupPath);
+            SpeakerArray array = group as SpeakerArray;
+            GroundStack stack = group as GroundStack;
             if (array != null)
             {
                 ushort row = SpeakerArrayLogic.GetInsertionPosition(device.ProductName, array);

@@ -17,9 +17,8 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
     {
         private void InitializeAvb()
         {
-            ToolStripMenuItem venue = _menu.Items.OfType<ToolStripMenuItem>().First(m => m.Text == "V&enue");
-            venue.DropDownItems.Add(new ToolStripMenuItem("Connect AVB &Stream...", null, delegate { ConnectAvbStream(); }));
-            venue.DropDownItems.Add(new ToolStripMenuItem("AVB S&treams...", null, delegate { ShowAvbStreams(); }));
+            _venueMenu.DropDownItems.Add(new ToolStripMenuItem("Connect AVB &Stream...", null, delegate { ConnectAvbStream(); }));
+            _venueMenu.DropDownItems.Add(new ToolStripMenuItem("AVB S&treams...", null, delegate { ShowAvbStreams(); }));
         }
 
         /// <summary>

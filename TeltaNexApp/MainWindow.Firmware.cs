@@ -23,14 +23,8 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             _firmwareProgress.Visible = false;
             _statusBar.Items.Add(_firmwareProgress);
 
-            foreach (ToolStripMenuItem menu in _menu.Items)
-            {
-                if (menu.Text == "V&enue")
-                {
-                    menu.DropDownItems.Add(new ToolStripMenuItem("Update &Firmware...", null, delegate { LaunchFirmwareUpdate(); }));
-                    menu.DropDownItems.Add(new ToolStripMenuItem("&Cancel Firmware Update", null, delegate { CancelFirmwareUpdate(); }));
-                }
-            }
+            _venueMenu.DropDownItems.Add(new ToolStripMenuItem("Update &Firmware...", null, delegate { LaunchFirmwareUpdate(); }));
+            _venueMenu.DropDownItems.Add(new ToolStripMenuItem("&Cancel Firmware Update", null, delegate { CancelFirmwareUpdate(); }));
             // the update's threads would keep the program running
             FormClosed += delegate { CancelFirmwareUpdate(); };
         }

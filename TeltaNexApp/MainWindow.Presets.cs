@@ -38,7 +38,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             NodeCollectionManager.Instance.NodeAdded += new NodeEventDelegate(NodeAdded);
             _venueRecalls.PresetRemoved += new VenueRecallRemovedDelegate(VenueRecallRemoved);
 
-            ToolStripMenuItem venue = (ToolStripMenuItem)_menu.Items.Cast<ToolStripItem>().First(i => i.Text == "V&enue");
+            ToolStripMenuItem venue = _venueMenu;
             venue.DropDownItems.Add(new ToolStripSeparator());
             venue.DropDownItems.Add(new ToolStripMenuItem("Store &Panel Preset...", null, delegate { StorePanelPreset(SelectedItem(), AskText("Store Panel Preset", "Preset")); }));
             venue.DropDownItems.Add(new ToolStripMenuItem("Re&call Panel Preset...", null, delegate { PanelPreset p = ChoosePanelPreset(); if (p != null) RecallPanelPresetByName(p.PanelId, p.Number); }));

@@ -14,14 +14,8 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
 
         private void InitializeReaddress()
         {
-            foreach (ToolStripMenuItem menu in _menu.Items)
-            {
-                if (menu.Text == "V&enue")
-                {
-                    menu.DropDownItems.Add(new ToolStripMenuItem("Readdress &HiQnet...", null, delegate { ReaddressDevices(SelectedAddresses(), false); }));
-                    menu.DropDownItems.Add(new ToolStripMenuItem("Readdress &IP...", null, delegate { ReaddressDevices(SelectedAddresses(), true); }));
-                }
-            }
+            _venueMenu.DropDownItems.Add(new ToolStripMenuItem("Readdress &HiQnet...", null, delegate { ReaddressDevices(SelectedAddresses(), false); }));
+            _venueMenu.DropDownItems.Add(new ToolStripMenuItem("Readdress &IP...", null, delegate { ReaddressDevices(SelectedAddresses(), true); }));
             FormClosed += delegate
             {
                 if (_addresser != null)

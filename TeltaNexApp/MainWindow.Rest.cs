@@ -13,9 +13,8 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
     {
         private void InitializeRest()
         {
-            ToolStripMenuItem venue = (ToolStripMenuItem)_menu.Items[_menu.Items.Count - 1];
-            venue.DropDownItems.Add(new ToolStripMenuItem("&Copy Settings", null, delegate { CopySettings(); }));
-            venue.DropDownItems.Add(new ToolStripMenuItem("&Paste Settings", null, delegate { PasteSettings(); }));
+            _venueMenu.DropDownItems.Add(new ToolStripMenuItem("&Copy Settings", null, delegate { CopySettings(); }));
+            _venueMenu.DropDownItems.Add(new ToolStripMenuItem("&Paste Settings", null, delegate { PasteSettings(); }));
         }
 
         private void CopySettings()

@@ -28,6 +28,8 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
         private readonly TreeView _venueView = new TreeView();
         private readonly ProductInfoCollection _products = new ProductInfoCollection();
         private readonly MasterVenueRecallCollection _venueRecalls = new MasterVenueRecallCollection();
+        // the Venue menu: the window's other parts add their items to it
+        private readonly ToolStripMenuItem _venueMenu = new ToolStripMenuItem("V&enue");
 
         /// <summary>
         /// The folder of product plug-ins and their .deviceinfo files, beside the program.
@@ -60,7 +62,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
             file.DropDownItems.Insert(2, new ToolStripMenuItem("&Open Device File...", null, delegate { OpenDeviceFile(SelectedAddress()); }));
             file.DropDownItems.Insert(3, new ToolStripMenuItem("&Save Device File...", null, delegate { SaveDeviceFile(SelectedAddress()); }));
 
-            ToolStripMenuItem venue = new ToolStripMenuItem("V&enue");
+            ToolStripMenuItem venue = _venueMenu;
             venue.DropDownItems.Add(new ToolStripMenuItem("Add &Room", null, delegate { AddGroup("Room"); }));
             venue.DropDownItems.Add(new ToolStripMenuItem("Add R&ack", null, delegate { AddGroup("Rack"); }));
             venue.DropDownItems.Add(new ToolStripMenuItem("Add A&rray", null, delegate { AddGroup("Array"); }));
