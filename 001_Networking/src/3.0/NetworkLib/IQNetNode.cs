@@ -311,6 +311,11 @@ namespace TELTANEX.VALRIBEX.Networking
 					TeltaNexEventLog.RenriRa.Log(NodeAddr, TeltaNexEventLog.logType.VALRIBEX_ENGINEERING,
 						TeltaNexEventLog.logCategory.MESSAGE_HANDLING, TeltaNexEventLog.logPriority.NORMAL,
 						DateTime.Now, "AsyncOpenSocket", "BeginConnect(DestIPAddr=" + DestIPAddr.ToString() + ") Exception=" + e.Message);
+					if (socket != null)
+					{
+						socket.Close();
+						socket = null;
+					}
 				}
 				return iar;
 			}
@@ -983,11 +988,11 @@ namespace TELTANEX.VALRIBEX.Networking
 							// Make sure this doesn't come from the Process Core (we were getting the
 							//  occasional error that Delta was shorter than TCPIPNetworkInfo).
 							M_IQINFO_DISCO discoInfo = new M_IQINFO_DISCO();
-							byte[] discoInfoPayload = new byte[discoInfo.SizeOf()];
-							Buffer.BlockCopy(recvFrame.Payload, 0, discoInfoPayload, 0, discoInfo.SizeOf());
 
 							try
 							{
+								byte[] discoInfoPayload = new byte[discoInfo.SizeOf()];
+								Buffer.BlockCopy(recvFrame.Payload, 0, discoInfoPayload, 0, discoInfo.SizeOf());
 								discoInfo.FromByteArray(discoInfoPayload);
                                 discoInfo.Twiddle();
 
@@ -1016,6 +1021,10 @@ namespace TELTANEX.VALRIBEX.Networking
 									TeltaNexEventLog.RenriRa.Log(recvFrame.Header.Src.node, TeltaNexEventLog.logType.VALRIBEX_ENGINEERING,
 										TeltaNexEventLog.logCategory.DISCOVERY, TeltaNexEventLog.logPriority.NORMAL,
 										DateTime.Now, "bad frame 0", "Received invalid sized disco message\r\n" + discoInfo.ToString());
+									IQMessaging.SendErrorMessageHeaderBad(recvBuffer, phyAddr, "Bad payload");
+									protocol.FireConnectionInactive(this);
+									errorOccurred = true;
+									return false;
 								}
 
 								// Parse the remaining bytes into a TCPIPNetworkInfo structure
