@@ -558,7 +558,7 @@ namespace TELTANEX.VALRIBEX.Networking {
                     else {
                         lock(m_htNodeByNodeAddr.SyncRoot) {
                             lock(m_htNodeByDevicePath.SyncRoot) {
-                                foreach(DictionaryEntry de in m_htNodeByDevicePath) {
+                                foreach(DictionaryEntry de in new Hashtable(m_htNodeByDevicePath)) {
                                     NodeInfo nodeinfo = (NodeInfo)de.Value;
                                     if(nodeinfo != ni) {
                                         IQFRAME oNewFrame = new IQFRAME(Frame);
@@ -756,7 +756,7 @@ namespace TELTANEX.VALRIBEX.Networking {
                             //send to all connected nodes
                             lock(m_htNodeByNodeAddr.SyncRoot) {
                                 lock(m_htNodeByDevicePath.SyncRoot) {
-                                    foreach(DictionaryEntry de in m_htNodeByDevicePath) {
+                                    foreach(DictionaryEntry de in new Hashtable(m_htNodeByDevicePath)) {
                                         NodeInfo node = (NodeInfo)de.Value;
                                         IQFRAME oNewFrame = new IQFRAME(oFrame);
                                         WriteFrameToDevice(oNewFrame, node.nodeAddr);
