@@ -88,7 +88,7 @@ namespace TELTANEX.VALRIBEX.Networking
 					iqHrpo.Header.Src=Frame.Header.Dest;
 					iqHrpo.Header.Flags|=FLAGS.IQMSGFLAG_ACK;
 					iqHrpo.Header.Flags &= unchecked((ushort)~FLAGS.IQMSGFLAG_REQACK);
-					IQMessaging.ApplySessionNoToFrameHeader(Frame.Header);
+					IQMessaging.ApplySessionNoToFrameHeader(iqHrpo.Header);
 					iqHrpo.Payload = null;
 					bRtn=mpd.Invoke(iqHrpo,null);
 				}
