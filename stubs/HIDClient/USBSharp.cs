@@ -10,6 +10,7 @@ public class USBSharp
 
     public struct HIDP_CAPS
     {
+        public ushort InputReportByteLength;
         public ushort OutputReportByteLength;
     }
 

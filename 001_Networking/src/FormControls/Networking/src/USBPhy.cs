@@ -158,7 +158,7 @@ namespace TELTANEX.VALRIBEX.Networking
 					return(null);
 				}
 
-				readData = new byte[(int)myUSB.myHIDP_CAPS.OutputReportByteLength];
+				readData = new byte[(int)myUSB.myHIDP_CAPS.InputReportByteLength];
 
 				myUSB.CT_ReadFile(readData,readData.Length,nTimeout);
 			
