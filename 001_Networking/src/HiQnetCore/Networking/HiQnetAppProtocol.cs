@@ -1657,6 +1657,7 @@ namespace  TELTANEX.VALRIBEX.Networking
         private void CloseRouteShare( SANetNode node )
         {
             node.AsyncCloseSocket();
+            _routeSharingNodes.RemoveSANetNode( node.HiQnetAppNodeID, node.NodeBotNodeID );
         }
 
         private void OpenRouteSharingBot( IQFRAME frame )
