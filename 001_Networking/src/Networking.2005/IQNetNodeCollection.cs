@@ -302,9 +302,12 @@ namespace TELTANEX.VALRIBEX.Networking
         public int Count(UInt16 nodeID)
         {
             int count = 0;
-            foreach (IQNetNodeKey key in _nodes.Keys)
+            lock (_nodes)
             {
-                if (key.NodeID == nodeID) count++;
+                foreach (IQNetNodeKey key in _nodes.Keys)
+                {
+                    if (key.NodeID == nodeID) count++;
+                }
             }
             return count;
         }
