@@ -400,7 +400,7 @@ namespace TELTANEX.VALRIBEX.Networking
         myLength.Twiddle();
         for( int i = 0; i < 2; array[c++] = myLength[i++]);            
         System.Text.Encoding.Unicode.GetBytes( val, 0, val.Length, array, c);
-        c += val.Length;
+        c += val.Length * 2;
         array[c++] = 0;
         array[c++] = 0;
       }
@@ -747,7 +747,6 @@ namespace TELTANEX.VALRIBEX.Networking
         for(int i = 0; i < 2; myLen[i++] = array[c++]);
         myLen.Twiddle();
         ushort len = myLen.uval;
-        c+=2;
         val = System.Text.Encoding.Unicode.GetString( array, c, (int)len );
         c += len;
       }
