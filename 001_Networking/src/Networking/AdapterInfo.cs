@@ -37,6 +37,9 @@ public class AdapterInfo
     [DllImport("iphlpapi", CharSet = CharSet.Auto)]
     public static extern uint NotifyAddrChange(ref uint addrChangeHandle, ref System.Threading.NativeOverlapped overlapped);
 
+    [DllImport("iphlpapi")]
+    private static extern bool CancelIPChangeNotify(ref System.Threading.NativeOverlapped overlapped);
+
     [DllImport("kernel32", CharSet = CharSet.Auto)]
 	public static extern IntPtr LocalAlloc(int flags, int cb);
 
@@ -107,7 +110,15 @@ public class AdapterInfo
                         return; // stop listening if NotifyAddrChange in unhappy
                 }
 
-                waitAddr.WaitOne();
+                try
+                {
+                    waitAddr.WaitOne();
+                }
+                catch (ThreadInterruptedException)
+                {
+                    CancelIPChangeNotify(ref ManualResetEvent);
+                    throw;
+                }
                 Thread.Sleep(5000);    // give the network some time to catch up.
 
                 if (AdapterListChanged != null)
