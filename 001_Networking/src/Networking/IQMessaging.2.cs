@@ -136,6 +136,7 @@ namespace TELTANEX.VALRIBEX.Networking
 					if (_TraceForm == null) 
 					{
 						_TraceForm = new IQTrace();
+						_TraceForm.Closed += new EventHandler(_TraceForm_Closed);
 					}
 					_TraceForm.Show();
 				}
@@ -273,7 +274,7 @@ namespace TELTANEX.VALRIBEX.Networking
 
 		public bool SendDiscoInfo(IQNetAddress Dest, IQNetAddress Src, ushort RequestedKeepAliveRate, ushort Flags)
 		{
-			return SendDisco(Dest, Src, Router.REQUESTED_KEEP_ALIVE_RATE, (ushort)(Flags | FLAGS.IQMSGFLAG_INFORMATION));
+			return SendDisco(Dest, Src, RequestedKeepAliveRate, (ushort)(Flags | FLAGS.IQMSGFLAG_INFORMATION));
 		}
 
 		public bool SendDiscoFailSafe(IQNetAddress Dest)
