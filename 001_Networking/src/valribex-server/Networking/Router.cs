@@ -929,7 +929,7 @@ namespace TELTANEX.VALRIBEX.Networking
 
 			if (duplicateDetected) 
 			{
-				if (_Synchronizer != null) 
+				if (_Synchronizer != null && NetworkNodeAddressConflict != null) 
 				{
 					foreach (NetworkNodeAddressConflictHandler h in NetworkNodeAddressConflict.GetInvocationList()) 
 					{
@@ -980,7 +980,7 @@ namespace TELTANEX.VALRIBEX.Networking
 
 		private void Network_DuplicateConnectionDetected(ushort nodeId) 
 		{
-			if (_Synchronizer != null) 
+			if (_Synchronizer != null && NetworkNodeAddressConflict != null) 
 			{
 				foreach (NetworkNodeAddressConflictHandler h in NetworkNodeAddressConflict.GetInvocationList()) 
 				{
@@ -1291,7 +1291,7 @@ namespace TELTANEX.VALRIBEX.Networking
 
 		private void Network_NodeAddressChanged(Protocol proto, ushort AddressOld, ushort AddressNew)
 		{
-			if (_Synchronizer != null)
+			if (_Synchronizer != null && NetworkNodeAddressChanged != null)
 			{
 				foreach (NetworkNodeAddressChangedHandler h in NetworkNodeAddressChanged.GetInvocationList()) 
 				{
