@@ -79,6 +79,7 @@ namespace TELTANEX.VALRIBEX.AccessControl
       _userName = inUser._userName;
       _userPassword = new MD5HashPassword(inUser._userPassword.PasswordHash);
       _startupPanel = inUser._startupPanel;
+      _isStartupPanelHome = inUser._isStartupPanelHome;
       _modifiableCustomPanels = new Hashtable();
       _allowedCustomPanels = new Hashtable();
 
