@@ -194,6 +194,7 @@ namespace TELTANEX.VALRIBEX.AccessControl
 					catch(ArgumentException)
 					{
 						// Must be there already
+						return;
 					}
 				}
 				_deviceList.Remove(oldAddress);
