@@ -18,7 +18,7 @@ namespace TELTANEX.VALRIBEX.Utils.ImportExport
         {
             _elementName = patternStart;
             _beginElementTag = new Regex("<" + patternStart + "[\\s>/]", RegexOptions.Compiled);
-            _endElementTag = new Regex("</" + patternStart + "\\s*>|<" + patternStart + "[^>]*/>", RegexOptions.Compiled);
+            _endElementTag = new Regex("</" + patternStart + "\\s*>|<" + patternStart + "(?:\\s[^>]*)?/>", RegexOptions.Compiled);
         }
 
         //
