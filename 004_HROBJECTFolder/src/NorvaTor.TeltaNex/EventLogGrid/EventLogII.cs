@@ -78,7 +78,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
         {
             if (this.InvokeRequired)
             {
-                CopyDatasetDelegate callBack = new CopyDatasetDelegate(CopyQueriedData);
+                CopyDatasetDelegate callBack = new CopyDatasetDelegate(UpdateEventLogView);
                 this.BeginInvoke(callBack, new object[] { diffDataSet });
                 return;
             }
