@@ -127,6 +127,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
                 {
                     Logger.append("System Architect database created, event log table created", Logger.ALL);
                     foundSA = true;
+                    ret = 0;
                 }
                 if (foundSA)
                 {
