@@ -1122,10 +1122,12 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
                     // read queries in development model did not include the filtering parameters
                     // including the filter params since we are filtering later
                     myCommand.CommandText = String.Format("SELECT MAX(Sequence) FROM {0} WHERE Type = {1}", EVENT_TABLE_NAME, filter.ToString());
+                    _startView = GetUInt64Value(myCommand.ExecuteScalar());
+
+                    myCommand.CommandText = String.Format("SELECT MAX(Sequence) FROM {0}", EVENT_TABLE_NAME);
                     _currentMaxRecords = GetUInt64Value(myCommand.ExecuteScalar());
 
                     // check to see if Marker has changed
-                    _startView = _currentMaxRecords;
                     if (_currentMaxRecords > (maxNumber + _startView))
                     {
                         _startView = _currentMaxRecords - maxNumber + 1;
@@ -1136,6 +1138,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
                     // then moving to our own dataset did not get the same filter since
 
                     // create a adapter to fill the datset in all cases
+                    myCommand.CommandText = String.Format("SELECT * FROM {0} WHERE (Sequence BETWEEN {1} and {2}) and Type <> {3} ORDER BY Sequence DESC", EVENT_TABLE_NAME, _startView.ToString(), _currentMaxRecords.ToString(), filter.ToString());
                     System.Data.OleDb.OleDbDataAdapter maxEventLogAdapter = new OleDbDataAdapter(myCommand);
 
 
