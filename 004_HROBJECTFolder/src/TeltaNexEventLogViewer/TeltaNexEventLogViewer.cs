@@ -204,6 +204,8 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
 		/// <param name="e">Event argument by the close event</param>
 		private void TeltaNexEventLogViewer_FormClosing(object clicked, FormClosingEventArgs e)
 		{
+			if (e.CloseReason != CloseReason.UserClosing) return;
+
 			// this will hide the window but not close it just to display it later
 			this.Visible = false;
 
