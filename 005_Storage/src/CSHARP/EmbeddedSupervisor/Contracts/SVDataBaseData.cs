@@ -351,7 +351,9 @@ namespace TELTANEX.VALRIBEX.Storage
                     command.ExecuteNonQuery();
                 }
                 catch
-                {}
+                {
+                    return;
+                }
 
                 command.CommandText = @"SELECT @@IDENTITY";
                 _sequence = GetUInt64Value(command.ExecuteScalar());
