@@ -127,6 +127,7 @@ namespace TELTANEX.VALRIBEX.Tests
             _window.RefreshVenueView();
             Assert.IsFalse(ViewPaths().Any(p => p.StartsWith("StubAmp:") || p.StartsWith("PassiveDevice:")));
             Assert.IsNull(_ncm.GetNodeByAddress(amp.Address));
+            Assert.AreEqual(0, _ncm.VenueDeviceCount);
         }
 
         [Test]

@@ -900,6 +900,7 @@ namespace TELTANEX.VALRIBEX.Storage
                 }
                 MoveToNodeCollection(oldParent, newParent, _engine.FindNodeCollectionByPath(newPath), true);
             }
+            string oldName = node.Name;
             node.SetNameFromPath(name);
 
             if (oldPath != newPath)
@@ -909,7 +910,7 @@ namespace TELTANEX.VALRIBEX.Storage
             }
             if (NodeNameChangedInternal != null)
             {
-                NodeNameChangedInternal(nodeAddress, node.Name, name);
+                NodeNameChangedInternal(nodeAddress, oldName, node.Name);
             }
 		}
 
@@ -4181,6 +4182,7 @@ namespace TELTANEX.VALRIBEX.Storage
 			if (parent != null && passiveDevice != null)
 			{				
 				parent.Remove(passiveDevice);
+				_flatNodes.Remove(passiveDevice.Key);
 				passiveDevice.Dispose();
 			}
         }
@@ -4199,6 +4201,7 @@ namespace TELTANEX.VALRIBEX.Storage
 					NodeRemovingInternal(node);
 				}
 				parent.Remove(node);
+				_flatNodes.Remove(node.Key);
 				if (NodeRemovedInternal != null)
 				{
 					NodeRemovedInternal(node);
