@@ -741,7 +741,8 @@ namespace TELTANEX.VALRIBEX.Storage
                             sv.AccessRights = 0;
                         }
                     }
-                    devNode.NodeManager.FireChangeNotification(null, 402);
+                    if (devNode.NodeManager != null)
+                        devNode.NodeManager.FireChangeNotification(null, 402);
                 }    
             }
         }
@@ -771,7 +772,7 @@ namespace TELTANEX.VALRIBEX.Storage
             if (deviceRole == AccessControlInfo.RoleIndex.Unauthorized && !nodeCollection.IsDeviceLocked(deviceAddress))
                 return true; 
             Node devNode = nodeCollection.GetNodeByAddress(deviceAddress);
-            return devNode != null && CheckPoint.IsDoable(deviceAddress, requestedPermission, devNode.NodeManager.DevFuncPerms);
+            return devNode != null && CheckPoint.IsDoable(deviceAddress, requestedPermission, devNode.NodeManager != null ? devNode.NodeManager.DevFuncPerms : new eNmPermissions[4]);
             
 		}
         /// <summary>
@@ -813,8 +814,9 @@ namespace TELTANEX.VALRIBEX.Storage
                 WriteUserRoleTemplate(w);
                 w.WriteEndElement();
             }
-            catch (Exception)
+            catch (Exception exc)
             {
+                throw new Exception(string.Format("Unable to write access control information to xml document.  Error was:  {0}", RenriRa.dumpException(exc)));
             }
             return false;
         }
