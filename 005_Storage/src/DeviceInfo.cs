@@ -278,11 +278,15 @@ namespace TELTANEX.VALRIBEX.Storage
         {
         reader.XmlResolver = null;
         TeltaNexCulture.PushSerializationVenueCulture();
-
-        XElement deviceInfo = XElement.Load(reader);
-        FromXml( deviceInfo );
-
-        TeltaNexCulture.PopVenueCulture();
+        try
+          {
+          XElement deviceInfo = XElement.Load(reader);
+          FromXml( deviceInfo );
+          }
+        finally
+          {
+          TeltaNexCulture.PopVenueCulture();
+          }
         }
 
         public void FromXml(XElement deviceInfo)
@@ -516,7 +520,12 @@ namespace TELTANEX.VALRIBEX.Storage
         // AVB stuff
         if (HasAvb)
           {
-          deviceInfo.Add(new XElement("hasAvb"));
+          XElement avbElement = new XElement("hasAvb");
+          if (AvbTalkerBlockVersion != 0)
+            avbElement.Add(new XAttribute("talkerBlockVersion", AvbTalkerBlockVersion.ToString()));
+          if (AvbListenerBlockVersion != 0)
+            avbElement.Add(new XAttribute("listenerBlockVersion", AvbListenerBlockVersion.ToString()));
+          deviceInfo.Add(avbElement);
           }
 
         if (HasAvbPool)
@@ -537,10 +546,10 @@ namespace TELTANEX.VALRIBEX.Storage
           deviceInfo.Add(new XElement("isUsb"));
 
         if (ImplementsVenueData)
-          deviceInfo.Add(new XElement("implementsVenueData"));
+          deviceInfo.Add(new XElement("implementsVenueData", VenueDataAwareVersion));
 
         if (ImplementsVenueDataV3)
-          deviceInfo.Add(new XElement("implementsVenueDataV3"));
+          deviceInfo.Add(new XElement("implementsVenueDataV3", VenueDataV3AwareVersion));
 
         if (IsTourManagerDevice)
           deviceInfo.Add(new XElement("tourmanager"));
