@@ -221,7 +221,7 @@ namespace TELTANEX.VALRIBEX.Storage
 				}
 				else
 				{
-					return;
+					continue;
 				}
 		    }
 
