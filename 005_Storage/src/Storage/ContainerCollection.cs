@@ -285,7 +285,7 @@ namespace TELTANEX.VALRIBEX.Storage
             {
                 ushort height = GetHeightForElementKey(kvp.Key);
 
-                if (position.Y >= kvp.Value.Y)
+                if ((kvp.Value.X == position.X) && (position.Y >= kvp.Value.Y))
                     if (position.Y < kvp.Value.Y + height)
                         return false;
             }
@@ -358,7 +358,9 @@ namespace TELTANEX.VALRIBEX.Storage
 
             foreach (KeyValuePair<IVenueElementKey, Point> kvp in DevicePositions)
             {
-                if ((startPosition.Y <= kvp.Value.Y) &&
+                if ((kvp.Value.X == startPosition.X) &&
+                    (kvp.Value.X == endPosition.X) &&
+                    (startPosition.Y <= kvp.Value.Y) &&
                     (endPosition.Y >= kvp.Value.Y))
                     devices.Add(kvp.Key);
             }
@@ -396,6 +398,7 @@ namespace TELTANEX.VALRIBEX.Storage
             Point p = PositionOf(vItem);
 
             IDeviceInfo di = vItem as IDeviceInfo;
+            if (di == null) return false;
             ushort height = (ushort)di.RackHeightUnits;
 
             if (p.Y > 0)
