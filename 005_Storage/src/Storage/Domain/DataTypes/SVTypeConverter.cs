@@ -141,7 +141,7 @@ namespace TELTANEX.VALRIBEX.Storage
                 }
             } 
 
-            if(val.GetType() == typeof(string)) return Convert.ChangeType(Safe.ToDouble(val), typeof(sbyte));
+            if(val.GetType() == typeof(string)) return ToSByte(Safe.ToDouble(val));
 
             if(val.GetType() == typeof(bool))   return ((bool)val)?(sbyte)1:(sbyte)0;
 
@@ -181,7 +181,7 @@ namespace TELTANEX.VALRIBEX.Storage
                 }
             }  
 
-            if(val.GetType() == typeof(string)) return Convert.ChangeType(Safe.ToDouble(val), typeof(byte));
+            if(val.GetType() == typeof(string)) return ToByte(Safe.ToDouble(val));
 
             if(val.GetType() == typeof(bool))   return ((bool)val)?(byte)1:(byte)0;
 
@@ -211,7 +211,7 @@ namespace TELTANEX.VALRIBEX.Storage
             {
                 return BitConverter.ToInt16(PadByteArray((byte[])val, 2),0);
             } 
-            if(val.GetType() == typeof(string)) return Convert.ChangeType(Safe.ToDouble(val), typeof(short));
+            if(val.GetType() == typeof(string)) return ToWord(Safe.ToDouble(val));
 
             if(val.GetType() == typeof(ushort)) if((ushort)val >= short.MaxValue) return short.MaxValue;
             if(val.GetType() == typeof(int))    if((int)val    <= short.MinValue) return short.MinValue;
@@ -236,7 +236,7 @@ namespace TELTANEX.VALRIBEX.Storage
             {
                 return BitConverter.ToUInt16(PadByteArray((byte[])val, 2),0);
             } 
-            if(val.GetType() == typeof(string)) return Convert.ChangeType(Safe.ToDouble(val), typeof(ushort));
+            if(val.GetType() == typeof(string)) return ToUWord(Safe.ToDouble(val));
 
             if(val.GetType() == typeof(bool))   return ((bool)val)?(ushort)1:(ushort)0;
 
@@ -266,7 +266,7 @@ namespace TELTANEX.VALRIBEX.Storage
                 return BitConverter.ToInt32(PadByteArray((byte[])val, 4),0);
             } 
 
-            if(val.GetType() == typeof(string)) return Convert.ChangeType(Safe.ToDouble(val), typeof(int));
+            if(val.GetType() == typeof(string)) return ToLong(Safe.ToDouble(val));
 
             if(val.GetType() == typeof(bool))   return ((bool)val)?1:0;
 
@@ -292,7 +292,7 @@ namespace TELTANEX.VALRIBEX.Storage
                 return BitConverter.ToUInt32(PadByteArray((byte[])val, 4),0);
             } 
 
-            if(val.GetType() == typeof(string)) return Convert.ChangeType(Safe.ToDouble(val), typeof(uint));
+            if(val.GetType() == typeof(string)) return ToULong(Safe.ToDouble(val));
 
             if(val.GetType() == typeof(bool))   return (uint)((bool)val?1:0);
 
