@@ -131,10 +131,10 @@ namespace TELTANEX.VALRIBEX.Tests
         [Test]
         public void FirmwareReachesTheDeviceThroughFlashMessagesAndTheDeviceHoldsItsBytes()
         {
-            // two sectors: one erased by the bundle's Erase list, one by the flash file's Erase
-            byte[] image = Image(6000, 1);
+            // three sectors: two erased by the bundle's Erase list (its addresses in hex and in decimal), one by the flash file's Erase
+            byte[] image = Image(10000, 1);
             string bundle = Bundle("good", "Version='2.0.0' UseHiQnet='true' ThrottleReqAckNum='4'",
-                HiQnet + "<FlashCommand Sequence='1' Command='Erase' Data='0x10000'/>", "app.hqf", FlashFile("Erase 0x00111000\n", 0x10000, image));
+                HiQnet + "<FlashCommand Sequence='1' Command='Erase' Data='0x10000, 73728'/>", "app.hqf", FlashFile("Erase 0x00111000\n", 0x10000, image));
             string flash = Path.Combine(Path.GetTempPath(), "DeviceStandIn.node2.flash");
             File.Delete(flash);
 

@@ -167,7 +167,10 @@ namespace TELTANEX.VALRIBEX.Storage
                     firmwareUpdateCommand = FWStateChange.FlashEndAckRecvd;
                     break;
             }
-            nfu.HiQnetState = _stateTransitionTable.PerformStateTransition(nfu.HiQnetState, firmwareUpdateCommand);
+            lock (_nodeFirmwareUpdate)
+            {
+                nfu.HiQnetState = _stateTransitionTable.PerformStateTransition(nfu.HiQnetState, firmwareUpdateCommand);
+            }
             _notificationEvent.Set();
         }
         public void AddFirmwareUpdateObject(ushort nodeAddress, NodeFirmwareUpdate nfu)
@@ -218,7 +221,7 @@ namespace TELTANEX.VALRIBEX.Storage
                             {
                                 _gateNumberTFTPThreads++;
                             }
-                            else if (nfu.bundle.useHiQnet && nfu.CurrentCommandIndex >= 0)
+                            else if (nfu.bundle.useHiQnet && nfu.CurrentCommandIndex >= 0 && nfu.CurrentCommandIndex <= nfu.LargestCommandIndex)
                             {
                                 _gateNumberActiveHiQnetObjects++;
                             }
@@ -355,7 +358,7 @@ namespace TELTANEX.VALRIBEX.Storage
                                                     {
                                                         string tok = token.Trim();
                                                         UInt32 ui;
-                                                        if (tok.IndexOfAny(new char[] { 'x', 'X' }) != 0)
+                                                        if (tok.IndexOfAny(new char[] { 'x', 'X' }) >= 0)
                                                         {
                                                             string hexTok = tok.Substring(tok.IndexOfAny(new char[] { 'x', 'X' }) + 1);
                                                             ui = UInt32.Parse(hexTok, System.Globalization.NumberStyles.HexNumber);
