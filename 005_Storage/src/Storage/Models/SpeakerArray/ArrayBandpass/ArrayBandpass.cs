@@ -314,7 +314,7 @@ namespace TELTANEX.VALRIBEX.Storage
             var array = obj as SpeakerArray;
             var rackBand = bandpass as RackBandpass;
 
-            if (array != null) // a ground stack's bandpass: it has no LAC data to push
+            if (array != null && rackBand != null) // a ground stack's bandpass: it has no LAC data to push
             {
                 array.PushLAC_EQSettings(rackBand.ChannelData.DeviceId, this.CircuitId, rackBand.ChannelData.Number);
             }
