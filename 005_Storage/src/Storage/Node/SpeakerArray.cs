@@ -733,7 +733,10 @@ namespace TELTANEX.VALRIBEX.Storage
                             }
                         }
                     }
-                    SetupCompositing(copy, circuit);
+                    if (circuit != null)
+                    {
+                        SetupCompositing(copy, circuit);
+                    }
                 }
             }
 
@@ -741,8 +744,8 @@ namespace TELTANEX.VALRIBEX.Storage
             {
                 foreach (KeyValuePair<Point, List<LACFilterData>> pair in _lacEQXmlHelperDictionary)
                 {
-                    ArrayCircuit circuit = _circuitMap[pair.Key];
-                    if (!_lacFilterDictionary.Keys.Contains(circuit))
+                    ArrayCircuit circuit;
+                    if (_circuitMap.TryGetValue(pair.Key, out circuit) && !_lacFilterDictionary.Keys.Contains(circuit))
                     {
                         _lacFilterDictionary.Add(circuit, pair.Value);
                     }
@@ -1124,14 +1127,15 @@ namespace TELTANEX.VALRIBEX.Storage
         public void PushLAC_EQSettings(ushort nodeAddress, int circuitID, int channelNumber)
         {
             // Only apply the LAC EQ settings if the circuit contains LAC data
-            if (GetCircuits().Count < circuitID || !_lacFilterDictionary.Keys.Contains(GetCircuits()[circuitID - 1]))
+            ArrayCircuit circuit = GetCircuitById(circuitID) as ArrayCircuit;
+            if (circuit == null || !_lacFilterDictionary.Keys.Contains(circuit))
             {
                 return;
             }
 
             AmplifierSVTableBasic.EQ_SVs eqParams = AmplifierSVTableBasic.GetEQParamsForChannel(nodeAddress, channelNumber);
 
-            List<LACFilterData> filterList = _lacFilterDictionary[GetCircuits()[circuitID - 1]]; // circuit IDs are 1-based
+            List<LACFilterData> filterList = _lacFilterDictionary[circuit];
 
             // skip the first 6 EQ slots
             for (int i = 0; i < filterList.Count; i++)
