@@ -1268,10 +1268,16 @@ namespace TELTANEX.VALRIBEX.Storage
 			if(SVs.Length != bumps.Length)
 				throw new Exception("Parameter length do not match");
 			SV_DATA_VAL[] l = new SV_DATA_VAL[SVs.Length];
-			int loop = 0;
+			int loop = 0, pos = 0;
 			foreach(ushort i in SVs) {
 				if(StateVariables.Contains(i))
-					l[loop] = new SV_DATA_VAL(i, StateVariables[i].DataType, bumps[loop++]);
+					l[loop++] = new SV_DATA_VAL(i, StateVariables[i].DataType, bumps[pos]);
+				pos++;
+			}
+			if(loop < l.Length) {
+				SV_DATA_VAL[] t = new SV_DATA_VAL[loop];
+				Array.Copy(l, t, loop);
+				l = t;
 			}
 			return Messaging.SendMultiSvBump(l, IQAddress);
 		}
