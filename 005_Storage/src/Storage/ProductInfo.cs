@@ -289,15 +289,15 @@ namespace TELTANEX.VALRIBEX.Storage
         public XElement ToXml()
         {
             XElement product =  new XElement("ProductInfo",
-                new XAttribute("GroupName", _groupName),
+                new XAttribute("GroupName", _groupName ?? String.Empty),
                 new XAttribute("ProductName", _productName),
-                new XAttribute("AssemblyClassName", _assemblyClassName),
-                new XAttribute("VenueViewImage", _venueViewImage),
-                new XAttribute("DLLFileName", _dllFileName),
+                new XAttribute("AssemblyClassName", _assemblyClassName ?? String.Empty),
+                new XAttribute("VenueViewImage", _venueViewImage ?? String.Empty),
+                new XAttribute("DLLFileName", _dllFileName ?? String.Empty),
                 new XAttribute("ProductDefinitionIndex", _productDefinitionIndex.ToString()),
                 new XAttribute("NodeClassID", _nodeClassID.ToString()),
                 new XAttribute("NodeClassName", _nodeClassName),
-                new XAttribute("VersionString", _versionString),
+                new XAttribute("VersionString", _versionString ?? String.Empty),
                 new XAttribute("ToolBoxImage", TeltaNexXmlUtils.Base64StringFromImage(_toolBoxImage)));
             // add any sec dev associations
                     if (_secondaryClassIDs != null && _secondaryClassIDs.Length > 0)
