@@ -135,7 +135,7 @@ namespace TELTANEX.VALRIBEX.Storage
                 new PowerSet(9, 'G'),
                 new PowerSet(6, 'M'),
                 new PowerSet(3, 'k'),
-                new PowerSet(-2, (char)0),
+                new PowerSet(0, (char)0),
                 new PowerSet(-3, 'm'),
                 new PowerSet(-6, 'u'),
                 new PowerSet(-9, 'n'),
