@@ -464,7 +464,7 @@ namespace Storage.ArrayLookupTable
       }
 
       // check to see if lookup is empty
-      if (GetCircuitsList(modelName, circuitMode, subMode, rackSetup, numberOfDevices).Count == 0)
+      if (!_dbInstance.DataSet.LookupTable.Any(lookup => (lookup.RackId == rackId) && (lookup.NumOfDevices == numberOfDevices)))
       {
           try
           {
@@ -512,6 +512,8 @@ namespace Storage.ArrayLookupTable
         {
             try
             {
+                _suspendedModelsCache.Clear();
+
                 //Remove all rows and accept changes
                 foreach (DataRow row in _dbInstance.DataSet.Positions.Rows)
                 {
@@ -563,7 +565,7 @@ namespace Storage.ArrayLookupTable
       string databaseEntry = GenerateDatabaseEntry<string>(rackConfiguration);
 
       // check to see if rack exists
-      if (GetRackConfiguration(modelName, circuitMode, subMode, rackSetup).Count == 0)
+      if (!_dbInstance.DataSet.Racks.Any(rack => (rack.RackId == rackId) && (rack.SubModeId == GetModeId(subMode))))
       {
           try
           {
@@ -775,6 +777,10 @@ namespace Storage.ArrayLookupTable
 
         foreach (string value in item.Split('_'))
         {
+          if (value.Length == 0 && typeof(T) != typeof(string))
+          {
+            continue;
+          }
           parsedResult.Add((T)Convert.ChangeType(value, typeof(T)));
         }
       }
