@@ -32,7 +32,7 @@ namespace TELTANEX.VALRIBEX.Storage {
         }
 
         public override object GetData(string format) {
-            if (format == "Node") {
+            if (format == "Node" || format == "TELTANEX.VALRIBEX.Storage.Node") {
                 return _nodes;
             }
             return null;
