@@ -389,6 +389,7 @@ namespace TELTANEX.VALRIBEX.Storage {
                         }
                         _syncDialogResultFileLoad = SyncDeviceResult.None;
                         _syncDialogResultDiscoveredDevice = SyncDeviceResult.None;
+                        result = SyncDeviceResult.None;
                     }
                     break;
             }
