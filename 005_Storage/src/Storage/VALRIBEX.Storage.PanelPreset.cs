@@ -71,7 +71,7 @@ namespace TELTANEX.VALRIBEX.Storage
 
             public PresetItem(PresetItem presetItem)
             {
-                Address = presetItem.Address;
+                Address = presetItem.Address == null ? null : new IQNetAddress(presetItem.Address.node, (uint)presetItem.Address.vd << 24 | presetItem.Address.obj);
                 NodeClassID = presetItem.NodeClassID;
                 SVID = presetItem.SVID;
                 SVClassID = presetItem.SVClassID;
@@ -300,7 +300,7 @@ namespace TELTANEX.VALRIBEX.Storage
             {
                 return isEqual;
             }
-            if (src.PanelId != PanelId || src.Number != Number)
+            if (src.PanelId != PanelId || src.Number != Number || src._presetItemList.Count != _presetItemList.Count)
             {
                 return isEqual;
             }
@@ -581,19 +581,26 @@ namespace TELTANEX.VALRIBEX.Storage
                             try
                             {
                                 byte[] svVal = item.Value as byte[];
+                                if (svVal == null && item.Value is string)
+                                {
+                                    svVal = Encoding.Unicode.GetBytes((string)item.Value);
+                                }
                                 if (svVal == null || svVal.Length > UInt16.MaxValue)
                                 {
-                                    break;
+                                    val = String.Empty;
                                 }
-                                UInt16 byteLength = (ushort)svVal.Length;
-                                byte[] lengthData = BitConverter.GetBytes(byteLength);
-                                Array.Reverse(lengthData);
+                                else
+                                {
+                                    UInt16 byteLength = (ushort)svVal.Length;
+                                    byte[] lengthData = BitConverter.GetBytes(byteLength);
+                                    Array.Reverse(lengthData);
 
-                                byte[] packetData = new byte[svVal.Length + 2];
-                                Array.Copy(lengthData, packetData, 2); // 2 is sizeof(UInt16)
-                                Array.Copy(svVal, 0, packetData, 2, svVal.Length);
+                                    byte[] packetData = new byte[svVal.Length + 2];
+                                    Array.Copy(lengthData, packetData, 2); // 2 is sizeof(UInt16)
+                                    Array.Copy(svVal, 0, packetData, 2, svVal.Length);
 
-                                val = Convert.ToBase64String(packetData);
+                                    val = Convert.ToBase64String(packetData);
+                                }
                             }
                             catch (Exception ex)
                             {
@@ -684,44 +691,7 @@ namespace TELTANEX.VALRIBEX.Storage
 
                     eSvValueTypes dType = (eSvValueTypes)Safe.ToEnum(typeof(eSvValueTypes), r.GetAttribute("DataType"));
 
-                    if (dType == eSvValueTypes.PVHP_STRING)
-                    {
-                        try
-                        {
-                            byte[] decodedByte = Convert.FromBase64String(valString);
-                            if (decodedByte == null || decodedByte.Length < 2)
-                            {
-                                valString = String.Empty;
-                            }
-                            else
-                            {
-                                valString = Encoding.Unicode.GetString(decodedByte, 2, decodedByte.Length - 2);
-                            }
-                        }
-                        catch (Exception ex)
-                        {
-                            valString = String.Empty;
-                        }
-                    }
-                    else if (dType == eSvValueTypes.PVHP_LARGE_STRING)
-                    {
-                        try
-                        {
-                            byte[] decodedByte = Convert.FromBase64String(valString);
-                            if (decodedByte == null || decodedByte.Length < 4)
-                            {
-                                valString = String.Empty;
-                            }
-                            else
-                            {
-                                valString = Encoding.Unicode.GetString(decodedByte, 4, decodedByte.Length - 4);
-                            }
-                        }
-                        catch (Exception ex)
-                        {
-                            valString = String.Empty;
-                        }
-                    }
+                    valString = DecodeStringValue(dType, valString);
                     object val = ResolveValue(addressNode, addressObj, svID, valString);
                     preset.AddItem(new IQNetAddress(addressNode, addressObj), nodeClassID, svID, svClassID, val, dType);
                 }
@@ -812,11 +782,58 @@ namespace TELTANEX.VALRIBEX.Storage
                 ushort svClassID = Safe.ToUShort(item.Attribute("SVClassID").Value);
                 string valString = item.Attribute("Value").Value;
                 eSvValueTypes dType = (eSvValueTypes)Safe.ToEnum(typeof(eSvValueTypes), item.Attribute("DataType").Value);
+                valString = DecodeStringValue(dType, valString);
                 // generate a new value based on the local node
                 object val = ResolveValue(addressNode, addressObj, svID, valString);
                 preset.AddItem(new IQNetAddress(addressNode, addressObj), nodeClassID, svID, svClassID, val, dType);
             }
             return preset;
+        }
+
+        /// <summary>
+        /// decodes a string value as ToXml writes it: base64 of the length (2 bytes, or 4 for a large string) and the text.
+        /// </summary>
+        private static string DecodeStringValue(eSvValueTypes dType, string valString)
+        {
+            if (dType == eSvValueTypes.PVHP_STRING)
+            {
+                try
+                {
+                    byte[] decodedByte = Convert.FromBase64String(valString);
+                    if (decodedByte == null || decodedByte.Length < 2)
+                    {
+                        valString = String.Empty;
+                    }
+                    else
+                    {
+                        valString = Encoding.Unicode.GetString(decodedByte, 2, decodedByte.Length - 2);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    valString = String.Empty;
+                }
+            }
+            else if (dType == eSvValueTypes.PVHP_LARGE_STRING)
+            {
+                try
+                {
+                    byte[] decodedByte = Convert.FromBase64String(valString);
+                    if (decodedByte == null || decodedByte.Length < 4)
+                    {
+                        valString = String.Empty;
+                    }
+                    else
+                    {
+                        valString = Encoding.Unicode.GetString(decodedByte, 4, decodedByte.Length - 4);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    valString = String.Empty;
+                }
+            }
+            return valString;
         }
 
         /// <summary>
