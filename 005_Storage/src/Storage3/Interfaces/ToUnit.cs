@@ -216,6 +216,8 @@ namespace TELTANEX.VALRIBEX.Storage
 
 		public double Convert(double dVal, eSvUnits from, eSvUnits to)
 		{
+			if ((from == to) && !(Dictionary.Contains(from) && this[from].ToFactors.Contains(to)))
+				return(dVal);
 			return(this[from].ToFactors[to].Convert(dVal));
 		}
 
