@@ -757,7 +757,7 @@ namespace TELTANEX.VALRIBEX.Storage
 							// compare the virtual device addresses
 							if (vd.Address == virtualDeviceAddress)
 							{
-								Stack<uint> objectParents = new Stack<uint>(addressStack);
+								Stack<uint> objectParents = new Stack<uint>(new Stack<uint>(addressStack));
 								Object currentParent = vd;
 								// check the other way -- the object we are currently on and the top of the stack
 								// if it is not =, then we have the wrong virtual device
