@@ -212,8 +212,8 @@ namespace TELTANEX.VALRIBEX.Storage
 					PanelPreset existingPP = n.GetPanelPreset(preset.PresetDescriptor);
 					if (existingPP != null && existingPP.Equals(preset))
 					{
-						// the preset is the same, just return
-						return;
+						// the preset is the same, skip this node
+						continue;
 					}
 					List<PanelPreset> tempPP = new List<PanelPreset>();
 					tempPP.Add(new PanelPreset(preset));
@@ -426,7 +426,14 @@ namespace TELTANEX.VALRIBEX.Storage
 							switch (item.Operation)
 							{
 								case TELTANEX.VALRIBEX.Storage.Interfaces.OperatorType.Add:
-									node.AddPanelPreset(item.Operand as List<PanelPreset>);
+									List<PanelPreset> addPresets = item.Operand as List<PanelPreset>;
+									if (node.AddPanelPreset(addPresets) && addPresets != null)
+									{
+										foreach (PanelPreset addedPreset in addPresets)
+										{
+											AddPresetToTable(addedPreset.PresetDescriptor, node.Address);
+										}
+									}
 									break;
 								case TELTANEX.VALRIBEX.Storage.Interfaces.OperatorType.Update:
 									node.UpdatePanelPreset(item.Operand as List<PanelPreset>);
