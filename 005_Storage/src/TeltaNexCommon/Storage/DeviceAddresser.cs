@@ -328,7 +328,7 @@ namespace TELTANEX.VALRIBEX.Storage
                     if (discoManager.IsAddressAvailable(newIPAddress))
                     {
                         AddressChangeItem newAddressItem = new AddressChangeItem(address, newIPAddress);
-                        _readdressList.Add(newAddressItem);
+                        _readdressList.Insert(this._readdressList.Any(addressItem => addressItem.NewIPAddress.Equals(discoManager.GetIPAddress(address))) ? 0 : _readdressList.Count, newAddressItem);
                     }
                     else
                     {
@@ -339,7 +339,7 @@ namespace TELTANEX.VALRIBEX.Storage
                             //Insert each item into the list so that as the address being changed to doesn't
                             //conflict with a previous device then the old address must be free.
                             AddressChangeItem newAddressItem = new AddressChangeItem(address, newIPAddress);
-                            if (this._readdressList.Any(addressItem => addressItem.NewIPAddress.Equals(newIPAddress)))
+                            if (this._readdressList.Any(addressItem => addressItem.NewIPAddress.Equals(discoManager.GetIPAddress(address))))
                             {
                                 _readdressList.Insert(0, newAddressItem);
                             }
