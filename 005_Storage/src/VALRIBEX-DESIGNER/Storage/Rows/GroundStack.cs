@@ -317,7 +317,7 @@ namespace TELTANEX.VALRIBEX.Storage
             {
                 return;
             }
-            if (info.ContainerType != DeviceContainerType.GroundStack)
+            if (!this.CanAdd(info.ContainerType))
             {
                 return;
             }
@@ -554,7 +554,10 @@ namespace TELTANEX.VALRIBEX.Storage
                             }
                         }
                     }
-                    SetupCompositing(copy, arrayCirc);
+                    if (arrayCirc != null)
+                    {
+                        SetupCompositing(copy, arrayCirc);
+                    }
                 }
             }
         }
