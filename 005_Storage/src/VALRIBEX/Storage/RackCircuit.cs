@@ -25,9 +25,9 @@ namespace TELTANEX.VALRIBEX.Storage
             get
             {
                 List<IBandpass> bandposses = new List<IBandpass>();
-                for (int i = 0; i < _bandpasses.Count; i++)
+                foreach (int key in _bandpasses.Keys.OrderBy(k => k))
                 {
-                    bandposses.Add(_bandpasses[i]);
+                    bandposses.Add(_bandpasses[key]);
                 }
                 return bandposses;
             }
