@@ -266,6 +266,10 @@ namespace Storage.Database
                         FillDataset();
                     }
                 }
+                else
+                {
+                    TELTANEX.VALRIBEX.TeltaNexEventLog.RenriRa.Log(ex);
+                }
             }
         }
 
