@@ -731,6 +731,10 @@ namespace Storage.Database
         /// </summary>
         public class ObjectValueDataTable : TypedTableBase<ObjectValueRow>
         {
+            private ObjectValueDataTable()
+            {
+            }
+
             public ObjectValueDataTable(string tableName)
             {
                 TableName = tableName;
