@@ -200,6 +200,7 @@ namespace TELTANEX.VALRIBEX.Storage
 				}
 				w.WriteEndElement();
 			} catch(Exception) {
+				throw;
 			}
 		}
 

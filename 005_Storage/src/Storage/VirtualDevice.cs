@@ -156,7 +156,7 @@ namespace TELTANEX.VALRIBEX.Storage
                 w.WriteAttributeString("Version", __XMLVersionTag.ToString());
                 w.WriteEndElement();
             }
-            catch (Exception) { }
+            catch (Exception) { throw; }
         }
 
         public override void FromXml(XmlTextReader r)

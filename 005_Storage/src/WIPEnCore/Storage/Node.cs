@@ -341,6 +341,7 @@ namespace TELTANEX.VALRIBEX.Storage
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -862,6 +863,7 @@ namespace TELTANEX.VALRIBEX.Storage
             if (this.Busy)
             {
                 MessageBox.Show("This device is busy.  Please wait 30 seconds and try to save again.", "Devices Busy", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
             }
 
             if (filename.Length > NUMERIC.TWO_HUNDRED_FIFTY_NINE)
