@@ -100,7 +100,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
         /// </summary>
         public void ConnectCircuits(ContainerCollection container)
         {
-            if (container == null)
+            if (!(container is SpeakerArray) && !(container is GroundStack))
                 return;
             List<Node> amps = NodeCollectionManager.Instance.GetNodeCollectionList().OfType<Rack>().SelectMany(rack => rack.AllNodes.Cast<Node>()).ToList();
             List<ArrayCircuit> circuits = container is SpeakerArray ? ((SpeakerArray)container).GetCircuits() : ((GroundStack)container).GetCircuits();

@@ -160,6 +160,11 @@ namespace TELTANEX.VALRIBEX.Tests
             Assert.IsTrue(stack.GetCircuits().All(circuit => circuit.Bandpasses.Single().HasAssociation));
             Assert.AreEqual(BandpassChannelTypes.S1, ((RackBandpass)stack.GetCircuits()[1].Bandpasses[0].AssociatedBandpass).Type);
             Assert.AreEqual(1000, Eq(amps[0], 6, 1).Value);
+
+            // a rack is no array or stack: it has no circuits to connect; an array's box is one that a stack takes too
+            _window.ConnectCircuits((Rack)amps[0].Parent);
+            IVenueDevice box = _window.AddDevice("StubSpeaker", stack.Path);
+            CollectionAssert.Contains(stack.AllVenueDevices, box);
         }
 
         /// <summary>
