@@ -299,7 +299,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexApp
         {
             foreach (Node node in VenueNodes())
             {
-                if (node.Execute("recallvenue", presetNum) || node.Online)
+                if (node.Execute("recallvenue", presetNum) || node.Online || node.NodeManager.VenueTable[presetNum] == null)
                     continue;
                 foreach (Action a in node.NodeManager.VenueTable[presetNum].Actions.Collection)
                     RecallNodePreset(node.Address, a.uLocalRecall);
