@@ -695,7 +695,7 @@ namespace TELTANEX.VALRIBEX.Storage
                         devNode.NodeManager.UserNameB = string.Empty;
                         devNode.NodeManager.UserNameC = string.Empty;
                         devNode.NodeManager.UserNameD = string.Empty;
-                        devNode.NodeManager.FireChangeNotification(null, 400);
+                        devNode.NodeManager.FireChangeNotification(null, (ulong)eNodeManagerChangeType.AccessRightsNames);
                         devNode.NodeManager.UserPasswordA = zeroPassword;
                         devNode.NodeManager.UserPasswordB = zeroPassword;
                         devNode.NodeManager.UserPasswordC = zeroPassword;
@@ -704,8 +704,8 @@ namespace TELTANEX.VALRIBEX.Storage
                         devNode.NodeManager.DevFuncPermsB = 0;
                         devNode.NodeManager.DevFuncPermsC = 0;
                         devNode.NodeManager.DevFuncPermsD = 0;
-                        devNode.NodeManager.FireChangeNotification(null, 402);
-                        devNode.NodeManager.FireChangeNotification(null, 401);
+                        devNode.NodeManager.FireChangeNotification(null, (ulong)eNodeManagerChangeType.AccessRightsPasswords);
+                        devNode.NodeManager.FireChangeNotification(null, (ulong)eNodeManagerChangeType.AccessRightsFunctions);
                     }
 
                     if (CurrentSession.CurrentUser.SetAuthenticatedRoleIndex(devNode.Address, AccessControlInfo.RoleIndex.Unauthorized))
@@ -742,7 +742,7 @@ namespace TELTANEX.VALRIBEX.Storage
                         }
                     }
                     if (devNode.NodeManager != null)
-                        devNode.NodeManager.FireChangeNotification(null, 402);
+                        devNode.NodeManager.FireChangeNotification(null, (ulong)eNodeManagerChangeType.AccessRightsPasswords);
                 }    
             }
         }
@@ -1199,7 +1199,7 @@ namespace TELTANEX.VALRIBEX.Storage
                 device.NodeManager.DevFuncPermsC = perm;
                 device.NodeManager.DevFuncPermsD = perm;
                 
-                device.NodeManager.FireChangeNotification(null, 401);
+                device.NodeManager.FireChangeNotification(null, (ulong)eNodeManagerChangeType.AccessRightsFunctions);
             }
         }
         #endregion

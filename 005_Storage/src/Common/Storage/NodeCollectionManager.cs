@@ -2231,14 +2231,14 @@ namespace TELTANEX.VALRIBEX.Storage
 			{
 				if (attributesChanged)
 				{
-					node.NodeManager.FireChangeNotification(node.NodeManager, 401);
+					node.NodeManager.FireChangeNotification(node.NodeManager, (ulong)eNodeManagerChangeType.AccessRightsFunctions);
 				}			
 				if (passwordChanged)
 				{
-					node.NodeManager.FireChangeNotification(node.NodeManager, 402);
+					node.NodeManager.FireChangeNotification(node.NodeManager, (ulong)eNodeManagerChangeType.AccessRightsPasswords);
 				}
 				if (nameChanged) {
-					node.NodeManager.FireChangeNotification(node.NodeManager, 400);
+					node.NodeManager.FireChangeNotification(node.NodeManager, (ulong)eNodeManagerChangeType.AccessRightsNames);
 				}
 
 				if (_NodeRoleInformationChangedInternal != null)
