@@ -71,7 +71,7 @@ namespace TELTANEX.VALRIBEX.Storage
 
             public PresetItem(PresetItem presetItem)
             {
-                Address = presetItem.Address == null ? null : new IQNetAddress(presetItem.Address.node, (uint)presetItem.Address.vd << 24 | presetItem.Address.obj);
+                Address = presetItem.Address == null ? null : new IQNetAddress(presetItem.Address);
                 NodeClassID = presetItem.NodeClassID;
                 SVID = presetItem.SVID;
                 SVClassID = presetItem.SVClassID;
