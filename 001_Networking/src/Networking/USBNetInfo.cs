@@ -50,8 +50,8 @@ namespace TELTANEX.VALRIBEX.Networking
 
         public void ToByteArray(byte[] array, ref int c)
         {
-            if (c < 0 || array.Length - c < SizeOf())
-                throw new System.ArgumentException("Destination array is too small.", "array");
+            if (array == null || c < 0 || array.Length < c + SizeOf())
+                throw new ArrayOverrunException(string.Format("Array Overrun in USBNetInfo: array.length = {0}  c = {1}", (array == null) ? 0 : array.Length, c), null);
             array[c++] = Flags;
             for (int i = 7; i >= 0; i--)
                 array[c++] = (byte)(DeviceHandle >> (8 * i));
