@@ -136,7 +136,7 @@ namespace TELTANEX.VALRIBEX.Networking
 		// changing from 1522, since this process will have to handle AVB too.
 		private const int ETHERNET_MTU_SIZE = 1526;
 		// largest message this node announces in its disco
-		private const uint MAX_MESSAGE_SIZE = 1048576u;
+		internal const uint MAX_MESSAGE_SIZE = 1048576u;
 		private byte[] _receiveBuffer = new byte[ETHERNET_MTU_SIZE];
 		private Queue<RoutedNodeQItem> _routedNodeQ = new Queue<RoutedNodeQItem>();
 

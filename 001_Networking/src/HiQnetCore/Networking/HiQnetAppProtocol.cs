@@ -704,6 +704,11 @@ namespace  TELTANEX.VALRIBEX.Networking
                             }
 
                             int frameSize = IPAddress.NetworkToHostOrder( BitConverter.ToInt32( _receiveFrame, 2 ) );
+                            if ( frameSize > IQTCP.MAX_MESSAGE_SIZE )
+                            {
+                                this.NotifyCloseSANetNode( this );
+                                return;
+                            }
                             if ( _receiveFrame.Length < frameSize )
                             {
                                 byte[] bigger = new byte[frameSize];
