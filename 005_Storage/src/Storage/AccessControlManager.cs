@@ -988,6 +988,7 @@ namespace TELTANEX.VALRIBEX.Storage
                 CurrentSession.userRoleTemplate = new UserRoleTuple[numUserRoles];
 
                 BinaryFormatter deserializer = new BinaryFormatter();
+                deserializer.Binder = new UserRoleTemplateBinder();
                 MemoryStream deserializationBuffer = new MemoryStream(tempArray);
 
                 CurrentSession.userRoleTemplate = (UserRoleTuple[])deserializer.Deserialize(deserializationBuffer);
@@ -1006,6 +1007,7 @@ namespace TELTANEX.VALRIBEX.Storage
                     MemoryStream backingBuffer = new MemoryStream(inputData);
                     backingBuffer.Seek(0, SeekOrigin.Begin);
                     BinaryFormatter deserializer = new BinaryFormatter();
+                    deserializer.Binder = new AccessControlInfoBinder();
 
                     AccessControlInfo deserializedData = (AccessControlInfo)deserializer.Deserialize(backingBuffer);
                     byte[] streamHash = new byte[20];

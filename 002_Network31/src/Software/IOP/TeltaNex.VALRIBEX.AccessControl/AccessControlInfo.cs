@@ -4,6 +4,7 @@ namespace TELTANEX.VALRIBEX.AccessControl
 	using System.IO;
 	using System.Xml;
 	using System.Text;
+	using System.Runtime.Serialization;
 	using System.Runtime.Serialization.Formatters.Binary;
 	using System.Security.Cryptography;
 	using System.Collections;
@@ -603,6 +604,7 @@ namespace TELTANEX.VALRIBEX.AccessControl
 					MemoryStream xmlStream = new MemoryStream(persistedValue);
 					xmlStream.Seek(0, SeekOrigin.Begin);
 					BinaryFormatter b = new BinaryFormatter();
+					b.Binder = new AccessControlInfoBinder();
 					aci = (AccessControlInfo)b.Deserialize(xmlStream);
 
 					// deserialize the hash from the end of the serialized info
@@ -918,6 +920,28 @@ namespace TELTANEX.VALRIBEX.AccessControl
 				return true;
 			else // Otherwise check
 				return this.currentUser.CheckGuiFunction((int)index);
+		}
+	}
+
+	/// <summary>
+	/// Restricts the deserialization of a venue's access control data to the types an AccessControlInfo holds.
+	/// </summary>
+	internal sealed class AccessControlInfoBinder : SerializationBinder
+	{
+		private static readonly Type[] _allowedTypes = new Type[]
+		{
+			typeof(AccessControlInfo), typeof(AccessControlUserInfo), typeof(RoleNodeInfo), typeof(RoleNodeInfo[]),
+			typeof(AccessControlInfo.RoleIndex), typeof(ArrayList), typeof(Hashtable)
+		};
+
+		public override Type BindToType(string assemblyName, string typeName)
+		{
+			Type allowed = Array.Find(_allowedTypes, t => t.FullName == typeName);
+			if(allowed == null)
+			{
+				throw new SerializationException("Unexpected type in access control data: " + typeName);
+			}
+			return allowed;
 		}
 	}
 }
