@@ -76,7 +76,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
         static private ILogPrefs _Prefs = new LogPrefs();
 
 		static private Thread M = null;
-		static private Queue MailQue = new Queue();
+		static private Queue MailQue = Queue.Synchronized(new Queue());
 
 
 		/// <summary>
@@ -604,16 +604,18 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
 
 		static private void SendMail(LogEntry li)
 		{
-			if (M == null)
+			lock (MailQue)
 			{
-				M = new Thread(Mproc);
-				M.Name = "RenriRaSendMail";
-				M.Priority = ThreadPriority.BelowNormal;
-				M.Start();
+				MailQue.Enqueue(li);
+
+				if (M == null)
+				{
+					M = new Thread(Mproc);
+					M.Name = "RenriRaSendMail";
+					M.Priority = ThreadPriority.BelowNormal;
+					M.Start();
+				}
 			}
-
-			MailQue.Enqueue(li);
-
 		}
 
 		/// <summary>
@@ -621,8 +623,16 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
 		/// </summary>
 		static private void Mproc()
 		{
-			while (Logging && MailQue.Count > 0)
+			while (true)
 			{
+				lock (MailQue)
+				{
+					if (!Logging || MailQue.Count == 0)
+					{
+						M = null;
+						return;
+					}
+				}
 				if (dbWriter.SystemArchAddress != 0)
 				{
 					MailIt((LogEntry)MailQue.Dequeue());
@@ -631,8 +641,6 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
 
 				Thread.Sleep(1000);
 			}
-
-			M = null;
 
 		}
 
@@ -725,7 +733,7 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
 				else
 				{
 					// build a from string, if none defined, based on local machine domain name.
-					from = string.Format("{0}@{1}.{2}", EventLog.Clean(Preferences.EmailFrom), ipgp.HostName, ipgp.DomainName);
+					from = string.Format(string.IsNullOrEmpty(ipgp.DomainName) ? "{0}@{1}" : "{0}@{1}.{2}", EventLog.Clean(Preferences.EmailFrom), ipgp.HostName, ipgp.DomainName);
 				}
 				// message subject
 				String subject = EventLog.Clean(Preferences.EmailSubject);
