@@ -106,6 +106,12 @@ namespace TELTANEX.VALRIBEX.Tests
                 app.SendHello(new IQNetAddress(0x0202), 5);
                 peer.Hello(0x0101, 6);
                 inbox.Take("Hello");
+                // the router hands on its TCP link's network information of a node
+                byte[] serial = null;
+                bool connected = false;
+                string netInfo = null;
+                router.GetNetworkInfoString(0x0202, ref serial, ref connected, ref netInfo);
+                StringAssert.Contains("IP=127.0.0.4", netInfo);
 
                 ListView list = null;
                 foreach (Control c in app.TraceForm.Controls)

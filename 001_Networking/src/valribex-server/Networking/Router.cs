@@ -1158,7 +1158,7 @@ namespace TELTANEX.VALRIBEX.Networking
 
 		
 
-		public void GetNetworkInfoString(ushort AnAddr, ref byte[] ASerialNr, ref bool Connected, string NetInfoSt)
+		public void GetNetworkInfoString(ushort AnAddr, ref byte[] ASerialNr, ref bool Connected, ref string NetInfoSt)
 		{
 			lock(_Connections) {
 				foreach (ConnectionItem ci in _Connections)
