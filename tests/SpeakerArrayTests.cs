@@ -255,9 +255,7 @@ namespace TELTANEX.VALRIBEX.Tests
         {
             string dir = Path.Combine(Path.GetTempPath(), "SpeakerArrayTests-" + Guid.NewGuid().ToString("N"));
             string temp = Path.Combine(Path.GetTempPath(), "SADatabase1.sdf");
-            string file = Path.Combine(dir, "Database", "SADatabase.sdf");
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.Copy(Path.Combine(TestContext.CurrentContext.TestDirectory, "Database", "SADatabase.sdf"), file);
+            string file = CopyDatabase(dir);
             using (SqlCeConnection connection = new SqlCeConnection("Data Source=" + file))
             {
                 connection.Open();
@@ -277,6 +275,47 @@ namespace TELTANEX.VALRIBEX.Tests
                 File.Delete(temp);
                 Directory.Delete(dir, true);
             }
+        }
+
+        /// <summary>
+        /// Labels written for a subwoofer mode that has no rack of its own are refused (a rack is made first, by
+        /// UpdateRackConfiguration): they would land on the Normal mode's rack, whose rows the mode is only read from.
+        /// </summary>
+        [Test]
+        public void LabelsOfAModeWithoutItsOwnRackLeaveTheNormalRackAlone()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "SpeakerArrayTests-" + Guid.NewGuid().ToString("N"));
+            CopyDatabase(dir);
+            AppDomain.CurrentDomain.SetData("DataDirectory", dir);
+            try
+            {
+                LookupTable table = LookupTable.Instance;
+                table.AddSubMode(table.SubModeToString(SubwooferModes.Normal));
+                List<string> amps = new List<string> { "StubAmp" };
+                Assert.IsTrue(table.UpdateRackConfiguration("StubSpeaker", CircuitModes.Nominal, SubwooferModes.Normal, RackConfig.Four, amps));
+                Assert.IsTrue(table.UpdateBandpassLabels("StubSpeaker", CircuitModes.Nominal, SubwooferModes.Normal, RackConfig.Four, new List<string> { "H" }));
+
+                Assert.IsFalse(table.UpdateBandpassLabels("StubSpeaker", CircuitModes.Nominal, SubwooferModes.Parallel, RackConfig.Four, new List<string> { "LF" }));
+                CollectionAssert.AreEqual(new[] { "H" }, table.GetBandpasses("StubSpeaker", CircuitModes.Nominal, SubwooferModes.Normal, RackConfig.Four));
+
+                Assert.IsTrue(table.UpdateRackConfiguration("StubSpeaker", CircuitModes.Nominal, SubwooferModes.Parallel, RackConfig.Four, amps));
+                Assert.IsTrue(table.UpdateBandpassLabels("StubSpeaker", CircuitModes.Nominal, SubwooferModes.Parallel, RackConfig.Four, new List<string> { "LF" }));
+                CollectionAssert.AreEqual(new[] { "H" }, table.GetBandpasses("StubSpeaker", CircuitModes.Nominal, SubwooferModes.Normal, RackConfig.Four));
+                CollectionAssert.AreEqual(new[] { "LF" }, table.GetBandpasses("StubSpeaker", CircuitModes.Nominal, SubwooferModes.Parallel, RackConfig.Four));
+            }
+            finally
+            {
+                SADatabase.DestroyInstance();
+                Directory.Delete(dir, true);
+            }
+        }
+
+        private static string CopyDatabase(string dir)
+        {
+            string file = Path.Combine(dir, "Database", "SADatabase.sdf");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.Copy(Path.Combine(TestContext.CurrentContext.TestDirectory, "Database", "SADatabase.sdf"), file);
+            return file;
         }
     }
 }

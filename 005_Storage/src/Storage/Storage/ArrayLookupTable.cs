@@ -395,7 +395,7 @@ namespace Storage.ArrayLookupTable
     /// <returns>True if successful, false otherwise.</returns>
     public bool UpdateBandpassLabels(string modelName, CircuitModes circuitMode, SubwooferModes subMode, RackConfig rackSetup, List<string> bandpassLabels)
     {
-      int rackId = GetRackId(modelName, circuitMode, subMode, rackSetup);
+      int rackId = GetRackId(modelName, circuitMode, subMode, rackSetup, false);
 
       string databaseEntry = GenerateDatabaseEntry<string>(bandpassLabels);
 
@@ -453,7 +453,7 @@ namespace Storage.ArrayLookupTable
     /// <returns>True if successful, false otherwise.</returns>
     public bool UpdateCircuitList(string modelName, CircuitModes circuitMode, SubwooferModes subMode, RackConfig rackSetup, int numberOfDevices, List<string> modelsInCircuits)
     {
-      int rackId = GetRackId(modelName, circuitMode, subMode, rackSetup);
+      int rackId = GetRackId(modelName, circuitMode, subMode, rackSetup, false);
 
       string databaseEntry = GenerateDatabaseEntry<string>(modelsInCircuits);
 
@@ -674,7 +674,7 @@ namespace Storage.ArrayLookupTable
       }
     }
 
-    private int GetRackId(string modelName, CircuitModes circuitMode, SubwooferModes subMode, RackConfig rackSetup)
+    private int GetRackId(string modelName, CircuitModes circuitMode, SubwooferModes subMode, RackConfig rackSetup, bool normalFallback = true)
     {
       int deviceId = GetDeviceId(modelName);
       int circuitModeId = GetModeId(circuitMode);
@@ -693,7 +693,7 @@ namespace Storage.ArrayLookupTable
         int rackId = -1;
 
         // see if normal works
-        if (subMode != SubwooferModes.Normal)
+        if (subMode != SubwooferModes.Normal && normalFallback)
         {
           rackId = GetRackId(modelName, circuitMode, SubwooferModes.Normal, rackSetup);
         }
