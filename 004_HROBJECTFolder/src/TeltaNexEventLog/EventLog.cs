@@ -30,10 +30,11 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
         public static string _defaultServer = @".\SQLEXPRESS";
         public static long _systemArchAddress = 0;
 
+        // the SQL Server logins; their passwords are the log's preferences (DatabaseReaderPassword, DatabaseWriterPassword)
         protected static string _dbReaderName = "RenriRaReader";
-        protected static string _dbReaderPwd = "RenriRaReader";
+        protected static string _dbReaderPwd { get { return RenriRa.Preferences.DatabaseReaderPassword; } }
         protected static string _dbWriterName = "RenriRaWriter";
-        protected static string _dbWriterPwd = "RenriRaWriter";
+        protected static string _dbWriterPwd { get { return RenriRa.Preferences.DatabaseWriterPassword; } }
 
         private static readonly object _pathLock = new object();
         private static string _fileBaseDBPath = null;

@@ -1,7 +1,7 @@
 namespace TELTANEX.VALRIBEX.TeltaNexEventLog
 {
     /// <summary>
-    /// The event log's preferences: diagnostics level, growth, and the e-mail alerts.
+    /// The event log's preferences: diagnostics level, growth, the e-mail alerts and the SQL Server logins' passwords.
     /// </summary>
     public interface ILogPrefs
     {
@@ -27,5 +27,8 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
         uint ServerPort { get; }
         string UserName { get; }
         string Password { get; }
+
+        string DatabaseReaderPassword { get; }
+        string DatabaseWriterPassword { get; }
     }
 }

@@ -35,5 +35,8 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
         public uint ServerPort { get; set; }
         public string UserName { get; set; }
         public string Password { get; set; }
+
+        public string DatabaseReaderPassword { get; set; }
+        public string DatabaseWriterPassword { get; set; }
     }
 }
