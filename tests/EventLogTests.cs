@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Infragistics.Win.UltraWinGrid;
@@ -186,13 +187,16 @@ namespace TELTANEX.VALRIBEX.Tests
                 StartLog(new LogPrefs
                 {
                     SendEmail = true, EmailSendTypeWarning = true, EmailSendCategoryDevice = true, EmailSendPriorityHigh = true,
-                    EmailAddress = "ops@example.org", EmailFrom = "sa@example.org", SMTPserver = "127.0.0.1",
+                    EmailAddress = "ops@example.org", EmailFrom = "sa", SMTPserver = "127.0.0.1",
                     UseAdvancedOptions = true, ServerPort = (uint)((IPEndPoint)smtp.LocalEndpoint).Port
                 }, window);
                 RenriRa.Log(amp.Address, logType.Warning, logCategory.Device, logPriority.High, DateTime.Now, "Overheat", "Channel 2");
                 Assert.IsTrue(server.Join(10000));
                 StringAssert.Contains("Device Name:" + amp.Name + Environment.NewLine, mail);
                 StringAssert.Contains("Name:Overheat", mail);
+                // a sender name without @ is sent from the machine's host (and domain, where it has one)
+                string host = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().HostName;
+                StringAssert.IsMatch("From: sa@" + Regex.Escape(host) + @"(\.[\w.-]+)?\r?\n", mail);
             }
             smtp.Stop();
         }

@@ -732,8 +732,9 @@ namespace TELTANEX.VALRIBEX.TeltaNexEventLog
 				}
 				else
 				{
-					// build a from string, if none defined, based on local machine domain name.
-					from = string.Format(string.IsNullOrEmpty(ipgp.DomainName) ? "{0}@{1}" : "{0}@{1}.{2}", EventLog.Clean(Preferences.EmailFrom), ipgp.HostName, ipgp.DomainName);
+					// build a from string, if none defined, based on local machine domain name (none on Linux reads "(none)").
+					bool noDomain = string.IsNullOrEmpty(ipgp.DomainName) || ipgp.DomainName == "(none)";
+					from = string.Format(noDomain ? "{0}@{1}" : "{0}@{1}.{2}", EventLog.Clean(Preferences.EmailFrom), ipgp.HostName, ipgp.DomainName);
 				}
 				// message subject
 				String subject = EventLog.Clean(Preferences.EmailSubject);
